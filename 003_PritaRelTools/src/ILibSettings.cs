@@ -1,0 +1,26 @@
+using System;
+
+namespace PritaRel.Tools
+{
+    public enum DirectoryCategory { Config, DAQ, Script, FX3Upgrade, ConfigExport, CitirocExport, HelpConfigExport, ConfigImport };
+
+    /// <summary>
+    /// Remembers recent configuration and script files, and the last directory used for each
+    /// DirectoryCategory.
+    /// </summary>
+    public interface ILibSettings
+    {
+        String[] LastConfigs { get; }
+        String[] LastScripts { get; }
+        BoardLibSettings BoardLibSettings { get; }
+
+        void AddRecentConfig(string x_configFilename);
+        void RemoveRecentConfig(string x_configFilename);
+
+        void AddRecentScript(string x_configFilename);
+        void RemoveRecentScript(string x_configFilename);
+
+        string GetLastDirectory(DirectoryCategory x_categoryName);
+        void SetLastDirectory(DirectoryCategory x_categoryName, string x_directory);
+    }
+}

@@ -1,0 +1,14 @@
+namespace PritaRel.Board
+{
+    /// <summary>
+    /// These values are exclusive states, not flags, so only one applies at a time.
+    /// </summary>
+    public enum GuiEnable
+    {
+        AllDisabled,
+        DaqStarted,
+        AllEnabled,
+        NoFEBselected,
+        Bootloader
+    }
+}
