@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
-using AmplHistoPlot;
-using static AmplHistoPlot.Conveters;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace PritaRel.Tools
 {

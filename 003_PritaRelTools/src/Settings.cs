@@ -3,8 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
-using AmplHistoPlot;
-using static AmplHistoPlot.Conveters;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace PritaRel.Tools
 {

@@ -87,7 +87,7 @@ namespace PritaRel.Config
                 {
                     if (m is DataTreeVar)
                     {
-                        if (((DescTreeVar)m.Desc).Behavior == DescTreeVar.VarBehavior.Normal)
+                        if (((DescTreeVar)m.Desc).Behavior == DescTreeVar.BehaviorFlags.Saved)
                         {
                             x.Add(m);
                         }

@@ -25,7 +25,7 @@ namespace PritaRel.Config
       public IReadOnlyList<DataTreeVar> Parameters { get; private set; }      
 
       /// <summary>
-      /// Serialized view: only ReadWrite parameters are written, so variables that reset
+      /// Serialized view: only Saved parameters are written, so variables that reset
       /// automatically or are read-only are not saved.
       /// </summary>
       [JsonProperty(PropertyName = "Parameters")]
@@ -39,7 +39,7 @@ namespace PritaRel.Config
                // skip not-written parameters
                if (param != null)
                {
-                  if (param.Desc.Behavior == DescTreeVar.BehaviorFlags.ReadWrite)
+                  if (param.Desc.Behavior == DescTreeVar.BehaviorFlags.Saved)
                      parameters.Add(param);
                }
                else

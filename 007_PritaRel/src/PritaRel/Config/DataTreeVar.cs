@@ -87,9 +87,9 @@ namespace PritaRel.Config
                {
                   ValueChanged?.Invoke(value);
                }
-               // Only ReadWrite variables notify the root; other behaviors still raise the local
+               // Only Saved variables notify the root; other behaviors still raise the local
                // ValueChanged event.
-               if (Desc.Behavior == DescTreeVar.BehaviorFlags.ReadWrite)
+               if (Desc.Behavior == DescTreeVar.BehaviorFlags.Saved)
                {
                   Root.TriggerValueChanged(this, oldValue);
                }
@@ -236,9 +236,9 @@ namespace PritaRel.Config
       {
          // Automatic value reset is done later (only done at very beginning for all nodes,
          // to avoid generating arrays at every auto-reset) => no need (and should not) for those nodes
-         if (x_xmlParentNode == null || Desc.Behavior != DescTreeVar.BehaviorFlags.ReadWrite)
+         if (x_xmlParentNode == null || Desc.Behavior != DescTreeVar.BehaviorFlags.Saved)
          {
-            // Variables that are not ReadWrite always start from the default and ignore file
+            // Variables that are not Saved always start from the default and ignore file
             // content, because auto-reset sets them later.
             m_value = Desc.Default;
          }
@@ -318,7 +318,7 @@ namespace PritaRel.Config
       {
          // Automatic value reset is done later (only done at very beginning for all nodes,
          // to avoid generating arrays at every auto-reset) => no need (and should not) for those nodes
-         if (x_jTokenParentNode == null || Desc.Behavior != DescTreeVar.BehaviorFlags.ReadWrite)
+         if (x_jTokenParentNode == null || Desc.Behavior != DescTreeVar.BehaviorFlags.Saved)
          {
             m_value = Desc.Default;
          }

@@ -7,7 +7,6 @@ using System.Runtime.Serialization;
 using System.Collections;
 using Newtonsoft.Json;
 
-using PritaRel.Config.JsonValidation;
 
 namespace PritaRel.Config
 {
@@ -113,7 +112,7 @@ namespace PritaRel.Config
 			// Collects every device index declared under every device root, so the consecutive
 			// check runs over the whole board and not over each device on its own.
 			foreach (var dev in Devices) {
-				devSummary.AddRange(dev.MemoryLayout.DeviceIndexes.Select(devIndex => devIndex.Index));
+				devSummary.AddRange(dev.MemoryLayout.DeviceIndexes.Select(devIndex => (int)devIndex.Index));
 			}
 			// Sorting lets indexes be declared in any order. Duplicates are kept, so two devices
 			// sharing index 1 give [0,1,1], which fails the range check below.
@@ -191,7 +190,7 @@ namespace PritaRel.Config
 			// Update summary list
 			var updSummary = new List<int>();
 			foreach (var upd in Updates) {
-				updSummary.AddRange(upd.MemoryLayout.UpdateIndexes.Select(devIndex => devIndex.Index));
+				updSummary.AddRange(upd.MemoryLayout.UpdateIndexes.Select(devIndex => (int)devIndex.Index));
 			}
 			updSummary.Sort();
 

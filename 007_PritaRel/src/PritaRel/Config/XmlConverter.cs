@@ -101,7 +101,7 @@ namespace PritaRel.Config
             else if (x_dataTreeNode is DataTreeVar dataTreeVar)
             {
                 // Variables with any other behavior are left out of the file.
-                if (dataTreeVar.Desc.Behavior == EPropertyBehavior.SavedInConfigFile)
+                if (dataTreeVar.Desc.Behavior == DescTreeVar.BehaviorFlags.Saved)
                 {
                     try
                     {
