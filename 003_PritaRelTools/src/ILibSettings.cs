@@ -2,7 +2,10 @@ using System;
 
 namespace PritaRel.Tools
 {
-    public enum DirectoryCategory { Config, DAQ, Script, FX3Upgrade, ConfigExport, CitirocExport, HelpConfigExport, ConfigImport };
+    public enum DirectoryCategory { Config, DAQ, Script, FX3Upgrade, ConfigExport, CitirocExport, HelpConfigExport, ConfigImport,
+        CONFIGURATION_FILE = Config, Configuration = CitirocExport, SCRIPT_FILE = Script, DataFile = DAQ, Data = DAQ, TreeFiles = DAQ,
+        EEPROM = FX3Upgrade, ExportFiles = CitirocExport, DATA_TREE_DUMP = ConfigImport,
+        VARIABLES_LAYOUT_FILE = HelpConfigExport, VARIABLES_PATH_FILE = HelpConfigExport };
 
     /// <summary>
     /// Remembers recent configuration and script files, and the last directory used for each

@@ -8,10 +8,17 @@ using System.Text;
 
 namespace PritaRel.Tools
 {
-    public enum AutoRespondType { Enabled, Disabled, AutoUserInput, AutoUserInputWithException };
-    public enum MessageSeverity { Info, Warning, Error, Exception };
-    public enum UserInputChoices { OK, YesNo, OKCancel, YesNoCancel, OKAbort, YesNoAbort, OKCancelAbort, YesNoCancelAbort };
-    public enum UserInputResponse { OK, Cancel, Yes, No, Abort };
+    // Aliases are the names the callers use: Yes answers by itself, No and NotDefined ask the user.
+    public enum AutoRespondType { Enabled, Disabled, AutoUserInput, AutoUserInputWithException,
+        Yes = Enabled, yes = Enabled, no = Disabled, NotDefined = Disabled, None = Disabled };
+    // Ordered from the least severe: All logs everything, None nothing.
+    public enum MessageSeverity { All = -2, LowLevel = -1, Info = 0, Warning, Error, Exception, None,
+        INFO = Info, Information = Info, NOTICE = Info, Success = Info, WARNING = Warning, Warn = Warning, ERROR = Error };
+    public enum UserInputChoices { OK, YesNo, OKCancel, YesNoCancel, OKAbort, YesNoAbort, OKCancelAbort, YesNoCancelAbort,
+        Ok = OK, OkOnly = OK, YESNO = YesNo, YES_NO = YesNo, Yes_No = YesNo, OkCancel = OKCancel, OK_Cancel = OKCancel,
+        CancelOk = OKCancel, Yes_No_Cancel = YesNoCancel, OkAbort = OKAbort, OkCancelAbort = OKCancelAbort };
+    public enum UserInputResponse { OK, Cancel, Yes, No, Abort,
+        Ok = OK, ok = OK, Accept = OK, cancel = Cancel, YES = Yes, NO = No };
 
     public static class Utils
     {
