@@ -58,6 +58,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
     BoardTab boardTab;
     Gtk.Label label1;
 
+    UserInput UserInput { get; }
+    MainThread MainThread { get; }
+
     public BoardLink Link { get; private set; }
     public UFE_BaseSynchronization AppScriptingObject => m_appScripting;
 
@@ -150,19 +153,20 @@ public class MainWindow: Gtk.Window, IGuiApplication
             imageUSB.Pixbuf = BoardTab.LibImageUsb;
             imageDramedor.Pixbuf = BoardTab.LibImageDramedor;
 
-            m_appScripting = new App.AppScripting(m_appBoardTab);
-
-            UserInput.SetUserInputHandler((string x_text, string x_title, UserInputChoices x_buttons) =>
+            UserInput = new UserInput((string x_text, string x_title, UserInputChoices x_buttons) =>
             {
-                return FlexibleMessageBox.Show(x_text, x_title, x_buttons, FlexibleMessageBox.TextProperties.None);
+                return FlexibleMessageBox.Show(x_text, x_title, x_buttons, FlexibleMessageBox.TextProperties.Default);
             });
 
             // Code passed to the main-thread invoker is queued onto the GTK main loop, which is
             // the only place widgets can be touched.
-            Utils.SetupMainThreadInvoker(l_action => Gtk.Application.Invoke(delegate
+            MainThread = new MainThread(l_action => Gtk.Application.Invoke(delegate
             {
                 l_action();
             }));
+            FlexibleMessageBox.MainThreadHandle = MainThread;
+            App.DaqTools.UserInput = UserInput;
+            App.DaqTools.MainThread = MainThread;
 
             // Setting an Action performing exception handling
             Action<System.Action, string> tryCatchAction = (x_action, x_msg) =>
@@ -194,9 +198,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
 
                 // The extension used for reading and writing configurations comes from the
                 // settings: XML when DefaultConfigExtXML is set, JSON otherwise.
-                var configReadWriteExtension = m_appSettings.BoardLibSettings.Configuration.DefaultConfigExtXML ? ConfigFileExtension.Xml : ConfigFileExtension.Json;
+                var configReadWriteExtension = m_appSettings.BoardLibSettings.Configuration.DefaultConfigExtXML ? ConfigFileExtension.XML : ConfigFileExtension.JSON;
 
-                m_libMenu = new LibMenu(this, accelGroup, configReadWriteExtension);
+                m_libMenu = new USBLibMenu(this, accelGroup, configReadWriteExtension);
 
                 LibAssemblyVersion(out int svn);
                 lblVersion.Text = "Version: " + AppAssemblyInfo.Version + $"({svn})";
@@ -230,7 +234,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
                     App.DaqTools.Abort();
                 };
 
-                menubar.Add(m_libMenu.CreateFileMenu());
+                menubar.Add(m_libMenu.CreateFileMenu(true));
                 menubar.Add(m_libMenu.CreateUtilMenu());
                 m_appMenu = new App.AppMenu(this, m_appSettings.AppSettings);
                 m_appMenu.OnConversionStartEnd += OnConversionStartEnd;
@@ -275,7 +279,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
             // Errors while disposing the link are ignored so that the application still quits.
             try
             {
-                Link?.Dispose();
+                (Link as IDisposable)?.Dispose();
                 Link = null;
             }
             catch
@@ -325,13 +329,13 @@ public class MainWindow: Gtk.Window, IGuiApplication
 
         boardTab = new BoardTab();
         // Both of these events toggle status widgets that Build starts hidden.
-        boardTab.OnMismatchFwVersionDetected += x_mismatch => lblWarning.Visible = x_mismatch;
+        boardTab.OnMismatchFwVersionDetected += x_warning => lblWarning.Visible = !string.IsNullOrEmpty(x_warning);
         boardTab.OnDaqBlink += x_on => imageUSB.Visible = x_on;
         boardTab.Events = Gdk.EventMask.ButtonPressMask;
         boardTab.Name = "boardTab1";
         lblWarning.Markup = "<span foreground=\"red\">Warning: XML config File is not directly compatible with FPGA firmware !</span>";
 
-        boardTab.BusAssociationOn = m_appSettings.BoardLibSettings.BoardId.BusAssociation;
+        boardTab.AutoBoardIdEnabled = m_appSettings.BoardLibSettings.BoardId.AutoBoardId;
 
         notebook.Add(boardTab);
 
@@ -339,48 +343,49 @@ public class MainWindow: Gtk.Window, IGuiApplication
         label1.Name = "label1";
         label1.LabelProp = Mono.Unix.Catalog.GetString("Board");
         notebook.SetTabLabel(boardTab, label1);
-        Action<string> l_protocolException = (string x_msg) => Utils.RunOnMainThread(() => UserInput.Show(x_msg,
+        Action<string> l_protocolException = (string x_msg) => MainThread.RunOnMainThread(() => UserInput.Show(x_msg,
               "Error during Protocol communication (asynchronous cmd/ans)"));
-        Func<UFE_USB,UFE_PritaRel.Protocol.UFE_Protocol> l_protocolCreator = ( UFE_USB x_usb ) => new App.Protocol( x_usb, l_protocolException );
+        Func<UFE_USB,UFE_PritaRel.Protocol.UFE_USBProtocol> l_protocolCreator = ( UFE_USB x_usb ) => new App.Protocol( x_usb, m_appSettings.BoardLibSettings, l_protocolException );
         // This reads boardTab on each call rather than once, so later changes to BusAssociationOn
         // on the tab take effect. It returns false while boardTab is null.
-        Func<bool> fnBusAssociationOn = ()=> boardTab?.BusAssociationOn ?? false;
-        Link = new BoardLink(dataTree, m_appSettings.BoardLibSettings, l_protocolCreator, fnBusAssociationOn );
+        Func<bool> fnBusAssociationOn = ()=> boardTab?.AutoBoardIdEnabled ?? false;
+        var l_usbLink = new USBBoardLink(dataTree, m_appSettings.BoardLibSettings, l_protocolCreator, MainThread, UserInput, fnBusAssociationOn );
+        Link = l_usbLink;
 
         // When bus association is off, the board id is fixed to the first entry of BoardIdFromBus.
         // That list must therefore hold at least one element.
-        if (!m_appSettings.BoardLibSettings.BoardId.BusAssociation)
+        if (!m_appSettings.BoardLibSettings.BoardId.AutoBoardId)
         {
-            Link.SetBoardId(m_appSettings.BoardLibSettings.BoardId.BoardIdFromBus[0], true);
+            Link.SetBoardId(m_appSettings.BoardLibSettings.BoardId.Default, true);
         }
 
-        Link.OnDaqEnded += () => Utils.RunOnMainThread(() => imageUSB.Visible = false);
+        Link.OnDaqEnded += () => MainThread.RunOnMainThread(() => imageUSB.Visible = false);
         Link.OnGuiEnabled += x_en =>
-            Utils.RunOnMainThread(() =>
+            MainThread.RunOnMainThread(() =>
             {
                 boardTab.SetGuiEnable(x_en);
                 m_libMenu.SetGuiEnable(x_en);
                 m_appMenu.SetGuiEnable(x_en);
 
 
-            }, false);
+            }, true);
 
-        Link.OnFx3UpgradeDone += OnFx3UpgradeDone;
-        Link.OnFx3UpgradeStatus += OnFx3UpgradeStatus;
+        l_usbLink.OnFx3UpgradeDone += OnFx3UpgradeDone;
+        l_usbLink.OnFx3UpgradeStatus += OnFx3UpgradeStatus;
 
 
         // Generation method, which produces widgets containing info to visualize and modify parameters
-        var genOptions = GuiGenerator.GenerationOptions.UseScroller;
+        var genOptions = GuiGenerator.GenerationOptions.None;
         if (m_appSettings.AppSettings.Board.AbsoluteChannelIndex)
         {
-            genOptions |= GuiGenerator.GenerationOptions.AbsoluteChannelIndex;
+            genOptions |= GuiGenerator.GenerationOptions.AbsoluteIndexes;
         }
         // One notebook page is generated for each GUI root. Roots for which the generator returns
         // null get no page.
         foreach (DataTreeArray dataTreeArray in dataTree.GuiRoots)
         {
             Widget guiWidget = GuiGenerator.GenerateForConfig(dataTreeArray,
-                () => Link.BoardConfigure(ConfigureMode.All),
+                x_dev => { if (x_dev == null) Link.BoardConfigure(ConfigureMode.All); else Link.BoardConfigure(ConfigureMode.All, new[] { x_dev }, true); },
                 (DataTreeArray x_usr) => Link.UpdateUserParameters(x_usr), genOptions);
 
             // We add the pages created to the notebook
@@ -411,9 +416,10 @@ public class MainWindow: Gtk.Window, IGuiApplication
                 (x_file, x_ch)=>App.DaqTools.DaqToPlotTimeHistogram(x_file, x_ch, App.DaqProcess.EdgeType.TimeDiff), DaqFilename, true)
             , () => AppMonitoring(false)
             , daqTabOptions );
+        m_appScripting = new App.AppScripting(m_appBoardTab);
 
         // The readout options are applied to the link right before each acquisition starts.
-        Link.OnDaqStarting += () => m_appBoardTab.SetDaqOptions(Link);
+        Link.OnDaqBeforeStart += () => m_appBoardTab.SetDaqOptions(Link);
         // If monitoring is already running, the monitor is switched to the writer used by this
         // acquisition.
         Link.OnDaqStarted += () => { if (App.DaqTools.MonitoringOn) App.DaqTools.Monitor.Writer = Link.Writer; };
@@ -464,7 +470,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
 
     void OnFx3UpgradeDone(string x_message)
     {
-        Utils.RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             // The bar is shown as full while the message is displayed, then hidden and reset to 0
             // for the next upgrade.
@@ -473,20 +479,20 @@ public class MainWindow: Gtk.Window, IGuiApplication
             lblProgress.Visible = false;
             progressBar.Visible = false;
             progressBar.Fraction = 0.0;
-        }, false);
+        }, true);
 
     }
 
     void OnFx3UpgradeStatus(byte x_value, string x_message)
     {
-        Utils.RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             lblProgress.Visible = true;
             progressBar.Visible = true;
             lblProgress.Text = $"EEPROM programming: {x_message}";
             // x_value is a percentage and the progress bar expects a fraction, so 45 becomes 0.45.
             progressBar.Fraction = x_value / 100.0;
-        }, false);
+        }, true);
     }
 
     /// <summary>
@@ -494,7 +500,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
     /// </summary>
     void OnConversionStartEnd(bool x_end, string x_message)
     {
-        Utils.RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             // At the end of a conversion, the label stays visible only when there is a message to
             // show. While a conversion runs, it is always visible.
@@ -520,7 +526,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
                 });
                 lblProgress.Text = "DAQ Conversion: " + x_message;
             }
-        }, false);
+        }, true);
     }
 
     /// <summary>
@@ -720,7 +726,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
         boardTab = new BoardTab();
         boardTab.Events = Gdk.EventMask.ButtonPressMask;
         boardTab.Name = "boardTab";
-        boardTab.BusAssociationOn = false;
+        boardTab.AutoBoardIdEnabled = false;
         notebook.Add(boardTab);
 
         label1 = new Label();

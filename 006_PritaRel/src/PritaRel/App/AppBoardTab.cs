@@ -1,6 +1,7 @@
 using System;
 using System.Threading;
 using Gtk;
+using Action = System.Action;
 
 using PritaRel.Board;
 using PritaRel.Config;

@@ -41,9 +41,7 @@ namespace PritaRel.App
         {
             switch (x_en)
             {
-                case GuiEnable.Enable:
-                case GuiEnable.EnableOpenPort:
-                case GuiEnable.EnableOpenBoard:
+                case GuiEnable.AllEnabled:
                     m_appMenu.Sensitive = true;
                     break;
                 default:
@@ -107,15 +105,15 @@ namespace PritaRel.App
 
         private void OnVersion()
         {
-            bool x_badVersion;
+            string x_badVersion;
             string l_message = m_guiApp.Link.GetFirmwareVersion(out x_badVersion, true);
             if (l_message != null)
             {
                 // The warning is added only when the version check reports a mismatch; a null
                 // message shows nothing.
-                if(x_badVersion)
+                if(!string.IsNullOrEmpty(x_badVersion))
                     l_message += "\r\n  (Warning: XML config File is not directly compatible with FPGA firmware)";
-                UserInput.Show(l_message, "Application versions", MessageSeverity.Information);
+                m_guiApp.Link.UserInput.Show(l_message, "Application versions", MessageSeverity.Information);
 
 
             }
@@ -169,7 +167,7 @@ namespace PritaRel.App
 
 
                 }
-                UserInput.Show("Citiroc file(s) saved", MessageSeverity.Success);
+                m_guiApp.Link.UserInput.Show("Citiroc file(s) saved", MessageSeverity.Success);
 
 
             }
@@ -180,8 +178,7 @@ namespace PritaRel.App
             Action<string> l_action = delegate (string x_file)
             {
                 OnConversionStartEnd?.Invoke(false, x_file);
-                DaqTools.TDMToIndividualDaq(x_file,
-                    writeProgressToConsole: true, MessageAsPopup: true, fullWordProcess: true, x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv);
+                DaqTools.TDMToIndividualDaq(x_file, true, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
             };
             GetDaqFile(l_action, m_guiApp.DaqFilename, false);
         }
@@ -191,8 +188,7 @@ namespace PritaRel.App
             Action<string> l_action = delegate (string x_file)
             {
                 OnConversionStartEnd?.Invoke(false, x_file);
-                DaqTools.GtrigAndSpillCheck(x_file,
-                    writeProgressToConsole: true, MessageAsPopup: true, verboseErrorReport: true, fullWordProcess: true, x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv);
+                DaqTools.GtrigAndSpillCheck(x_file, true, true, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
             };
             GetDaqFile(l_action, m_guiApp.DaqFilename, false);
         }
@@ -207,10 +203,7 @@ namespace PritaRel.App
             Action<string> l_action = delegate (string x_file)
             {
                 OnConversionStartEnd?.Invoke(false, x_file);
-                DaqTools.DaqToCsv(x_file,
-                    writeProgressToConsole: true,
-                    MessageAsPopup: true,
-                    x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv);
+                DaqTools.DaqToCsv(x_file, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
             };
             GetDaqFile(l_action, m_guiApp.DaqFilename, false);
         }
@@ -218,41 +211,22 @@ namespace PritaRel.App
         private void OnDaqToAmplHisto(DaqProcess.AmplitudeId x_amplitudeId)
         {
 
-            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToAmplitudeHistogram(x_file,
-                x_channelsSelection: x_chsel,
-                x_amplitudeId: x_amplitudeId,
-                writeProgressToConsole: true,
-                MessageAsPopup: true,
-                x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
         private void OnDaqToTimeHisto(DaqProcess.EdgeType x_edgeType)
         {
-            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToTimeHistogram(x_file,
-                x_channelsSelection: x_chsel,
-                x_edgeType: x_edgeType,
-                writeProgressToConsole: true,
-                MessageAsPopup: true,
-                x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToTimeHistogram(x_file, x_chsel, x_edgeType, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
         private void OnPlotAmplHisto(DaqProcess.AmplitudeId x_amplitudeId)
         {
-            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToPlotAmplitudeHistogram(x_file,
-                x_channelsSelection: x_chsel,
-                x_amplitudeId: x_amplitudeId,
-                writeProgressToConsole: true,
-                MessageAsPopup: true,
-                x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
         private void OnPlotTimeHisto(DaqProcess.EdgeType x_edgeType)
         {
-            ProcessDaqFileWithChannelSelection((x_file, x_chsel) =>DaqTools.DaqToPlotTimeHistogram(x_file,
-                x_channelsSelection: x_chsel,
-                x_edgeType: x_edgeType,
-                writeProgressToConsole: true,
-                x_maxWord: m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            ProcessDaqFileWithChannelSelection((x_file, x_chsel) =>DaqTools.DaqToPlotTimeHistogram(x_file, x_chsel, x_edgeType, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
         /// <summary>
@@ -270,7 +244,7 @@ namespace PritaRel.App
             {
 
                 string l_initDirectory = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.TreeFiles);
-                l_file = GuiHelpers.PickFileToRead("Choose DAQ File To Process", new string[] { "DAQ file", "*.daq" }, initFilename: l_file, initDirectory: l_initDirectory);
+                l_file = GuiHelpers.PickFileToRead("Choose DAQ File To Process", new string[] { "DAQ file", "*.daq" }, x_filename: l_file, x_currentDirectory: l_initDirectory);
                 if (l_file != null)
                 {
                     // The folder is remembered only when the user actually picks a file.
@@ -293,7 +267,7 @@ namespace PritaRel.App
                 AmplHistoPlot.ChannelsSelection l_selection = null;
                 // waitForCompletion is false, so l_selection may still be null when it is checked
                 // below unless this already runs on the main thread.
-                Tools.Utils.RunOnMainThread(delegate ()
+                m_guiApp.Link.MainThread.RunOnMainThread(delegate ()
                 {
                     using (ChannelSelectDialog l_dialog = new ChannelSelectDialog(DaqTools.NB_CHANNELS))
                     {
@@ -305,7 +279,7 @@ namespace PritaRel.App
                         }
                         catch (Exception ex)
                         {
-                            UserInput.Show(ex.Message);
+                            m_guiApp.Link.UserInput.Show(ex.Message);
                         }
                         finally
                         {
@@ -314,7 +288,7 @@ namespace PritaRel.App
                             l_dialog.Destroy();
                         }
                     }
-                }, waitForCompletion: false);
+                }, x_allowAsync: true);
 
                 if (l_selection != null)
                 {
@@ -336,12 +310,12 @@ namespace PritaRel.App
         {
             if (DaqTools.MonitoringOn)
             {
-                UserInput.Show("Monitoring window is already connected!");
+                m_guiApp.Link.UserInput.Show("Monitoring window is already connected!");
             }
             else
             {
                 AmplHistoPlot.ChannelsSelection l_selection = null;
-                Tools.Utils.RunOnMainThread(delegate ()
+                m_guiApp.Link.MainThread.RunOnMainThread(delegate ()
                 {
                     using (ChannelSelectDialog l_dialog = new ChannelSelectDialog(DaqTools.NB_CHANNELS))
                     {
@@ -352,7 +326,7 @@ namespace PritaRel.App
                         }
                         catch (Exception ex)
                         {
-                            UserInput.Show(ex.Message);
+                            m_guiApp.Link.UserInput.Show(ex.Message);
                         }
                         finally
                         {
@@ -360,7 +334,7 @@ namespace PritaRel.App
                         }
                     }
 
-                }, waitForCompletion: false);
+                }, x_allowAsync: true);
 
                 // Here too the dialog is not awaited, so the action runs only if a selection is
                 // already set at this point.

@@ -4,6 +4,7 @@ using System.IO;
 using System.Collections.Concurrent;
 using PritaRel.Board;
 using PritaRel.Scripting;
+using UFE_PritaRel.Scripting;
 using PritaRel.Config;
 using PritaRel.Tools;
 using PritaRel.Graphics;
@@ -457,7 +458,7 @@ namespace PritaRel.App
                         // The stop action given to the start board runs _TDMStopDaq on a thread
                         // through Sync.ThreadCall. That routine stops and clears every board of
                         // the range.
-                        BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, false, () => Sync.ThreadCall(() => _TDMStopDaq(x_boardIdStart, x_boardIdStop), true));
+                        BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, false, false, () => Sync.ThreadCall(() => _TDMStopDaq(x_boardIdStart, x_boardIdStop), true));
                     }
                 });
                 Sync.Sleep(100);
@@ -648,7 +649,7 @@ namespace PritaRel.App
                 BoardLib.SetVariable("Board.UsbParam.StartRequestOnly", false);
                 // x_monitoring is passed through to the start call. The stop action runs
                 // _FBWStopDaq on a thread.
-                BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, x_monitoring, () => Sync.ThreadCall(() => _FBWStopDaq(x_boardIdUsb, x_fbwBoardId), true));
+                BoardLib.StartAcquisitionWithStopAction(x_daqFileName, true, x_monitoring, false, () => Sync.ThreadCall(() => _FBWStopDaq(x_boardIdUsb, x_fbwBoardId), true));
             });
             Sync.Sleep(100);
         }

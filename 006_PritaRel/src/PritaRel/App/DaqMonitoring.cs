@@ -56,7 +56,7 @@ namespace PritaRel.App
 				l_queueData = 0;
 				// The dequeue runs before the time check, so one reading taken after the deadline
 				// is discarded without decoding.
-				while (this.Writer.MonitoringDeQueue(ref l_queueData) && (DateTime.Now < l_timeout)) //block in .5 of refresh time
+				while (this.Writer.MonitoringDeQueue(out l_queueData) && (DateTime.Now < l_timeout)) //block in .5 of refresh time
 				{
 					DaqProcess.decodeAmplitudeHisto(l_queueData, this.m_amplitudeId, this.m_histogram);
 				}

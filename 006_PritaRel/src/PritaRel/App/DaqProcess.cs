@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using UFE_PritaRel.Protocol;
-using PritaRel.Tools.AmplHistoPlot;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace PritaRel.App
 {
@@ -243,7 +243,7 @@ namespace PritaRel.App
         {
             NbChannels = x_nbChannels;
             // NB rows the BinErrors with one slot per BinErrorType value.
-            Histogram = new HistogramData(x_nbChannels, BIN_NB, (byte)BinErrorType.NB);
+            Histogram = new HistogramData((ushort)x_nbChannels, BIN_NB, (byte)BinErrorType.NB);
 
             m_csvSeparator = x_csvSeparator;
             DataHistoOnly = false;

@@ -17,6 +17,9 @@ namespace PritaRel.App
         /// </summary>
         private static DaqProcess m_daqToCsv;
 
+        public static UserInput UserInput { get; set; }
+        public static MainThread MainThread { get; set; }
+
         /// <summary>
         /// Number of channels of the experimentation
         /// </summary>
@@ -123,7 +126,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "DAQ to CSV conversion") != UserInputResponse.Accept)
+                                   "DAQ to CSV conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         // Every early return still raises ConversionFinished with an empty
                         // message, so listeners waiting on the event are always released.
@@ -142,7 +145,7 @@ namespace PritaRel.App
                 if ((l_fileInfo.Length > ON_BOARD_BUFFER_SIZE) && ((x_nbWordToRead > (ulong)ON_BOARD_BUFFER_SIZE) || (x_nbWordToRead == 0)))
                 {
                     if (UserInput.Show("The DAQ file size is greater than 10MB, do you want to continue?",
-                                       "DAQ to CSV conversion") != UserInputResponse.Accept)
+                                       "DAQ to CSV conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -189,7 +192,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "DAQ to TDM chopping conversion") != UserInputResponse.Accept)
+                                   "DAQ to TDM chopping conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -203,7 +206,7 @@ namespace PritaRel.App
                 if ((l_fileInfo.Length > ON_BOARD_BUFFER_SIZE) && ((x_nbWordToRead > (ulong)ON_BOARD_BUFFER_SIZE) || (x_nbWordToRead == 0)))
                 {
                     if (UserInput.Show("The DAQ file size is greater than 10MB, do you want to continue?",
-                                       "DAQ to TDM chopping conversion") != UserInputResponse.Accept)
+                                       "DAQ to TDM chopping conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -252,7 +255,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "GTRIG/SPILL check") != UserInputResponse.Accept)
+                                   "GTRIG/SPILL check", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -266,7 +269,7 @@ namespace PritaRel.App
                 if ((l_fileInfo.Length > ON_BOARD_BUFFER_SIZE) && ((x_nbWordToRead > (ulong)ON_BOARD_BUFFER_SIZE) || (x_nbWordToRead == 0)))
                 {
                     if (UserInput.Show("The DAQ file size is greater than 10MB, do you want to continue?",
-                                       "GTRIG/SPILL check") != UserInputResponse.Accept)
+                                       "GTRIG/SPILL check", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -316,7 +319,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "DAQ to Amplitude Histogram conversion") != UserInputResponse.Accept)
+                                   "DAQ to Amplitude Histogram conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -365,7 +368,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "DAQ to Plot Amplitude Histogram conversion") != UserInputResponse.Accept)
+                                   "DAQ to Plot Amplitude Histogram conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -425,7 +428,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue ?",
-                                   "DAQ to Time Histogram conversion") != UserInputResponse.Accept)
+                                   "DAQ to Time Histogram conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -478,7 +481,7 @@ namespace PritaRel.App
                 if (x_nbWordToRead != 0UL)
                 {
                     if (UserInput.Show($"The default number of words to read in the DAQ file is limited to {x_nbWordToRead}, do you want to continue",
-                                   "DAQ to Plot Time Histogram conversion") != UserInputResponse.Accept)
+                                   "DAQ to Plot Time Histogram conversion", UserInputChoices.OKCancel, UserInputResponse.OK, MessageSeverity.Warning) != UserInputResponse.Accept)
                     {
                         if (ConversionFinished != null)
                             ConversionFinished("");
@@ -599,11 +602,11 @@ namespace PritaRel.App
 
                     // GTK widgets must be created on the main thread, while this callback may run
                     // on the worker thread.
-                    Utils.RunOnMainThread(() =>
+                    MainThread.RunOnMainThread(() =>
                     {
                         // l_plot is captured by the lambda, so it stays valid after m_daqToCsv is
                         // cleared.
-                        var l_containg = new HistogramPlotWindow(l_plot, null, x_message, Colors, null, false);
+                        var l_containg = new HistogramPlotWindow(l_plot, UserInput, null, x_message, Colors, null, false);
                         PlotWindow = l_containg;
                     });
                 }
@@ -654,7 +657,7 @@ namespace PritaRel.App
                 m_monitoringOn = true;
 
                 //create plot
-                var l_plot = new AmplHistoPlot(x_channels, new HistogramData(NB_CHANNELS, 1 << 12, 6), true);
+                var l_plot = new AmplHistoPlot(x_channels, new HistogramData((ushort)NB_CHANNELS, 1 << 12, 6), true);
 
                 l_plot.setDefaultXscale();
                 l_plot.Ylog = true;
@@ -678,11 +681,11 @@ namespace PritaRel.App
                 };
 
                 //Do as much as possible on the main thread because plot is drawn there
-                Utils.RunOnMainThread(() =>
+                MainThread.RunOnMainThread(() =>
                 {
                     // Monitor is only assigned inside this main-thread action, so it can still be
                     // null right after startMonitoring returns.
-                    HistogramPlotWindow l_plotWindow = new HistogramPlotWindow(l_plot, null, "", Colors, l_onClose, x_modal);
+                    HistogramPlotWindow l_plotWindow = new HistogramPlotWindow(l_plot, UserInput, null, "", Colors, l_onClose, x_modal);
 
                     //start DAQ monitoring
                     Monitor = new DaqMonitoring(l_plot.Histogram,

@@ -44,11 +44,11 @@ namespace PritaRel.App
             var l_fpgaList = x_link.DataTree.Devices.Select(d => d == l_originalFpga ? l_newFpga : d).ToArray();
 
             //interactive value scanning loop
-            while (UserInput.Show($"Continue the test with LG & HG hold delay = {l_delay}",
+            while (x_link.UserInput.Show($"Continue the test with LG & HG hold delay = {l_delay}",
                                    "Hold delay scan test",
-                                   buttons: UserInputChoices.CancelOk,
-                                   defaultResponse: UserInputResponse.Ok,
-                                   severity: MessageSeverity.Warning) == UserInputResponse.Ok)
+                                   UserInputChoices.CancelOk,
+                                   UserInputResponse.Ok,
+                                   MessageSeverity.Warning) == UserInputResponse.Ok)
             {
                 // Both delays always take the same value on each step.
                 l_L1HoldHG.Value = l_L1HoldLG.Value = l_delay;

@@ -60,7 +60,7 @@ namespace PritaRel.App
                 // The file goes to the working directory and is named from the local time with
                 // spaces replaced. The culture's date format may still contain characters that are
                 // invalid in file names.
-                File.WriteAllText("Crash_" + DateTime.Now.ToString().Replace(' ', '_') + ".log", l_crashMessage.ToString());
+                File.WriteAllText("Crash_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".log", l_crashMessage.ToString());
             }
         }
 	}

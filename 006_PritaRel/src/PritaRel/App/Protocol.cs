@@ -13,13 +13,13 @@ namespace PritaRel.App
     /// Board-level protocol that adds probe channel selection on top of the shared base protocol,
     /// always addressing the default board.
     /// </summary>
-    public class Protocol : UFE_Protocol
+    public class Protocol : UFE_USBProtocol
     {
         private DeviceIndexList.UserSetCommand m_probeCmd;
 
         private const byte m_defaultBoard = 0;
 
-        public Protocol(UFE_USB x_usb, Action<string> x_exceptionHandle = null) : base(x_usb, m_defaultBoard, null, null, x_exceptionHandle)
+        public Protocol(UFE_USB x_usb, BoardLibSettings x_settings, Action<string> x_exceptionHandle = null) : base(x_usb, m_defaultBoard, x_settings.Configuration.BlockSend1Send2SleepMs, x_settings.BoardId.BroadcastEn, null, null, x_exceptionHandle)
         {
             // find User Set Command for setting Probe index
 
@@ -43,7 +43,7 @@ namespace PritaRel.App
             // Example: ASIC 1 channel 10 gives 224 + 10 = 234, sent as 671 - 234 = 437.
             probe = 671 - probe; //reverse
 
-            userSet(m_probeCmd, (ushort)probe);
+            userSet((byte)m_probeCmd.Index, (ushort)probe, m_probeCmd.DelayMs);
         }
     }
 }
