@@ -903,7 +903,7 @@ namespace PritaRel.Board {
                 }
               }
               else if(((DeviceIndexList.UserSetConfigParams)l_desc).AssociatedApply) {
-                Protocol.userApplyConfig(((DeviceIndexList.UserSetConfigParams)l_desc).AssociatedApplyCmd);
+                Protocol.userApplyConfig(((DeviceIndexList.UserSetConfigParams)l_desc).AssociatedApplyCmd, (ushort)l_desc.Flag);
               }
             }
           }
@@ -1286,13 +1286,13 @@ namespace PritaRel.Board {
         throw new ArgumentException($"{x_qualifiedName} not found");
       }
       // FORMULA acts as a wildcard type: any variable can be read as its converted value.
-      if(l_var.Desc.Type != x_type && x_type != DescTreeVar.VarType.FORMULA /*not a getter of the formula*/) {
+      if(l_var.Desc.Type != x_type && x_type != DescTreeVar.VarType.Formula /*not a getter of the formula*/) {
         throw new ArgumentException($"{x_qualifiedName} is not of {l_var.Desc.Type.ToString()} type, not {x_type.ToString()}");
       }
       if(l_var.Desc.HasConversionFormula) {
         // With a conversion formula, typed getters get the raw value and only FORMULA gets the
         // converted one; the cast in each typed getter must match what is returned.
-        return x_type == DescTreeVar.VarType.FORMULA ? (object)l_var.Value : l_var.RawValue;
+        return x_type == DescTreeVar.VarType.Formula ? (object)l_var.Value : l_var.RawValue;
       }
       else {
         return l_var.Value;
@@ -1302,32 +1302,32 @@ namespace PritaRel.Board {
     /// <summary>   Gets variable. </summary>
     /// <param name="x_qualifiedName">  Qualification of the name. </param>
     /// <returns>   The bool variable. </returns>
-    public bool GetBoolVariable(string x_qualifiedName) => (bool)GetVariable(x_qualifiedName, DescTreeVar.VarType.BOOL);
+    public bool GetBoolVariable(string x_qualifiedName) => (bool)GetVariable(x_qualifiedName, DescTreeVar.VarType.Bool);
 
     /// <summary>   Gets byte variable. </summary>
     /// <param name="x_qualifiedName">  Qualification of the name. </param>
     /// <returns>   The byte variable. </returns>
-    public byte GetByteVariable(string x_qualifiedName) => (byte)GetVariable(x_qualifiedName, DescTreeVar.VarType.BYTE);
+    public byte GetByteVariable(string x_qualifiedName) => (byte)GetVariable(x_qualifiedName, DescTreeVar.VarType.Byte);
 
     /// <summary>   Gets uint variable. </summary>
     /// <param name="x_qualifiedName">  Qualification of the name. </param>
     /// <returns>   The unsigned    16 bit integer variable. </returns>
-    public ushort GetUInt16Variable(string x_qualifiedName) => (ushort)GetVariable(x_qualifiedName, DescTreeVar.VarType.UINT16);
+    public ushort GetUInt16Variable(string x_qualifiedName) => (ushort)GetVariable(x_qualifiedName, DescTreeVar.VarType.UInt16);
 
     /// <summary>   Gets uint variable. </summary>
     /// <param name="x_qualifiedName">  Qualification of the name. </param>
     /// <returns>   The unsigned    32 bit integer variable. </returns>
-    public uint GetUInt32Variable(string x_qualifiedName) => (uint)GetVariable(x_qualifiedName, DescTreeVar.VarType.UINT32);
+    public uint GetUInt32Variable(string x_qualifiedName) => (uint)GetVariable(x_qualifiedName, DescTreeVar.VarType.UInt32);
 
 
     /// <summary>   Gets formula variable, the raw value needs to be converted. </summary>
     /// <param name="x_qualifiedName">  Qualification of the name. </param>
     /// <returns>   The formula variable. </returns>
-    public string GetFormulaVariable(string x_qualifiedName) => (string)GetVariable(x_qualifiedName, DescTreeVar.VarType.FORMULA);
+    public string GetFormulaVariable(string x_qualifiedName) => (string)GetVariable(x_qualifiedName, DescTreeVar.VarType.Formula);
 
     // <returns>   The enum variable, the raw value must be return (no enum value to 
     //             get). </returns>
-    public string GetEnumVariable(string x_qualifiedName) => GetVariable(x_qualifiedName, DescTreeVar.VarType.ENUM).ToString();
+    public string GetEnumVariable(string x_qualifiedName) => GetVariable(x_qualifiedName, DescTreeVar.VarType.Enum).ToString();
 
     /// <summary>   Open and decode configuration file. </summary>
     /// <param name="x_filename">   Filename of the file. </param>

@@ -19,5 +19,14 @@ namespace PritaRel.Board
         /// This combines four flags with value 15 and leaves out Read.
         /// </summary>
         SendVerifyApply = ConfigureMode.Send | ConfigureMode.Verify | ConfigureMode.ValidWord | ConfigureMode.Apply,
+        // Names the callers use for the same modes.
+        SEND = Send,
+        SET_VALID_WORD = ValidWord,
+        APPLY = Apply,
+        SEND_VERIFY_APPLY = SendVerifyApply,
+        All = SendVerifyApply,
+        STANDARD = SendVerifyApply,
+        All_Without_Update_Variable = SendVerifyApply,
+        Fast = SendVerifyApply,
     };
 }

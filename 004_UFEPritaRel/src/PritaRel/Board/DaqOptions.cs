@@ -11,6 +11,12 @@ namespace PritaRel.Board
         OnlyRamCheck        = 1,
         TimeoutErrorCheck   = 2,
         MonitoringQueue     = 4,
-        UDPReadout          = 8
+        UDPReadout          = 8,
+        // Names the callers use for the same options.
+        RAMCheckOnly        = OnlyRamCheck,
+        TimeoutErrorsCheck  = TimeoutErrorCheck,
+        Monitoring          = MonitoringQueue,
+        MonitoringData      = MonitoringQueue,
+        UDPreadout          = UDPReadout
     };
 }

@@ -54,7 +54,7 @@ namespace PritaRel.Board
 
             // This value is passed unchanged to the readout thread. It is tied to the first
             // transfer byte of a DAQ.
-            ushort l_resetDaqTime = x_settings.Configuration.ResetDAQTimeOn1stXferByte;
+            bool l_resetDaqTime = x_settings.Configuration.ResetDAQTimeOn1stXferByte;
 
             //Create the FPGA communication thread
             ReadoutSyncThread = new UFE_ThreadSyncEth(ETH, handleEndReadout, StopAcquisition, l_resetDaqTime);
@@ -274,7 +274,7 @@ namespace PritaRel.Board
             }
             // The GUI is re-enabled according to the readout thread: fully when it is off,
             // otherwise only the device accessories, so a running DAQ cannot be reconfigured.
-            GuiEnabled(ReadoutSyncThread.State == ThreadSyncState.Off ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
+            GuiEnabled(ReadoutSyncThread.State == UFE_ThreadSync.ThreadState.Closed ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
 
             return l_returnBoardId;
         }
@@ -296,7 +296,7 @@ namespace PritaRel.Board
             {
                 UserInput.Show(l_exc, "Exception during 'Get Nios Version' command");
             }
-            GuiEnabled(ReadoutSyncThread.State == ThreadSyncState.Off ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
+            GuiEnabled(ReadoutSyncThread.State == UFE_ThreadSync.ThreadState.Closed ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
 
             return l_returnNiosVersion;
         }
@@ -316,7 +316,7 @@ namespace PritaRel.Board
             {
                 UserInput.Show(l_exc, "Exception during 'Send Testing Word to Nios' command");
             }
-            GuiEnabled(ReadoutSyncThread.State == ThreadSyncState.Off ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
+            GuiEnabled(ReadoutSyncThread.State == UFE_ThreadSync.ThreadState.Closed ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
         }
 
         /// <summary>
@@ -335,7 +335,7 @@ namespace PritaRel.Board
             {
                 UserInput.Show(l_exc, "Exception during 'Enable Messages On Nios Terminal' command");
             }
-            GuiEnabled(ReadoutSyncThread.State == ThreadSyncState.Off ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
+            GuiEnabled(ReadoutSyncThread.State == UFE_ThreadSync.ThreadState.Closed ? GuiEnable.AllEnabled : GuiEnable.OnlyDeviceAccessory);
         }
         #endregion
 

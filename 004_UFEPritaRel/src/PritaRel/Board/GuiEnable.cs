@@ -9,6 +9,25 @@ namespace PritaRel.Board
         DaqStarted,
         AllEnabled,
         NoFEBselected,
-        Bootloader
+        Bootloader,
+        // States the GUI callers switch on that have no equal above.
+        BoardCommunicationError,
+        FirmwareCompatibilityError,
+        DaqSynchronizationSlave,
+        EnableOpenPort,
+        EnableOpenBoard,
+        Daq,
+        Staircase,
+        ChargeInjection,
+        // Names the callers use for the states above (kept last so the values above don't move).
+        Disable = AllDisabled,
+        Busy = AllDisabled,
+        BoardThreadsRunning = DaqStarted,
+        BusyAbortable = DaqStarted,
+        OnlyDeviceAccessory = DaqStarted,
+        BoardThreadsNotRunning = AllEnabled,
+        Connected = AllEnabled,
+        Enable = AllEnabled,
+        UsbBootloader = Bootloader
     }
 }

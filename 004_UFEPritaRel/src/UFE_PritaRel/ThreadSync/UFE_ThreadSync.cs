@@ -157,6 +157,8 @@ namespace UFE_PritaRel.ThreadSync
             /// callback.
             /// </summary>
             Closed = 2,
+            /// <summary> The name the board link uses for Open: the transfer thread is reading. </summary>
+            Running = Open,
         }
 
         public enum ThreadStopType

@@ -162,7 +162,7 @@ namespace UFE_PritaRel.ThreadSync
                     // order.
                     if (l_len > 0)
                     {
-                        Errors += m_writer.processBufferAndWrite(l_buf, l_len);
+                        Errors += m_writer.processBufferAndWrite(l_buf, l_len, false);
 
                         // Reset DAQ TIME count - for MPPC and other measurements protocolls
                         if (m_resetDAQTimeOn1stXferByte)
@@ -237,7 +237,7 @@ namespace UFE_PritaRel.ThreadSync
                 // Flushing reads full packets until a short or empty read shows the buffer is
                 // empty.
                 var l_buf = new byte[m_eth.MaxPacketSize];
-                var l_len = m_eth.MaxPacketSize;
+                int l_len = m_eth.MaxPacketSize;
 
                 // Flush all data in buffer
                 unsafe
@@ -266,7 +266,7 @@ namespace UFE_PritaRel.ThreadSync
                             // Bytes are always counted, but they are written only when
                             // x_getRemainingBytes is set.
                             if (l_len > 0 & x_getRemainingBytes)
-                                Errors += m_writer.processBufferAndWrite(l_buf, l_len);
+                                Errors += m_writer.processBufferAndWrite(l_buf, l_len, true);
                         }
                         Trace.WriteLine($"TSE:Flush {l_flushCount} buffers");
                     }
