@@ -602,7 +602,7 @@ namespace PritaRel.Board
                 // access through the SDA switch.
                 m_link.UserInput.Show("Please set the SDA switch to ON in order to enable I2C EEPROM access", "FX3 upgrade", MessageSeverity.ERROR);
                 // The boot programmer image must be in "util" under the executable's directory.
-                l_firmwareFilename = AppDomain.CurrentDomain.BaseDirectory + "\\util\\CyBootProgrammer.img";
+                l_firmwareFilename = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "util", "CyBootProgrammer.img");
                 if (File.Exists(l_firmwareFilename))
                 {
                     // The stream stays open while the RAM download runs. It is closed in

@@ -14,11 +14,6 @@ namespace PritaRel.Board
         BoardCommunicationError,
         FirmwareCompatibilityError,
         DaqSynchronizationSlave,
-        EnableOpenPort,
-        EnableOpenBoard,
-        Daq,
-        Staircase,
-        ChargeInjection,
         // Names the callers use for the states above (kept last so the values above don't move).
         Disable = AllDisabled,
         Busy = AllDisabled,
@@ -27,7 +22,6 @@ namespace PritaRel.Board
         OnlyDeviceAccessory = DaqStarted,
         BoardThreadsNotRunning = AllEnabled,
         Connected = AllEnabled,
-        Enable = AllEnabled,
         UsbBootloader = Bootloader
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -91,9 +92,10 @@ namespace PritaRel.Board
         /// </summary>
         private int m_selectedIndex = -1;
         /// <summary>
-        /// Device list index to select again when a device comes back after a ReConnect (-1 if none)
+        /// True when the selected device is to leave the bus and come back (ReConnect, FX3 upgrade):
+        /// the device that comes back is then selected
         /// </summary>
-        private int m_reconnectIndex = -1;
+        private bool m_reconnectPending = false;
         /// <summary>
         /// Board ID of each device of the list, as read by GetAllDevicesBoardId (-1 if not read)
         /// </summary>
@@ -173,7 +175,7 @@ namespace PritaRel.Board
         {
             bool l_connected = false;
             bool l_inList = false;
-            m_reconnectIndex = -1;
+            m_reconnectPending = false;
             UsbDeviceBoardId = -1;
             try
             {
@@ -265,7 +267,7 @@ namespace PritaRel.Board
                 }
                 catch (Exception l_e)
                 {
-                    Console.WriteLine($"Get Board ID on USB device #{deviceIndex}: {l_e.Message}");
+                    Trace.WriteLine($"Link:Get Board ID on USB device #{deviceIndex}: {l_e.Message}");
                 }
                 l_boardIds.Add(l_boardId);
             }
@@ -341,12 +343,12 @@ namespace PritaRel.Board
             }
             try
             {
-                m_reconnectIndex = m_selectedIndex;
+                m_reconnectPending = true;
                 USB.Reconnect();
             }
             catch (Exception l_exc)
             {
-                m_reconnectIndex = -1;
+                m_reconnectPending = false;
                 UserInput.Show(l_exc, "Exception during 'Reconnect' command");
             }
         }
@@ -358,6 +360,8 @@ namespace PritaRel.Board
         /// <param name="x_filename">Filename of .img file to be used</param>
         public void Fx3Upgrade(string x_filename)
         {
+            // The device leaves the bus and comes back (boot programmer) during the upgrade.
+            m_reconnectPending = true;
             m_fx3Tools.Fx3Upgrade(x_filename, m_settings.FX3.BootProgrammerWait);
         }
 
@@ -408,9 +412,9 @@ namespace PritaRel.Board
         {
             m_devicesBoardId.Clear();
             OnDeviceAttached?.Invoke();
-            // After a ReConnect the device comes back at the same place in the list.
-            if (m_reconnectIndex >= 0 && USB.Device == null && m_reconnectIndex < USB.Devices.Count)
-                SelectUsbDevice((byte)m_reconnectIndex, true);
+            // A device that comes back is added at the end of the list.
+            if (m_reconnectPending && USB.Device == null && USB.Devices.Count > 0)
+                SelectUsbDevice((byte)(USB.Devices.Count - 1), true);
         }
 
         /// <summary>
@@ -419,19 +423,27 @@ namespace PritaRel.Board
         private void handleDeviceRemoved()
         {
             m_devicesBoardId.Clear();
-            //Forget the selected device if it is the one that left
-            bool l_selectedLeft = false;
+            //Find where the selected device stands now in the list (-1 if it is the one that left)
+            int l_newIndex = -1;
             for (int deviceIndex = 0; deviceIndex < USB.Devices.Count; deviceIndex++)
             {
                 if (USB.Devices[deviceIndex] == USB.Device)
-                    l_selectedLeft = true;
+                    l_newIndex = deviceIndex;
             }
-            if (USB.Device != null && !l_selectedLeft)
+            if (USB.Device != null && l_newIndex < 0)
             {
+                //Forget the device that left
                 USB.setNull();
+                m_selectedIndex = -1;
                 UsbDeviceBoardId = -1;
                 OnFirmwareVersionGotHandler("", "");
                 GuiEnabled(GuiEnable.NoFEBselected);
+            }
+            else if (l_newIndex >= 0 && l_newIndex != m_selectedIndex)
+            {
+                //A device before it left: select it again at its new index
+                m_selectedIndex = l_newIndex;
+                USB.selectDevice((byte)l_newIndex, false);
             }
             OnDeviceDetached?.Invoke();
         }
@@ -526,9 +538,13 @@ namespace PritaRel.Board
                     {
                         Writer = new UFE_ThreadSyncWriteFileWithQueue(m_DAQfileStream, 5000, l_fileSizeLimit, m_udpClient);
                     }
-                    else
+                    else if (m_udpClient != null)
                     {
                         Writer = new UFE_ThreadSyncWriteFileWithUdp(m_DAQfileStream, l_fileSizeLimit, m_udpClient);
+                    }
+                    else
+                    {
+                        Writer = new UFE_ThreadSyncWriteFile(m_DAQfileStream, l_fileSizeLimit);
                     }
                     //Enable error check checkbox
                     ReadoutSyncThread.CheckTimeoutErrors = ((l_options & DaqOptions.TimeoutErrorCheck) != 0);
