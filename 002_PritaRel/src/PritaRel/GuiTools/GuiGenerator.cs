@@ -81,7 +81,7 @@ namespace PritaRel.GuiTools
         private static bool HasVisibleChildren(DataTreeArray x_dataArray)
         {
             if (x_dataArray.ChildArrays.Any(a => HasVisibleChildren(a)) ||
-                !x_dataArray.ChildVariables.All(v => v.GuiAspect == DescTreeVar.GraphicalAspect.Hidden))
+                !x_dataArray.ChildVariables.All(v => v.GuiAspect == DescTreeVar.GraphicalAspect.NotShown))
             {
                 return true;
             }
@@ -217,7 +217,7 @@ namespace PritaRel.GuiTools
                 l_childrenPages = new HBox();
                 l_vbox.Add(l_childrenPages);
             }
-            Container l_curCol = l_vbox;
+            Box l_curCol = l_vbox;
             int l_childIndex = 0;
             for (int i = 0; i < x_dataArray.Children.Count; i++)
             {
@@ -310,7 +310,7 @@ namespace PritaRel.GuiTools
                     // This cast assumes every child of a table-shown array is a variable. A child
                     // array would throw here.
                     var l_var = (DataTreeVar)l_varNode;
-                    if (l_var.GuiAspect != DescTreeVar.GraphicalAspect.Hidden)
+                    if (l_var.GuiAspect != DescTreeVar.GraphicalAspect.NotShown)
                     {
                         l_unitaryPart = new Alignment(1.0f, 0.0f, 0f, 0f);
                         l_unitaryPart.Add(CreateLabel(GetVarNameAndUnit(l_var)));
@@ -501,25 +501,25 @@ namespace PritaRel.GuiTools
         {
             Widget l_widget = null;
             Widget l_retWidget = null;
-            if (x_dataVar.GuiAspect != DescTreeVar.GraphicalAspect.Hidden)
+            if (x_dataVar.GuiAspect != DescTreeVar.GraphicalAspect.NotShown)
             {
                 switch (x_dataVar.Desc.Type)
                 {
-                    case DescTreeVar.VarType.None:
+                    case DescTreeVar.VarType.Empty:
                         break;
                     case DescTreeVar.VarType.Formula:
                         throw new ConfigException("Formula VarType can't be set for a variable, just for internal usage");
-                    case DescTreeVar.VarType.Boolean:
+                    case DescTreeVar.VarType.Bool:
                         l_widget = CreateCheckBox(x_dataVar, x_smallSize);
                         break;
-                    case DescTreeVar.VarType.Floating:
-                    case DescTreeVar.VarType.UInt:
-                    case DescTreeVar.VarType.Int:
-                    case DescTreeVar.VarType.Slider:
+                    case DescTreeVar.VarType.Byte:
+                    case DescTreeVar.VarType.UInt16:
+                    case DescTreeVar.VarType.UInt32:
+                    case DescTreeVar.VarType.Enum:
                         // Slider variables are shown as enum combo boxes and the number types as
                         // text boxes. At small size the name label is left out, because the table
                         // row already shows it.
-                        l_widget = (x_dataVar.Desc.Type == DescTreeVar.VarType.Slider) ? (Widget)CreateComboBox(x_dataVar) : CreateTextBox(x_dataVar);
+                        l_widget = (x_dataVar.Desc.Type == DescTreeVar.VarType.Enum) ? (Widget)CreateComboBox(x_dataVar) : CreateTextBox(x_dataVar);
                         if (!x_smallSize)
                         {
                             var l_hbox = new HBox();
