@@ -5,7 +5,7 @@ using Gtk;
 using PritaRel.Tools;
 
 /// <summary>
-/// Plot window for up to AmplHistoPlot.n_channelsInPlot channels as line plots, or every channel of
+/// Plot window for up to AmplHistoPlot.NB_PLOTS channels as line plots, or every channel of
 /// the histogram as a colour map.
 /// </summary>
 public class HistogramPlotWindow : Gtk.Window
@@ -16,8 +16,8 @@ public class HistogramPlotWindow : Gtk.Window
         {
             // Each colour belongs to one plot slot, so the array must have exactly one entry per
             // slot.
-            if (value.Length != AmplHistoPlot.n_channelsInPlot)
-                throw new System.ArgumentException("The color array must be equal to " + AmplHistoPlot.n_channelsInPlot);
+            if (value.Length != AmplHistoPlot.NB_PLOTS)
+                throw new System.ArgumentException("The color array must be equal to " + AmplHistoPlot.NB_PLOTS);
 
             m_plotColors = value;
         }
@@ -84,9 +84,9 @@ public class HistogramPlotWindow : Gtk.Window
         else
         {
             // Custom colours are converted straight into the field, not through the Colors setter,
-            // so x_colors needs at least n_channelsInPlot entries.
-            m_plotColors = new Gdk.Color[AmplHistoPlot.n_channelsInPlot];
-            for (int i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+            // so x_colors needs at least NB_PLOTS entries.
+            m_plotColors = new Gdk.Color[AmplHistoPlot.NB_PLOTS];
+            for (int i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 m_plotColors[i] = new Gdk.Color(x_colors[i].Red, x_colors[i].Green, x_colors[i].Blue);
         }
 
@@ -362,9 +362,9 @@ public class HistogramPlotWindow : Gtk.Window
         {
             try
             {
-                string[] entryChannels = new string[AmplHistoPlot.n_channelsInPlot];
+                string[] entryChannels = new string[AmplHistoPlot.NB_PLOTS];
 
-                for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+                for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 {
                     Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
                     entryChannels[i] = channelsEntryNb[i].Text;
@@ -374,14 +374,14 @@ public class HistogramPlotWindow : Gtk.Window
                 // what the user entered.
                 nbBinsLbl.Text = Plot.checkTextEntries(entryXmin.Text, entryXmax.Text, entryYmin.Text, entryYmax.Text, entryChannels);
 
-                for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+                for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 {
                     // A channel moves up one page only if it stays inside the histogram. With 4
                     // slots and 16 channels, 11 goes to 15, but 12 stays 12. Slots near the end
                     // can therefore stop moving while the others advance.
-                    if (Plot.ChannelsSelected.Channels[i] < Plot.Histogram.NbChannels - AmplHistoPlot.n_channelsInPlot)
+                    if (Plot.ChannelsSelected.Channels[i] < Plot.Histogram.NbChannels - AmplHistoPlot.NB_PLOTS)
                     {
-                        Plot.ChannelsSelected.Channels[i] += AmplHistoPlot.n_channelsInPlot;
+                        Plot.ChannelsSelected.Channels[i] += AmplHistoPlot.NB_PLOTS;
                         channelsEntryNb[i].Text = Plot.ChannelsSelected.Channels[i].ToString();
                     }
                 }
@@ -400,9 +400,9 @@ public class HistogramPlotWindow : Gtk.Window
         {
             try
             {
-                string[] entryChannels = new string[AmplHistoPlot.n_channelsInPlot];
+                string[] entryChannels = new string[AmplHistoPlot.NB_PLOTS];
 
-                for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+                for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 {
                     Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
                     entryChannels[i] = channelsEntryNb[i].Text;
@@ -410,13 +410,13 @@ public class HistogramPlotWindow : Gtk.Window
 
                 nbBinsLbl.Text = Plot.checkTextEntries(entryXmin.Text, entryXmax.Text, entryYmin.Text, entryYmax.Text, entryChannels);
 
-                for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+                for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 {
                     // A channel moves down only if it is at least one page up, so it never drops
                     // below 0. With 4 slots, 5 goes to 1 and 3 stays 3.
-                    if (Plot.ChannelsSelected.Channels[i] >= AmplHistoPlot.n_channelsInPlot)
+                    if (Plot.ChannelsSelected.Channels[i] >= AmplHistoPlot.NB_PLOTS)
                     {
-                        Plot.ChannelsSelected.Channels[i] -= AmplHistoPlot.n_channelsInPlot;
+                        Plot.ChannelsSelected.Channels[i] -= AmplHistoPlot.NB_PLOTS;
                         channelsEntryNb[i].Text = Plot.ChannelsSelected.Channels[i].ToString();
                     }
                 }
@@ -455,7 +455,7 @@ public class HistogramPlotWindow : Gtk.Window
         autoScaleYBtn.Pressed += (object sender, EventArgs e) =>
         {
             // autoscaleY works from the enabled flags, so the checkbox states are copied in first.
-            for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+            for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
             {
                 Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
             }
@@ -481,7 +481,7 @@ public class HistogramPlotWindow : Gtk.Window
             // For example, "run.dat" with channels 0 and 2 enabled gives "run_CH0-CH2-" followed
             // by PlotType, and PlotToFile adds ".tiff".
             string fileName = Plot.FileName.Substring(0, Plot.FileName.LastIndexOf(".")) + "_";
-            for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+            for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 if (Plot.ChannelsSelected.ChannelsEn[i])
                     fileName += "CH" + Plot.ChannelsSelected.Channels[i] + "-";
             fileName += Plot.PlotType;
@@ -510,9 +510,9 @@ public class HistogramPlotWindow : Gtk.Window
     {
         try
         {
-            string[] entryChannels = new string[AmplHistoPlot.n_channelsInPlot];
+            string[] entryChannels = new string[AmplHistoPlot.NB_PLOTS];
 
-            for (byte i = 0; i < AmplHistoPlot.n_channelsInPlot; i++)
+            for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
             {
                 Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
                 entryChannels[i] = channelsEntryNb[i].Text;
@@ -588,7 +588,7 @@ public class HistogramPlotWindow : Gtk.Window
                 else
                 {
                     // Draw Bins
-                    for (byte j = 0; j < AmplHistoPlot.n_channelsInPlot; j++)
+                    for (byte j = 0; j < AmplHistoPlot.NB_PLOTS; j++)
                     {
                         if (Plot.ChannelsSelected.ChannelsEn[j])
                         {

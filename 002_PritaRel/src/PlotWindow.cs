@@ -86,7 +86,7 @@ public class PlotWindow : Gtk.Window
 	public AmplPlot Plot { get; }
 	// The Graphical Window
     
-	public PlotWindow(AmplPlot x_plot, PritaRel.Tools.UserInput x_userInput, Gtk.Window x_parent = null, string x_warningMessage = "", PritaRel.Tools.AmplHistoPlot.Color[] x_colors = null, Action x_onClose = null, bool x_modal = false) : base ("Plot")
+	public PlotWindow(AmplPlot x_plot, PritaRel.Tools.UserInput x_userInput, Gtk.Window x_parent = null, string x_warningMessage = "", PritaRel.Tools.AmplHistoPlot.Color[] x_colors = null, System.Action x_onClose = null, bool x_modal = false) : base ("Plot")
 	{
 		Plot = x_plot;
 		m_userInput = x_userInput;

@@ -1,10 +1,7 @@
 namespace PritaRel.Graphics
 {
 	using System;
-	using PritaRel.Graphics.HTML;
-	using PritaRel.Scripting.HTML;
 	using PritaRel.Board;
-	using PritaRel.Config.Devices;
 	using PritaRel.Config;
 	using Gtk;
 	using System.Threading;
@@ -72,6 +69,7 @@ namespace PritaRel.Graphics
 
 			this.m_boardLink = x_boardLink;
 			this.m_libSettings = x_libSettings;
+			FlexibleMessageBox.MainThreadHandle = x_boardLink.MainThread;
 
 			// This builds the dynamic settings, status, direct, readout and device widgets from
 			// the board's data tree. It reads m_libSettings, so the two fields must already be

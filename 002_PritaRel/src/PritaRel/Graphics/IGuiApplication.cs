@@ -2,7 +2,7 @@ using Gdk;
 using PritaRel.Board;
 using UFE_PritaRel.Scripting;
 using PritaRel.Tools;
-using PritaRel.Tools.Utils;
+using static PritaRel.Tools.Utils;
 
 namespace PritaRel.Graphics
 {

@@ -10,7 +10,6 @@ using PritaRel.Scripting;
 using PritaRel.Tools;
 using UFE_PritaRel.Scripting;
 using System.Collections.Generic;
-using FileInfo = PritaRel.Tools.FileInfo;
 
 namespace PritaRel.Graphics
 {
@@ -125,7 +124,7 @@ namespace PritaRel.Graphics
             IConfigLoader x_configLoader, 
             int[] x_windowSize,
             UFE_BaseSynchronization x_appScriptingObject = null,
-            Action x_monitoring = null,
+            System.Action x_monitoring = null,
             uint x_KbPerEvent = 0,
             MessageSeverity x_logMessageSeverityLevel = MessageSeverity.None,
             TextBufferRangeAutoDelete x_textBufferRangeAutoDelete = null) : base(WindowType.Toplevel)
