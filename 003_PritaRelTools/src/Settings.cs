@@ -32,6 +32,7 @@ namespace PritaRel.Tools
         {
             public int DefaultSelDevices = 0xFF;
             public int[] ScriptWindowSize = { 640, 480 };
+            public uint[] TextBufferRangeAutoDelete = { 500, 1000 };
             public BoardOnEthernet BoardOnEthernet;
 
             public bool DefaultConfigExtXML = false;

@@ -215,10 +215,10 @@ namespace PritaRel.Graphics
 			this.btnDAQFile.Clicked += delegate
 			{
 				string lastDir = m_libSettings.GetLastDirectory(DirectoryCategory.DataFile);
-				string fileName = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, Path.GetFileName(this.DaqFilename), null, lastDir);
+				string fileName = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, System.IO.Path.GetFileName(this.DaqFilename), null, lastDir);
 				if (fileName != null)
 				{
-					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, Path.GetDirectoryName(fileName));
+					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, System.IO.Path.GetDirectoryName(fileName));
 					this.DaqFilename = fileName;
 				}
 			};
@@ -388,7 +388,7 @@ namespace PritaRel.Graphics
 				destinationFile = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, null, null, lastDir);
 				if (destinationFile != null)
 				{
-					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, Path.GetDirectoryName(destinationFile));
+					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, System.IO.Path.GetDirectoryName(destinationFile));
 					continu = true;
 				}
 				else

@@ -218,7 +218,7 @@ namespace PritaRel.Graphics
 
             // Get last used config directory or default one
             string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.CONFIGURATION_FILE);
-            string l_filename = x_filename ?? GuiHelpers.PickFileToRead("Choose a configuration file to open", m_configFileFilter, defaultPath: l_dir);
+            string l_filename = x_filename ?? GuiHelpers.PickFileToRead("Choose a configuration file to open", m_configFileFilter, x_currentDirectory: l_dir);
 
             if (l_filename != null)
             {
@@ -310,9 +310,9 @@ namespace PritaRel.Graphics
 
             // Save As offers only the default format's extension.
             if (m_guiApp.LibSettings.BoardLibSettings.Configuration.DefaultConfigExtXML)
-                l_filename = GuiHelpers.PickFileToWrite("Choose a file to save an XML configuration", new string[] { "XML configuration file", "*.xml" }, defaultPath: l_dir);
+                l_filename = GuiHelpers.PickFileToWrite("Choose a file to save an XML configuration", new string[] { "XML configuration file", "*.xml" }, x_currentDirectory: l_dir);
             else
-                l_filename = GuiHelpers.PickFileToWrite("Choose a file to save an JSON configuration", new string[] { "JSON configuration file", "*.json" }, defaultPath: l_dir);
+                l_filename = GuiHelpers.PickFileToWrite("Choose a file to save an JSON configuration", new string[] { "JSON configuration file", "*.json" }, x_currentDirectory: l_dir);
 
             if (!string.IsNullOrWhiteSpace(l_filename))
             {
@@ -361,7 +361,7 @@ namespace PritaRel.Graphics
         {
             // Get last used Script directory or default one
             string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.SCRIPT_FILE);
-            string l_filename = x_filename ?? GuiHelpers.PickFileToRead("Choose a script file to run", new string[] { "C# script file", "*.cs" }, defaultPath: l_dir);
+            string l_filename = x_filename ?? GuiHelpers.PickFileToRead("Choose a script file to run", new string[] { "C# script file", "*.cs" }, x_currentDirectory: l_dir);
 
             if (l_filename != null)
             {
@@ -384,8 +384,8 @@ namespace PritaRel.Graphics
                     if (m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[0] > 0)
                      l_autoDelete = new TextBufferRangeAutoDelete(m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[0], m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[1]);
 
-                    new ScriptWindow(l_filename, m_guiApp.Link, this, m_guiApp.LibSettings.BoardLibSettings.Configuration.ScriptWindowSize, m_guiApp.AppScriptingObject, traceFunc: l_traceFunc, eventDisplayLimit: l_eventDisplayLimit,
-                                     logMessageSeverityLevel: m_guiApp.LibSettings.BoardLibSettings.Configuration.LogMessageSeverityLevel, autoDeletePolicy: l_autoDelete);
+                    new ScriptWindow(l_filename, m_guiApp.Link, this, m_guiApp.LibSettings.BoardLibSettings.Configuration.ScriptWindowSize, m_guiApp.AppScriptingObject, x_monitoring: l_traceFunc, x_KbPerEvent: l_eventDisplayLimit,
+                                     x_logMessageSeverityLevel: m_guiApp.LibSettings.BoardLibSettings.Configuration.LogMessageSeverityLevel, x_textBufferRangeAutoDelete: l_autoDelete);
 
                     // A script is added to the recent list only after its window was created. A
                     // failure removes it from the list.
@@ -491,7 +491,7 @@ namespace PritaRel.Graphics
         {
             // Get last used directory or default one
             string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.VARIABLES_LAYOUT_FILE);
-            string l_folder = GuiHelpers.PickDirectory("Select where to save Variables layout file(s)", defaultPath: l_dir);
+            string l_folder = GuiHelpers.PickDirectory("Select where to save Variables layout file(s)", x_currentDirectory: l_dir);
 
             if (l_folder != null)
             {
@@ -530,7 +530,7 @@ namespace PritaRel.Graphics
         {
             // Get last used directory or default one
             string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.VARIABLES_PATH_FILE);
-            string l_folder = GuiHelpers.PickDirectory("Select where to save Variables path file(s)", defaultPath: l_dir);
+            string l_folder = GuiHelpers.PickDirectory("Select where to save Variables path file(s)", x_currentDirectory: l_dir);
 
             if (l_folder != null)
             {
@@ -570,7 +570,7 @@ namespace PritaRel.Graphics
         {
             // Get last used directory or default one
             string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.VARIABLES_LAYOUT_FILE);
-            string l_folder = GuiHelpers.PickDirectory("Select where to save configuration BitArray file(s)", defaultPath: l_dir);
+            string l_folder = GuiHelpers.PickDirectory("Select where to save configuration BitArray file(s)", x_currentDirectory: l_dir);
 
             if (l_folder != null)
             {
@@ -587,7 +587,7 @@ namespace PritaRel.Graphics
             {
                 // Get last used directory or default one
                 string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.VARIABLES_LAYOUT_FILE);
-                string l_folder = GuiHelpers.PickDirectory("Select where to save configuration BitArray file(s)", defaultPath: l_dir);
+                string l_folder = GuiHelpers.PickDirectory("Select where to save configuration BitArray file(s)", x_currentDirectory: l_dir);
 
                 if (l_folder != null)
                 {
@@ -640,7 +640,7 @@ namespace PritaRel.Graphics
                 }
 
                 string l_dir = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.DATA_TREE_DUMP);
-                string l_file = GuiHelpers.PickFileToRead("Select file to import configuration BitArray file", defaultPath: l_dir);
+                string l_file = GuiHelpers.PickFileToRead("Select file to import configuration BitArray file", x_currentDirectory: l_dir);
 
                 if (l_file != null)
                 {

@@ -136,8 +136,8 @@ namespace PritaRel.Graphics
             var showRunTimeMessages = new Func<bool>(() => { return chkExFullMessage.Active; });
 
             m_runner = new ScriptRunner(x_link, configLoader, showRunTimeMessages, x_appScriptingObject
-                                        , logMessageSeverityLevel: x_logMessageSeverityLevel
-                                        , MarkPagesProcedure: ()=>m_clearScreenReq=true);              
+                                        , x_logMessageSeverityLevel: x_logMessageSeverityLevel
+                                        , x_clearScreen: ()=>m_clearScreenReq=true);              
             // Restores the button set for a finished script: Close and Re-Run appear, Abort is
             // disabled.
             m_runner.DoRunWorkerCompleted += (_) => RunWorkerCompleted();
