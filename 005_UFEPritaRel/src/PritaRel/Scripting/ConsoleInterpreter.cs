@@ -17,8 +17,8 @@ namespace PritaRel.Scripting
 
         static readonly string m_errorScript = "A script is running. First abort the script by sending 'CTRL+C' before sending another request !";
         static readonly string m_abortScript = "(Send 'CTRL+C' to abort script)";
-        static readonly string m_continueAbortScript = $"(Send '{m_continueChar}' to continue or 'CTRL+C' to abort script){UFE_ScriptSynchronization.m_userInputHeader}";
-        static readonly string m_continueEscapeAbortScript = $"(Send '{m_continueChar}' to continue(OK), '{m_escapeChar}' to escape(cancel) or 'CTRL+C' to abort script){UFE_ScriptSynchronization.m_userInputHeader}";
+        static readonly string m_continueAbortScript = $"(Send '{m_continueChar}' to continue or 'CTRL+C' to abort script){m_scriptUserReqPrompt}";
+        static readonly string m_continueEscapeAbortScript = $"(Send '{m_continueChar}' to continue(OK), '{m_escapeChar}' to escape(cancel) or 'CTRL+C' to abort script){m_scriptUserReqPrompt}";
         public static readonly string m_ansError = "[ERR]:";
 
         UFE_PritaRel.Scripting.UFE_SocketServer.Synchronization m_sync;
@@ -67,7 +67,7 @@ namespace PritaRel.Scripting
                     e.Cancel = true;
                     if (m_sync.ScriptRunner.IsBusy)
                     {
-                        if (m_sync.ScriptRunner.ScriptSync.Status == UFE_ScriptSynchronization.ExecutionStatus.Completed)
+                        if (m_sync.ScriptRunner.ScriptSync.Status == UFE_ScriptSynchronization.ScriptStatus.Idle)
                             m_sync.ScriptRunner.Kill();
                         else
                             m_sync.ScriptRunner.Cancel();
@@ -82,7 +82,7 @@ namespace PritaRel.Scripting
 
 
             // create data tree root for noise runner
-            DescTreeRoot l_descRoot = JsonConverter.LoadConfigDescTree(m_descFilename, verbose: false);
+            DescTreeRoot l_descRoot = JsonConverter.LoadConfigDescTree(m_descFilename, false);
             if (l_display)
                 Console.WriteLine("Hardware description loaded");
 
@@ -171,7 +171,7 @@ namespace PritaRel.Scripting
             if (l_display)
                 Console.WriteLine("Scripting environment created");
 
-            Interpreter l_interpreter = new Interpreter(m_link.MainThread, m_sync, l_link, x_appScriptingObject, typeof(VisibleFromInterpreterAttribute));
+            Interpreter l_interpreter = new Interpreter(m_link.MainThread, m_sync, l_link, x_appScriptingObject, typeof(VisibleFromInterpreterAttribute), null);
             if (l_display)
                 Console.WriteLine("Interpreter created");
 
@@ -196,7 +196,7 @@ namespace PritaRel.Scripting
                 {
                     Console.Write("\n[SCR_MSG]:[");
                     Thread.Sleep(100);
-                    while (m_sync.ScriptRunner.IsBusy && (m_sync.ScriptRunner.ScriptSync.Status != UFE_ScriptSynchronization.ExecutionStatus.Completed))
+                    while (m_sync.ScriptRunner.IsBusy && (m_sync.ScriptRunner.ScriptSync.Status != UFE_ScriptSynchronization.ScriptStatus.Idle))
                     {
                         Thread.Sleep(50);
                         if (Console.KeyAvailable)
@@ -254,7 +254,7 @@ namespace PritaRel.Scripting
             else
             {
                 Console.WriteLine("\nList of functions usable for the command line:");
-                Console.WriteLine(UFE_GenericReflection.BuildHelp(false, typeof(UFE_PritaRel.Scripting.UFE_SocketServer.Synchronization), x_appScriptingObject, x_boardScriptingClass, typeof(VisibleFromInterpreterAttribute)));
+                Console.WriteLine(UFE_GenericReflection.BuildHelp(false, typeof(UFE_PritaRel.Scripting.UFE_SocketServer.Synchronization), x_appScriptingObject, x_boardScriptingClass, typeof(VisibleFromInterpreterAttribute), null));
                 Console.WriteLine("\nType '[/d] [/bid:#bid] #busNum CMD'\n  #busNum = USB bus number\n  CMD = command from the list above");
                 Console.WriteLine("  [/bid:#bid] = force the board id to #bid, else use auto board ID");
                 Console.WriteLine("  [/d] = display messages while constructing and decoding the CMD");
@@ -265,7 +265,7 @@ namespace PritaRel.Scripting
 
         object RequestUserInput(string x_message, Type x_varType)
         {
-            Console.WriteLine(x_message + "  " + m_abortScript + UFE_ScriptSynchronization.m_userInputHeader);
+            Console.WriteLine(x_message + "  " + m_abortScript + m_scriptUserReqPrompt);
             string l_answer = Console.ReadLine();
             if (l_answer == null)
                 throw new OperationCanceledException();

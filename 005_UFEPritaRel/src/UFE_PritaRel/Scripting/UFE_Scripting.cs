@@ -460,7 +460,7 @@ namespace UFE_PritaRel.Scripting
                         {
                             try
                             {
-                                parameters = Interpreter.CheckAndConvertMethodArgs(info, x_scriptMainArgs);
+                                parameters = Interpreter.CheckAndConvertMethodArgs(info, x_scriptMainArgs, false);
                             }
                             catch (Exception ex)
                             {

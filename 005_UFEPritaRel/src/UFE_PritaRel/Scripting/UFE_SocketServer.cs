@@ -265,7 +265,7 @@ namespace UFE_PritaRel.Scripting
                 throw new NullReferenceException("The worker 'x_worker' in UFE_SocketServer is null");
             }
             AppScriptingObj = x_appScriptingObject;
-            ScriptRunner l_scriptRunner = new ScriptRunner(x_link, x_configLoader, () => false, x_appScriptingObject, new UFE_ScriptSynchronization.RunFromSocketMessages(m_abortScript, m_continueAbortScript, m_continueEscapeAbortScript), logSeverityLevel: x_logMessageSeverityLevel);
+            ScriptRunner l_scriptRunner = new ScriptRunner(x_link, x_configLoader, () => false, x_appScriptingObject, new UFE_ScriptSynchronization.RunFromSocketMessages(m_abortScript, m_continueAbortScript, m_continueEscapeAbortScript), x_logMessageSeverityLevel: x_logMessageSeverityLevel);
 
             UFE_IScriptDialogs l_scriptDialogs = new ScriptDialogs(
                                                                 l_scriptRunner.ScriptSync.ShowingDialog,
