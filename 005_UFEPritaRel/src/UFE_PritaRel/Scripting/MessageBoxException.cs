@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using PritaRel.GuiTools;
 using PritaRel.Tools;
 
 namespace UFE_PritaRel.Scripting
