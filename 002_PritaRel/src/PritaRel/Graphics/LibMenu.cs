@@ -369,7 +369,7 @@ namespace PritaRel.Graphics
 
                 try
                 {
-                    Action l_traceFunc = null;
+                    System.Action l_traceFunc = null;
 
                     if (m_guiApp.LibSettings.BoardLibSettings.Readout.MonitoringQueue)
                         l_traceFunc = () => m_guiApp.AppMonitoring.Invoke(true);

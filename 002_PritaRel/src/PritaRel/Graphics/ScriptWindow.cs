@@ -313,7 +313,7 @@ namespace PritaRel.Graphics
             String statusTxt = string.Empty;
             switch(m_runner.ScriptSync.Status)
             {
-                case UFE_ScriptSynchronization.ScriptStatus.Uninitialized:
+                case UFE_ScriptSynchronization.ScriptStatus.Idle:
                     statusTxt = string.Empty;
                 break;
                 case UFE_ScriptSynchronization.ScriptStatus.Compiling:
@@ -329,13 +329,13 @@ namespace PritaRel.Graphics
                     statusTxt = String.Format("Sleeping for {0} ms", m_runner.ScriptSync.Sync.SleepTimer);
                     m_started=true;
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.WaitOnEvent:
+                case UFE_ScriptSynchronization.ScriptStatus.SleepUntil:
                     statusTxt = "Waiting on event";
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.SuspendExecution:
+                case UFE_ScriptSynchronization.ScriptStatus.Paused:
                     statusTxt = "Paused "+animC;
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.AbortRequested:
+                case UFE_ScriptSynchronization.ScriptStatus.Aborted:
                     statusTxt = "Aborted!";
                 break;
             }
@@ -350,7 +350,7 @@ namespace PritaRel.Graphics
             labelStatus.Text = statusTxt;
             // On the first tick back in Uninitialized after a run, the final end-of-run totals are
             // shown once and the started flag is cleared so they are not recomputed.
-            if (m_runner.ScriptSync.Status == UFE_ScriptSynchronization.ScriptStatus.Uninitialized
+            if (m_runner.ScriptSync.Status == UFE_ScriptSynchronization.ScriptStatus.Idle
                 && m_started)
             {
                 AppendRateAndNb(true);
