@@ -38,7 +38,7 @@ namespace BoardStandIn {
         /// <summary>Set by the board's hardware; the protocol only reads it (command 0x12).</summary>
         public byte BoardId { get; set; }
         /// <summary>Firmware version answers (command 1): top design is answered as version &lt;&lt; 4 | build.</summary>
-        public ushort TopVersion = 1, TopBuild = 0, LibraryVersion = 11, HardwareVersion = 1, ProductId = 1;
+        public ushort TopVersion = 2, TopBuild = 1, LibraryVersion = 12, HardwareVersion = 1, ProductId = 1;
         public ushort ReadoutArgument { get; private set; }
         public ushort DirectParameters { get; private set; }
         public byte ValidDevices { get { return m_validDevices; } }

@@ -1,7 +1,8 @@
 // Replacement for the outside USB library (not to be had here), written from what
 // 004_UFEPritaRel calls. This file is the plug-in point: a board stand-in implements
 // IStandInUsbDevice and is attached to StandInUsb; UsbDevice.AllDevices, MonoUsbDevice, its
-// endpoints and DeviceNotifier all work on the devices attached here. The list starts empty.
+// endpoints and DeviceNotifier all work on the devices attached here. The list starts with the
+// boards of the board stand-in (stubs/BoardStandIn).
 using System;
 using System.Collections.Generic;
 using LibUsbDotNet.DeviceNotify;
@@ -24,8 +25,9 @@ namespace LibUsbDotNet.StandIn
         int MaxPacketSize { get; }
         /// <summary> Bit 7 of requestType set reads into buffer, clear writes from it; returns the bytes moved, negative on failure. </summary>
         int ControlTransfer(byte requestType, byte request, short value, short index, byte[] buffer, int length);
-        void Write(byte endpoint, byte[] data, int offset, int length);
-        /// <summary> Returns the bytes read, 0 when nothing came within timeoutMs. </summary>
+        /// <summary> Returns the bytes taken, negative for an endpoint the device does not have. </summary>
+        int Write(byte endpoint, byte[] data, int offset, int length);
+        /// <summary> Returns the bytes read (0 for a zero-length packet), negative when nothing came within timeoutMs. </summary>
         int Read(byte endpoint, byte[] buffer, int offset, int length, int timeoutMs);
         /// <summary> Raised when the device has left the bus and come back (re-enumeration). </summary>
         event Action Reconnected;
@@ -42,6 +44,11 @@ namespace LibUsbDotNet.StandIn
         private static readonly List<IStandInUsbDevice> s_devices = new List<IStandInUsbDevice>();
         private static byte s_nextAddress = 1;
         internal static event EventHandler<DeviceNotifyEventArgs> DeviceNotify;
+
+        static StandInUsb()
+        {
+            foreach (var l_board in BoardStandIn.StandInBoard.Boards) Attach(new StandInBoardDevice(l_board));
+        }
 
         /// <summary> The attached devices, in attach order. </summary>
         public static IList<IStandInUsbDevice> Devices
@@ -89,5 +96,31 @@ namespace LibUsbDotNet.StandIn
         {
             DeviceNotify?.Invoke(null, new DeviceNotifyEventArgs(new LinuxUsbDeviceNotifyInfo(AddressOf(x_device)), x_type));
         }
+    }
+}
+
+namespace LibUsbDotNet.StandIn
+{
+    /// <summary> A board of the board stand-in as an attached device. </summary>
+    public class StandInBoardDevice : IStandInUsbDevice
+    {
+        public BoardStandIn.StandInBoard Board { get; }
+        public StandInBoardDevice(BoardStandIn.StandInBoard x_board) { Board = x_board; }
+        public ushort Vid { get { return Board.Vid; } }
+        public ushort Pid { get { return Board.Pid; } }
+        public string Product { get { return Board.Product; } }
+        public string Manufacturer { get { return Board.Manufacturer; } }
+        public byte[] Endpoints { get { return Board.Endpoints; } }
+        public int MaxPacketSize { get { return BoardStandIn.StandInBoard.MaxPacketSize; } }
+        public int ControlTransfer(byte x_requestType, byte x_request, short x_value, short x_index, byte[] x_buffer, int x_length)
+        {
+            return Board.ControlTransfer(x_requestType, x_request, x_value, x_index, x_buffer, x_length);
+        }
+        public int Write(byte x_endpoint, byte[] x_data, int x_offset, int x_length) { return Board.Write(x_endpoint, x_data, x_offset, x_length); }
+        public int Read(byte x_endpoint, byte[] x_buffer, int x_offset, int x_length, int x_timeoutMs)
+        {
+            return Board.Read(x_endpoint, x_buffer, x_offset, x_length, x_timeoutMs);
+        }
+        public event Action Reconnected { add { Board.Reconnected += value; } remove { Board.Reconnected -= value; } }
     }
 }

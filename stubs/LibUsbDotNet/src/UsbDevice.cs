@@ -40,7 +40,7 @@ namespace LibUsbDotNet
             x_transferLength = 0;
             if (!StandInUsb.IsAttached(m_device)) return ErrorCode.IoFailed;
             int l_read = m_device.Read(m_endpoint, x_buffer, x_offset, x_count, x_timeout);
-            if (l_read <= 0) return ErrorCode.IoTimedOut;
+            if (l_read < 0) return ErrorCode.IoTimedOut;
             x_transferLength = l_read;
             return ErrorCode.None;
         }
@@ -61,7 +61,7 @@ namespace LibUsbDotNet
         {
             x_transferLength = 0;
             if (!StandInUsb.IsAttached(m_device)) return ErrorCode.IoFailed;
-            m_device.Write(m_endpoint, x_buffer, x_offset, x_count);
+            if (m_device.Write(m_endpoint, x_buffer, x_offset, x_count) < 0) return ErrorCode.IoFailed;
             x_transferLength = x_count;
             return ErrorCode.None;
         }
