@@ -12,7 +12,7 @@ namespace PritaRel.App
 	/// At a set time interval, dequeues messages from the board and updates 
 	/// the histograms, before calling the refresh callback on the GUI
 	/// </summary>
-	internal class DaqMonitoring : IDisposable
+	public class DaqMonitoring : IDisposable
 	{
 		private bool m_disposedValue = false;
 		private uint m_refreshTimerId = 0;

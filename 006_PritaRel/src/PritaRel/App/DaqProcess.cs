@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using UFE_PritaRel.Protocol;
 using static PritaRel.Tools.AmplHistoPlot;
@@ -111,6 +112,11 @@ namespace PritaRel.App
         public HistogramData Histogram { get; }
 
         /// <summary>
+        /// Amplitudes in read order per channel, built inside the processing thread (null unless asked for in the constructor).
+        /// </summary>
+        public PritaRel.Tools.AmplPlot.PlotData PlotData { get; }
+
+        /// <summary>
         /// Process will update data inside Histogram but will not write CSV.
         /// </summary>
         public bool DataHistoOnly { get; set; }
@@ -165,8 +171,34 @@ namespace PritaRel.App
             /// <summary>
             /// No conversion.
             /// </summary>
-            None        = 8
+            None        = 8,
+            /// <summary>
+            /// Amplitude, read from the CompareHG words.
+            /// </summary>
+            Amplitude   = 9,
+            /// <summary>
+            /// Amplitude of the FIFO data ready, read from the CompareLG words.
+            /// </summary>
+            AmplitudeFifoDR = 10,
+            /// <summary>
+            /// Amplitude square, read from the CompareTempHV words.
+            /// </summary>
+            AmplitudeSquare = 11
         };
+
+        /// <summary>
+        /// Code of the data word for an amplitude id: the names of the last three ids stand for codes of the first ones.
+        /// </summary>
+        static AmplitudeId wordCode(AmplitudeId x_id)
+        {
+            switch ( x_id )
+            {
+                case AmplitudeId.Amplitude: return AmplitudeId.CompareHG;
+                case AmplitudeId.AmplitudeFifoDR: return AmplitudeId.CompareLG;
+                case AmplitudeId.AmplitudeSquare: return AmplitudeId.CompareTempHV;
+                default: return x_id;
+            }
+        }
 
         /// <summary>
         /// AmplitudeId selected.
@@ -184,7 +216,11 @@ namespace PritaRel.App
             /// <summary>
             /// No conversion.
             /// </summary>
-            None = 3
+            None = 3,
+            /// <summary>
+            /// Rising and falling edges.
+            /// </summary>
+            Both = 4
         };
 
         /// <summary>
@@ -239,11 +275,13 @@ namespace PritaRel.App
         /// <param name="x_nbChannels">Max number of channels allowed to be converted.</param>
         /// <param name="x_csvSeparator">CSV separator.</param>
         /// <param name="x_timeGtrigOverflowPeriod">Gtrig overflow period</param>
-        public DaqProcess( uint x_nbChannels, string x_csvSeparator = ";", ushort x_timeGtrigOverflowPeriod = TIME_GTRIG_OVERFLOW_PERIOD )
+        /// <param name="x_plotData">If true PlotData is created (for startDaqToAmplitude).</param>
+        public DaqProcess( uint x_nbChannels, string x_csvSeparator = ";", ushort x_timeGtrigOverflowPeriod = TIME_GTRIG_OVERFLOW_PERIOD, bool x_plotData = false )
         {
             NbChannels = x_nbChannels;
             // NB rows the BinErrors with one slot per BinErrorType value.
             Histogram = new HistogramData((ushort)x_nbChannels, BIN_NB, (byte)BinErrorType.NB);
+            if ( x_plotData ) PlotData = new PritaRel.Tools.AmplPlot.PlotData((ushort)x_nbChannels, BIN_NB);
 
             m_csvSeparator = x_csvSeparator;
             DataHistoOnly = false;
@@ -369,10 +407,11 @@ namespace PritaRel.App
         /// <param name="x_asynchronous">If true convert process is launch in its own thread. Default is synchronous mode.</param>
         /// <param name="x_gtrigCheck">If true GTrig check are performed.</param>
         /// <param name="x_spillCheck">If true Spill check are performed.</param>
+        /// <param name="x_continuousGtrig">If true each Gtrig header tag must follow the previous one.</param>
         public void startGtrigAndSpillCheck( string x_daqFileIn,
             string x_fileOut,
             Action<string, Severity, string> x_end,
-            ulong x_nbWordToRead = 0, bool x_asynchronous = false, bool x_gtrigCheck = true, bool x_spillCheck = true )
+            ulong x_nbWordToRead = 0, bool x_asynchronous = false, bool x_gtrigCheck = true, bool x_spillCheck = true, bool x_continuousGtrig = true )
         {
             if ( m_tProcess != null ) throw new Exception( "An asynchronous conversion is already going on" );
 
@@ -390,6 +429,7 @@ namespace PritaRel.App
             GtrigAndSpillCheck check = ( x_gtrigCheck ? GtrigAndSpillCheck.Gtrig : GtrigAndSpillCheck.None );
 
             if ( x_spillCheck ) check |= GtrigAndSpillCheck.Spill;
+            if ( x_continuousGtrig ) check |= GtrigAndSpillCheck.ContinuousGtrig;
 
             if ( x_asynchronous )
             {
@@ -460,6 +500,53 @@ namespace PritaRel.App
             else
             {
                 processAmplitudeHisto();
+            }
+        }
+
+        /// <summary>
+        /// Will launch convert thread (.daq -> amplitudes in read order, in PlotData and .csv).
+        /// </summary>
+        /// <param name="x_daqFileIn">Input file name and path.</param>
+        /// <param name="x_csvFileOut">Output file name and path.</param>
+        /// <param name="x_end">End method called at end of convert (see startDaqToAmplitudeHisto).</param>
+        /// <param name="x_amplitude">Type of amplitude to get.</param>
+        /// <param name="x_selectedChannels">Channels selected.</param>
+        /// <param name="x_nbWordToRead">Number of words to read, 0 means read all file.</param>
+        /// <param name="x_asynchronous">If true convert process is launch in its own thread. Default is synchronous mode.</param>
+        public void startDaqToAmplitude( string x_daqFileIn, string x_csvFileOut, Action<string, Severity, string> x_end, AmplitudeId x_amplitude,
+            ChannelsSelection x_selectedChannels, ulong x_nbWordToRead = 0, bool x_asynchronous = false )
+        {
+            if(m_tProcess != null)  throw new Exception("An asynchronous conversion is already going on");
+            if(PlotData == null)  throw new Exception("DaqProcess was built without PlotData");
+
+            m_nbWordToRead           = x_nbWordToRead;
+            m_end                    = x_end;
+            AmplitudeIdSelected      = x_amplitude;
+            EdgeTypeSelected         = EdgeType.None;
+            FilenameIn               = x_daqFileIn;
+            FilenameOut              = x_csvFileOut;
+
+            if ( x_selectedChannels.Channels.Length >= NbChannels || x_selectedChannels.ChannelsEn.Length >= NbChannels )
+            { throw new Exception(string.Format("Selected channels number is greater than max allowed channels ({0})", NbChannels));}
+            SelectedChannels = x_selectedChannels;
+
+            if ( m_write == null && !DataHistoOnly )
+            {
+                m_write = write;
+                m_writer = File.CreateText(x_csvFileOut);
+            }
+            if ( m_close == null && !DataHistoOnly ) m_close = close;
+
+            if ( x_asynchronous )
+            {
+                m_tProcess = new Thread(processAmplitude);
+                m_tProcess.Name = "ThreadProcessAmpl";
+                m_tProcess.IsBackground = true;
+                m_tProcess.Start();
+            }
+            else
+            {
+                processAmplitude();
             }
         }
 
@@ -849,7 +936,7 @@ namespace PritaRel.App
                 // The 4-bit amplitude-type field at bits 12..15 is cast directly to AmplitudeId,
                 // so codes 0..6 map to the enum members in declaration order, as in the CSV
                 // switch. Codes 7..15 never match a requested type other than Error or None.
-                if ( (AmplitudeId)( (uint)(x_word >> 12) & maskValue ) == x_amplitudeId )
+                if ( (AmplitudeId)( (uint)(x_word >> 12) & maskValue ) == wordCode(x_amplitudeId) )
                 {
                     maskValue = 0x7F;
                     byte channel = (byte)( (uint)(x_word >> 21) & maskValue );
@@ -1385,7 +1472,7 @@ namespace PritaRel.App
                                                 }
                                             }
                                             // Gtrig tags are 28 bits and wrap from 0xFFFFFFF to 0.
-                                            if ( gtrigTag != ( ( gtrigTagPrevious + 1 ) & 0xfffffff ) )
+                                            if ( ( check & GtrigAndSpillCheck.ContinuousGtrig ) == GtrigAndSpillCheck.ContinuousGtrig && gtrigTag != ( ( gtrigTagPrevious + 1 ) & 0xfffffff ) )
                                             {
                                                 if ( gtrigTagPreviousSet )
                                                 {
@@ -1687,6 +1774,103 @@ namespace PritaRel.App
 
 
         /// <summary>
+        /// Conversion process between .daq and amplitudes in read order (PlotData and .csv).
+        /// </summary>
+        private void processAmplitude()
+        {
+            string err = "";
+            ProgressValue = 0.0;
+            m_abort = false;
+
+            if ( File.Exists(FilenameIn) )
+            {
+                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
+
+                long fileSize = new FileInfo(FilenameIn).Length;
+                if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
+
+                BinErrorDesc.Add("Word Index;Word Read");
+
+                try
+                {
+                    ulong         nbWord = 0;
+                    bool          read = true;
+                    UInt32        value;
+
+                    PlotData.clearData();
+
+                    while ( read && ( nbWord < m_nbWordToRead || m_nbWordToRead == 0 ) && !m_abort )
+                    {
+                        ProgressValue = (double)nbWord / ( (double)fileSize / 4.0);
+
+                        try
+                        {
+                            value = (uint)reader.ReadInt32();
+                            if ( UFE_Protocol.Mask.getWordId(value) == (int)WordId.HitAmplitude && (AmplitudeId)( (value >> 12) & 0xf ) == wordCode(AmplitudeIdSelected) )
+                            {
+                                byte channel = (byte)( (value >> 21) & 0x7f );
+                                if ( channel < PlotData.NbChannels )
+                                {
+                                    // Points past Xmax are dropped.
+                                    if ( PlotData.Index[channel] < PlotData.Xmax ) PlotData.Data[channel][PlotData.Index[channel]++] = value & 0xfff;
+                                }
+                                else
+                                {
+                                    Histogram.BinErrors[Histogram.NbChannels][(byte)BinErrorType.OUT_OF_RANGE_CHANNEL]++;
+                                    if ( BinErrorDesc.Count < NB_BIN_ERRORS_MAX ) BinErrorDesc.Add( $"{nbWord};0x{value:X}" );
+                                }
+                            }
+                            nbWord++;
+                        }
+                        catch (Exception e) // read exception is end of stream and write should not raise exception
+                        {
+                            read = false;
+
+                            if ( !( e is EndOfStreamException ) )
+                            {
+                                err = "IO access during read or write file : " + e.Message;
+                            }
+                        }
+                    }
+
+                    // An empty plot has no X scale.
+                    if ( err == "" && PlotData.Index.Max() == 0 )
+                        err = $"No {AmplitudeIdSelected} amplitude found in the file";
+
+                    // Write only required channels
+                    if( !DataHistoOnly )
+                    {
+                        uint[] channels = SelectedChannels.MultiChannel ? Enumerable.Range(0, (int)NbChannels).Select(c => (uint)c).ToArray() : new uint[] { SelectedChannels.Channels[0] };
+                        string line = "Index" + m_csvSeparator;
+                        foreach ( uint channel in channels ) line += ( "CH" + channel + "[NB=" + PlotData.Index[channel] + "]" + m_csvSeparator );
+                        m_write(line);
+                        for ( int index = 0; index < PlotData.Index.Max(); index++ )
+                        {
+                            line = index + m_csvSeparator;
+                            foreach ( uint channel in channels ) line += ( index < PlotData.Index[channel] ? PlotData.Data[channel][index].ToString() : "" ) + m_csvSeparator;
+                            m_write(line);
+                        }
+                    }
+                }
+                catch
+                {
+                    reader.Close();
+                    err = "IO access during amplitude csv write file (file probably opened in other application";
+                }
+                reader.Close();
+            }
+            else
+            {
+                err = "Input file doesn't exist anymore, impossible to convert";
+            }
+
+            m_close?.Invoke();
+
+            m_end( err, err != "" ? Severity.Error : Severity.Info ,"Daq to Amplitude");
+            m_tProcess = null;
+        }
+
+        /// <summary>
         /// Conversion process between .daq and histogram .csv with time.
         /// </summary>
         private void processTimeHisto()
@@ -1752,7 +1936,7 @@ namespace PritaRel.App
                                     // The edge bit (bit 15) is 0 for rising and 1 for falling,
                                     // matching the numeric values of EdgeType.RisingEdge and
                                     // FallingEdge.
-                                    if ( (int)( (uint)(value >> 15) & maskValue ) == (int)EdgeTypeSelected ) // Rising or falling
+                                    if ( (int)( (uint)(value >> 15) & maskValue ) == (int)EdgeTypeSelected || EdgeTypeSelected == EdgeType.Both ) // Rising or falling
                                     {
                                         maskValue = 0x7f;
                                         byte channel = (byte)( (uint)(value >> 21) & maskValue );
@@ -2082,7 +2266,7 @@ namespace PritaRel.App
         /// Flags to know which check to perform on Gtrig and Spill
         /// </summary>
         [Flags]
-        enum GtrigAndSpillCheck { None = 0, Gtrig = 1, Spill = 2 }
+        enum GtrigAndSpillCheck { None = 0, Gtrig = 1, Spill = 2, ContinuousGtrig = 4 }
 
         /// <summary>
         /// Severity design error level of endMethod.

@@ -10,7 +10,7 @@ namespace PritaRel.App
     /// <summary>
     /// Class containing static tools to operate on Daq files
     /// </summary>
-    static class DaqTools
+    public static class DaqTools
     {
         /// <summary>
         /// Current DAQ processing, null when none is running
@@ -242,6 +242,20 @@ namespace PritaRel.App
                                               bool x_dontCheckExtension = false,
                                               ulong x_nbWordToRead = 0)
         {
+            GtrigAndSpillCheck(x_filename, x_gtrigCheck, x_spillCheck, true, x_asynchronous, x_dontCheckExtension, x_nbWordToRead);
+        }
+
+        /// <summary>
+        /// Same as above; x_continuousGtrig false skips the check that each GTRIG tag follows the previous one.
+        /// </summary>
+        public static void GtrigAndSpillCheck(string x_filename,
+                                              bool x_gtrigCheck,
+                                              bool x_spillCheck,
+                                              bool x_continuousGtrig,
+                                              bool x_asynchronous,
+                                              bool x_dontCheckExtension,
+                                              ulong x_nbWordToRead)
+        {
             // Same guard, extension, limit and size checks as DaqToCsv, with GTRIG/SPILL titles.
             CheckAndRun(() =>
             {
@@ -288,7 +302,8 @@ namespace PritaRel.App
                                                     x_nbWordToRead,     //number of bytes to read
                                                     x_asynchronous,     //asynchronous
                                                     x_gtrigCheck,       //check GTRIG
-                                                    x_spillCheck);      //check SPILL
+                                                    x_spillCheck,       //check SPILL
+                                                    x_continuousGtrig); //check GTRIG tags follow each other
                 
             });
         }
@@ -707,7 +722,7 @@ namespace PritaRel.App
         /// <summary>
         /// Check if it is possible to launch a new conversion
         /// </summary>
-        private static void CheckAndRun(Action x_action)
+        public static void CheckAndRun(Action x_action)
         {
             // m_daqToCsv doubles as the busy flag. It is non-null from the moment a process is
             // created until a finishing callback runs.

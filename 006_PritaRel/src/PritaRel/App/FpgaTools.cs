@@ -8,7 +8,7 @@ namespace PritaRel.App
     /// <summary>
     /// Class containing static tools to operate on the FPGA
     /// </summary>
-    class FpgaTools
+    public class FpgaTools
     {
         /// <summary>
         /// Test the FE's communication with a wide range of preset delay values.
