@@ -13,9 +13,9 @@ using PritaRel.Tools;
 
 using BabyMind.Lib;
 using BabyMindFrontEnd.App;
-using static PritaRel.Tools.Utils;
-using AmplitudeId = BabyMind.Lib.DaqProcess.AmplitudeId;
-using EdgeType = BabyMind.Lib.DaqProcess.EdgeType;
+using LibDaqTools = PritaRel.App.DaqTools;
+using AmplitudeId = PritaRel.App.DaqProcess.AmplitudeId;
+using EdgeType = PritaRel.App.DaqProcess.EdgeType;
 
 
 public class MainWindow : Gtk.Window, IGuiApplication
@@ -25,6 +25,8 @@ public class MainWindow : Gtk.Window, IGuiApplication
     private const string m_settingsDefaultFilename = "app-settings-defaults.json";
 
     private LibMenu m_libMenu;
+    private UserInput UserInput { get; }
+    private MainThread MainThread { get; }
     private Settings<AppSettings.Application> m_appSettings;
     private AppMenu m_appMenu;
     private uint m_csvTimer;
@@ -56,7 +58,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
 
 
     public BoardLink Link { get; private set; }
-    public UFE_PritaRel.Scripting.UFE_BaseSynchronization AppScriptingObject { get; }
+    public UFE_PritaRel.Scripting.UFE_BaseSynchronization AppScriptingObject { get; private set; }
     public ILibSettings LibSettings => m_appSettings;
 
     public string DaqFilename { get { return boardTab.DaqFilename; } set { boardTab.DaqFilename = value; } }
@@ -65,27 +67,43 @@ public class MainWindow : Gtk.Window, IGuiApplication
 
     public string ConfigFilename { get; set; } = string.Empty;
     public Action<bool> AppMonitoring { get; }
-    public AppAssemblyInfoId AppAssemblyInfo { get { return Utils.GetAppAssemblyInfo(System.Reflection.Assembly.GetExecutingAssembly().Location); } }
+    public AppAssemblyInfoId AppAssemblyInfo
+    {
+        get
+        {
+            AppAssemblyInfoId infoId;
+
+            FileVersionInfo assemblyInfo = FileVersionInfo.GetVersionInfo(System.Reflection.Assembly.GetExecutingAssembly().Location);
+            infoId.Description = assemblyInfo.FileDescription;
+            infoId.Comments = assemblyInfo.Comments;
+            infoId.Company = assemblyInfo.CompanyName;
+            infoId.Copyright = assemblyInfo.LegalCopyright;
+            infoId.Version = $"{assemblyInfo.FileMajorPart}.{assemblyInfo.FileMinorPart}.{assemblyInfo.FileBuildPart}.{assemblyInfo.FilePrivatePart}";
+            return infoId;
+        }
+    }
     /// <summary>
     /// The release number is initialised to 0 before the call fills it in.
     /// </summary>
-    public string LibAssemblyVersion(out int x_latestSvnReleased) { x_latestSvnReleased = 0; return Utils.GetLibAssemblyVersion(ref x_latestSvnReleased); }
+    public string LibAssemblyVersion(out int x_latestSvnReleased) { x_latestSvnReleased = 0; return Utils.GetLibAssemblyVersion(out x_latestSvnReleased); }
 
 
     public MainWindow() : base(Gtk.WindowType.Toplevel)
     {
         {
             // Setup Debug tools for error handling
-            PritaRel.Tools.Utils.SetupMainThreadInvoker((x_action) =>
-            {
-                // All marshalled actions are queued on the GTK main loop, so they run
-                // asynchronously relative to the caller.
-                Gtk.Application.Invoke((a, d) => { x_action.Invoke(); });
-            });
-            PritaRel.Tools.UserInput.SetUserInputHandler((x_text, x_title, x_buttons) => FlexibleMessageBox.Show(x_text, x_title, x_buttons, FlexibleMessageBox.TextProperties.None));
+            // All marshalled actions are queued on the GTK main loop, so they run
+            // asynchronously relative to the caller.
+            MainThread = new MainThread(x_action => Gtk.Application.Invoke((a, d) => { x_action.Invoke(); }));
+            UserInput = new UserInput((x_text, x_title, x_buttons) => FlexibleMessageBox.Show(x_text, x_title, x_buttons, FlexibleMessageBox.TextProperties.Default));
+            FlexibleMessageBox.MainThreadHandle = MainThread;
+            DaqTools.UserInput = UserInput;
+            DaqTools.MainThread = MainThread;
+            LibDaqTools.UserInput = UserInput;
+            LibDaqTools.MainThread = MainThread;
             AppDomain.CurrentDomain.UnhandledException += (sender, e) =>
             {
-                PritaRel.Tools.UserInput.ShowAlways(e.ExceptionObject as Exception, "An exception occurred");
+                UserInput.ShowAlways(e.ExceptionObject as Exception, "An exception occurred");
                 Environment.Exit(1);
             };
             // Exceptions raised inside GLib callbacks are shown without exiting, while exceptions
@@ -93,7 +111,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
             GLib.ExceptionManager.UnhandledException += (args) =>
             {
                 args.ExitApplication = false;
-                PritaRel.Tools.UserInput.ShowAlways(args.ExceptionObject as Exception, "An exception occurred");
+                UserInput.ShowAlways(args.ExceptionObject as Exception, "An exception occurred");
             };
 
             WindowPosition = WindowPosition.CenterAlways;
@@ -104,8 +122,6 @@ public class MainWindow : Gtk.Window, IGuiApplication
             imageUSB.Pixbuf = BoardTab.LibImageUsb;
             imageDramedor.Pixbuf = BoardTab.LibImageDramedor;
 
-            // App scripting object
-            AppScriptingObject = new AppScripting(m_appBoardTab);
             // Wraps each setup stage: an exception hides the notebook and shows a message instead
             // of aborting the constructor, so later stages still run and may see values left null
             // by a failed stage.
@@ -138,7 +154,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
 
                 // File and config menu
                 var l_configFileExtension = m_appSettings.BoardLibSettings.Configuration.DefaultConfigExtXML ? ConfigFileExtension.XML : ConfigFileExtension.JSON;
-                m_libMenu = new LibMenu(this, l_appMenuAccelGroup, l_configFileExtension);
+                m_libMenu = new USBLibMenu(this, l_appMenuAccelGroup, l_configFileExtension);
 
                 int l_bmuVersion;
                 LibAssemblyVersion(out l_bmuVersion);
@@ -176,7 +192,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
                 };
 
                 // Add sub menus
-                menubar.Add(m_libMenu.CreateFileMenu());
+                menubar.Add(m_libMenu.CreateFileMenu(true));
                 menubar.Add(m_libMenu.CreateUtilMenu());
 
                 // App menu
@@ -232,7 +248,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
             // Application.Quit.
             try
             {
-                Link?.Dispose();
+                (Link as IDisposable)?.Dispose();
                 Link = null;
             }
             catch { }
@@ -279,7 +295,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
 
         // Board tab settings
         boardTab = new BoardTab();
-        boardTab.OnMismatchFwVersionDetected += (x_mismatch) => lblWarning.Visible = x_mismatch;
+        boardTab.OnMismatchFwVersionDetected += (x_warning) => lblWarning.Visible = !string.IsNullOrEmpty(x_warning);
         // Hack for DAQ blinking led
         boardTab.OnDaqBlink += (x_on) => imageUSB.Visible = x_on;
         boardTab.Events = Gdk.EventMask.ButtonPressMask;
@@ -298,33 +314,33 @@ public class MainWindow : Gtk.Window, IGuiApplication
         // Link
         Action<string> l_protocolException = (x_msg) =>
         {
-            RunOnMainThread(() =>
+            MainThread.RunOnMainThread(() =>
                 UserInput.Show(x_msg, "Error during Protocol communication (asynchronous cmd/ans)", MessageSeverity.Error)
             );
         };
-        Func<UFE_PritaRel.USB.UFE_USB, UFE_PritaRel.Protocol.UFE_Protocol> l_protocolFactory = (x_usb) => new BabyMind.Lib.Protocol(x_usb, l_protocolException);
+        Func<UFE_PritaRel.USB.UFE_USB, UFE_PritaRel.Protocol.UFE_Protocol> l_protocolFactory = (x_usb) => new PritaRel.App.Protocol(x_usb, m_appSettings.BoardLibSettings, l_protocolException);
         // Reads boardTab at call time and falls back to false when boardTab is null.
         Func<bool> l_autoBoardId = () => boardTab?.AutoBoardIdEnabled ?? false;
 
-        Link = new LibBoardLink(dataTree, m_appSettings.BoardLibSettings, l_protocolFactory, l_autoBoardId);
-        ((LibScripting)AppScriptingObject).LibBoardLink = (LibBoardLink)Link;
-        Link.OnDaqEnded += () => RunOnMainThread(() => imageUSB.Visible = false);
+        var l_link = new LibBoardLink(dataTree, m_appSettings.BoardLibSettings, l_protocolFactory, MainThread, UserInput, l_autoBoardId);
+        Link = l_link;
+        Link.OnDaqEnded += () => MainThread.RunOnMainThread(() => imageUSB.Visible = false);
         // The GUI enable state is applied to the board tab and both menus together, so they stay
         // consistent.
-        Link.OnGuiEnabled += (x_en) => RunOnMainThread(() =>
+        Link.OnGuiEnabled += (x_en) => MainThread.RunOnMainThread(() =>
         {
             boardTab.SetGuiEnable(x_en);
             m_libMenu.SetGuiEnable(x_en);
             m_appMenu.SetGuiEnable(x_en);
-        }, false);
-        Link.OnFx3UpgradeDone += OnFx3UpgradeDone;
-        Link.OnFx3UpgradeStatus += OnFx3UpgradeStatus;
+        }, true);
+        l_link.OnFx3UpgradeDone += OnFx3UpgradeDone;
+        l_link.OnFx3UpgradeStatus += OnFx3UpgradeStatus;
 
         // GUI
-        var genOptions = PritaRel.GuiTools.GuiGenerator.GenerationOptions.ChildExpanderHidden;
+        var genOptions = PritaRel.GuiTools.GuiGenerator.GenerationOptions.None;
         if (m_appSettings.AppSettings.Board.AbsoluteChannelIndex)
         {
-            genOptions |= PritaRel.GuiTools.GuiGenerator.GenerationOptions.UseAbsoluteChannelNames;
+            genOptions |= PritaRel.GuiTools.GuiGenerator.GenerationOptions.AbsoluteIndexes;
         }
         foreach (var dataTreeArray in dataTree.GuiRoots)
         {
@@ -337,7 +353,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
                 else
                 {
                     var arrayToSend = new[] { x_dataTreeArray };
-                    Link.BoardConfigure(ConfigureMode.Fast, arrayToSend, chipDacs: true);
+                    Link.BoardConfigure(ConfigureMode.Fast, arrayToSend);
                 }
             }, (x_usr) => Link.UpdateUserParameters(x_usr), genOptions);
 
@@ -350,7 +366,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
             }
         }
 
-        HouseKeepingTab l_hktab = new HouseKeepingTab((LibBoardLink)Link);
+        HouseKeepingTab l_hktab = new HouseKeepingTab(l_link);
         notebook.Add(l_hktab.HKTab);
         Label l_hkTabLabel = new Label("HouseKeeping");
         notebook.SetTabLabel(l_hktab.HKTab, l_hkTabLabel);
@@ -378,6 +394,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
             // Monitoring
             () => AppMonitoring(false),
             l_checkDaq);
+        AppScriptingObject = new AppScripting(m_appBoardTab, l_link);
         // Registered after m_appBoardTab is created, so the handler never sees it null.
         Link.OnDaqBeforeStart +=() => m_appBoardTab.SetDaqOptions(Link);
         Link.OnDaqStarted += () => {
@@ -393,7 +410,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
         {
             var debugTab = new DebugTab();
             var testDelayButton = new Button("FPGA Test Delay");
-            testDelayButton.Clicked += (sender, e) => FpgaTools.TestDelay(Link);
+            testDelayButton.Clicked += (sender, e) => PritaRel.App.FpgaTools.TestDelay(Link);
             debugTab.AddWidget(testDelayButton);
             debugTab.Initialize(Link);
 
@@ -423,7 +440,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
 
     private void OnFx3UpgradeDone(string x_message)
     {
-        RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             // Shown at 100% while the message box is up, then reset to 0 and hidden for the next
             // run.
@@ -432,12 +449,12 @@ public class MainWindow : Gtk.Window, IGuiApplication
             lblProgress.Visible = false;
             progressBar.Visible = false;
             progressBar.Fraction = 0;
-        }, false);
+        }, true);
     }
 
     private void OnFx3UpgradeStatus(byte x_value, string x_message)
     {
-        RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             lblProgress.Visible = true;
             progressBar.Visible = true;
@@ -445,12 +462,12 @@ public class MainWindow : Gtk.Window, IGuiApplication
             // The status value is a percentage, 0 to 100, mapped to a fraction; for example 45
             // gives 0.45.
             progressBar.Fraction = x_value / 100.0;
-        }, false);
+        }, true);
     }
 
     private void OnConversionStartEnd(bool x_end, string x_message)
     {
-        RunOnMainThread(() =>
+        MainThread.RunOnMainThread(() =>
         {
             // At the end the label stays visible only when there is a final message to show.
             lblProgress.Visible = !x_end || x_message != "";
@@ -477,7 +494,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
                 });
                 lblProgress.Text = "DAQ Conversion: " + x_message;
             }
-        }, false);
+        }, true);
     }
 
     protected virtual void Build()

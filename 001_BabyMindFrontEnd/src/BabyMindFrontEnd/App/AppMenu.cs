@@ -7,7 +7,7 @@ using PritaRel.Config;
 using PritaRel.Graphics;
 using PritaRel.GuiTools;
 using PritaRel.Tools;
-using PritaRel.Tools.AmplHistoPlot;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace BabyMindFrontEnd.App
 {
@@ -49,7 +49,7 @@ namespace BabyMindFrontEnd.App
             {
                 this.OnConversionStartEnd?.Invoke(true, x_error);
             };
-            BabyMind.Lib.LibDaqTools.ConversionFinished += (x_error) =>
+            PritaRel.App.DaqTools.ConversionFinished += (x_error) =>
             {
                 this.OnConversionStartEnd?.Invoke(true, x_error);
             };
@@ -64,9 +64,7 @@ namespace BabyMindFrontEnd.App
             // greyed out in all others.
             switch (x_en)
             {
-                case GuiEnable.Daq:
-                case GuiEnable.Staircase:
-                case GuiEnable.ChargeInjection:
+                case GuiEnable.AllEnabled:
                     m_appMenu.Sensitive = true;
                     break;
                 default:
@@ -87,22 +85,22 @@ namespace BabyMindFrontEnd.App
             GuiMenu.AddMenuItem(l_subMenuDataProc, "GtrigSpillCheck", () => this.OnGtrigSpillCheck());
             GuiMenu.AddMenuItem(l_subMenuDataProc, "ContinuousGtrigSpillCheck", () => this.OnGtrigSpillCheck(true));
             GuiMenu.AddMenuSeparator(l_subMenuDataProc);
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToAmplHistoHG", () => this.OnDaqToAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.HG));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToAmplHistoLG", () => this.OnDaqToAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.LG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToAmplHistoHG", () => this.OnDaqToAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.CompareHG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToAmplHistoLG", () => this.OnDaqToAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.CompareLG));
             GuiMenu.AddMenuSeparator(l_subMenuDataProc);
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoRising", () => this.OnDaqToTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Rising));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoFalling", () => this.OnDaqToTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Falling));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoDiff", () => this.OnDaqToTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Diff));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoRising", () => this.OnDaqToTimeHisto(PritaRel.App.DaqProcess.EdgeType.RisingEdge));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoFalling", () => this.OnDaqToTimeHisto(PritaRel.App.DaqProcess.EdgeType.FallingEdge));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "DaqToTimeHistoDiff", () => this.OnDaqToTimeHisto(PritaRel.App.DaqProcess.EdgeType.TimeDiff));
             GuiMenu.AddMenuSeparator(l_subMenuDataProc);
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoHG", () => this.OnPlotAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.HG));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoLG", () => this.OnPlotAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.LG));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoComputeHG", () => this.OnPlotAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.ComputeHG));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoComputeLG", () => this.OnPlotAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId.ComputeLG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoHG", () => this.OnPlotAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.CompareHG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoLG", () => this.OnPlotAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.CompareLG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoComputeHG", () => this.OnPlotAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.ComputeHG));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotAmplHistoComputeLG", () => this.OnPlotAmplHisto(PritaRel.App.DaqProcess.AmplitudeId.ComputeLG));
 
             GuiMenu.AddMenuSeparator(l_subMenuDataProc);
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoRising", () => this.OnPlotTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Rising));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoFalling", () => this.OnPlotTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Falling));
-            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoDiff", () => this.OnPlotTimeHisto(BabyMind.Lib.DaqProcess.EdgeType.Diff));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoRising", () => this.OnPlotTimeHisto(PritaRel.App.DaqProcess.EdgeType.RisingEdge));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoFalling", () => this.OnPlotTimeHisto(PritaRel.App.DaqProcess.EdgeType.FallingEdge));
+            GuiMenu.AddMenuItem(l_subMenuDataProc, "PlotTimeHistoDiff", () => this.OnPlotTimeHisto(PritaRel.App.DaqProcess.EdgeType.TimeDiff));
 
             GuiMenu.AddMenuItem(m_appMenu, "Version", () => this.OnVersion());
             GuiMenu.AddMenuItem(m_appMenu, "Save Config To Citiroc", () => this.OnSaveToCitiroc());
@@ -114,13 +112,13 @@ namespace BabyMindFrontEnd.App
 
         private void OnVersion()
         {
-            bool l_versionMismatch;
+            string l_versionMismatch;
             string l_versions = m_guiApp.Link.GetFirmwareVersion(out l_versionMismatch, true);
             if (l_versions != null)
             {
                 // Adds a compatibility warning to the text; a null version string shows nothing.
-                if (l_versionMismatch) l_versions += "\r\n  (Warning: XML config File is not directly compatible with FPGA firmware)";
-                UserInput.Show(l_versions, "Application versions", MessageSeverity.Information);
+                if (!string.IsNullOrEmpty(l_versionMismatch)) l_versions += "\r\n  (Warning: XML config File is not directly compatible with FPGA firmware)";
+                m_guiApp.Link.UserInput.Show(l_versions, "Application versions", MessageSeverity.Information);
             }
         }
 
@@ -166,7 +164,7 @@ namespace BabyMindFrontEnd.App
                     l_file.Close();
                 }
 
-                UserInput.Show("Citiroc file(s) saved", MessageSeverity.Error);
+                m_guiApp.Link.UserInput.Show("Citiroc file(s) saved", MessageSeverity.Information);
             }
         }
 
@@ -177,7 +175,7 @@ namespace BabyMindFrontEnd.App
                 this.OnConversionStartEnd?.Invoke(false, x_file);
                 // The start notice is raised before the conversion runs; the end notice comes from
                 // the library's ConversionFinished event.
-                BabyMind.Lib.LibDaqTools.TDMToIndividualDaq(x_file, true, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
+                PritaRel.App.DaqTools.TDMToIndividualDaq(x_file, true, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
             };
             this.GetDaqFile(l_action, m_guiApp.DaqFilename);
         }
@@ -187,7 +185,7 @@ namespace BabyMindFrontEnd.App
             Action<string> l_action = (x_file) =>
             {
                 this.OnConversionStartEnd?.Invoke(false, x_file);
-                BabyMind.Lib.LibDaqTools.GtrigAndSpillCheck(x_file, true, true, x_continuousGtrig, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
+                PritaRel.App.DaqTools.GtrigAndSpillCheck(x_file, true, true, x_continuousGtrig, true, true, m_appSettings.DataProcessing.NbMaxWordConv);
             };
             this.GetDaqFile(l_action, m_guiApp.DaqFilename);
         }
@@ -197,29 +195,29 @@ namespace BabyMindFrontEnd.App
             Action<string> l_action = (x_file) =>
             {
                 this.OnConversionStartEnd?.Invoke(false, x_file);
-                BabyMind.Lib.LibDaqTools.DaqToCsv(x_file, true, true, m_appSettings.DataProcessing.NbMaxWordConv, 0);
+                PritaRel.App.DaqTools.DaqToCsv(x_file, true, true, m_appSettings.DataProcessing.NbMaxWordConv, 0);
             };
             this.GetDaqFile(l_action, m_guiApp.DaqFilename);
         }
 
-        private void OnDaqToAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId x_amplitudeId)
+        private void OnDaqToAmplHisto(PritaRel.App.DaqProcess.AmplitudeId x_amplitudeId)
         {
-            this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => BabyMind.Lib.LibDaqTools.DaqToAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => PritaRel.App.DaqTools.DaqToAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
-        private void OnDaqToTimeHisto(BabyMind.Lib.DaqProcess.EdgeType x_edgeType)
+        private void OnDaqToTimeHisto(PritaRel.App.DaqProcess.EdgeType x_edgeType)
         {
-            this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => BabyMind.Lib.LibDaqTools.DaqToTimeHistogram(x_file, x_chsel, x_edgeType, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
+            this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => PritaRel.App.DaqTools.DaqToTimeHistogram(x_file, x_chsel, x_edgeType, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename);
         }
 
-        private void OnPlotAmplHisto(BabyMind.Lib.DaqProcess.AmplitudeId x_amplitudeId)
+        private void OnPlotAmplHisto(PritaRel.App.DaqProcess.AmplitudeId x_amplitudeId)
         {
             // The plot variants pass x_openDirectly as false, so the file picker still appears,
             // only prefilled.
             this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToPlotAmplitudeHistogram(x_file, x_chsel, x_amplitudeId, true, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename, false);
         }
 
-        private void OnPlotTimeHisto(BabyMind.Lib.DaqProcess.EdgeType x_edgeType)
+        private void OnPlotTimeHisto(PritaRel.App.DaqProcess.EdgeType x_edgeType)
         {
             this.ProcessDaqFileWithChannelSelection((x_file, x_chsel) => DaqTools.DaqToPlotTimeHistogram(x_file, x_chsel, x_edgeType, true, m_appSettings.DataProcessing.NbMaxWordConv), m_guiApp.DaqFilename, false);
         }
@@ -262,9 +260,9 @@ namespace BabyMindFrontEnd.App
                // The dialog must run on the main thread, since the action may be called from
                // elsewhere. The false argument is assumed to make the call wait, so l_selection is
                // read only after the dialog closes.
-               Utils.RunOnMainThread(() =>
+               m_guiApp.Link.MainThread.RunOnMainThread(() =>
                {
-                   using (var sel = new ChannelSelectDialog((uint)BabyMind.Lib.LibDaqTools.NB_CHANNELS, null))
+                   using (var sel = new ChannelSelectDialog((uint)PritaRel.App.DaqTools.NB_CHANNELS, null))
                    {
                        try
                        {
@@ -273,7 +271,7 @@ namespace BabyMindFrontEnd.App
                        }
                        catch (Exception e)
                        {
-                           UserInput.Show(e.Message, MessageSeverity.Error);
+                           m_guiApp.Link.UserInput.Show(e.Message, MessageSeverity.Error);
                        }
                        finally
                        {
@@ -282,7 +280,7 @@ namespace BabyMindFrontEnd.App
                            sel.Destroy();
                        }    
                    }
-               }, false);
+               }, true);
                // A cancelled or failed dialog leaves the selection null, and then no start notice
                // is raised.
                if(l_selection != null)
@@ -306,14 +304,14 @@ namespace BabyMindFrontEnd.App
             // Only one monitoring window may be connected at a time.
             if(DaqTools.MonitoringOn)
             {
-                UserInput.Show("Monitoring window is already connected!", MessageSeverity.Error);
+                m_guiApp.Link.UserInput.Show("Monitoring window is already connected!", MessageSeverity.Error);
                 return;
             }
 
             ChannelsSelection l_selection = null;
-            Utils.RunOnMainThread(() =>
+            m_guiApp.Link.MainThread.RunOnMainThread(() =>
             {
-                using (var sel = new ChannelSelectDialog((uint)BabyMind.Lib.LibDaqTools.NB_CHANNELS, null))
+                using (var sel = new ChannelSelectDialog((uint)PritaRel.App.DaqTools.NB_CHANNELS, null))
                 {
                     try
                     {
@@ -322,14 +320,14 @@ namespace BabyMindFrontEnd.App
                     }
                     catch (Exception e)
                     {
-                        UserInput.Show(e.Message, MessageSeverity.Error);
+                        m_guiApp.Link.UserInput.Show(e.Message, MessageSeverity.Error);
                     }
                     finally
                     {
                         sel.Destroy();
                     }
                 }
-            }, false);
+            }, true);
             if (l_selection != null)
                 x_action("Monitoring", l_selection);
         }

@@ -23,7 +23,7 @@ namespace BabyMindFrontEnd.App
             // A null array is rejected here. An empty array selects no channel, and more than four
             // entries are silently ignored beyond the fourth.
             if (x_channels == null) throw new ArgumentException("The channels array must be equal to 1 or 4");
-            BabyMind.Lib.DaqProcess.AmplitudeId l_id = x_hg ? BabyMind.Lib.DaqProcess.AmplitudeId.HG : BabyMind.Lib.DaqProcess.AmplitudeId.LG;
+            PritaRel.App.DaqProcess.AmplitudeId l_id = x_hg ? PritaRel.App.DaqProcess.AmplitudeId.CompareHG : PritaRel.App.DaqProcess.AmplitudeId.CompareLG;
             bool[] l_isChSelected = new bool[4];
             uint[] l_channels = new uint[4];
             // Slots without a given channel are filled with their own index and marked unselected,
@@ -46,7 +46,7 @@ namespace BabyMindFrontEnd.App
             PritaRel.Tools.AmplHistoPlot.ChannelsSelection l_selCh = new PritaRel.Tools.AmplHistoPlot.ChannelsSelection(l_channels,
                                                                                                                                  l_isChSelected, 
                                                                                                                                  x_channels.Length > 1,
-                                                                                                                                 (uint)BabyMind.Lib.LibDaqTools.NB_CHANNELS);
+                                                                                                                                 (uint)PritaRel.App.DaqTools.NB_CHANNELS);
             // The plot window is created on the GUI thread; the code below then uses
             // DaqTools.HistoPlotWindow directly.
             this.Sync.GuiCall(() => DaqTools.DaqToPlotAmplitudeHistogram(x_daqFilename, l_selCh, l_id,false,false, x_nbWordToRead));

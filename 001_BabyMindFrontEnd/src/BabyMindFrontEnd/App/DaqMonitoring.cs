@@ -12,14 +12,14 @@ namespace BabyMindFrontEnd.App {
         uint m_refreshTimerId;
         uint m_refreshPeriod;
 
-        BabyMind.Lib.DaqProcess.AmplitudeId m_amplitudeId;
+        PritaRel.App.DaqProcess.AmplitudeId m_amplitudeId;
         PritaRel.Tools.AmplHistoPlot.HistogramData m_histogram;
 
         System.Action m_onRefreshCb;
 
         bool m_disposedValue = false;
 
-        public DaqMonitoring(PritaRel.Tools.AmplHistoPlot.HistogramData x_histo, BabyMind.Lib.DaqProcess.AmplitudeId x_amplitudeId, System.Action x_onRefreshCb, uint x_refreshPeriod = 250)
+        public DaqMonitoring(PritaRel.Tools.AmplHistoPlot.HistogramData x_histo, PritaRel.App.DaqProcess.AmplitudeId x_amplitudeId, System.Action x_onRefreshCb, uint x_refreshPeriod = 250)
         {
             // Until Writer is set, the timer keeps firing but does no work and never calls the
             // refresh callback.
@@ -50,9 +50,9 @@ namespace BabyMindFrontEnd.App {
                 int tend = tnow + (int)(m_refreshPeriod / 2);
                 // The check is written as a difference against zero so it still works when
                 // TickCount wraps to a negative value.
-                while(this.Writer.MonitoringDeQueue(ref l_item) && System.Environment.TickCount - tend < 0)
+                while(this.Writer.MonitoringDeQueue(out l_item) && System.Environment.TickCount - tend < 0)
                 {
-                    BabyMind.Lib.DaqProcess.decodeAmplitudeHisto(l_item, m_amplitudeId, m_histogram);
+                    PritaRel.App.DaqProcess.decodeAmplitudeHisto(l_item, m_amplitudeId, m_histogram);
                 }
 
                 // The callback runs on every tick while Writer is set, even when the queue was

@@ -1,10 +1,11 @@
-using BabyMind.Lib;
+using LibDaqTools = PritaRel.App.DaqTools;
+using DaqProcess = PritaRel.App.DaqProcess;
 using Gtk;
 using System;
 using System.IO;
 using UFE_PritaRel.ThreadSync;
 using PritaRel.Tools;
-using PritaRel.Tools.AmplHistoPlot;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace BabyMindFrontEnd.App
 {
@@ -24,6 +25,8 @@ namespace BabyMindFrontEnd.App
         public static HistogramPlotWindow HistoPlotWindow { get; private set; }
         public static PlotWindow PlotWindow { get; private set; }
         public static Color[] Colors { get; set; }
+        public static UserInput UserInput { get; set; }
+        public static MainThread MainThread { get; set; }
 
         static public void Abort()
         {
@@ -58,7 +61,7 @@ namespace BabyMindFrontEnd.App
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
-                m_daqToCsv.DataOnly = true;
+                m_daqToCsv.DataHistoOnly = true;
                 m_daqToCsv.startDaqToAmplitudeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
@@ -86,7 +89,7 @@ namespace BabyMindFrontEnd.App
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
-                m_daqToCsv.DataOnly = true;
+                m_daqToCsv.DataHistoOnly = true;
                 m_daqToCsv.startDaqToAmplitude(x_file, l_fileOut, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
@@ -95,7 +98,7 @@ namespace BabyMindFrontEnd.App
         {
             // A time difference needs one channel, so multi-channel is switched off on the
             // caller's selection object and Channels[0] is used.
-            if ((x_edgeType == DaqProcess.EdgeType.TIME_DIFF) && x_channels.MultiChannel)
+            if ((x_edgeType == DaqProcess.EdgeType.TimeDiff) && x_channels.MultiChannel)
             {
                 UserInput.Show(String.Format("Impossible to perform TIME DIFF histogram with all channels at a time, channel '{0}' will be selected", x_channels.Channels[0]),
                         "DAQ to Plot Time Histogram error",
@@ -123,7 +126,7 @@ namespace BabyMindFrontEnd.App
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".TimeHisto"), x_edgeType, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".TimeHisto"), x_edgeType);
-                m_daqToCsv.DataOnly = true;
+                m_daqToCsv.DataHistoOnly = true;
                 m_daqToCsv.startDaqToTimeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_edgeType, x_channels, x_nbWordToRead);
             });
         }
@@ -134,7 +137,7 @@ namespace BabyMindFrontEnd.App
             // text and the severity picks the dialog type.
             if (x_message == "")
             {
-                AmplHistoPlot l_plot = new AmplHistoPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.HistogramData);
+                AmplHistoPlot l_plot = new AmplHistoPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.Histogram);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
@@ -149,7 +152,7 @@ namespace BabyMindFrontEnd.App
                         x_message = "Data conversion completed but errors have been detected and reported into error files";
                     // Windows must be created on the GTK main thread because this handler may run
                     // on the conversion thread.
-                    Utils.RunOnMainThread(() => { HistoPlotWindow = new HistogramPlotWindow(l_plot, null, x_message, Colors); }
+                    MainThread.RunOnMainThread(() => { HistoPlotWindow = new HistogramPlotWindow(l_plot, UserInput, null, x_message, Colors); }
                     );
                 }
                 else
@@ -164,7 +167,7 @@ namespace BabyMindFrontEnd.App
             {
                 switch (x_severity)
                 {
-                    case DaqProcess.Severity.Critical:
+                    case DaqProcess.Severity.CriticalError:
                         UserInput.Show("Processing encountered critical error(s): " + x_message,
                             x_title,
                             MessageSeverity.ERROR);
@@ -201,14 +204,14 @@ namespace BabyMindFrontEnd.App
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
                 // MAX here means no amplitude was chosen, so the edge type names the plot.
-                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.MAX)
+                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
                     l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
                 else
                     l_plot.PlotType = m_daqToCsv.EdgeTypeSelected.ToString();
                 string l_error = m_daqToCsv.writeErrors(out bool l_errorDetected);
                 if (l_error == null)
                 {
-                    Utils.RunOnMainThread(() => { PlotWindow = new PlotWindow(l_plot, null, x_message, Colors); }
+                    MainThread.RunOnMainThread(() => { PlotWindow = new PlotWindow(l_plot, UserInput, null, x_message, Colors); }
                     );
                 }
                 else
@@ -223,7 +226,7 @@ namespace BabyMindFrontEnd.App
             {
                 switch (x_severity)
                 {
-                    case DaqProcess.Severity.Critical:
+                    case DaqProcess.Severity.CriticalError:
                         UserInput.Show("Processing encountered critical error(s): " + x_message,
                             x_title,
                             MessageSeverity.ERROR);
@@ -256,7 +259,7 @@ namespace BabyMindFrontEnd.App
             if (!m_monitoringOn)
             {
                 m_monitoringOn = true;
-                HistogramData l_data = new HistogramData(LibDaqTools.NB_CHANNELS,
+                HistogramData l_data = new HistogramData((ushort)LibDaqTools.NB_CHANNELS,
                                                          4096,
                                                          6);
                 AmplHistoPlot l_plot = new AmplHistoPlot(x_channels, l_data, true);
@@ -275,9 +278,9 @@ namespace BabyMindFrontEnd.App
                     Monitor = null;
                     l_plot = null;
                 });
-                Utils.RunOnMainThread(() =>
+                MainThread.RunOnMainThread(() =>
                 {
-                    HistogramPlotWindow l_plotWindow = new HistogramPlotWindow(l_plot, null, "", Colors, l_onClose, x_modal);
+                    HistogramPlotWindow l_plotWindow = new HistogramPlotWindow(l_plot, UserInput, null, "", Colors, l_onClose, x_modal);
                     // data will already been filled when window will be show, plot directly
                     Monitor = new DaqMonitoring(l_plot.Histogram,
                         x_id,

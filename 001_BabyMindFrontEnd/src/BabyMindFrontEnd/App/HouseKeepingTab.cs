@@ -116,9 +116,9 @@ namespace BabyMindFrontEnd.App
                 if ((l_brdIndex >= x_startStop[0] % 8) &&
                     (!(l_brdIndex > l_stop % 8)))
                 {
-                    // The ID written is the column index plus the start ID, which matches column N
-                    // only when start % 8 is 0; with start 9 column 1 queries board 10.
-                    m_link.Protocol.Board = (byte)(l_brdIndex + x_startStop[0]);
+                    // Column N queries the board N of the block of 8 IDs holding the start ID, as
+                    // the columns are picked; with start 9 column 1 queries board 9.
+                    m_link.Protocol.Board = (byte)(x_startStop[0] - x_startStop[0] % 8 + l_brdIndex);
                     l_inRange = true;
                 }
                 // returns channels
@@ -143,7 +143,7 @@ namespace BabyMindFrontEnd.App
             m_link = x_link;
             // The device event can come from another thread, so the entries are updated on the GTK
             // main thread; a negative ID means no board and leaves them unchanged.
-            this.m_link.OnUsbDeviceSelect += (byte x_dev, bool _) => { Utils.RunOnMainThread(() =>
+            this.m_link.OnUsbDeviceSelect += (byte x_dev, bool _) => { m_link.MainThread.RunOnMainThread(() =>
             {
                 int l_brdId = this.m_link.GetBoardId(x_dev);
                 if (l_brdId >= 0) setBoardIds((byte)l_brdId, (byte)l_brdId);
@@ -191,7 +191,7 @@ namespace BabyMindFrontEnd.App
                 }
                 catch (Exception x)
                 {
-                    UserInput.Show(x.Message,
+                    m_link.UserInput.Show(x.Message,
                                   "User Input error",
                                   MessageSeverity.ERROR);
                 }
