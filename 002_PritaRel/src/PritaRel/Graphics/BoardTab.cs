@@ -1,10 +1,7 @@
 namespace PritaRel.Graphics
 {
 	using System;
-	using PritaRel.Graphics.HTML;
-	using PritaRel.Scripting.HTML;
 	using PritaRel.Board;
-	using PritaRel.Config.Devices;
 	using PritaRel.Config;
 	using Gtk;
 	using System.Threading;
@@ -72,6 +69,7 @@ namespace PritaRel.Graphics
 
 			this.m_boardLink = x_boardLink;
 			this.m_libSettings = x_libSettings;
+			FlexibleMessageBox.MainThreadHandle = x_boardLink.MainThread;
 
 			// This builds the dynamic settings, status, direct, readout and device widgets from
 			// the board's data tree. It reads m_libSettings, so the two fields must already be
@@ -217,10 +215,10 @@ namespace PritaRel.Graphics
 			this.btnDAQFile.Clicked += delegate
 			{
 				string lastDir = m_libSettings.GetLastDirectory(DirectoryCategory.DataFile);
-				string fileName = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, Path.GetFileName(this.DaqFilename), null, lastDir);
+				string fileName = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, System.IO.Path.GetFileName(this.DaqFilename), null, lastDir);
 				if (fileName != null)
 				{
-					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, Path.GetDirectoryName(fileName));
+					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, System.IO.Path.GetDirectoryName(fileName));
 					this.DaqFilename = fileName;
 				}
 			};
@@ -390,7 +388,7 @@ namespace PritaRel.Graphics
 				destinationFile = GuiHelpers.PickFileToWrite("Choose a file to save an acquisition", new string[] { "DAQ file", "*.daq" }, null, null, lastDir);
 				if (destinationFile != null)
 				{
-					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, Path.GetDirectoryName(destinationFile));
+					m_libSettings.SetLastDirectory(DirectoryCategory.DataFile, System.IO.Path.GetDirectoryName(destinationFile));
 					continu = true;
 				}
 				else

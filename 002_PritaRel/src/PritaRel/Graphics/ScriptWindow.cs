@@ -10,7 +10,6 @@ using PritaRel.Scripting;
 using PritaRel.Tools;
 using UFE_PritaRel.Scripting;
 using System.Collections.Generic;
-using FileInfo = PritaRel.Tools.FileInfo;
 
 namespace PritaRel.Graphics
 {
@@ -125,7 +124,7 @@ namespace PritaRel.Graphics
             IConfigLoader x_configLoader, 
             int[] x_windowSize,
             UFE_BaseSynchronization x_appScriptingObject = null,
-            Action x_monitoring = null,
+            System.Action x_monitoring = null,
             uint x_KbPerEvent = 0,
             MessageSeverity x_logMessageSeverityLevel = MessageSeverity.None,
             TextBufferRangeAutoDelete x_textBufferRangeAutoDelete = null) : base(WindowType.Toplevel)
@@ -137,8 +136,8 @@ namespace PritaRel.Graphics
             var showRunTimeMessages = new Func<bool>(() => { return chkExFullMessage.Active; });
 
             m_runner = new ScriptRunner(x_link, configLoader, showRunTimeMessages, x_appScriptingObject
-                                        , logMessageSeverityLevel: x_logMessageSeverityLevel
-                                        , MarkPagesProcedure: ()=>m_clearScreenReq=true);              
+                                        , x_logMessageSeverityLevel: x_logMessageSeverityLevel
+                                        , x_clearScreen: ()=>m_clearScreenReq=true);              
             // Restores the button set for a finished script: Close and Re-Run appear, Abort is
             // disabled.
             m_runner.DoRunWorkerCompleted += (_) => RunWorkerCompleted();
@@ -314,7 +313,7 @@ namespace PritaRel.Graphics
             String statusTxt = string.Empty;
             switch(m_runner.ScriptSync.Status)
             {
-                case UFE_ScriptSynchronization.ScriptStatus.Uninitialized:
+                case UFE_ScriptSynchronization.ScriptStatus.Idle:
                     statusTxt = string.Empty;
                 break;
                 case UFE_ScriptSynchronization.ScriptStatus.Compiling:
@@ -330,13 +329,13 @@ namespace PritaRel.Graphics
                     statusTxt = String.Format("Sleeping for {0} ms", m_runner.ScriptSync.Sync.SleepTimer);
                     m_started=true;
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.WaitOnEvent:
+                case UFE_ScriptSynchronization.ScriptStatus.SleepUntil:
                     statusTxt = "Waiting on event";
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.SuspendExecution:
+                case UFE_ScriptSynchronization.ScriptStatus.Paused:
                     statusTxt = "Paused "+animC;
                 break;
-                case UFE_ScriptSynchronization.ScriptStatus.AbortRequested:
+                case UFE_ScriptSynchronization.ScriptStatus.Aborted:
                     statusTxt = "Aborted!";
                 break;
             }
@@ -351,7 +350,7 @@ namespace PritaRel.Graphics
             labelStatus.Text = statusTxt;
             // On the first tick back in Uninitialized after a run, the final end-of-run totals are
             // shown once and the started flag is cleared so they are not recomputed.
-            if (m_runner.ScriptSync.Status == UFE_ScriptSynchronization.ScriptStatus.Uninitialized
+            if (m_runner.ScriptSync.Status == UFE_ScriptSynchronization.ScriptStatus.Idle
                 && m_started)
             {
                 AppendRateAndNb(true);
