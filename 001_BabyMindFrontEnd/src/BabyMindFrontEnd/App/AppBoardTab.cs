@@ -2,6 +2,7 @@ using System;
 using PritaRel.Config;
 using PritaRel.Board;
 using Gtk;
+using Action = System.Action;
 using System.Threading;
 
 

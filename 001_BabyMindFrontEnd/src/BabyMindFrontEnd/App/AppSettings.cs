@@ -1,5 +1,5 @@
 using System.Xml.Serialization;
-using PritaRel.Tools.AmplHistoPlot;
+using static PritaRel.Tools.AmplHistoPlot;
 
 namespace BabyMindFrontEnd.App
 {

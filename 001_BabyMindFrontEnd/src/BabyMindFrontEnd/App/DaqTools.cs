@@ -1,6 +1,7 @@
 using LibDaqTools = PritaRel.App.DaqTools;
 using DaqProcess = PritaRel.App.DaqProcess;
 using Gtk;
+using Action = System.Action;
 using System;
 using System.IO;
 using UFE_PritaRel.ThreadSync;
