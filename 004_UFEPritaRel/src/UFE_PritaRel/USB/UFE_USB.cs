@@ -117,7 +117,7 @@ namespace UFE_PritaRel.USB
         }
         public VersionNumber    FX3FwVersion            { get; private set; }
 
-        public int      DeviceIndex { get; private set; }
+        public int      DeviceIndex { get; private set; } = -1;
         public UFE_IUsbDeviceList Devices { get; private set; }
         public UFE_ICyUsbDevice   Device { get; private set; }
         public UFE_ICyControlEndPoint EndPointCtrl { get; private set; }
