@@ -130,6 +130,20 @@ namespace PritaRel.Tests
         }
 
         [Fact]
+        public void DaqPcElsewhereOnlyStartsAndStopsReadout()
+        {
+            m_settings.BoardLibSettings.Configuration.BoardOnEthernet.BoardIPs[0].DaqPC_IP = new byte[] { 127, 0, 0, 3 };
+            m_board = new EthStandInBoard(IPAddress.Loopback);
+            Assert.Equal("127.0.0.2:127.0.0.3", m_link.SelectAndConnectEthDevice(0));
+
+            Assert.True(m_link.StartAsyncAcquisition(null));
+            WaitFor(() => m_board.Engine.Daq.Running);
+            Assert.False(m_link.IsTransferingData);
+            m_link.StopAcquisition();
+            Assert.False(m_board.Engine.Daq.Running);
+        }
+
+        [Fact]
         public void UtilMenuShowsNiosVersion()
         {
             Connect();
@@ -152,6 +166,7 @@ namespace PritaRel.Tests
             Directory.CreateDirectory(l_dir);
             string l_script = Path.Combine(l_dir, "eth.cs");
             File.WriteAllText(l_script, "void ScriptMain() { string l_ip = BoardLib.SelectEthDevice(0); BoardLib.SendTestingToFPGA(7);"
+                + " BoardLib.StartAcquisition(\"run\", true); Sync.Sleep(200); BoardLib.StopAcquisition();"
                 + " File.WriteAllText(\"out.txt\", l_ip + \";\" + BoardLib.GetNiosVersion + \";\" + BoardLib.GetEthDevices()); }");
             string l_cwd = Environment.CurrentDirectory;
             try
@@ -164,6 +179,7 @@ namespace PritaRel.Tests
 
                 Assert.Equal("127.0.0.2;32;0: IP=[127.0.0.1], FEB0", File.ReadAllText(Path.Combine(l_dir, "out.txt")));
                 WaitFor(() => m_board.TestingWord == 7);
+                Assert.True(new FileInfo(Path.Combine(l_dir, "run.daq")).Length > 0);
             }
             finally
             {
