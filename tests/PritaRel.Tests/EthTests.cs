@@ -32,11 +32,6 @@ namespace PritaRel.Tests
         {
             Environment.CurrentDirectory = Utils.ApplicationPath;
             m_settings = new Settings<object>("app-settings.json", "app-settings-defaults.json");
-            var l_eth = m_settings.BoardLibSettings.Configuration.BoardOnEthernet;
-            // The PC's receive ports overlap the board's fixed ports, so the PC takes another
-            // loopback address; readout data comes to this PC (no DAQ PC).
-            l_eth.LocalIP = new byte[] { 127, 0, 0, 2 };
-            l_eth.BoardIPs[0].DaqPC_IP = new byte[4];
             var l_userInput = new UserInput((x_text, x_title, x_buttons) =>
             {
                 lock (m_messages) { m_messages.Add(x_title + ": " + x_text); }
