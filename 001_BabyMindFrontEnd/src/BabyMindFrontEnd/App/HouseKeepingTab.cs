@@ -104,10 +104,9 @@ namespace BabyMindFrontEnd.App
             // labels unchanged and no error is shown.
             if (!this.m_link.HasDevice) return;    // No device connected
             // The shared protocol's board is changed per column and put back at the end so other
-            // users of the link keep their board; an exception from a value read skips the
-            // restore.
+            // users of the link keep their board, also when a value read throws.
             byte l_oldBoard = m_link.Protocol.Board;
-
+            try {
             for (byte l_brdIndex = 0; l_brdIndex < HouseKeepingTab.NB_MAX_BOARDS; l_brdIndex++)
             {
                 bool l_inRange = false;
@@ -129,7 +128,7 @@ namespace BabyMindFrontEnd.App
                     this.m_lblValues[l_brdIndex][l_dataIndex].Sensitive = l_inRange;
                 }
             }
-            this.m_link.Protocol.Board = l_oldBoard;
+            } finally { this.m_link.Protocol.Board = l_oldBoard; }
         }
 
         /// <summary>
