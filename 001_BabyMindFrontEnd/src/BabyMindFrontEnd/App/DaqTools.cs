@@ -142,7 +142,8 @@ namespace BabyMindFrontEnd.App
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
-                l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                // Time histograms have no amplitude id, the edge type names them.
+                l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None ? m_daqToCsv.AmplitudeIdSelected.ToString() : m_daqToCsv.EdgeTypeSelected.ToString();
                 // A null return means the error files were written; l_errorDetected then reports
                 // whether the data itself had errors.
                 string l_error = m_daqToCsv.writeErrors(out bool l_errorDetected);
@@ -204,7 +205,7 @@ namespace BabyMindFrontEnd.App
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
                 l_plot.FileName = m_daqToCsv.FilenameIn;
-                // MAX here means no amplitude was chosen, so the edge type names the plot.
+                // None here means no amplitude was chosen, so the edge type names the plot.
                 if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
                     l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
                 else
