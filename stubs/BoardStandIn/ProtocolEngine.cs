@@ -39,6 +39,8 @@ namespace BoardStandIn {
         public byte BoardId { get; set; }
         /// <summary>Firmware version answers (command 1): top design is answered as version &lt;&lt; 4 | build.</summary>
         public ushort TopVersion = 2, TopBuild = 1, LibraryVersion = 12, HardwareVersion = 1, ProductId = 1;
+        /// <summary>Added to the CRC the board answers for a received configuration (0: the right CRC).</summary>
+        public ushort CrcAnswerOffset;
         public ushort ReadoutArgument { get; private set; }
         public ushort DirectParameters { get; private set; }
         public byte ValidDevices { get { return m_validDevices; } }
@@ -160,8 +162,9 @@ namespace BoardStandIn {
                     DirectParameters = x_arg;
                     return answer(x_cmd, x_arg);
                 case c_cmdStatus:
-                    // Bit 0: readout running; bits 8-15: applied devices.
-                    return answer(x_cmd, (ushort)((Daq.Running ? 1 : 0) | (m_appliedDevices << 8)));
+                    // Bit 0: the external clock, selected by direct parameter bit 8, is locked; bits 8-15:
+                    // applied devices.
+                    return answer(x_cmd, (ushort)(((DirectParameters >> 8) & 1) | (m_appliedDevices << 8)));
                 case c_cmdSetConfig: {
                         // Valid word: bit 15, device in bits 12-14, the device's password below.
                         int l_device = (x_arg >> 12) & 7;
@@ -233,7 +236,7 @@ namespace BoardStandIn {
                     m_configs[m_frameDevice] = m_frameArgs;
                     m_validDevices &= (byte)~(1 << m_frameDevice);
                     if (m_frameAnswer) {
-                        x_answers.Add(answer(c_cmdSetConfig, l_crc));
+                        x_answers.Add(answer(c_cmdSetConfig, (ushort)(l_crc + CrcAnswerOffset)));
                     }
                 }
             }

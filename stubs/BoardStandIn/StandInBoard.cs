@@ -31,6 +31,8 @@ namespace BoardStandIn {
         byte[] m_eeprom;    // null: the factory application image
 
         public ProtocolEngine Engine { get; } = new ProtocolEngine();
+        /// <summary>A copy of the EEPROM, or null while it holds the factory application image.</summary>
+        public byte[] Eeprom { get { lock (m_lock) { return (byte[])m_eeprom?.Clone(); } } }
         public BootMode Mode { get; private set; }
         /// <summary>Bus address; a new one at each enumeration.</summary>
         public byte Address { get; private set; } = nextAddress();

@@ -304,6 +304,8 @@ namespace UFE_PritaRel.Bootloader
                 return;
             }
 
+            m_usb.Device.ControlEndPt.ReqType = CyConst.REQ_VENDOR;
+            m_usb.Device.ControlEndPt.Target = CyConst.TGT_ENDPT;
             m_usb.Device.ControlEndPt.ReqCode = (byte)CtrlRequest.RW_RAM;
             while (true)
             {
@@ -493,9 +495,9 @@ namespace UFE_PritaRel.Bootloader
                 while (count < len)
                 {
                     len2 = MAX_I2C_CHUNK_SIZE;
-                    if (len2 > len)
+                    if (len2 > len - count)
                     {
-                        len2 = len;
+                        len2 = len - count;
                     }
                     Buffer.BlockCopy(buf, count, buf2, 0, len2);
                     count += len2;

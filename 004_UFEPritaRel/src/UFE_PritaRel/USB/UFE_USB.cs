@@ -187,16 +187,22 @@ namespace UFE_PritaRel.USB
 
         #region Init EndPoints
         /// <summary>
-        /// Readout endpoints 0x01 and 0x81 are required and would throw on a null lookup; serial
-        /// endpoints 0x82 and 0x02 may be absent, so they are checked.
+        /// Any endpoint may be absent (the Cypress bootloader has no bulk endpoint), so each one
+        /// is checked.
         /// </summary>
         public void setEndPoint(UInt32 x_msReadoutTimeout = 1000)
         {
             this.ReadoutEPOut = Device.EndPointOf((Byte)1);
-            this.ReadoutEPOut.TimeOut = x_msReadoutTimeout;
+            if (this.ReadoutEPOut != null)
+            {
+                this.ReadoutEPOut.TimeOut = x_msReadoutTimeout;
+            }
 
             this.ReadoutEPIn = Device.EndPointOf((Byte)129);
-            this.ReadoutEPIn.TimeOut = x_msReadoutTimeout;
+            if (this.ReadoutEPIn != null)
+            {
+                this.ReadoutEPIn.TimeOut = x_msReadoutTimeout;
+            }
 
             this.SerialComEPIn = Device.EndPointOf((Byte)130);
             if (this.SerialComEPIn != null)
