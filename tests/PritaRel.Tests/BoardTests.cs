@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
@@ -11,7 +10,6 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BoardStandIn;
-using Microsoft.CSharp;
 using PritaRel.Board;
 using PritaRel.Config;
 using PritaRel.Scripting;
@@ -202,10 +200,6 @@ namespace PritaRel.Tests
         {
             string l_script = TempFile("script.cs");
             File.WriteAllText(l_script, "void ScriptMain() { Console.WriteLine(\"FW: \" + BoardLib.GetFirmwareVersion()); }");
-            // Scripts reference the program's entry assembly; the test host runs none, so a minimal one is run.
-            string l_entry = TempFile("entry.exe");
-            new CSharpCodeProvider().CompileAssemblyFromSource(new CompilerParameters { GenerateExecutable = true, OutputAssembly = l_entry }, "static class P { static void Main() {} }");
-            AppDomain.CurrentDomain.ExecuteAssembly(l_entry);
             var l_runner = new ScriptRunner(Link, new ConsoleInterpreter(), () => true, new App.AppScripting(null));
             var l_end = new ManualResetEvent(false);
             l_runner.DoRunWorkerCompleted += _ => l_end.Set();
