@@ -90,6 +90,13 @@ namespace PritaRel.Graphics
         {
             switch (x_en)
             {
+                case GuiEnable.AllEnabled:
+                    m_fileMenu.Sensitive = true;
+                    enableFx3SubMenu(true, true);
+                    m_fx3Menu.Sensitive = true;
+                    break;
+
+                case GuiEnable.NoFEBselected:
                 case GuiEnable.BoardCommunicationError:
                     m_fileMenu.Sensitive = true;
                     // The board answers badly but firmware is present, so everything except the
@@ -98,6 +105,7 @@ namespace PritaRel.Graphics
                     m_fx3Menu.Sensitive = true;
                     break;
 
+                case GuiEnable.DaqStarted:
                 case GuiEnable.FirmwareCompatibilityError:
                     m_fileMenu.Sensitive = true;
                     // The whole FX3 menu is off because the firmware does not match.
