@@ -917,7 +917,7 @@ namespace PritaRel.Board {
         }
         
         if(x_displayMsg) {
-          UserInput.Show($"Board configuration completed on {x_devices.Count} device(s)", $"{l_cfgStepMessage} Configuration");
+          UserInput.Show($"Board configuration completed on {x_devices.Count} device(s)", $"{l_cfgStepMessage} Configuration", MessageSeverity.NOTICE);
         }
       }
       catch(Exception e) {
