@@ -381,7 +381,7 @@ namespace UFE_PritaRel.Scripting
             m_listener?.Close();
             m_semStop?.Set();
             m_interpreter = null;
-            BoardLinkScripting.UserInput.AutoRespond = AutoRespondType.yes;
+            BoardLinkScripting.UserInput.AutoRespond = AutoRespondType.no;
             Console.SetOut(m_originalConsoleOut);
         }
         private void DoDequeueWorker(DoWorkEventArgs x_e)
@@ -415,7 +415,7 @@ namespace UFE_PritaRel.Scripting
             }
             Console.SetOut(new UFE_ConsoleWriter(this));
 
-            BoardLinkScripting.UserInput.AutoRespond = AutoRespondType.no;
+            BoardLinkScripting.UserInput.AutoRespond = AutoRespondType.yes;
             BoardLinkScripting.UserInput.FlushPendingException();
             m_interpreter = new Interpreter(BoardLinkScripting.MainThread,Sync, BoardLinkScripting, AppScriptingObj, typeof(VisibleFromSocketAttribute), typeof(VisibleFromSocketNoInvokeAttribute), true);
 
