@@ -49,7 +49,7 @@ namespace PritaRel.Scripting
         [VisibleFromScript, VisibleFromSocket, VisibleFromScriptRunOnSocket]
         public bool SaveConfigFile(string x_filename = null)
         {
-            if (string.IsNullOrEmpty(Path.GetExtension(x_filename)))
+            if (x_filename != null && string.IsNullOrEmpty(Path.GetExtension(x_filename)))
                 x_filename += ".xml";
             return m_configLoader.SaveConfigFile(x_filename);
         }
