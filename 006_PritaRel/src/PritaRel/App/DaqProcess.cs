@@ -1355,7 +1355,7 @@ namespace PritaRel.App
                                                 }
                                                 else spillTagPreviousSet = true;
                                             }
-                                            spillStart = true;
+                                            spillStart = spillTagPreviousSet = true;
                                             spillTagPrevious = spillTag;
 
                                             // A spill header must be followed directly by its
@@ -1402,7 +1402,7 @@ namespace PritaRel.App
                                                 }
                                                 else gtrigTagPreviousSet = true;
                                             }
-                                            gtrigStart = true;
+                                            gtrigStart = gtrigTagPreviousSet = true;
                                             gtrigTagPrevious = gtrigTag;
                                         }
                                         break;
