@@ -1442,7 +1442,7 @@ namespace PritaRel.App
                                                 }
                                                 else spillTagPreviousSet = true;
                                             }
-                                            spillStart = true;
+                                            spillStart = spillTagPreviousSet = true;
                                             spillTagPrevious = spillTag;
 
                                             // A spill header must be followed directly by its
@@ -1489,7 +1489,7 @@ namespace PritaRel.App
                                                 }
                                                 else gtrigTagPreviousSet = true;
                                             }
-                                            gtrigStart = true;
+                                            gtrigStart = gtrigTagPreviousSet = true;
                                             gtrigTagPrevious = gtrigTag;
                                         }
                                         break;
