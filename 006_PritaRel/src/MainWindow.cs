@@ -259,6 +259,8 @@ public class MainWindow: Gtk.Window, IGuiApplication
             tryCatchAction(() =>
             {
                 ShowDefaultDataTree(descTree);
+                if (m_appSettings.BoardLibSettings.Configuration.SocketServer.StartSocketServer)
+                    m_libMenu.OnSocketServer(true);
             }, "building GUI for config description");
         }
     }
