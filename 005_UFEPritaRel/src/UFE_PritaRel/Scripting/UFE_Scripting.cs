@@ -272,6 +272,7 @@ namespace UFE_PritaRel.Scripting
             MethodInfo abortMethod        = null;
             UFE_ScriptEnvironment toolMgr = null;
             var logLevel                  = link.UserInput.LogMessageSeverityLevel;
+            var autoRespond               = link.UserInput.AutoRespond;
             try
             {
                 // Create compiler
@@ -555,7 +556,7 @@ namespace UFE_PritaRel.Scripting
                 }
 
                 Console.WriteLine(m_separator);
-                link.UserInput.AutoRespond          = AutoRespondType.NotDefined;
+                link.UserInput.AutoRespond          = autoRespond;
                 link.UserInput.LogMessageSeverityLevel = logLevel;
 
                 System.Diagnostics.Trace.WriteLine("Script:Finally Idle");
