@@ -1,9 +1,10 @@
+extern alias BabyMindFrontEnd;
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using BabyMind.Lib;
-using BabyMindFrontEnd.App;
+using BabyMindFrontEnd::BabyMind.Lib;
+using BabyMindFrontEnd::BabyMindFrontEnd.App;
 using Gtk;
 using DaqProcess = PritaRel.App.DaqProcess;
 using PritaRel.Board;
