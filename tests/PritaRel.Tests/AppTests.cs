@@ -82,7 +82,12 @@ namespace PritaRel.Tests
         }
     }
 
-    public class AppTests : IClassFixture<AppFixture>
+    /// <summary>One program window for all the test classes of the App collection.</summary>
+    [CollectionDefinition("App")]
+    public class AppCollection : ICollectionFixture<AppFixture> { }
+
+    [Collection("App")]
+    public class AppTests
     {
         const uint NB_CHANNELS = 96;
         readonly AppFixture F;

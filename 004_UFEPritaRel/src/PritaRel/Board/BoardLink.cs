@@ -710,7 +710,7 @@ namespace PritaRel.Board {
       }
       // The completion message is shown even after a failure reported above; the return value is
       // what tells the outcome.
-      UserInput.Show($"Board configuration export completed on {l_devices.Length} selected device(s)", "Export Configuration");
+      UserInput.Show($"Board configuration export completed on {l_devices.Length} selected device(s)", "Export Configuration", MessageSeverity.NOTICE);
       return l_exportDone;
     }
 
