@@ -412,9 +412,10 @@ namespace PritaRel.Board
         {
             m_devicesBoardId.Clear();
             OnDeviceAttached?.Invoke();
-            // A device that comes back is added at the end of the list.
+            // A device that comes back is added at the end of the list. It is selected on the main
+            // thread, as the GUI's requests are: requests from two threads take each other's answers.
             if (m_reconnectPending && USB.Device == null && USB.Devices.Count > 0)
-                SelectUsbDevice((byte)(USB.Devices.Count - 1), true);
+                MainThread.RunOnMainThread(() => SelectUsbDevice((byte)(USB.Devices.Count - 1), true));
         }
 
         /// <summary>
