@@ -24,7 +24,6 @@ namespace BoardStandIn {
         readonly object m_lock = new object();
         readonly ushort[][] m_configs = new ushort[8][];
         readonly Dictionary<ushort, ushort> m_userRegs = new Dictionary<ushort, ushort>();
-        readonly ushort[] m_userSets = new ushort[8];
         byte m_validDevices, m_appliedDevices;
 
         // Multi-word requests in progress: a send-config frame or the second word of a user set cmd.
@@ -41,9 +40,7 @@ namespace BoardStandIn {
         public ushort TopVersion = 2, TopBuild = 1, LibraryVersion = 12, HardwareVersion = 1, ProductId = 1;
         /// <summary>Added to the CRC the board answers for a received configuration (0: the right CRC).</summary>
         public ushort CrcAnswerOffset;
-        public ushort ReadoutArgument { get; private set; }
         public ushort DirectParameters { get; private set; }
-        public byte ValidDevices { get { return m_validDevices; } }
         public byte AppliedDevices { get { return m_appliedDevices; } }
         public DaqSource Daq { get; } = new DaqSource();
 
@@ -62,11 +59,10 @@ namespace BoardStandIn {
         public void PowerOn() {
             lock (m_lock) {
                 Array.Clear(m_configs, 0, m_configs.Length);
-                Array.Clear(m_userSets, 0, m_userSets.Length);
                 m_userRegs.Clear();
                 m_validDevices = m_appliedDevices = 0;
                 m_frame = Frame.None;
-                ReadoutArgument = DirectParameters = 0;
+                DirectParameters = 0;
                 Daq.PowerOn();
             }
         }
@@ -144,7 +140,6 @@ namespace BoardStandIn {
                 case c_cmdReadout:
                     // Even argument starts (bit 0 is the stop flag); the answer echoes the argument.
                     if ((x_arg & 1) == 0) {
-                        ReadoutArgument = x_arg;
                         Daq.Start();
                     } else {
                         Daq.Stop();
@@ -204,7 +199,6 @@ namespace BoardStandIn {
                     }
                 default:
                     if (x_cmd >= c_cmdUserSet0 && x_cmd <= c_cmdUserSet7) {
-                        m_userSets[x_cmd - c_cmdUserSet0] = x_arg;
                         return answer(x_cmd, x_arg);
                     }
                     return error(c_errCmdId);

@@ -18,7 +18,6 @@ namespace BoardStandIn {
 
         /// <summary>The boards on the bus; one by default.</summary>
         public static readonly List<StandInBoard> Boards = new List<StandInBoard> { new StandInBoard() };
-        static int s_lastAddress;
 
         public const int MaxPacketSize = 1024;
         const int c_eepromSize = 512 * 1024;
@@ -34,8 +33,6 @@ namespace BoardStandIn {
         /// <summary>A copy of the EEPROM, or null while it holds the factory application image.</summary>
         public byte[] Eeprom { get { lock (m_lock) { return (byte[])m_eeprom?.Clone(); } } }
         public BootMode Mode { get; private set; }
-        /// <summary>Bus address; a new one at each enumeration.</summary>
-        public byte Address { get; private set; } = nextAddress();
         /// <summary>USB chip firmware version (request 0x20); above 0.1 the LED and protocol endpoint exist.</summary>
         public byte Fx3Major = 4, Fx3Minor = 1;
         /// <summary>Request 0x21: (packets per DMA buffer, buffer count) for readout IN, readout OUT,
@@ -46,7 +43,7 @@ namespace BoardStandIn {
         /// bootloader at power-on, and EEPROM writes fail).</summary>
         public bool SdaSwitch = true;
 
-        /// <summary>Raised after the board left the bus and came back (Address, and maybe the identity, changed).</summary>
+        /// <summary>Raised after the board left the bus and came back (maybe with another identity).</summary>
         public event Action Reconnected;
 
         public ushort Vid { get { return Mode == BootMode.Application ? (ushort)0x206B : (ushort)0x04B4; } }
@@ -177,13 +174,8 @@ namespace BoardStandIn {
                 Engine.PowerOn();
                 LedOn = true;
                 Mode = SdaSwitch && l_image ? BootMode.Application : BootMode.Bootloader;
-                Address = nextAddress();
             }
             Reconnected?.Invoke();
-        }
-
-        static byte nextAddress() {
-            return (byte)(1 + (Interlocked.Increment(ref s_lastAddress) - 1) % 127);
         }
 
         // The device leaves the bus once the request has completed and comes back in x_mode.
@@ -192,7 +184,6 @@ namespace BoardStandIn {
                 Thread.Sleep(c_reenumerateMs);
                 lock (m_lock) {
                     Mode = x_mode;
-                    Address = nextAddress();
                 }
                 Reconnected?.Invoke();
             });

@@ -59,7 +59,6 @@ namespace LibUsbDotNet.Main
         public byte Request;
         public short Value;
         public short Index;
-        public short Length;
 
         public UsbSetupPacket(byte x_requestType, byte x_request, short x_value, short x_index, short x_length)
         {
@@ -67,7 +66,6 @@ namespace LibUsbDotNet.Main
             Request = x_request;
             Value = x_value;
             Index = x_index;
-            Length = x_length;
         }
     }
 

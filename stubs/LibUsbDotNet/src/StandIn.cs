@@ -40,7 +40,6 @@ namespace LibUsbDotNet.StandIn
     {
         private static readonly object s_lock = new object();
         private static readonly Dictionary<IStandInUsbDevice, byte> s_addresses = new Dictionary<IStandInUsbDevice, byte>();
-        private static readonly Dictionary<IStandInUsbDevice, Action> s_reconnectHandlers = new Dictionary<IStandInUsbDevice, Action>();
         private static readonly List<IStandInUsbDevice> s_devices = new List<IStandInUsbDevice>();
         private static byte s_nextAddress = 1;
         internal static event EventHandler<DeviceNotifyEventArgs> DeviceNotify;
@@ -64,22 +63,9 @@ namespace LibUsbDotNet.StandIn
                 s_devices.Add(x_device);
                 s_addresses[x_device] = s_nextAddress++;
                 Action l_reconnected = () => { Notify(x_device, EventType.DeviceRemoveComplete); Notify(x_device, EventType.DeviceArrival); };
-                s_reconnectHandlers[x_device] = l_reconnected;
                 x_device.Reconnected += l_reconnected;
             }
             Notify(x_device, EventType.DeviceArrival);
-        }
-
-        public static void Detach(IStandInUsbDevice x_device)
-        {
-            lock (s_lock)
-            {
-                if (!s_devices.Remove(x_device)) return;
-                x_device.Reconnected -= s_reconnectHandlers[x_device];
-                s_reconnectHandlers.Remove(x_device);
-            }
-            Notify(x_device, EventType.DeviceRemoveComplete);
-            lock (s_lock) s_addresses.Remove(x_device);
         }
 
         internal static bool IsAttached(IStandInUsbDevice x_device)
