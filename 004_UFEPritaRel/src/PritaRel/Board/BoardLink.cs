@@ -149,6 +149,58 @@ namespace PritaRel.Board {
     private bool m_onStopDaqCalled;
     protected uint StopDaqEndEvTimeout;
 
+    /// <summary>
+    /// Checks before a DAQ that writes a file: an infinite timeout is confirmed by the user,
+    /// StopDaqEndTimeout is raised above the timeout, and the file size limit must fit on the
+    /// disk. False cancels the start.
+    /// </summary>
+    protected bool checkDaqFileStart(string x_daqFilename, DaqOptions x_options, ulong x_fileSizeLimit)
+    {
+      uint l_timeout = Convert.ToUInt32(this.Board.UsbEthSettings.Timeout.Value);
+      // A timeout of 0 means wait forever, so the user must confirm it. The default answer is
+      // NO, which cancels the start.
+      if (0 == l_timeout && UserInput.Show("Timeout is set to infinite (0ms), are you sure you want to continue?", "DAQ start", UserInputChoices.YES_NO, UserInputResponse.NO, MessageSeverity.ERROR) == UserInputResponse.NO)
+      {
+        return false;
+      }
+      //Eventual warning messages
+      if (l_timeout > Convert.ToUInt32(this.Board.UsbEthSettings.StopDaqEndTimeout.Value))
+      {
+        UserInput.Show("Timeout should be greater than StopDaqEndTimeout", "DAQ start", UserInputChoices.OK, UserInputResponse.OK, MessageSeverity.WARNING);
+        SetVariable("Board.UsbEthParam.StopDaqEndTimeout", l_timeout + 100);
+      }
+
+      // The disk space check is skipped for RAM-check runs, which use a different
+      // writer.
+      if ((x_options & DaqOptions.OnlyRamCheck) == 0)
+      {
+        //Get free space on disk
+        ulong l_availableFreeSpace = 0;
+        string l_drive = "";
+        foreach (DriveInfo drive in DriveInfo.GetDrives())
+        {
+          // The drive is matched by its root path, e.g. "C:\". If no ready drive
+          // matches, the free space stays 0, so any nonzero limit fails the
+          // check unless SkipHDDSizeCheck is set.
+          if (drive.IsReady && drive.Name == Path.GetPathRoot(x_daqFilename))
+          {
+            l_availableFreeSpace = (ulong)drive.TotalFreeSpace;
+            l_drive = drive.Name;
+            break;
+          }
+        }
+        //If needed space greater then available size
+        if (x_fileSizeLimit > l_availableFreeSpace && false == m_settings.Readout.SkipHDDSizeCheck)
+        {
+          // Free space is reported in KB, i.e. bytes / 1024.
+          UserInput.Show($"The HDD '{l_drive}' has a free size of '{l_availableFreeSpace / 1024}' KB lower than the requested DAQ file limit ! DAQ is canceled",
+            "DAQ start", UserInputChoices.OK, UserInputResponse.OK, MessageSeverity.ERROR);
+          return false;
+        }
+      }
+      return true;
+    }
+
     /// <summary>   Constructor. </summary>
     /// <param name="x_dataTree">     The <see cref="DataTreeRoot"/>. </param>
     /// <param name="x_settings">     The settings. </param>

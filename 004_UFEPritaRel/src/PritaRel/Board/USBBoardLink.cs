@@ -468,40 +468,10 @@ namespace PritaRel.Board
                 if (false == Convert.ToBoolean(this.Board.UsbEthSettings.StartRequestOnly.Value))
                 {
                     m_onStopDaq = x_onStopDaq;
-                    uint l_timeout = Convert.ToUInt32(this.Board.UsbEthSettings.Timeout.Value);
-                    if (0 == l_timeout && UserInput.Show("Timeout is set to infinite (0ms), are you sure you want to continue?", "DAQ start", UserInputChoices.YES_NO, UserInputResponse.NO, MessageSeverity.ERROR) == UserInputResponse.NO)
+                    ulong l_fileSizeLimit = Convert.ToUInt64(this.Board.UsbEthSettings.FileLimitKB.Value) * 1024;
+                    if (!checkDaqFileStart(x_daqFilename, l_options, l_fileSizeLimit))
                     {
                         return false;
-                    }
-                    //Eventual warning messages
-                    if (l_timeout > Convert.ToUInt32(this.Board.UsbEthSettings.StopDaqEndTimeout.Value))
-                    {
-                        UserInput.Show("Timeout should be greater than StopDaqEndTimeout", "DAQ start", UserInputChoices.OK, UserInputResponse.OK, MessageSeverity.WARNING);
-                        SetVariable("Board.UsbEthParam.StopDaqEndTimeout", l_timeout + 100);
-                    }
-
-                    ulong l_fileSizeLimit = Convert.ToUInt64(this.Board.UsbEthSettings.FileLimitKB.Value) * 1024;
-                    if ((l_options & DaqOptions.OnlyRamCheck) == 0)
-                    {
-                        //Get free space on disk
-                        ulong l_availableFreeSpace = 0;
-                        string l_drive = "";
-                        foreach (DriveInfo drive in DriveInfo.GetDrives())
-                        {
-                            if (drive.IsReady && drive.Name == Path.GetPathRoot(x_daqFilename))
-                            {
-                                l_availableFreeSpace = (ulong)drive.TotalFreeSpace;
-                                l_drive = drive.Name;
-                                break;
-                            }
-                        }
-                        //If needed space greater then available size
-                        if (l_fileSizeLimit > l_availableFreeSpace && false == m_settings.Readout.SkipHDDSizeCheck)
-                        {
-                            UserInput.Show($"The HDD '{l_drive}' has a free size of '{l_availableFreeSpace / 1024}' KB lower than the requested DAQ file limit ! DAQ is canceled",
-                                "DAQ start", UserInputChoices.OK, UserInputResponse.OK, MessageSeverity.ERROR);
-                            return false;
-                        }
                     }
 
                     //UDP readout: the data also goes to the UDP address of the settings
