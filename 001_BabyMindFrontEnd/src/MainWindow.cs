@@ -314,9 +314,10 @@ public class MainWindow : Gtk.Window, IGuiApplication
         // Link
         Action<string> l_protocolException = (x_msg) =>
         {
+            // Queued without waiting: at exit the GTK loop is gone when the serial thread is aborted.
             MainThread.RunOnMainThread(() =>
                 UserInput.Show(x_msg, "Error during Protocol communication (asynchronous cmd/ans)", MessageSeverity.Error)
-            );
+            , true);
         };
         Func<UFE_PritaRel.USB.UFE_USB, UFE_PritaRel.Protocol.UFE_Protocol> l_protocolFactory = (x_usb) => new PritaRel.App.Protocol(x_usb, m_appSettings.BoardLibSettings, l_protocolException);
         // Reads boardTab at call time and falls back to false when boardTab is null.

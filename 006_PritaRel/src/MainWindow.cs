@@ -345,8 +345,9 @@ public class MainWindow: Gtk.Window, IGuiApplication
         label1.Name = "label1";
         label1.LabelProp = Mono.Unix.Catalog.GetString("Board");
         notebook.SetTabLabel(boardTab, label1);
+        // The message is queued without waiting: at exit the GTK loop is gone when the serial thread is aborted.
         Action<string> l_protocolException = (string x_msg) => MainThread.RunOnMainThread(() => UserInput.Show(x_msg,
-              "Error during Protocol communication (asynchronous cmd/ans)"));
+              "Error during Protocol communication (asynchronous cmd/ans)"), true);
         Func<UFE_USB,UFE_PritaRel.Protocol.UFE_USBProtocol> l_protocolCreator = ( UFE_USB x_usb ) => new App.Protocol( x_usb, m_appSettings.BoardLibSettings, l_protocolException );
         // This reads boardTab on each call rather than once, so later changes to BusAssociationOn
         // on the tab take effect. It returns false while boardTab is null.

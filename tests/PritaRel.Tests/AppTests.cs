@@ -144,6 +144,51 @@ namespace PritaRel.Tests
             Assert.Equal(false, l_hv.Value);
         }
 
+        /// <summary>Answers the next file or folder picker with x_path, as a user would.</summary>
+        static void Pick(string x_path) => GLib.Timeout.Add(50, () =>
+        {
+            var l_fc = Gtk.Window.ListToplevels().OfType<Gtk.FileChooserDialog>().FirstOrDefault(d => d.Visible);
+            if (l_fc == null) return true;
+            if (l_fc.Filename != x_path) { if (l_fc.Action == Gtk.FileChooserAction.SelectFolder) l_fc.SetCurrentFolder(x_path); else l_fc.SetFilename(x_path); return true; }
+            l_fc.Respond(Gtk.ResponseType.Accept);
+            return false;
+        });
+
+        /// <summary>Util > Config > Export Configuration BitArray, then Import of one device's file with only that device selected.</summary>
+        [Theory]
+        [InlineData("FPGA", "FPGA.GlobalControl.L1HoldHG_Delay")]
+        [InlineData("ASIC1", "ASICs.ASIC1.Channel31.Threshold")]
+        public void DeviceBitArrayExportedThenImported(string x_device, string x_var)
+        {
+            string l_dir = Directory.CreateDirectory(P("bits-" + x_device)).FullName;
+            F.OnGui(() =>
+            {
+                var l_config = (Gtk.Menu)Item((Gtk.Menu)Item(Find<Gtk.MenuBar>(F.Window), "Util").Submenu, "Config").Submenu;
+                var l_others = F.Link.ActiveConfigDevices.Where(d => d.Name != x_device).ToArray();
+                F.Link.SetVariable(x_var, 77);
+                Pick(l_dir);
+                Item(l_config, "Export Configuration BitArray").Activate();
+                F.Link.SetVariable(x_var, 5);
+                foreach (var d in l_others) F.Link.RemoveActiveConfigDevice(d);
+                Pick(Path.Combine(l_dir, "configuration-BitArray-" + x_device + ".txt"));
+                Item(l_config, "Import Configuration BitArray").Activate();
+                foreach (var d in l_others) F.Link.AddActiveConfigDevice(d);
+                return 0;
+            });
+            Assert.Equal((ushort)77, F.Link.GetUInt16Variable(x_var));
+        }
+
+        /// <summary>Quit: at exit Mono aborts the protocol's serial thread when the GTK loop no longer runs; the program's handler of its error must not wait for that loop.</summary>
+        [Fact]
+        public void ProtocolErrorHandlerReturnsWithoutGtkLoop()
+        {
+            var l_handler = (Action<string>)typeof(UFE_PritaRel.Protocol.UFE_Protocol).GetField("m_serialThreadExceptionHdl", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(F.Link.Protocol);
+            var l_loopStopped = new ManualResetEventSlim();
+            Gtk.Application.Invoke(delegate { l_loopStopped.Wait(10000); });
+            try { Assert.True(System.Threading.Tasks.Task.Run(() => l_handler("Thread was being aborted.")).Wait(3000)); }
+            finally { l_loopStopped.Set(); }
+        }
+
         [Fact]
         public void BoardConfiguredInEachMode()
         {

@@ -593,8 +593,6 @@ namespace PritaRel.Graphics
                 {
                     m_guiApp.LibSettings.SetLastDirectory(DirectoryCategory.VARIABLES_LAYOUT_FILE, l_folder);
 
-                    // BitArray.CopyTo work only on int[]
-                    var l_int = new int[(int)Math.Ceiling(m_guiApp.Link.DataTree.Devices.Max(d => d.BitSize) / 32.0)];
                     // Use StringBuilder to optimize writting speed
                     var l_strBuilder = new System.Text.StringBuilder();
                     foreach (var w in m_guiApp.Link.DataTree.Devices)
@@ -602,10 +600,8 @@ namespace PritaRel.Graphics
                         var l_bitArray = new System.Collections.BitArray((int)w.BitSize);
                         w.WriteToBitArray(l_bitArray);
 
-                        // Reset l_int
-                        for (int i = 0; i < l_int.Length; i++)
-                            l_int[i] = 0;
-
+                        // BitArray.CopyTo work only on int[]; the device's own words, as the import reads them
+                        var l_int = new int[(int)Math.Ceiling(w.BitSize / 32.0)];
                         l_bitArray.CopyTo(l_int, 0);
                         
                         l_strBuilder.Clear();

@@ -57,9 +57,8 @@ namespace PritaRel.App
                 }
                 while (l_currentException != null);
 
-                // The file goes to the working directory and is named from the local time with
-                // spaces replaced. The culture's date format may still contain characters that are
-                // invalid in file names.
+                // The file goes to the working directory and is named from the local time in a fixed
+                // format (year-month-day_hour-minute-second), which holds no character invalid in file names.
                 File.WriteAllText("Crash_" + DateTime.Now.ToString("yyyy-MM-dd_HH-mm-ss") + ".log", l_crashMessage.ToString());
             }
         }
