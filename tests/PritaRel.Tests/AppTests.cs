@@ -187,6 +187,7 @@ namespace PritaRel.Tests
             Gtk.Application.Invoke(delegate { l_loopStopped.Wait(10000); });
             try { Assert.True(System.Threading.Tasks.Task.Run(() => l_handler("Thread was being aborted.")).Wait(3000)); }
             finally { l_loopStopped.Set(); }
+            F.OnGui(() => F.Link.UserInput.FlushPendingException());   // the message it queued
         }
 
         [Fact]
@@ -290,6 +291,7 @@ namespace PritaRel.Tests
             File.WriteAllText(P("run.cs"), "void ScriptMain() { Console.WriteLine(\"cfg \" + BoardLib.BoardConfigure());" +
                 $" BoardLib.StartAcquisition(@\"{l_daq}\", true); Sync.Sleep(800); BoardLib.StopAcquisition(); BoardLib.WaitForEndOfTransfer(); }}");
             File.WriteAllText(P("sleep.cs"), "void ScriptMain() { Sync.Sleep(30000); Sync.CheckPendingCancel(); }");
+            File.WriteAllText(P("print.cs"), "void ScriptMain() { for (int i = 0; i < 300; i++) Console.WriteLine(\"line \" + i); }");
 
             var l_program = Process.Start(new ProcessStartInfo("mono", "PritaRel.exe")
                 { WorkingDirectory = l_bin, UseShellExecute = false, RedirectStandardOutput = true });
@@ -297,9 +299,14 @@ namespace PritaRel.Tests
             try
             {
                 TcpClient l_client = null;
-                Assert.True(AppFixture.WaitFor(() => { try { l_client = new TcpClient(); l_client.Connect(IPAddress.Loopback, l_port); return true; } catch { return false; } }, 60000));
-                var l_stream = l_client.GetStream();
-                l_stream.ReadTimeout = 20000;
+                NetworkStream l_stream = null;
+                Action connect = () =>
+                {
+                    Assert.True(AppFixture.WaitFor(() => { try { l_client = new TcpClient(); l_client.Connect(IPAddress.Loopback, l_port); return true; } catch { return false; } }, 60000));
+                    l_stream = l_client.GetStream();
+                    l_stream.ReadTimeout = 20000;
+                };
+                connect();
                 Func<string, string, string> ask = (x_cmd, x_end) =>
                 {
                     var l_bytes = Encoding.UTF8.GetBytes(x_cmd + "\r");
@@ -318,6 +325,16 @@ namespace PritaRel.Tests
 
                 ask($"Sync.RunScript(\"{P("sleep.cs")}\")", "starting script");
                 ask("\u001bA", "[SCR_RET]");   // well before the script's 30 s sleep ends
+
+                // Clients that go during a script's output, then after its end: the server waits for the next one.
+                for (int i = 0; i < 6; i++)
+                {
+                    ask($"Sync.RunScript(\"{P("print.cs")}\")", i % 2 == 0 ? "line 20" : "[SCR_RET]");
+                    l_client.Close();
+                    connect();
+                }
+                Assert.Contains("[RET]:[True]", ask("BoardLib.BoardConfigure()", "[RET]"));
+                Assert.False(l_program.HasExited);
             }
             finally
             {

@@ -139,8 +139,8 @@ namespace PritaRel.Graphics
                                         , x_logMessageSeverityLevel: x_logMessageSeverityLevel
                                         , x_clearScreen: ()=>m_clearScreenReq=true);              
             // Restores the button set for a finished script: Close and Re-Run appear, Abort is
-            // disabled.
-            m_runner.DoRunWorkerCompleted += (_) => RunWorkerCompleted();
+            // disabled. The worker completes on a pool thread: the buttons change on the GTK thread.
+            m_runner.DoRunWorkerCompleted += (_) => x_link.MainThread.RunOnMainThread(RunWorkerCompleted, true);
 
             m_scriptFileName = x_scriptFilename;
             m_textBufferRangeAutoDelete = x_textBufferRangeAutoDelete;

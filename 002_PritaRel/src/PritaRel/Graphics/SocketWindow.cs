@@ -251,26 +251,32 @@ namespace PritaRel.Graphics
 
         private void backgroundWorker_DoWork(object sender, DoWorkEventArgs e)
         {
-            textviewOutput.Buffer.Clear();
+            IPEndPoint localEP = null;
+            // The widgets change on the GTK thread; the server runs on this worker.
+            m_link.MainThread.RunOnMainThread(() =>
+            {
+                textviewOutput.Buffer.Clear();
 
-            // Close is hidden while the server runs, so this window cannot be closed from its own
-            // button mid-session. RunWorkerCompleted shows it again.
-            buttonClose.Visible = false;
-            buttonStartStop.Label = "Stop Server";
-            // The endpoint takes its port from Port, so an invalid entry falls back to the last
-            // valid port before binding.
-            IPEndPoint localEP = new IPEndPoint(LocalIP, Port);
-            labelSocket.LabelProp = string.Format("Server : Running on local IP:port {0}:{1}", LocalIP.ToString(), localEP.Port);
+                // Close is hidden while the server runs, so this window cannot be closed from its own
+                // button mid-session. RunWorkerCompleted shows it again.
+                buttonClose.Visible = false;
+                buttonStartStop.Label = "Stop Server";
+                // The endpoint takes its port from Port, so an invalid entry falls back to the last
+                // valid port before binding.
+                localEP = new IPEndPoint(LocalIP, Port);
+                labelSocket.LabelProp = string.Format("Server : Running on local IP:port {0}:{1}", LocalIP.ToString(), localEP.Port);
+            });
 
             SocketServer.Start(localEP);
         }
 
-        private void backgroundWorker_RunCompleted(object sender, RunWorkerCompletedEventArgs e)
+        // Raised on a pool thread: the widgets change on the GTK thread.
+        private void backgroundWorker_RunCompleted(object sender, RunWorkerCompletedEventArgs e) => m_link.MainThread.RunOnMainThread(() =>
         {
             buttonClose.Visible = true;
             buttonStartStop.Label = "Start Server";
             labelSocket.LabelProp = "Server : Stopped";
-        }
+        }, true);
 
         #region Stetic
 

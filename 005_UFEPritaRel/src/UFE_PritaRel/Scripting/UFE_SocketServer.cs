@@ -23,6 +23,7 @@ namespace UFE_PritaRel.Scripting
     {
         private static Socket m_listener;
         private static Socket m_connectedSocket;
+        private static int m_clientClosed;   // 1 once a callback has closed the connected client's socket
 
         // Buffer size
         private const int BufferSize = 1024;
@@ -74,6 +75,7 @@ namespace UFE_PritaRel.Scripting
         {
             public byte[] m_buffer = new byte[BufferSize];
             public StringBuilder m_sb = new StringBuilder();
+            public Socket m_socket;     // the client's socket this receive is on
         }
 
         /// <summary>
@@ -394,7 +396,7 @@ namespace UFE_PritaRel.Scripting
                     // Begin sending the data to the remote device.  
                     if (!m_stop && ClientConnected)
                     {
-                        m_connectedSocket.BeginSend(l_dataSend, 0, l_dataSend.Length, 0, new AsyncCallback(sendCallback), null);
+                        m_connectedSocket.BeginSend(l_dataSend, 0, l_dataSend.Length, 0, new AsyncCallback(sendCallback), m_connectedSocket);
                     }
                     m_stringsToGui?.Enqueue(l_str);
                 }
@@ -454,9 +456,10 @@ namespace UFE_PritaRel.Scripting
             try
             {
                 m_connectedSocket = m_listener.EndAccept(x_ar);
+                m_clientClosed = 0;
                 m_stringsToGui?.Enqueue("-------------------------------------------------------\r\nConnected to remote client\r\n-------------------------------------------------------\r\n\r\n");
 
-                StateObject l_state = new StateObject();
+                StateObject l_state = new StateObject { m_socket = m_connectedSocket };
                 m_connectedSocket.BeginReceive(l_state.m_buffer, 0, BufferSize, 0, new AsyncCallback(readCallback), l_state);
             }
             catch (Exception e)
@@ -470,17 +473,27 @@ namespace UFE_PritaRel.Scripting
 
         private void readCallback(IAsyncResult x_ar)
         {
+            if (m_stop)
+            {
+                return;
+            }
+            try
+            {
                 StateObject l_state = (StateObject)x_ar.AsyncState;
+                Socket l_socket = l_state.m_socket;
                 // check if socket is closed
-                if (m_connectedSocket != null)
+                if (l_socket != null)
                 {
 
-                    if (!IsSocketConnected(m_connectedSocket))
+                    if (!IsSocketConnected(l_socket))
                     {
-                        if (m_connectedSocket.Connected)
+                        // Each send's callback starts a receive: all those pending when the client goes land
+                        // here. The first closes its socket, once, and wakes the server for the next client.
+                        if (l_socket == m_connectedSocket && Interlocked.Exchange(ref m_clientClosed, 1) == 0)
                         {
-                            m_connectedSocket.Shutdown(SocketShutdown.Both);
-                            m_connectedSocket.Close();
+                            if (l_socket.Connected)
+                                l_socket.Shutdown(SocketShutdown.Both);
+                            l_socket.Close();
 
                             m_stringsToGui?.Enqueue("-------------------------------------------------------\r\nDisconnected from remote client\r\n-------------------------------------------------------\r\n\r\n");
                             // Wake up server to continue the accept loop below
@@ -489,7 +502,7 @@ namespace UFE_PritaRel.Scripting
                         return;
                     }
 
-                    int l_read = m_connectedSocket.EndReceive(x_ar);
+                    int l_read = l_socket.EndReceive(x_ar);
 
                     if (l_read > 0)
                     {
@@ -572,7 +585,7 @@ namespace UFE_PritaRel.Scripting
                             if (!m_stop)
                             {
                                 // Not all data received. read more
-                                m_connectedSocket.BeginReceive(l_state.m_buffer, 0, BufferSize, 0, new AsyncCallback(readCallback), l_state);
+                                l_socket.BeginReceive(l_state.m_buffer, 0, BufferSize, 0, new AsyncCallback(readCallback), l_state);
                             }
                         }
                     }
@@ -580,22 +593,28 @@ namespace UFE_PritaRel.Scripting
                     {
                         m_stringsToGui?.Enqueue("Server read 0 bytes from client\r\n");
                         m_stringsToGui?.Enqueue("Force client disconnection...\r\n");
-                        m_connectedSocket.Shutdown(SocketShutdown.Both);
-                        m_connectedSocket.Close();
+                        l_socket.Shutdown(SocketShutdown.Both);
+                        l_socket.Close();
                     }
                 }
+            }
+            // The client's socket is already shut or closed: by the client, another of these callbacks, or Stop.
+            catch (Exception l_e) when (l_e is SocketException || l_e is ObjectDisposedException) { }
         }
 
         private void sendCallback(IAsyncResult x_ar)
         {
-            if (m_connectedSocket != null)
+            Socket l_socket = (Socket)x_ar.AsyncState;
+            try
             {
-                m_connectedSocket.EndSend(x_ar);
+                l_socket.EndSend(x_ar);
 
                 // wait on new readCallback
-                StateObject l_state = new StateObject();
-                m_connectedSocket.BeginReceive(l_state.m_buffer, 0, BufferSize, 0, new AsyncCallback(readCallback), l_state);
+                StateObject l_state = new StateObject { m_socket = l_socket };
+                l_socket.BeginReceive(l_state.m_buffer, 0, BufferSize, 0, new AsyncCallback(readCallback), l_state);
             }
+            // The client is gone (its socket shut or closed): one of its pending receives closes it (see readCallback).
+            catch (Exception l_e) when (l_e is SocketException || l_e is ObjectDisposedException) { }
         }
 
         static bool IsSocketConnected(Socket x_socket)
