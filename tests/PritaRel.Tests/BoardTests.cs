@@ -252,17 +252,22 @@ namespace PritaRel.Tests
             }
         }
 
+        /// <summary>The Console program: a command on device 0, then on a device index outside the list.</summary>
         [Fact]
         public void ConsoleInterpreterRunsCommand()
         {
-            USBBoardLink l_link = null;
             var l_out = new StringWriter();
             var l_console = Console.Out;
             Console.SetOut(l_out);
-            try { new ConsoleInterpreter().Run(new[] { "0", "BoardLib.GetFirmwareVersion()" }, x_tree => l_link = m_f.NewLink(x_tree), new App.AppScripting(null)); }
-            finally { Console.SetOut(l_console); l_link?.Dispose(); }
+            try
+            {
+                ConsoleApp.MainClass.Main(new[] { "0", "BoardLib.GetFirmwareVersion()" });
+                ConsoleApp.MainClass.Main(new[] { "9", "BoardLib.HasDevice" });
+            }
+            finally { Console.SetOut(l_console); }
 
             Assert.Contains("[RET]:[" + m_f.Versions + "]", l_out.ToString());
+            Assert.Contains("[ERR]:[Error Device Index: The device index #9 can not be selected from the USB list\nDevices connected on USB are:\n0: ", l_out.ToString().Replace("\r", ""));
         }
 
         [Fact]

@@ -226,7 +226,8 @@ namespace PritaRel.Board
                 m_selectedIndex = -1;
                 OnFirmwareVersionGotHandler("", "");
                 GuiEnabled(GuiEnable.NoFEBselected);
-                UserInput.Show($"The device index #{x_deviceListIndex} can not be selected from the USB list", "Error during USB device select", MessageSeverity.ERROR);
+                // The console program reports it with the device list.
+                throw new ArgumentException($"The device index #{x_deviceListIndex} can not be selected from the USB list");
             }
             return l_connected;
         }

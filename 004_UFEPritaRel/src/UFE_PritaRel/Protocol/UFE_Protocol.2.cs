@@ -137,9 +137,9 @@ namespace UFE_PritaRel.Protocol {
                             }
                             break;
                     }
-                } catch (Exception l_ex) {
+                } catch (Exception l_ex) when (!(l_ex is ThreadAbortException)) {
                     // Exceptions are handed to the handler so the loop keeps running; a null
-                    // handler would throw again here and end the thread.
+                    // handler would throw again here and end the thread. An abort (at exit) ends it.
                     m_serialThreadExceptionHdl.Invoke(l_ex.Message);
                 }
             }

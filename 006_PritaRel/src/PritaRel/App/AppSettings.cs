@@ -4,7 +4,7 @@ using PritaRel.Tools;
 
 namespace PritaRel.App
 {
-	static class AppSettings
+	public static class AppSettings
 	{
 		public class Application
 		{
