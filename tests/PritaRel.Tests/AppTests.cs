@@ -178,7 +178,7 @@ namespace PritaRel.Tests
             Assert.Equal((ushort)77, F.Link.GetUInt16Variable(x_var));
         }
 
-        /// <summary>Quit: at exit Mono aborts the protocol's serial thread when the GTK loop no longer runs; the program's handler of its error must not wait for that loop.</summary>
+        /// <summary>Quit: an error of the protocol's serial thread when the GTK loop no longer runs, as at exit; the program's handler must not wait for that loop.</summary>
         [Fact]
         public void ProtocolErrorHandlerReturnsWithoutGtkLoop()
         {
