@@ -291,7 +291,7 @@ namespace PritaRel.Tests
             File.WriteAllText(P("run.cs"), "void ScriptMain() { Console.WriteLine(\"cfg \" + BoardLib.BoardConfigure());" +
                 $" BoardLib.StartAcquisition(@\"{l_daq}\", true); Sync.Sleep(800); BoardLib.StopAcquisition(); BoardLib.WaitForEndOfTransfer(); }}");
             File.WriteAllText(P("sleep.cs"), "void ScriptMain() { Sync.Sleep(30000); Sync.CheckPendingCancel(); }");
-            File.WriteAllText(P("print.cs"), "void ScriptMain() { for (int i = 0; i < 300; i++) Console.WriteLine(\"line \" + i); }");
+            File.WriteAllText(P("print.cs"), "void ScriptMain() { for (int i = 0; i < 3000; i++) Console.WriteLine(\"line \" + i); }");
 
             var l_program = Process.Start(new ProcessStartInfo("mono", "PritaRel.exe")
                 { WorkingDirectory = l_bin, UseShellExecute = false, RedirectStandardOutput = true });
@@ -326,12 +326,15 @@ namespace PritaRel.Tests
                 ask($"Sync.RunScript(\"{P("sleep.cs")}\")", "starting script");
                 ask("\u001bA", "[SCR_RET]");   // well before the script's 30 s sleep ends
 
-                // Clients that go during a script's output, then after its end: the server waits for the next one.
-                for (int i = 0; i < 6; i++)
+                // Clients that leave at once (a reset) during a script's long output, and one after its end: the next
+                // client is answered at once, while the script still prints, and again until it has ended.
+                for (int i = 0; i < 40; i++)
                 {
-                    ask($"Sync.RunScript(\"{P("print.cs")}\")", i % 2 == 0 ? "line 20" : "[SCR_RET]");
+                    ask($"Sync.RunScript(\"{P("print.cs")}\")", i % 10 == 9 ? "[SCR_RET]" : "line 5");
+                    if (i % 10 != 9) l_client.LingerState = new LingerOption(true, 0);
                     l_client.Close();
                     connect();
+                    while (ask("BoardLib.GetFirmwareVersion()", "[RET]").Contains("A script is running")) { }
                 }
                 Assert.Contains("[RET]:[True]", ask("BoardLib.BoardConfigure()", "[RET]"));
                 Assert.False(l_program.HasExited);

@@ -396,7 +396,12 @@ namespace UFE_PritaRel.Scripting
                     // Begin sending the data to the remote device.  
                     if (!m_stop && ClientConnected)
                     {
-                        m_connectedSocket.BeginSend(l_dataSend, 0, l_dataSend.Length, 0, new AsyncCallback(sendCallback), m_connectedSocket);
+                        try
+                        {
+                            m_connectedSocket.BeginSend(l_dataSend, 0, l_dataSend.Length, 0, new AsyncCallback(sendCallback), m_connectedSocket);
+                        }
+                        // The client has gone since the check (readCallback closed its socket): its text is dropped.
+                        catch (Exception l_e) when (l_e is SocketException || l_e is ObjectDisposedException) { }
                     }
                     m_stringsToGui?.Enqueue(l_str);
                 }
@@ -491,8 +496,13 @@ namespace UFE_PritaRel.Scripting
                         // here. The first closes its socket, once, and wakes the server for the next client.
                         if (l_socket == m_connectedSocket && Interlocked.Exchange(ref m_clientClosed, 1) == 0)
                         {
-                            if (l_socket.Connected)
-                                l_socket.Shutdown(SocketShutdown.Both);
+                            try
+                            {
+                                if (l_socket.Connected)
+                                    l_socket.Shutdown(SocketShutdown.Both);
+                            }
+                            // A client that reset the connection (closed with text unread) can't be shut: it is only closed.
+                            catch (SocketException) { }
                             l_socket.Close();
 
                             m_stringsToGui?.Enqueue("-------------------------------------------------------\r\nDisconnected from remote client\r\n-------------------------------------------------------\r\n\r\n");
