@@ -749,7 +749,7 @@ public class HistogramPlotWindow : Gtk.Window
                             InterpolateColor(ctx, val);
                             // Each cell is one bin wide (xscale) and one channel tall (yscale).
                             // Channel 0 is drawn at the bottom.
-                            ctx.Rectangle(m_xMargin + (j - Plot.Xmin) * xscale, m_yMargin + plotHeight - (i - yminScale) * yscale, xscale, yscale);
+                            ctx.Rectangle(m_xMargin + (j - Plot.Xmin) * xscale, m_yMargin + plotHeight - (i - yminScale + 1) * yscale, xscale, yscale);
                             ctx.Fill();
                         }
                     }
@@ -760,6 +760,7 @@ public class HistogramPlotWindow : Gtk.Window
 
                     // The Y axis gets roughly four labelled steps across the channel range.
                     uint yStep = (ymaxScale - yminScale) / 4;
+                    yStep = yStep > 0 ? yStep : 1;
                     for (uint i = yminScale; i <= ymaxScale; i += yStep)
                     {
                         double lineHeight = plotHeight - (i - yminScale) * yscale + 30;
