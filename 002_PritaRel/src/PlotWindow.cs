@@ -570,7 +570,7 @@ public class PlotWindow : Gtk.Window
 							yValue = Math.Max(Plot.Ymin, yValue);
 							if(Plot.Ylog)
 							{
-								yValue = Math.Log10(yValue);
+								yValue = Math.Log10((yValue <= 0)?1:yValue);
 							}
 
 							// Screen Y grows downward, so localYmin maps to the bottom edge at
