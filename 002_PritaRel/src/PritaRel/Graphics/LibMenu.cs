@@ -168,8 +168,7 @@ namespace PritaRel.Graphics
 
                 if (!string.IsNullOrWhiteSpace(x_filename))
                 {
-                    OnSaveConfig(x_filename);
-                    e_retVal = true;
+                    e_retVal = OnSaveConfig(x_filename);
                 }
             }
             catch { }
@@ -328,7 +327,6 @@ namespace PritaRel.Graphics
 
                 if (!string.IsNullOrWhiteSpace(l_filename))
                 {
-                    FileChanged = false;
                     e_retVal = OnSaveConfig(l_filename);
                 }
             }
