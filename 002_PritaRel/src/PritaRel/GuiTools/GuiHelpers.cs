@@ -36,7 +36,7 @@ namespace PritaRel.GuiTools {
 						// throws on the last description when reading x_filter[i+1].
 						for(int i = 0; i < x_filter.Length; i+=2) {
 							var fil = new Gtk.FileFilter { Name = x_filter[i] };
-							fil.AddPattern(x_filter[i+1]);
+							foreach (string pat in x_filter[i+1].Split(';')) fil.AddPattern(pat);
 							dialog.AddFilter(fil);
 						} //for i
 						// The catch-all filter is added only when a filter list was given, so an
@@ -74,7 +74,7 @@ namespace PritaRel.GuiTools {
 					if(x_filter!=null) {
 						for(int i = 0; i < x_filter.Length; i+=2) {
 							var fil = new Gtk.FileFilter{Name=x_filter[i]};
-							fil.AddPattern(x_filter[i+1]);
+							foreach (string pat in x_filter[i+1].Split(';')) fil.AddPattern(pat);
 							dialog.AddFilter(fil);
 						} //for i
 						var filall = new Gtk.FileFilter { Name = "All files" };
