@@ -61,8 +61,9 @@ namespace UFE_PritaRel.Scripting
                     }
                     catch (OperationCanceledException)
                     {
-                        // Cancelling aborts the script and ends the loop with a null result.
+                        // Cancelling aborts the script and ends the loop with the default value.
                         m_scriptSync.AbortExecution();
+                        varValue = default(T);
                         break;
                     }
 #pragma warning disable RECS0022
