@@ -335,8 +335,8 @@ namespace PritaRel.Tools
         // Returns a string with the content of all bins
         public String checkTextEntries(String x_xmin, String x_xmax, String x_ymin, String x_ymax, String[] x_chNum)
         {
-            // All four numbers are parsed before any property changes. Xmax is stored before Xmin
-            // is checked, so a rejected Xmin or Y range leaves the new Xmax in place.
+            // All four numbers are parsed before any property changes. The axes are stored only
+            // after every range check passes, so a rejected entry leaves them as they were.
             String param = "";
             UInt64 newYmin = this.Ymin;
             UInt64 newYmax = this.Ymax;
@@ -365,18 +365,18 @@ namespace PritaRel.Tools
             {
                 throw new OverflowException("Error : Xmax > Nb Bins");
             }
-            this.Xmax = newXmax;
             // Xmax is exclusive, so Xmin must be strictly below it. Equal values are rejected.
-            if (newXmin >= this.Xmax)
+            if (newXmin >= newXmax)
             {
                 throw new OverflowException("Error : Xmin > Xmax");
             }
-            this.Xmin = newXmin;
             // Ymin must be strictly below Ymax. The Y axis is stored only after both pass.
             if (newYmin >= newYmax)
             {
                 throw new OverflowException("Error : Ymin > Ymax");
             }
+            this.Xmax = newXmax;
+            this.Xmin = newXmin;
             this.Ymin = newYmin;
             this.Ymax = newYmax;
 
