@@ -55,6 +55,7 @@ namespace PritaRel.Tools
                 });
                 
                 m_threads[i].Priority = x_priority;
+                m_threads[i].IsBackground = true;
                 m_threads[i].Name = string.Format("FLT{0}_{1}", i, x_functions[i].ToString());
             }
         }
