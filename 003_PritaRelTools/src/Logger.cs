@@ -26,6 +26,7 @@ namespace PritaRel.Tools
         {
             if (!String.IsNullOrEmpty(x_msg))
             {
+                lock (this)
                 using (StreamWriter sw = File.AppendText(FullFileName))
                 {
                     string l_msgOut = "[" + x_severity.ToString() + "]"
