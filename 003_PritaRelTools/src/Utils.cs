@@ -38,7 +38,7 @@ namespace PritaRel.Tools
                 // CodeBase is a file URI, so UriBuilder turns it into a path before the directory
                 // is taken.
                 var uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                return Path.GetDirectoryName(uri.Path);
+                return Path.GetDirectoryName(Uri.UnescapeDataString(uri.Path));
             }
         }
 
