@@ -647,10 +647,10 @@ namespace PritaRel.Board {
     public bool UpdateUserParameters(DataTreeArray x_array) {
       bool l_read = false;
 
-      // The error is only shown: execution continues, and the cast of UpdateIndexes[0] below may
-      // then fail outside the try block.
+      // The error is shown and the command ends without touching the board.
       if(!x_array.Desc.MemoryLayout.IsUpdate) {
         UserInput.Show($"The data tree array '{x_array.Name}' has no Update UserSet/Get connection", "Exception during 'UpdateUserParameters' command", MessageSeverity.ERROR);
+        return false;
       }
       DeviceIndexList.UserSetConfigParams l_update = (DeviceIndexList.UserSetConfigParams)x_array.Desc.MemoryLayout.UpdateIndexes[0];
 
@@ -1046,9 +1046,11 @@ namespace PritaRel.Board {
       m_onStopDaqCalled = false;
       m_onStopDaq = null;
       m_stopDaqThread = null;
+      m_stopDaqEndEv.Reset();
       try {
         if(x_IsDeviceNull) {
           UserInput.Show("No USB or Ethernet connection", "DAQ start", MessageSeverity.ERROR);
+          return false;
         }
         else {
           // This thread is created before the start but only launched by StopAcquisitionBase. A
@@ -1113,9 +1115,11 @@ namespace PritaRel.Board {
         ReadoutSyncThread.kill();
         m_DAQfileStream?.Close();
         m_DAQfileStream = null;
+        OnGuiEnabled?.Invoke(GuiEnable.AllEnabled);
+        return false;
       }
-      // Reached after a caught exception too, so the GUI can be put into DAQ mode and true
-      // returned even though the start failed; only the early returns report false.
+      // Reached only after a successful start, so the GUI is put into DAQ mode and true is
+      // returned.
       if(!Convert.ToBoolean(Board.UsbEthSettings.StartRequestOnly.Value)) {
         OnGuiEnabled?.Invoke(GuiEnable.DaqStarted);
       }
