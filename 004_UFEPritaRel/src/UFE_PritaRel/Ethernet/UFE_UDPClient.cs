@@ -113,6 +113,7 @@ namespace UFE_PritaRel.Ethernet
                 // A 50,000,000-byte buffer lets the OS queue bursts of acquisition data between
                 // reads.
                 m_socketRX_DAQ.ReceiveBufferSize = 50000000;
+                m_socketRX_DAQ.ReceiveTimeout = m_timeoutRX_DAQ;
 
                 int port_rx_sc = x_legacyPorts ? _UDP_PORT_RX_DEST_SC : (_UDP_PORT_RX_DEST_SC + x_deviceIndex * 3);
                 m_socketRX_SC = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
