@@ -91,11 +91,15 @@ namespace UFE_PritaRel.ThreadSync
             {
                 Trace.WriteLine("TS:kill rq");
                 // Thread.Abort can stop the worker anywhere, so the writer is finished here
-                // instead.
+                // instead when close below does not run (it finishes the writer itself).
                 m_tListen.Abort();
                 m_tListen.Join();
                 m_tListen = null;
-                m_writer?.onXferFinished();
+                if (State == ThreadState.Closed)
+                {
+                    m_writer?.onXferFinished();
+                    m_writer = null;
+                }
             }
 
             // Runs close from the caller when the aborted worker never reached it.
