@@ -137,7 +137,8 @@ namespace UFE_PritaRel.ThreadSync
 
                             // A short transfer is taken as the end of the readout: any length
                             // other than EPinBufSz stops the loop after this buffer is written.
-                            m_running = len == EPinBufSz;
+                            if (len != EPinBufSz)
+                                m_running = false;
                         }
                         else if (m_running)
                         {
