@@ -18,6 +18,7 @@ namespace UFE_PritaRel.USB.Linux
         private Dictionary<MonoUsbDevice, UFE_CyUSBDevice> m_deviceMap = new Dictionary<MonoUsbDevice, UFE_CyUSBDevice>();
         private short[] m_vendorIdFilter;
         private IDeviceNotifier m_usbDeviceNotifier;
+        private readonly object m_lock = new object();
         #region Constructors / destructor / dispose
 
         public UFE_USBDeviceList(IEnumerable<short> x_vendorIdFilter)
@@ -38,6 +39,7 @@ namespace UFE_PritaRel.USB.Linux
 
         protected virtual void Dispose(bool disposing)
         {
+            lock (m_lock)
             if (!disposedValue)
             {
                 if (disposing)
@@ -84,11 +86,12 @@ namespace UFE_PritaRel.USB.Linux
         {
             get
             {
-                return m_devices.Count;
+                lock (m_lock)
+                    return m_devices.Count;
             }
         }
 
-        public UFE_IUsbDevice this[int x_index] => m_devices[x_index];
+        public UFE_IUsbDevice this[int x_index] { get { lock (m_lock) return m_devices[x_index]; } }
 
         #endregion Properties
 
@@ -105,7 +108,10 @@ namespace UFE_PritaRel.USB.Linux
                     case EventType.DeviceArrival:
                         // DeviceAttached fires only when a full rescan finds a change, not for
                         // every arrival event.
-                        if (UpdateDeviceList())
+                        bool l_changed;
+                        lock (m_lock)
+                            l_changed = !disposedValue && UpdateDeviceList();
+                        if (l_changed)
                             DeviceAttached?.Invoke();
                         break;
 
@@ -115,6 +121,9 @@ namespace UFE_PritaRel.USB.Linux
 
                         // Removal is matched by bus address only; the first device with that
                         // address is removed and disposed.
+                        var l_removed = false;
+                        lock (m_lock)
+                        if (!disposedValue)
                         foreach (var l_childDev in m_deviceMap)
                         {
                             if (l_childDev.Value.UsbAddress == l_info.DeviceAddress)
@@ -126,11 +135,13 @@ namespace UFE_PritaRel.USB.Linux
 
                                 l_childDev.Value.Dispose();
 
-                                DeviceRemoved?.Invoke();
+                                l_removed = true;
 
                                 break;
                             }
                         }
+                        if (l_removed)
+                            DeviceRemoved?.Invoke();
                         break;
                 }
             }
@@ -163,7 +174,12 @@ namespace UFE_PritaRel.USB.Linux
 
                         // Create or Update found device
                         if (m_deviceMap.TryGetValue(l_monoUsbDev, out l_cyUsbDev))
+                        {
+                            var l_oldKey = m_deviceMap.Keys.First(k => k.Equals(l_monoUsbDev));
                             m_deviceMap.Remove(l_monoUsbDev);
+                            l_monoUsbDev.Close();
+                            l_monoUsbDev = l_oldKey;
+                        }
                         else
                         {
                             l_cyUsbDev = new UFE_CyUSBDevice(l_monoUsbDev);
