@@ -62,7 +62,7 @@ namespace PritaRel.Scripting
         [VisibleFromScriptRunOnSocket]
         public bool SaveConfigFile(string x_filename = null)
         {
-            if (string.IsNullOrEmpty(Path.GetExtension(x_filename)))
+            if (!string.IsNullOrEmpty(x_filename) && string.IsNullOrEmpty(Path.GetExtension(x_filename)))
             {
                 x_filename += ".xml";
             }
@@ -219,7 +219,7 @@ namespace PritaRel.Scripting
             if (l_return) Sync.Sleep(50);
             string l_result = "";
             if (x_display) l_result = m_link.Board.DirectParameters.GetValues() + "\nDirect Parameters set: ";
-            return l_result + "True";
+            return l_result + (l_return ? "True" : "False");
         }
 
         [VisibleFromScriptNoInvoke]
