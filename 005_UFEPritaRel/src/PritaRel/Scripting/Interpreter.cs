@@ -310,7 +310,12 @@ namespace PritaRel.Scripting
 
             MemberInfo l_member;
             string l_lib;
-            object[] l_objectsParam = CheckAndConvertArgs(m_members, FunctionAndArg(Tokenizer(x_snippet)),
+            string[] l_functionAndArg = FunctionAndArg(Tokenizer(x_snippet));
+            List<MemberInfo> l_candidates = m_members;
+            object l_libObj;
+            if (m_objectsLib.TryGetValue(l_functionAndArg[0].Split(new[] { '.' })[0], out l_libObj))
+                l_candidates = m_members.FindAll(x => x.ReflectedType == l_libObj.GetType());
+            object[] l_objectsParam = CheckAndConvertArgs(l_candidates, l_functionAndArg,
                                                           out l_member, out l_lib, m_checkStringsBrackets);
 
             object l_obj = checkLibMember(l_member, l_lib);
