@@ -45,10 +45,8 @@ namespace UFE_PritaRel.Scripting
             List<MemberInfo> members = new List<MemberInfo>();
             if (x_class != null)
             {
-                // Resolves by full name only; a type outside the calling assembly and mscorlib
-                // yields null here and the next lines would throw.
-                Type.GetType(x_class.FullName);
-                foreach (PropertyInfo l_prop in Type.GetType(x_class.FullName).GetProperties()?.Where(l_prop =>
+                // Members are read from the given type itself, whatever assembly declares it.
+                foreach (PropertyInfo l_prop in x_class.GetProperties()?.Where(l_prop =>
                     {
                         var attributes = l_prop.GetCustomAttributes(x_attrType, true);
                         return attributes != null && attributes.Length > 0;
@@ -67,7 +65,7 @@ namespace UFE_PritaRel.Scripting
                 }
 
                 // methods
-                foreach (MethodInfo l_meth in Type.GetType(x_class.FullName).GetMethods()?.Where(l_meth =>
+                foreach (MethodInfo l_meth in x_class.GetMethods()?.Where(l_meth =>
                     {
                         var attributes = l_meth.GetCustomAttributes(x_attrType, true);
                         return attributes != null && attributes.Length > 0;
@@ -291,8 +289,12 @@ namespace UFE_PritaRel.Scripting
                     }
                     else
                     {
-                        // Other defaults use ToString; a null default becomes the literal "null".
-                        x_outSourceCode.Append(l_param.DefaultValue?.ToString() ?? "null");
+                        // Strings are written as verbatim literals; other defaults use ToString; a
+                        // null default becomes the literal "null".
+                        if (l_param.DefaultValue is String l_str)
+                            x_outSourceCode.Append("@\"" + l_str.Replace("\"", "\"\"") + "\"");
+                        else
+                            x_outSourceCode.Append(l_param.DefaultValue?.ToString() ?? "null");
                     }
                 }
             }
