@@ -285,18 +285,18 @@ namespace UFE_PritaRel.Scripting
                     paramLib.IncludeDebugInformation       = true;
                     paramLib.ReferencedAssemblies.Add("System.dll");
                     UriBuilder uri = new UriBuilder(typeof(BoardLink).Assembly.CodeBase);
-                    paramLib.ReferencedAssemblies.Add(uri.Path);
+                    paramLib.ReferencedAssemblies.Add(Uri.UnescapeDataString(uri.Path));
                     uri = new UriBuilder(Assembly.GetExecutingAssembly().CodeBase);
-                    paramLib.ReferencedAssemblies.Add(uri.Path);
+                    paramLib.ReferencedAssemblies.Add(Uri.UnescapeDataString(uri.Path));
                     uri = new UriBuilder(Assembly.GetEntryAssembly().CodeBase);
-                    paramLib.ReferencedAssemblies.Add(uri.Path);
+                    paramLib.ReferencedAssemblies.Add(Uri.UnescapeDataString(uri.Path));
                     var type = x_launcher.AppScriptingObject?.GetType();
                     if (type != null)
                     {
                         uri = new UriBuilder(type.Assembly.CodeBase);
                         // The application object's assembly may be one already added above, such
                         // as the entry assembly; the check avoids adding it a second time.
-                        if (!paramLib.ReferencedAssemblies.Contains(uri.Path)) paramLib.ReferencedAssemblies.Add(uri.Path);
+                        if (!paramLib.ReferencedAssemblies.Contains(Uri.UnescapeDataString(uri.Path))) paramLib.ReferencedAssemblies.Add(Uri.UnescapeDataString(uri.Path));
                     }
 
                     // Build the source to compute
@@ -365,7 +365,7 @@ namespace UFE_PritaRel.Scripting
                         else
                         {
                             uri = new UriBuilder(item.Key);
-                            paramLib.ReferencedAssemblies.Add(uri.Path);
+                            paramLib.ReferencedAssemblies.Add(Uri.UnescapeDataString(uri.Path));
                         }
                     }
 
