@@ -189,21 +189,27 @@ namespace PritaRel.App
             }
             // When both limits are 0, the automatic scale is kept. When only xmax is 0, the upper
             // limit becomes the histogram bin count, and the plot is redrawn with the new scale.
-            if(x_xmin != 0 || x_xmax != 0)
+            Sync.GuiCall(() =>
             {
-                DaqTools.PlotWindow.Plot.Xmin = x_xmin;
-                if (x_xmax == 0)
-                    DaqTools.PlotWindow.Plot.Xmax = DaqTools.PlotWindow.Plot.Histogram.NbBins;
-                else
-                    DaqTools.PlotWindow.Plot.Xmax = x_xmax;
-                DaqTools.PlotWindow.UpdateGuiScale();
-                DaqTools.PlotWindow.OnPlot(true);
-            }
+                if(x_xmin != 0 || x_xmax != 0)
+                {
+                    DaqTools.PlotWindow.Plot.Xmin = x_xmin;
+                    if (x_xmax == 0)
+                        DaqTools.PlotWindow.Plot.Xmax = DaqTools.PlotWindow.Plot.Histogram.NbBins;
+                    else
+                        DaqTools.PlotWindow.Plot.Xmax = x_xmax;
+                    DaqTools.PlotWindow.UpdateGuiScale();
+                    DaqTools.PlotWindow.OnPlot(true);
+                }
+            });
             Sync.Sleep(100);
             // The plot is written to file before the window is destroyed, so the next call works
             // on a new PlotWindow.
-            DaqTools.PlotWindow.PlotToFile(l_name);
-            DaqTools.PlotWindow.Destroy();
+            Sync.GuiCall(() =>
+            {
+                DaqTools.PlotWindow.PlotToFile(l_name);
+                DaqTools.PlotWindow.Destroy();
+            });
         }
         //*********************************************************************************************************
         /// <summary>
