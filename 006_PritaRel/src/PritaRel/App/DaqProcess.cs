@@ -323,8 +323,8 @@ namespace PritaRel.App
             FilenameOut              = x_csvFileOut;
 
             // The default file writer is created only when no external writer was injected. The
-            // chosen writer then stays in m_write for later runs.
-            if ( m_write == null )
+            // internal writer gets a new file on each run.
+            if ( m_write == null || m_write == (Action<string>)write )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -481,7 +481,7 @@ namespace PritaRel.App
 
             // With DataHistoOnly no CSV file is created or closed, and the histogram is filled in
             // memory only.
-            if ( m_write == null && !DataHistoOnly )
+            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -530,7 +530,7 @@ namespace PritaRel.App
             { throw new Exception(string.Format("Selected channels number is greater than max allowed channels ({0})", NbChannels));}
             SelectedChannels = x_selectedChannels;
 
-            if ( m_write == null && !DataHistoOnly )
+            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -583,7 +583,7 @@ namespace PritaRel.App
             { throw new Exception(string.Format("Selected channels number is greater than max allowed channels ({0})", NbChannels));}
             SelectedChannels = x_selectedChannels;
 
-            if ( m_write == null && !DataHistoOnly )
+            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -621,6 +621,15 @@ namespace PritaRel.App
             m_writer?.Close();
         }
 
+        /// <summary>
+        /// Open input file reader, set x_err and return null on failure.
+        /// </summary>
+        private BinaryReader openReader(ref string x_err)
+        {
+            try { return new BinaryReader(File.Open(FilenameIn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)); }
+            catch ( Exception e ) { x_err = "Input file cannot be opened: " + e.Message; return null; }
+        }
+
         public void Abort()
         {
             // The flag is static, so Abort stops a running pass of every instance. Each process
@@ -636,10 +645,10 @@ namespace PritaRel.App
             string err = "";
             ProgressValue = 0.0;
             m_abort = false;
+            BinaryReader reader = null;
 
-            if ( File.Exists(FilenameIn) )
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 // The limit affects only the progress denominator, so a word count below the file
@@ -904,7 +913,7 @@ namespace PritaRel.App
                 }
                 reader.Close();
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert";
             }
@@ -976,9 +985,9 @@ namespace PritaRel.App
             string errorPathFileName = "";
             m_abort = false;
 
-            if ( File.Exists(FilenameIn) )
+            BinaryReader reader = null;
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
@@ -1311,7 +1320,7 @@ namespace PritaRel.App
                     err += string.Format("{0} start/end warning(s) found when checking TDM coherency, reported in '{1}-TDMerr.txt' file.", nbInfos, Path.GetFileName( errorPathFileName ) );
                 }
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert.";
             }
@@ -1339,9 +1348,9 @@ namespace PritaRel.App
             string errorPathFileName = "";
             m_abort = false;
 
-            if ( File.Exists(FilenameIn) )
+            BinaryReader reader = null;
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
@@ -1645,7 +1654,7 @@ namespace PritaRel.App
                         nbInfos, Path.GetFileName(errorPathFileName) );
                 }
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert.";
             }
@@ -1665,15 +1674,16 @@ namespace PritaRel.App
             ProgressValue = 0.0;
             m_abort = false;
 
-            if ( File.Exists(FilenameIn) )
+            BinaryReader reader = null;
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
 
                 // This header row makes Count equal 1 when no word was reported, which writeErrors
                 // treats as "no errors".
+                BinErrorDesc.Clear();
                 BinErrorDesc.Add("Word Index;Word Read");
 
                 try
@@ -1689,6 +1699,7 @@ namespace PritaRel.App
                         Array.Clear(Histogram.Data[channel], 0, Histogram.Data[channel].Length);
                         Array.Clear(Histogram.BinErrors[channel], 0, Histogram.BinErrors[channel].Length);
                     }
+                    Array.Clear(Histogram.BinErrors[Histogram.NbChannels], 0, Histogram.BinErrors[Histogram.NbChannels].Length);
 
                     while ( read && ( nbWord < m_nbWordToRead || m_nbWordToRead == 0 ) && !m_abort )
                     {
@@ -1760,7 +1771,7 @@ namespace PritaRel.App
                 }
                 reader.Close();
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert";
             }
@@ -1782,13 +1793,14 @@ namespace PritaRel.App
             ProgressValue = 0.0;
             m_abort = false;
 
-            if ( File.Exists(FilenameIn) )
+            BinaryReader reader = null;
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
 
+                BinErrorDesc.Clear();
                 BinErrorDesc.Add("Word Index;Word Read");
 
                 try
@@ -1798,6 +1810,7 @@ namespace PritaRel.App
                     UInt32        value;
 
                     PlotData.clearData();
+                    Array.Clear(Histogram.BinErrors[Histogram.NbChannels], 0, Histogram.BinErrors[Histogram.NbChannels].Length);
 
                     while ( read && ( nbWord < m_nbWordToRead || m_nbWordToRead == 0 ) && !m_abort )
                     {
@@ -1859,7 +1872,7 @@ namespace PritaRel.App
                 }
                 reader.Close();
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert";
             }
@@ -1879,9 +1892,9 @@ namespace PritaRel.App
             ProgressValue = 0.0;
             m_abort = false;
 
-            if ( File.Exists(FilenameIn) )
+            BinaryReader reader = null;
+            if ( File.Exists(FilenameIn) && ( reader = openReader(ref err) ) != null )
             {
-                BinaryReader reader = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
 
                 long fileSize = new FileInfo(FilenameIn).Length;
                 if ( m_nbWordToRead > 0 && m_nbWordToRead < (ulong)fileSize / 4.0 ) fileSize = (long)m_nbWordToRead * 4;
@@ -1913,6 +1926,7 @@ namespace PritaRel.App
                     // These placeholders appear as context when an error occurs within the first
                     // two time words.
                     string[]      prevWords = {"Previous Val;START", "Previous Val;START" };
+                    BinErrorDesc.Clear();
                     if ( EdgeTypeSelected == EdgeType.TimeDiff )
                     {
                         // The header row makes BinErrorDesc.Count equal 1 when no error was found,
@@ -2163,7 +2177,7 @@ namespace PritaRel.App
                 }
                 reader.Close();
             }
-            else
+            else if ( err == "" )
             {
                 err = "Input file doesn't exist anymore, impossible to convert";
             }
