@@ -52,9 +52,9 @@ namespace PritaRel.App
         /// </summary>
         public static void Abort()
         {
-            // Assumes a processing object exists; m_daqToCsv is null whenever none is running, so
-            // calling this with nothing in flight throws a NullReferenceException.
-            m_daqToCsv.Abort();
+            // m_daqToCsv is null whenever none is running, so calling this with nothing in
+            // flight does nothing.
+            m_daqToCsv?.Abort();
         }
 
         /// <summary>
