@@ -189,8 +189,8 @@ namespace PritaRel.App
             FilenameOut = x_csvFileOut;
 
             // A caller-supplied writer or closer takes precedence. If none is set, the output file
-            // is created here. m_write keeps its value after a run, so later runs reuse the first
-            // writer, and its file is already closed.
+            // is created here. The internal writer is cleared when its file is closed, so each
+            // later run creates its own file.
             if (null == m_write)
             {
                 m_write = write;
@@ -305,6 +305,8 @@ namespace PritaRel.App
         private void close()
         {
             m_writer.Close();
+            if (m_write == (Action<string>)write)
+                m_write = null;
         }
 
         private void processCsv()
@@ -315,7 +317,7 @@ namespace PritaRel.App
 
             if (File.Exists(FilenameIn))
             {
-                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
+                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 long fileLengthToRead = new FileInfo(FilenameIn).Length;
                 // When a word limit is set and is below the file size, progress is measured
                 // against that limit. Each word is 4 bytes, so a 100-word limit on a 1000-byte
@@ -569,7 +571,7 @@ namespace PritaRel.App
 
             if (File.Exists(FilenameIn))
             {
-                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
+                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 long fileLengthToRead = new FileInfo(FilenameIn).Length;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < (ulong)fileLengthToRead / 4.0))
                     fileLengthToRead = (long)m_nbWordToRead * 4;
@@ -686,7 +688,7 @@ namespace PritaRel.App
 
             if (File.Exists(FilenameIn))
             {
-                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open));
+                BinaryReader inFile = new BinaryReader(File.Open(FilenameIn, FileMode.Open, FileAccess.Read, FileShare.ReadWrite));
                 long fileLengthToRead = new FileInfo(FilenameIn).Length;
                 if ((m_nbWordToRead > 0) && (m_nbWordToRead < (ulong)fileLengthToRead / 4.0))
                     fileLengthToRead = (long)m_nbWordToRead * 4;
