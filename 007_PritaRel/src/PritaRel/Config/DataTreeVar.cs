@@ -73,9 +73,9 @@ namespace PritaRel.Config
             // copies or reads of the same value stay silent.
             if (m_value == null || !m_value.Equals(value))
             {
-               // This holds the new value, not the previous one, so TriggerValueChanged receives
-               // the new value in its old-value argument.
-               var oldValue = value;
+               // This holds the previous value, so TriggerValueChanged receives it in its
+               // old-value argument.
+               var oldValue = m_value;
                m_value = value;
                if (Desc.HasConversionFormula)
                {                  
@@ -435,7 +435,7 @@ namespace PritaRel.Config
             if (Desc.BitActiveLow == true)
             {
                // Flip bits keeping only what's in the bit window defined by BitSize
-               value = ((~value) & ((1u << Desc.BitSize)-1));
+               value = ((~value) & (uint)((1ul << Desc.BitSize)-1));
             }
 
             // Bits are emitted starting from the least significant. With MsbFirst, the LSB goes to
@@ -504,7 +504,7 @@ namespace PritaRel.Config
             if (Desc.BitActiveLow == true)
             {
                // Flip bits keeping only what's in the bit window defined by BitSize
-               value = ((~value) & ((1u << Desc.BitSize)-1));
+               value = ((~value) & (uint)((1ul << Desc.BitSize)-1));
             }
 
             // Writing ValueAsUInt32 converts back to the variable's type and raises change events
