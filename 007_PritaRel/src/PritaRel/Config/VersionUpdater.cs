@@ -259,9 +259,11 @@ namespace PritaRel.Config
                         else
                         {
                             foundNode = foundNode.SelectSingleNode(legacyParents[i]);
-                            // Only the first named segment is followed; any segments after it are
-                            // ignored.
-                            break;
+                            // Every named segment is followed; a missing one stops the walk.
+                            if (foundNode == null)
+                            {
+                                break;
+                            }
                         }
                     }
                 }
@@ -329,7 +331,7 @@ namespace PritaRel.Config
                         }
                         else
                         {
-                            // Unlike the XML version, every legacy segment is followed, each as a
+                            // As in the XML version, every legacy segment is followed, each as a
                             // child in Children.
                             foundNode = foundNode.SelectToken($"$.Children[?(@.Name == '{legacyParents[i]}')]");
                             if (foundNode == null)
