@@ -204,7 +204,7 @@ namespace PritaRel.GuiTools
                     gtkButtonsType = ButtonsType.OkCancel;
                     break;
                 case MessageBoxButtons.YesNoCancel:
-                    gtkButtonsType = ButtonsType.OkCancel;
+                    gtkButtonsType = ButtonsType.YesNo;
                     break;
                 default:
                     throw new ArgumentException($"Unsupported value for argument {nameof(x_buttons)}: {x_buttons}");
@@ -220,6 +220,10 @@ namespace PritaRel.GuiTools
             {
                 try
                 {
+                    if (x_buttons == MessageBoxButtons.YesNoCancel)
+                    {
+                        md.AddButton("_Cancel", ResponseType.Cancel);
+                    }
                     md.Title = x_caption;
                     md.Parent = activeWindow;
                     md.WindowPosition = Gtk.WindowPosition.CenterOnParent;
