@@ -333,10 +333,11 @@ namespace PritaRel.GuiTools
 			var l_headerHBox = new HBox();
 			l_containerVBox.Add(l_headerHBox);
 
+			ComboBox l_cbPages = null;
 			if (l_showInstanceNumGui)
 			{
 				l_headerHBox.PackStart(CreateLabel($"{x_dataArray.Desc.Name}"), false, false, 0);
-				var l_cbPages = CreateConfigPageSelector(l_tableInstancesContainers, l_tableLabels);
+				l_cbPages = CreateConfigPageSelector(l_tableInstancesContainers, l_tableLabels);
 				l_headerHBox.PackStart(l_cbPages, false, false, 0);
 			}
 
@@ -358,9 +359,12 @@ namespace PritaRel.GuiTools
 			// instances reads "#" followed by 2 × 8 + i.
 			l_dataArrayForDev.UpdateChannelIndexLabels = (x_absolute, x_index) =>
 			{
+				int l_pageOffset = (l_cbPages?.Active ?? 0) * l_visibleInstances.Length;
 				for (int i = 0; i < l_visibleInstances.Length; ++i)
 				{
-					int absIdx = x_absolute ? (x_index * x_dataArray.Desc.NumInstances + i) : i;
+					if (l_pageOffset + i >= x_dataArray.Desc.NumInstances)
+						continue;
+					int absIdx = x_absolute ? (x_index * x_dataArray.Desc.NumInstances + l_pageOffset + i) : l_pageOffset + i;
 					l_tableLabels[i].Text = x_absolute ? $"#{absIdx}" : $"»{absIdx}";
 				}
 			};
@@ -407,7 +411,7 @@ namespace PritaRel.GuiTools
 						throw new NotSupportedException();
 
 					case DescTreeVar.VarType.Void:
-						break;
+						return null;
 
 					case DescTreeVar.VarType.Bool:
 						l_widget = CreateCheckBox(x_dataVar, x_smallSize);
@@ -441,8 +445,7 @@ namespace PritaRel.GuiTools
 						break;
 				}
 
-				// A Void variable leaves the widget null, so this line is reached with no widget
-				// for it.
+				// A Void variable returns before this line, so a widget is always present here.
 				l_widget.Sensitive = x_dataVar.Desc.Gui?.Graphical != DescTreeVar.GraphicalAspect.ReadOnly;
 
 				if (x_dataVar.Desc.ToolTip != null)
