@@ -195,7 +195,7 @@ namespace PritaRel.GuiTools {
 				// Once the Gui thread is known, every other thread is answered by id alone.
 				if (m_mainThreadId != 0) {   // a faster check if we can identify the main thread 
 					return m_mainThreadId == l_thisThread.ManagedThreadId;
-				} else if (m_nonMainThreadIds.Contains (l_thisThread.ManagedThreadId)) {   // a faster check if we know it is not the main thread
+				} else if (IsKnownNonMainThread (l_thisThread.ManagedThreadId)) {   // a faster check if we know it is not the main thread
 					return false; 
 				} else {   // run a slower check with the stack trace to see if this thread leads to Main()
 					bool l_isMainThread = false;
@@ -214,11 +214,19 @@ namespace PritaRel.GuiTools {
 					if (l_isMainThread) {
 						m_mainThreadId = l_thisThread.ManagedThreadId;
 					} else {
-						m_nonMainThreadIds.Add (l_thisThread.ManagedThreadId);
+						lock (m_nonMainThreadIds) {
+							m_nonMainThreadIds.Add (l_thisThread.ManagedThreadId);
+						}
 					}
 
 					return l_isMainThread;
 				}
+			}
+		}
+
+		private static bool IsKnownNonMainThread(int x_threadId) {
+			lock (m_nonMainThreadIds) {
+				return m_nonMainThreadIds.Contains (x_threadId);
 			}
 		}
 	#endregion
