@@ -569,8 +569,8 @@ public class HistogramPlotWindow : Gtk.Window
                 if (Plot.Ylog)
                 {
                     // In log mode the Y axis is widened to whole decades. For example, Ymin 3 and
-                    // Ymax 450 give a range of 0 to 3 (1 to 1000).
-                    yminScale = Math.Floor(Math.Log10(yminScale));
+                    // Ymax 450 give a range of 0 to 3 (1 to 1000). A zero Ymin is replaced by 1.
+                    yminScale = Math.Floor(Math.Log10((yminScale == 0) ? 1 : yminScale));
                     ymaxScale = Math.Ceiling(Math.Log10(ymaxScale));
                 }
                 double xscale = plotWidth / (double)(Plot.Xmax - Plot.Xmin);
@@ -604,13 +604,12 @@ public class HistogramPlotWindow : Gtk.Window
                             for (int i = Plot.Xmin; i < Plot.Xmax; i++)
                             {
                                 double val = Plot.Histogram.Data[Plot.ChannelsSelected.Channels[j]][i];
-                                // Values below Ymin are drawn at the axis bottom. In log mode this
-                                // also keeps zero counts from reaching Log10 as long as Ymin is at
-                                // least 1.
+                                // Values below Ymin are drawn at the axis bottom; in log mode zero
+                                // counts are drawn as 1.
                                 val = Math.Max(Plot.Ymin, val);
 
                                 if (Plot.Ylog)
-                                    val = Math.Log10(val);
+                                    val = Math.Log10((val <= 0) ? 1 : val);
                                 // The first LineTo has no current point, so it starts the path at
                                 // the first bin.
                                 ctx.LineTo(m_xMargin + (i - Plot.Xmin) * xscale, m_yMargin + plotHeight - (val - yminScale) * yscale);
