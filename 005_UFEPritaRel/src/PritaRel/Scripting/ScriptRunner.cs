@@ -185,7 +185,8 @@ namespace PritaRel.Scripting
                     {
                         object l_result = null;
                         // Asks again until a non-null value is given. Conversion errors are
-                        // swallowed, and only cancellation aborts the script and leaves null.
+                        // swallowed, and only cancellation aborts the script and leaves the
+                        // default value.
                         while (null == l_result)
                         {
                             try
@@ -195,6 +196,7 @@ namespace PritaRel.Scripting
                             catch (OperationCanceledException)
                             {
                                 m_abortExecution();
+                                l_result = default(T);
                                 break;
                             }
                             catch
