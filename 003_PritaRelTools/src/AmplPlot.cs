@@ -122,17 +122,17 @@ namespace PritaRel.Tools
                 throw new OverflowException("Error : Xmax overflow wrt data");
             }
 
-            Xmax = xmax;
-            if (xmin >= Xmax)
+            if (xmin >= xmax)
             {
                 throw new OverflowException("Error : Xmin > Xmax");
             }
-            Xmin = xmin;
 
             if (ymin >= ymax)
             {
                 throw new OverflowException("Error : Ymin > Ymax");
             }
+            Xmax = xmax;
+            Xmin = xmin;
             Ymin = ymin;
             Ymax = ymax;
 
