@@ -575,7 +575,7 @@ namespace UFE_PritaRel.Scripting
             foreach (String file in xmlFiles)
             {
                 UriBuilder uri = new UriBuilder(file);
-                String xmlFile = Path.ChangeExtension(uri.Path, ".xml");
+                String xmlFile = Path.ChangeExtension(Uri.UnescapeDataString(uri.Path), ".xml");
                 if (File.Exists(xmlFile))
                 {
                     XmlDocument doc = new XmlDocument();
