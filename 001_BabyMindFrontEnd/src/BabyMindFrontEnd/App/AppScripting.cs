@@ -78,18 +78,24 @@ namespace BabyMindFrontEnd.App
 
             // Both limits at zero keep the automatic scale. If only xmin is given, xmax is set to
             // the histogram bin count.
-            if(x_xmin != 0 || x_xmax != 0)
+            this.Sync.GuiCall(() =>
             {
-                DaqTools.HistoPlotWindow.Plot.Xmin = x_xmin;
-                if(x_xmax == 0) DaqTools.HistoPlotWindow.Plot.Xmax = DaqTools.HistoPlotWindow.Plot.Histogram.NbBins;
-                else DaqTools.HistoPlotWindow.Plot.Xmax = x_xmax;
-                DaqTools.HistoPlotWindow.UpdateGuiScale();
-                DaqTools.HistoPlotWindow.OnPlot(true);
-            }
+                if(x_xmin != 0 || x_xmax != 0)
+                {
+                    DaqTools.HistoPlotWindow.Plot.Xmin = x_xmin;
+                    if(x_xmax == 0) DaqTools.HistoPlotWindow.Plot.Xmax = DaqTools.HistoPlotWindow.Plot.Histogram.NbBins;
+                    else DaqTools.HistoPlotWindow.Plot.Xmax = x_xmax;
+                    DaqTools.HistoPlotWindow.UpdateGuiScale();
+                    DaqTools.HistoPlotWindow.OnPlot(true);
+                }
+            });
             // A short pause before the plot is written to the file and the window is destroyed.
             this.Sync.Sleep(100, false);
-            DaqTools.HistoPlotWindow.PlotToFile(l_plotFilename);
-            DaqTools.HistoPlotWindow.Destroy();
+            this.Sync.GuiCall(() =>
+            {
+                DaqTools.HistoPlotWindow.PlotToFile(l_plotFilename);
+                DaqTools.HistoPlotWindow.Destroy();
+            });
             
         }
 
