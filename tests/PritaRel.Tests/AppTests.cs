@@ -142,6 +142,8 @@ namespace PritaRel.Tests
             F.OnGui(() => { l_hv.Value = false; return m_runner.BoardLinkScripting.SaveConfigFile(); });
             F.OnGui(() => F.Menu.OpenConfigFile(l_file));
             Assert.Equal(false, l_hv.Value);
+            // A save that fails is reported.
+            Assert.False(F.OnGui(() => F.Menu.SaveConfigFile(P(Path.Combine("absent-folder", x_name)))));
         }
 
         /// <summary>Answers the next file or folder picker with x_path, as a user would.</summary>
@@ -278,7 +280,7 @@ namespace PritaRel.Tests
         [Fact]
         public void SocketClientRunsCommandsAndScripts()
         {
-            string l_bin = P("bin"), l_daq = P("script.daq");
+            string l_bin = P("app bin"), l_daq = P("script.daq"); // a folder with a space, as a user may install it
             Directory.CreateDirectory(l_bin);
             foreach (var l_f in Directory.GetFiles(Utils.ApplicationPath)) File.Copy(l_f, Path.Combine(l_bin, Path.GetFileName(l_f)), true);
             var l_free = new TcpListener(IPAddress.Loopback, 0);

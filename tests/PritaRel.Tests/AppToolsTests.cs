@@ -88,6 +88,7 @@ namespace PritaRel.Tests
             finally { DaqTools.ConversionFinished -= l_onEnd; }
             Assert.Equal("", l_end);
             Assert.True(File.ReadLines(Path.ChangeExtension(l_daq, ".csv")).Count() < NB_WORDS, "ended before the file's end");
+            DaqTools.Abort(); // with no conversion running (BabyMindFrontEnd's Cancel calls it for its own) it does nothing
         }
 
         /// <summary>Debug tab > FPGA Test Delay: OK once (delay 20 = LG start below HG 40), then Cancel.</summary>

@@ -125,6 +125,15 @@ namespace PritaRel.Tests
 
             byte[] l_data = File.ReadAllBytes(l_file);
             Assert.Equal(0xF0010000u, BitConverter.ToUInt32(l_data, l_data.Length - 4)); // DAQ END of board 0
+
+            // A file that can't be created: the start fails and gives the GUI back.
+            var l_gui = new List<GuiEnable>();
+            Action<GuiEnable> l_onGui = l_gui.Add;
+            Link.OnGuiEnabled += l_onGui;
+            Assert.False(Link.StartAsyncAcquisition(TempFile(Path.Combine("absent-folder", "daq.bin"))));
+            Link.OnGuiEnabled -= l_onGui;
+            Assert.Contains("Error accessing DAQ file", Messages);
+            Assert.Equal(GuiEnable.AllEnabled, l_gui.Last());
         }
 
         [Fact]
