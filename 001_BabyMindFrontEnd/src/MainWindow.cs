@@ -156,9 +156,9 @@ public class MainWindow : Gtk.Window, IGuiApplication
                 var l_configFileExtension = m_appSettings.BoardLibSettings.Configuration.DefaultConfigExtXML ? ConfigFileExtension.XML : ConfigFileExtension.JSON;
                 m_libMenu = new USBLibMenu(this, l_appMenuAccelGroup, l_configFileExtension);
 
-                int l_bmuVersion;
-                LibAssemblyVersion(out l_bmuVersion);
-                lblVersion.Text = "Version: " + AppAssemblyInfo.Version + string.Format("({0})", l_bmuVersion);
+                int l_svnRevision;
+                LibAssemblyVersion(out l_svnRevision);
+                lblVersion.Text = "Version: " + AppAssemblyInfo.Version + string.Format("({0})", l_svnRevision);
 
                 // Subscribe to events coming from the menu
                 m_libMenu.ConfigLoaded += (x_configFilename, x_dataTree) =>

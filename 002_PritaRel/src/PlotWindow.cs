@@ -555,10 +555,10 @@ public class PlotWindow : Gtk.Window
 					if(Plot.ChannelsSelected.ChannelsEn[i])
 					{
 						//Convert to cairo
-						double F1 = Colors[i].Red / 65536.0;
-						double F2 = Colors[i].Green / 65536.0;
-						double F3 = Colors[i].Blue / 65536.0;
-						g.SetSourceRGB(F1, F2, F3);
+						double red = Colors[i].Red / 65536.0;
+						double green = Colors[i].Green / 65536.0;
+						double blue = Colors[i].Blue / 65536.0;
+						g.SetSourceRGB(red, green, blue);
 						g.LineWidth = 1;
 						
 						// Bins Xmin to Xmax-1 form one connected path per channel. Values are

@@ -258,7 +258,7 @@ namespace BabyMindFrontEnd.App
            {
                ChannelsSelection l_selection = null;
                // The dialog must run on the main thread, since the action may be called from
-               // elsewhere. The false argument is assumed to make the call wait, so l_selection is
+               // elsewhere. Called there, as from the menu, it runs at once, so l_selection is
                // read only after the dialog closes.
                m_guiApp.Link.MainThread.RunOnMainThread(() =>
                {

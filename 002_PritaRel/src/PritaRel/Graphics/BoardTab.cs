@@ -606,13 +606,13 @@ namespace PritaRel.Graphics
 		}
 
 		/// <summary>
-		/// x_KbPerEvent is actually a bytes-per-event divisor. When it is 0, the values are in
+		/// x_bytesPerEvent is the divisor of the values. When it is 0, the values are in
 		/// KBytes (divided by 1024). Otherwise they are in events. Rates are scaled by 1000 before
 		/// dividing. For example, XferRate 2048 with divisor 1024 gives "avg: 2000". Index 0 holds
 		/// the volume. Index 1 holds "avg: A / max: M" at the end, or "avg: A / rt: R" while
 		/// running. A null thread yields "-" placeholders.
 		/// </summary>
-		public static string[] getXferRateAndNb(UFE_ThreadSync x_thread, bool x_end, uint x_KbPerEvent = 0)
+		public static string[] getXferRateAndNb(UFE_ThreadSync x_thread, bool x_end, uint x_bytesPerEvent = 0)
 		{
 			string[] l_stringToReturn = new string[2];
 
@@ -622,10 +622,10 @@ namespace PritaRel.Graphics
 				ulong l_XferVol = 0;
 				uint l_MaxRate = 0, l_rt_rate = 0;
 
-				if (x_KbPerEvent != 0)
+				if (x_bytesPerEvent != 0)
 				{
-					l_avgRate = x_thread.XferRate * 1000 / x_KbPerEvent;
-					l_XferVol = x_thread.XferBytes / x_KbPerEvent;
+					l_avgRate = x_thread.XferRate * 1000 / x_bytesPerEvent;
+					l_XferVol = x_thread.XferBytes / x_bytesPerEvent;
 				}
 				else
 				{
@@ -635,15 +635,15 @@ namespace PritaRel.Graphics
 
 				if (x_end)
 				{
-					if (x_KbPerEvent != 0)
-						l_MaxRate = x_thread.MaxXferRate * 1000 / x_KbPerEvent;
+					if (x_bytesPerEvent != 0)
+						l_MaxRate = x_thread.MaxXferRate * 1000 / x_bytesPerEvent;
 					else
 						l_MaxRate = x_thread.MaxXferRate * 1000 / (1024);
 				}
 				else
 				{
-					if (x_KbPerEvent != 0)
-						l_rt_rate = x_thread.RealTimeXferRate * 1000 / x_KbPerEvent;
+					if (x_bytesPerEvent != 0)
+						l_rt_rate = x_thread.RealTimeXferRate * 1000 / x_bytesPerEvent;
 					else
 						l_rt_rate = x_thread.RealTimeXferRate * 1000 / (1024);
 				}
@@ -690,9 +690,9 @@ namespace PritaRel.Graphics
 
 			// This uses the same unit choice as the labels set in GenerateGUI: events when
 			// EventDisplay is on, otherwise KBytes.
-			uint l_kbPerEvent = 0;
+			uint l_bytesPerEvent = 0;
 			if (m_libSettings.BoardLibSettings.Readout.EventDisplay)
-				l_kbPerEvent = (uint)m_libSettings.BoardLibSettings.Readout.BytesPerEvent;
+				l_bytesPerEvent = (uint)m_libSettings.BoardLibSettings.Readout.BytesPerEvent;
 
 			this.m_boardLink.OnDaqEnded += delegate ()
 			{
@@ -703,7 +703,7 @@ namespace PritaRel.Graphics
 					GLib.Source.Remove(m_timer);
 					m_timer = 0;
 
-					string[] l_transferRateAndNb = getXferRateAndNb(this.m_boardLink.ReadoutSyncThread, true, l_kbPerEvent);
+					string[] l_transferRateAndNb = getXferRateAndNb(this.m_boardLink.ReadoutSyncThread, true, l_bytesPerEvent);
 
 					this.fldTransfNb.Text = l_transferRateAndNb[0];
 					this.fldTransfRate.Text = l_transferRateAndNb[1];
@@ -721,7 +721,7 @@ namespace PritaRel.Graphics
 					if (!Convert.ToBoolean(this.m_boardLink.Board.UsbEthSettings.StartRequestOnly.Value))
 						this.m_timer = GLib.Timeout.Add(100, delegate
 						{
-							string[] l_transferRateAndNb = getXferRateAndNb(this.m_boardLink.ReadoutSyncThread, false, l_kbPerEvent);
+							string[] l_transferRateAndNb = getXferRateAndNb(this.m_boardLink.ReadoutSyncThread, false, l_bytesPerEvent);
 
 							this.fldTransfNb.Text = l_transferRateAndNb[0];
 							this.fldTransfRate.Text = l_transferRateAndNb[1];

@@ -20,7 +20,7 @@ namespace PritaRel.Graphics {
 				// Always four channel slots. Any words after the fourth in the text box are
 				// ignored.
 				uint[] channels = new uint[4];
-				bool[] SelectedChannels = new bool[4];
+				bool[] selectedFlags = new bool[4];
 
 				// Typing more than one number turns on multi-channel mode, even with the checkbox
 				// cleared.
@@ -33,7 +33,7 @@ namespace PritaRel.Graphics {
 					// a double space gives an empty word and therefore a 0.
 					uint.TryParse(inputStrings[i], out channels[i]);
 					// In single-channel mode only the first slot is selected.
-					SelectedChannels[i] = multiChannel || i == 0;
+					selectedFlags[i] = multiChannel || i == 0;
 				}
 
 				// fill the rest of channels
@@ -41,10 +41,10 @@ namespace PritaRel.Graphics {
 					// Missing slots continue from the first channel by slot index. For example,
 					// "5" gives 5, 6, 7, 8.
 					channels[i] = (uint)i + (uint)channels[0];
-					SelectedChannels[i] = multiChannel;
+					selectedFlags[i] = multiChannel;
 				}
 
-				return new Tools.AmplHistoPlot.ChannelsSelection(channels, SelectedChannels, multiChannel, m_channelMax);
+				return new Tools.AmplHistoPlot.ChannelsSelection(channels, selectedFlags, multiChannel, m_channelMax);
 			}
 		}
 

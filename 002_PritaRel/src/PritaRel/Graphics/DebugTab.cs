@@ -1,7 +1,7 @@
 using Gtk;
 using PritaRel.Board;
 using System;
-using Global = System.Globalization.NumberStyles;
+using NumberStyles = System.Globalization.NumberStyles;
 
 namespace PritaRel.Graphics {
 	[System.ComponentModel.ToolboxItem(true)]
@@ -83,7 +83,7 @@ namespace PritaRel.Graphics {
                     // If value in hexa
                     if (chkUserGetHexa.Active) {
                         // Parse the address to hexadecimal
-                        address = System.UInt16.Parse(entryGetAddress.Text, Global.HexNumber);
+                        address = System.UInt16.Parse(entryGetAddress.Text, NumberStyles.HexNumber);
                         // Call the userGet function
                         result = m_link.Protocol.userGetDbg(address, 0);
                         // Show the result
@@ -124,10 +124,10 @@ namespace PritaRel.Graphics {
                     // If value in hexa
                     if (chkUserSetCmdHexa.Active) {
                         // Parse the address and value to hexadecimal
-                        address = System.UInt16.Parse(entrySetCmdAddress.Text, Global.HexNumber);
+                        address = System.UInt16.Parse(entrySetCmdAddress.Text, NumberStyles.HexNumber);
                         // Hex parse accepts digits only, without a 0x prefix. For example, "FF"
                         // gives 255.
-                        value = System.UInt16.Parse(entrySetCmdValue.Text, Global.HexNumber);
+                        value = System.UInt16.Parse(entrySetCmdValue.Text, NumberStyles.HexNumber);
                     }
                     // If value in decimal
                     else {
@@ -164,7 +164,7 @@ namespace PritaRel.Graphics {
                     // If value is in hexa
                     if (chkUserSetHexa.Active) {
                         // Parse the value to hexadecimal
-                        value = System.UInt16.Parse(entrySetValue.Text, Global.HexNumber);
+                        value = System.UInt16.Parse(entrySetValue.Text, NumberStyles.HexNumber);
                     }
                     // If value is decimal
                     else {
@@ -187,7 +187,7 @@ namespace PritaRel.Graphics {
         /// <summary>
         /// Change the label according to the "hexa" checkbox value
         /// </summary>
-        protected void OnUsetGetHexa(object sender, System.EventArgs e) {
+        protected void OnUserGetHexa(object sender, System.EventArgs e) {
             // The label supplies the 0x prefix, because the entry must hold digits only in hex
             // mode.
             if(chkUserGetHexa.Active) labelGetAddress.Text = "Address: 0x";

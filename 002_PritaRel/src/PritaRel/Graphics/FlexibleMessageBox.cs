@@ -55,9 +55,9 @@ namespace PritaRel.Graphics
 
                         //Calculate the window size
                         //number of letters in longest line
-                        int l_numCol = 0;
-                        int l_numLin = 0;
-                        // l_numCol counts display rows and l_numLin the widest row in characters,
+                        int l_nbRows = 0;
+                        int l_maxLineLength = 0;
+                        // l_nbRows counts display rows and l_maxLineLength the widest row in characters,
                         // with rows wrapped at 150 characters. Example: lines of 40 and 320
                         // characters give 1 + 3 = 4 rows and a width of 150.
                         foreach (string line in x_text.Split('\n'))
@@ -66,25 +66,25 @@ namespace PritaRel.Graphics
                             // later shorter line follows.
                             if (line.Length > 150)
                             {
-                                l_numCol += (int)Math.Ceiling((double)line.Length / 150);
-                                l_numLin = 150;
+                                l_nbRows += (int)Math.Ceiling((double)line.Length / 150);
+                                l_maxLineLength = 150;
                             }
                             else
                             {
-                                l_numLin = Math.Max(line.Length, l_numLin);
-                                l_numCol += 1;
+                                l_maxLineLength = Math.Max(line.Length, l_maxLineLength);
+                                l_nbRows += 1;
                             }
                         }
                         //calculate the estimated number of lines (due to wordbreak) and increase the forms height accordingly.
-                        if (l_numCol > 4)
+                        if (l_nbRows > 4)
                         {
                             int oldLocationX, oldLocationY;
                             // About 6 pixels per character plus a 20 pixel margin, so 150
                             // characters gives 920 pixels.
-                            int newWidth = l_numLin * 6 + 20;
+                            int newWidth = l_maxLineLength * 6 + 20;
                             // 20 pixels per row, capped at 800 from 40 rows up; for example 10
                             // rows give 200 pixels.
-                            int newHeight = l_numCol < 40 ? 20 * l_numCol : 800;
+                            int newHeight = l_nbRows < 40 ? 20 * l_nbRows : 800;
                             frm.Resize(newWidth, newHeight);
                             frm.GetPosition(out oldLocationX, out oldLocationY);
                             //Display the form just a little bit above the parent, so the parent's text is not covered.

@@ -374,7 +374,7 @@ namespace PritaRel.Graphics
 
                     // A limit of 0 is passed when event display is off. Otherwise the limit is the
                     // configured bytes per event.
-                    uint l_eventDisplayLimit = (uint)(m_guiApp.LibSettings.BoardLibSettings.Readout.EventDisplay ? m_guiApp.LibSettings.BoardLibSettings.Readout.BytesPerEvent : 0);
+                    uint l_bytesPerEvent = (uint)(m_guiApp.LibSettings.BoardLibSettings.Readout.EventDisplay ? m_guiApp.LibSettings.BoardLibSettings.Readout.BytesPerEvent : 0);
 
                     TextBufferRangeAutoDelete l_autoDelete = null;
                     // The first value enables auto-delete only when it is positive. The second
@@ -382,7 +382,7 @@ namespace PritaRel.Graphics
                     if (m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[0] > 0)
                      l_autoDelete = new TextBufferRangeAutoDelete(m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[0], m_guiApp.LibSettings.BoardLibSettings.Configuration.TextBufferRangeAutoDelete[1]);
 
-                    new ScriptWindow(l_filename, m_guiApp.Link, this, m_guiApp.LibSettings.BoardLibSettings.Configuration.ScriptWindowSize, m_guiApp.AppScriptingObject, x_monitoring: l_traceFunc, x_KbPerEvent: l_eventDisplayLimit,
+                    new ScriptWindow(l_filename, m_guiApp.Link, this, m_guiApp.LibSettings.BoardLibSettings.Configuration.ScriptWindowSize, m_guiApp.AppScriptingObject, x_monitoring: l_traceFunc, x_bytesPerEvent: l_bytesPerEvent,
                                      x_logMessageSeverityLevel: m_guiApp.LibSettings.BoardLibSettings.Configuration.LogMessageSeverityLevel, x_textBufferRangeAutoDelete: l_autoDelete);
 
                     // A script is added to the recent list only after its window was created. A
@@ -693,12 +693,12 @@ namespace PritaRel.Graphics
         /// </summary>
         protected void ShowError(string x_context, Exception x_e, bool x_shortMsg = false)
         {
-            string l_tmp = $"An error occurred while {x_context}!";
+            string l_title = $"An error occurred while {x_context}!";
 
             if (!x_shortMsg)
-                m_guiApp?.Link?.UserInput.Show(x_e, l_tmp);
+                m_guiApp?.Link?.UserInput.Show(x_e, l_title);
             else
-                m_guiApp?.Link?.UserInput.Show(x_e.Message, l_tmp, MessageSeverity.Warning);
+                m_guiApp?.Link?.UserInput.Show(x_e.Message, l_title, MessageSeverity.Warning);
         }
 
         /// <summary>
@@ -708,7 +708,7 @@ namespace PritaRel.Graphics
         /// </summary>
         private bool CheckFileChanged(string x_title, bool x_quit = false)
         {
-            bool e_retVal = false;
+            bool l_cancel = false;
 
             if (FileChanged)
             {
@@ -719,7 +719,7 @@ namespace PritaRel.Graphics
                 switch (l_response)
                 {
                     case UserInputResponse.Cancel:
-                        e_retVal = true;
+                        l_cancel = true;
                         break;
 
                     case UserInputResponse.OK:
@@ -728,7 +728,7 @@ namespace PritaRel.Graphics
                         // Cancelling that dialog counts as a failed save, so the pending action is
                         // stopped.
                         if (!OnSaveConfig(m_guiApp.ConfigFilename))
-                            e_retVal = true;
+                            l_cancel = true;
                         break;
 
                     case UserInputResponse.No:
@@ -740,7 +740,7 @@ namespace PritaRel.Graphics
                 }
             }
 
-            return !e_retVal;
+            return !l_cancel;
         }
     }
 }

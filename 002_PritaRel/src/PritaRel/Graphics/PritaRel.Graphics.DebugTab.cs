@@ -349,7 +349,7 @@ namespace PritaRel.Graphics
 			// Handlers are connected only after the widgets exist, so no event fires during
 			// construction.
 			this.buttonUserGet.Clicked += new global::System.EventHandler (this.OnUserGet);
-			this.chkUserGetHexa.Toggled += new global::System.EventHandler (this.OnUsetGetHexa);
+			this.chkUserGetHexa.Toggled += new global::System.EventHandler (this.OnUserGetHexa);
 			this.buttonUserSet.Clicked += new global::System.EventHandler (this.OnUserSet);
 			this.chkUserSetHexa.Toggled += new global::System.EventHandler (this.OnUserSetHexa);
 			this.buttonUserSetCmd.Clicked += new global::System.EventHandler (this.OnUserSetCmd);

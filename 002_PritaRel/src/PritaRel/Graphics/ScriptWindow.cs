@@ -58,7 +58,7 @@ namespace PritaRel.Graphics
         DateTime m_startTime;
         uint m_refreshTimerId;
 
-        uint m_KbPerEvent;
+        uint m_bytesPerEvent;
         bool m_clearScreenReq;
 
         bool m_started;
@@ -125,7 +125,7 @@ namespace PritaRel.Graphics
             int[] x_windowSize,
             UFE_BaseSynchronization x_appScriptingObject = null,
             System.Action x_monitoring = null,
-            uint x_KbPerEvent = 0,
+            uint x_bytesPerEvent = 0,
             MessageSeverity x_logMessageSeverityLevel = MessageSeverity.None,
             TextBufferRangeAutoDelete x_textBufferRangeAutoDelete = null) : base(WindowType.Toplevel)
         {
@@ -172,10 +172,10 @@ namespace PritaRel.Graphics
             labelStatus.Text = String.Empty;
             labelFilename.Text = "Script: " + System.IO.Path.GetFileName(x_scriptFilename);
 
-            m_KbPerEvent = x_KbPerEvent;
+            m_bytesPerEvent = x_bytesPerEvent;
             // A non-zero events size switches the captions from kilobytes to events; the same
             // value is passed when the totals are computed.
-            if (x_KbPerEvent != 0)
+            if (x_bytesPerEvent != 0)
             {
                 lblXfer1.Markup = "<span font='8' foreground=\"grey\">Total Transfered (Events):</span>";
                 lblXfer2.Markup = "<span font='8' foreground=\"grey\">Transfer Rate (Events/s):</span>";
@@ -212,7 +212,7 @@ namespace PritaRel.Graphics
         {
             // Index 0 holds the total transferred and index 1 the rate; x_end selects the
             // end-of-run figures.
-            var rateNb = BoardTab.getXferRateAndNb(Link.ReadoutSyncThread, x_end, m_KbPerEvent);
+            var rateNb = BoardTab.getXferRateAndNb(Link.ReadoutSyncThread, x_end, m_bytesPerEvent);
             lblTransfNb.Markup = "<span font='8' foreground=\"grey\">" + rateNb[0] + "</span>" ;
             lblTransfRate.Markup = "<span font='8' foreground=\"grey\">" + rateNb[1] + "</span>" ;
             lblElapsedTime.Markup = "<span font='8' foreground=\"grey\">" + Link.ElapsedTime.ToString("hh\\:mm\\:ss") +" </span>" ;

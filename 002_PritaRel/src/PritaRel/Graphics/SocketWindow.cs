@@ -93,7 +93,7 @@ namespace PritaRel.Graphics
             };
 
             // Lets a close request be refused while the server is running.
-            DeleteEvent += ScriptWindow_DeleteEvent;
+            DeleteEvent += SocketWindow_DeleteEvent;
 
             m_strBuilder = new StringBuilder();
 
@@ -188,7 +188,7 @@ namespace PritaRel.Graphics
             return true;
         }
 
-        private void ScriptWindow_DeleteEvent(object o, DeleteEventArgs args)
+        private void SocketWindow_DeleteEvent(object o, DeleteEventArgs args)
         {
             if (m_backgroundWorker?.IsBusy ?? false)
             {

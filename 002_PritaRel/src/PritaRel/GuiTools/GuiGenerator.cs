@@ -351,13 +351,13 @@ namespace PritaRel.GuiTools
                 // parent 2 with 8 instances and child 3 gives #19.
                 if (!l_hasParentWithInstances || !(l_chkAbsNum?.Active ?? false))
                 {
-                    int l_absIndex = l_dataArr.InstanceIndex;
+                    int l_instanceIndex = l_dataArr.InstanceIndex;
                     IReadOnlyList<string> l_relIndex = l_dataArr.Desc.Gui.RelativeIndex;
 
-                    if (((l_pageCbMin >= 0) && (l_absIndex >= l_pageCbMin) && (l_absIndex <= l_pageCbMax)) || (l_pageCb == null))
+                    if (((l_pageCbMin >= 0) && (l_instanceIndex >= l_pageCbMin) && (l_instanceIndex <= l_pageCbMax)) || (l_pageCb == null))
                     {
                         x_label.Text = (l_hasParentWithInstances ? "»" : "#") + 
-                            ((l_relIndex != null && l_absIndex < l_relIndex.Count) ? l_relIndex[l_absIndex] : l_absIndex.ToString());
+                            ((l_relIndex != null && l_instanceIndex < l_relIndex.Count) ? l_relIndex[l_instanceIndex] : l_instanceIndex.ToString());
                     }
                     else
                     {
@@ -413,13 +413,13 @@ namespace PritaRel.GuiTools
                 bool l_updateFuncSet = false;
                 for (uint varInd = 0; varInd < l_curPageArr.Children.Count; varInd++)
                 {
-                    Widget l_edges = GenerateForConfig(l_curPageArr.Children[(int)varInd], x_configureHandler, x_userUpdateHandler,
+                    Widget l_childWidget = GenerateForConfig(l_curPageArr.Children[(int)varInd], x_configureHandler, x_userUpdateHandler,
                                                        GenerationOptions.SmallSize | (x_absoluteIndexes ? GenerationOptions.AbsoluteIndexes : GenerationOptions.None));
-                    if (l_edges != null)
+                    if (l_childWidget != null)
                     {
                         var l_varBoundToLabel = new VBox();
                         l_varBoundToLabel.Data.Add(m_dataKeyConfData, l_curPageArr);
-                        l_varBoundToLabel.Add(l_edges);
+                        l_varBoundToLabel.Add(l_childWidget);
 
                         // Only the first visible child container of each instance holds the header
                         // update action. This keeps the label from being refreshed once for every
