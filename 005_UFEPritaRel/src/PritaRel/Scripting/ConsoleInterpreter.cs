@@ -160,35 +160,35 @@ namespace PritaRel.Scripting
 
 
             // load the scripting environment
-            ScriptRunner l_noiseRunner = new ScriptRunner(m_link, this, () => false, x_appScriptingObject,
+            ScriptRunner l_scriptRunner = new ScriptRunner(m_link, this, () => false, x_appScriptingObject,
                 new UFE_ScriptSynchronization.RunFromSocketMessages(m_abortScript, m_continueAbortScript, m_continueEscapeAbortScript));
-            UFE_IScriptDialogs l_dialogs = new ScriptDialogs(l_noiseRunner.ScriptSync.ShowingDialog, l_noiseRunner.ScriptSync.AbortExecution, RequestUserInput, ShowDialogOKAbort, ShowDialogOKCancelAbort, m_link.MainThread);
-            m_sync = new UFE_PritaRel.Scripting.UFE_SocketServer.Synchronization(UFE_PritaRel.Scripting.UFE_SocketServer.AbortExecution, l_noiseRunner, l_dialogs, null, m_link.MainThread, m_link.UserInput);
+            UFE_IScriptDialogs l_dialogs = new ScriptDialogs(l_scriptRunner.ScriptSync.ShowingDialog, l_scriptRunner.ScriptSync.AbortExecution, RequestUserInput, ShowDialogOKAbort, ShowDialogOKCancelAbort, m_link.MainThread);
+            m_sync = new UFE_PritaRel.Scripting.UFE_SocketServer.Synchronization(UFE_PritaRel.Scripting.UFE_SocketServer.AbortExecution, l_scriptRunner, l_dialogs, null, m_link.MainThread, m_link.UserInput);
 
 
 
-            USBBoardScripting l_link = new USBBoardScripting(m_link, this, m_sync);
+            USBBoardScripting l_boardScripting = new USBBoardScripting(m_link, this, m_sync);
             if (l_display)
                 Console.WriteLine("Scripting environment created");
 
-            Interpreter l_interpreter = new Interpreter(m_link.MainThread, m_sync, l_link, x_appScriptingObject, typeof(VisibleFromInterpreterAttribute), null);
+            Interpreter l_interpreter = new Interpreter(m_link.MainThread, m_sync, l_boardScripting, x_appScriptingObject, typeof(VisibleFromInterpreterAttribute), null);
             if (l_display)
                 Console.WriteLine("Interpreter created");
 
             if (l_display)
                 Console.WriteLine("Interpreting '" + l_CMD + "'");
 
-            interpret(l_CMD, l_interpreter, l_link);
+            interpret(l_CMD, l_interpreter, l_boardScripting);
         }
 
-        void interpret(string x_data, Interpreter m_interpreter, BoardScripting l_boardLinkScripting)
+        void interpret(string x_data, Interpreter x_interpreter, BoardScripting x_boardScripting)
         {
             try
             {
                 Console.Write("\n[MSG]:[");
                 if (m_sync.ScriptRunner.IsBusy)
                     throw new InvalidOperationException("The script runner is busy and interpreter can not be relaunched");
-                object l_value = m_interpreter.Interpret(x_data);
+                object l_value = x_interpreter.Interpret(x_data);
                 System.Threading.Thread.Yield();
                 Console.Write("]\n[RET]:" + $"[{l_value}]\n");
 
@@ -215,10 +215,10 @@ namespace PritaRel.Scripting
             catch (ThreadAbortException)
             {
                 Thread.ResetAbort();
-                if (l_boardLinkScripting.IsTransferingData)
+                if (x_boardScripting.IsTransferingData)
                 {
                     Console.WriteLine("Stopping acquisition...\n");
-                    l_boardLinkScripting.AbortAcquisition();
+                    x_boardScripting.AbortAcquisition();
                 }
                 Console.Write("]\n[RET]:[Aborted]");
             }

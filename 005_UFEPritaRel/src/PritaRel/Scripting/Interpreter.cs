@@ -230,20 +230,20 @@ namespace PritaRel.Scripting
                     }
                     else if (l_param[i].ParameterType == typeof (string) && x_checkStringsBrackets)
                     {
-                        string tmpString = x_functionAndArg[i + x_startIndex];
+                        string l_quotedArg = x_functionAndArg[i + x_startIndex];
                         // When bracket checking is on, a string argument must be wrapped in double
                         // quotes, which are removed.
-                        if (tmpString[0] != '\"' || tmpString[tmpString.Length - 1] != '\"')
+                        if (l_quotedArg[0] != '\"' || l_quotedArg[l_quotedArg.Length - 1] != '\"')
                         {
                             throw new ArgumentException();
                         }
-                        obj = tmpString.Substring(1, tmpString.Length - 2);
+                        obj = l_quotedArg.Substring(1, l_quotedArg.Length - 2);
                     }
                     else if (l_param[i].ParameterType == typeof (string[]))
                     {
                         // A string[] parameter takes all remaining arguments, so it should be the
                         // last parameter; the loop is then ended.
-                        var tmpString = new string[x_functionAndArg.Length - i - x_startIndex];
+                        var l_remainingArgs = new string[x_functionAndArg.Length - i - x_startIndex];
                         for (int index = i + x_startIndex; index < x_functionAndArg.Length; index++)
                         {
                             var str = x_functionAndArg[index];
@@ -252,9 +252,9 @@ namespace PritaRel.Scripting
                                 if (str[0] == '\"' && str[str.Length-1]=='\"')
                                     str = str.Substring(1, str.Length - 2);
                             }
-                            tmpString[index-i-x_startIndex] = str;
+                            l_remainingArgs[index-i-x_startIndex] = str;
                         }
-                        obj = tmpString;
+                        obj = l_remainingArgs;
                         i = l_param.Length;
                     }
                     else

@@ -69,8 +69,8 @@ namespace PritaRel.Scripting
             DaqOptions l_opt = x_monitoring ? DaqOptions.Monitoring : DaqOptions.None;
             if (x_UDPreadout) { l_opt |= DaqOptions.UDPreadout; }
 
-            bool x = Sync.GuiCall(() => ((USBBoardLink)m_link).StartAsyncAcquisition(x_filename, l_opt, x_onStopDaq));
-            if (x)
+            bool l_start = Sync.GuiCall(() => ((USBBoardLink)m_link).StartAsyncAcquisition(x_filename, l_opt, x_onStopDaq));
+            if (l_start)
             {
                 System.Console.WriteLine("Writing to DAQ file: " + x_filename);
                 // A synchronous run blocks until the transfer ends.
@@ -80,7 +80,7 @@ namespace PritaRel.Scripting
                     Sync.Sleep(5);
                 }
             }
-            return x;
+            return l_start;
         }
     }
 }

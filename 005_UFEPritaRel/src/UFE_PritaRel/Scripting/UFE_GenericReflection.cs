@@ -168,27 +168,27 @@ namespace UFE_PritaRel.Scripting
         private static void AddProperty(CSharpCodeProvider x_compiler,
             String x_objectName,
             StringBuilder x_outSourceCode,
-            PropertyInfo l_property,
+            PropertyInfo x_property,
             Type x_attrTypeNoInvoke
         )
         {
-            object[] attributes = l_property.GetCustomAttributes(x_attrTypeNoInvoke, true);
+            object[] attributes = x_property.GetCustomAttributes(x_attrTypeNoInvoke, true);
             bool skipInvokeGuiThread = attributes != null && attributes.Length > 0;
 
-            bool canGet = l_property.GetGetMethod()?.IsPublic ?? false;
-            bool canSet = l_property.GetSetMethod()?.IsPublic ?? false;
+            bool canGet = x_property.GetGetMethod()?.IsPublic ?? false;
+            bool canSet = x_property.GetSetMethod()?.IsPublic ?? false;
 
             if (canGet || canSet)
             {
-                String type = GetTypeCSharpName(x_compiler, l_property.PropertyType);
+                String type = GetTypeCSharpName(x_compiler, x_property.PropertyType);
                 // Emits a wrapper property of the same name that forwards to the object named
                 // x_objectName in the generated code.
-                x_outSourceCode.Append("public " + type + " " + l_property.Name + " {");
+                x_outSourceCode.Append("public " + type + " " + x_property.Name + " {");
 
                 if (canGet)
                 {
                     x_outSourceCode.Append(" get { return ");
-                    String propCall = x_objectName + "." + l_property.Name;
+                    String propCall = x_objectName + "." + x_property.Name;
                     if (skipInvokeGuiThread)
                     {
                         x_outSourceCode.Append(propCall);
@@ -206,7 +206,7 @@ namespace UFE_PritaRel.Scripting
                 if (canSet)
                 {
                     x_outSourceCode.Append(" set { ");
-                    String propCall = x_objectName + "." + l_property.Name + " = value";
+                    String propCall = x_objectName + "." + x_property.Name + " = value";
                     if (skipInvokeGuiThread)
                     {
                         x_outSourceCode.Append(propCall);
@@ -224,7 +224,7 @@ namespace UFE_PritaRel.Scripting
             {
                 // Only reachable through a different member list, since GetMembers already drops
                 // such properties.
-                throw new InvalidOperationException("Property '" + l_property.Name + "' is tagged to be visible from script/socket but has not public getter or setter");
+                throw new InvalidOperationException("Property '" + x_property.Name + "' is tagged to be visible from script/socket but has not public getter or setter");
             }
         }
 
@@ -457,12 +457,12 @@ namespace UFE_PritaRel.Scripting
             MemberInfo[] dialogMembers = null;
             List<MemberInfo> appMembers = null;
             List<MemberInfo> syncMembers = null;
-            int nbAppMemberCount = 0;
+            int dialogMemberCount = 0;
             if (x_scriptDialogs)
             {
                 // Every public member of the dialog interface is listed, with no attribute filter.
                 dialogMembers = typeof(UFE_IScriptDialogs).GetMembers();
-                nbAppMemberCount = dialogMembers.Length;
+                dialogMemberCount = dialogMembers.Length;
             }
 
             if (x_syncClass != null)
@@ -483,7 +483,7 @@ namespace UFE_PritaRel.Scripting
             return m_separator + "\n" +
                     m_syncObjectName + " (" + (syncMembers?.Count ?? 0) + " member(s)):\n\n" + BuildMembersHelpFromXml(syncMembers)
                     + "\n" + m_separator + "\n" +
-                    m_DialogObjectName + " (" + nbAppMemberCount + " member(s)):\n\n" + BuildMembersHelpFromXml(dialogMembers)
+                    m_DialogObjectName + " (" + dialogMemberCount + " member(s)):\n\n" + BuildMembersHelpFromXml(dialogMembers)
                     + "\n" + m_separator + "\n" +
                     m_BoardLinkObjectName + " (" + (boardMembers?.Count ?? 0) + " member(s)):\n\n" + BuildMembersHelpFromXml(boardMembers)
                     + "\n" + m_separator + "\n" +

@@ -11,7 +11,7 @@ namespace UFE_PritaRel.Scripting
 
         void Sleep(int x_milliSeconds, bool x_verbose = false);
         void ClearScreen();
-        void SleepUntil(Func<bool> l_predicate, bool x_verbose = false);
+        void SleepUntil(Func<bool> x_predicate, bool x_verbose = false);
         void Pause(bool x_verbose = true);
         bool CheckPendingCancel();
         void ThreadCall(Action x_actionToInvoke, bool x_allowAsync = false);

@@ -270,7 +270,7 @@ namespace UFE_PritaRel.Scripting
             }
 
             MethodInfo abortMethod        = null;
-            UFE_ScriptEnvironment toolMgr = null;
+            UFE_ScriptEnvironment scriptInstance = null;
             var logLevel                  = link.UserInput.LogMessageSeverityLevel;
             var autoRespond               = link.UserInput.AutoRespond;
             try
@@ -424,7 +424,7 @@ namespace UFE_PritaRel.Scripting
                         // ScriptMainArgs and ScriptAbort are looked up on that class. Non-public
                         // members count, so a private ScriptMain is still found.
                         var t = results.CompiledAssembly.GetType(className);
-                        toolMgr = Activator.CreateInstance(t, scriptSynchro.Sync, x_launcher.BoardLinkScripting, x_launcher.AppScriptingObject, x_scriptDialogs) as UFE_ScriptEnvironment;
+                        scriptInstance = Activator.CreateInstance(t, scriptSynchro.Sync, x_launcher.BoardLinkScripting, x_launcher.AppScriptingObject, x_scriptDialogs) as UFE_ScriptEnvironment;
                         MethodInfo info;
                         object[] parameters = null;
                         if (x_scriptMainArgs != null)
@@ -479,7 +479,7 @@ namespace UFE_PritaRel.Scripting
                         // Exceptions thrown by the script come back wrapped in
                         // TargetInvocationException; the catch below reports the inner exception
                         // instead.
-                        info.Invoke(toolMgr, parameters);
+                        info.Invoke(scriptInstance, parameters);
 
                         scriptSynchro.Status = ScriptStatus.Running;
 
@@ -524,7 +524,7 @@ namespace UFE_PritaRel.Scripting
                     try
                     {
                         Console.WriteLine("User ScriptAbort() function invoke");
-                        abortMethod.Invoke(toolMgr, null);
+                        abortMethod.Invoke(scriptInstance, null);
                     }
                     catch (Exception ex)
                     {
