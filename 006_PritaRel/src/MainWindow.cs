@@ -446,10 +446,10 @@ public class MainWindow: Gtk.Window, IGuiApplication
             debugTab.Events = Gdk.EventMask.ButtonPressMask;
             debugTab.Name = "debugTab1";
             notebook.Add(debugTab);
-            var b = new Gtk.Label();
-            b.Name = "label1";
-            b.LabelProp = Mono.Unix.Catalog.GetString("Debug");
-            notebook.SetTabLabel(debugTab, b);
+            var debugTabLabel = new Gtk.Label();
+            debugTabLabel.Name = "label1";
+            debugTabLabel.LabelProp = Mono.Unix.Catalog.GetString("Debug");
+            notebook.SetTabLabel(debugTab, debugTabLabel);
         }
 
         // Every tab label added above is a Label, so the cast succeeds for every page shown here.

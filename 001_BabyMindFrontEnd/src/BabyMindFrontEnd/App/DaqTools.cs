@@ -19,7 +19,7 @@ namespace BabyMindFrontEnd.App
         /// new conversion replaces it, and the handlers read their results from it before clearing
         /// it.
         /// </summary>
-        private static DaqProcess m_daqToCsv; // Use the same object to manage menus start and end
+        private static DaqProcess m_daqProcess; // Use the same object to manage menus start and end
         public static event Action<string> ConversionFinished;
         public static DaqMonitoring Monitor { get; private set; }
         public static bool MonitoringOn { get { return m_monitoringOn; } }
@@ -31,8 +31,8 @@ namespace BabyMindFrontEnd.App
 
         static public void Abort()
         {
-            if (m_daqToCsv != null)
-                m_daqToCsv.Abort();
+            if (m_daqProcess != null)
+                m_daqProcess.Abort();
         }
 
         static public void DaqToPlotAmplitudeHistogram(string x_file, ChannelsSelection x_channels, DaqProcess.AmplitudeId x_amplitudeId, bool x_asynchronous = true, bool x_dontCheckExtension = false, ulong x_nbWordToRead = 0)
@@ -56,14 +56,14 @@ namespace BabyMindFrontEnd.App
                         return;
                     }
                 }
-                m_daqToCsv = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, 4000);
                 String l_fileOut;
                 if (!x_channels.MultiChannel)
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
-                m_daqToCsv.DataHistoOnly = true;
-                m_daqToCsv.startDaqToAmplitudeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.DataHistoOnly = true;
+                m_daqProcess.startDaqToAmplitudeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -84,14 +84,14 @@ namespace BabyMindFrontEnd.App
                         return;
                     }
                 }
-                m_daqToCsv = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, 4000, true);
+                m_daqProcess = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, 4000, true);
                 String l_fileOut;
                 if (!x_channels.MultiChannel)
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".AmplHisto"), x_amplitudeId);
-                m_daqToCsv.DataHistoOnly = true;
-                m_daqToCsv.startDaqToAmplitude(x_file, l_fileOut, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.DataHistoOnly = true;
+                m_daqProcess.startDaqToAmplitude(x_file, l_fileOut, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -121,14 +121,14 @@ namespace BabyMindFrontEnd.App
                         return;
                     }
                 }
-                m_daqToCsv = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, LibDaqTools.TimeOverflowPeriod);
+                m_daqProcess = new DaqProcess(LibDaqTools.NB_CHANNELS, LibDaqTools.CsvSeparator, LibDaqTools.TimeOverflowPeriod);
                 String l_fileOut;
                 if (!x_channels.MultiChannel)
                     l_fileOut = String.Format("{0}.{1}.CH{2}.csv", Path.ChangeExtension(x_file, ".TimeHisto"), x_edgeType, x_channels.Channels[0]);
                 else
                     l_fileOut = String.Format("{0}.{1}.ALL.csv", Path.ChangeExtension(x_file, ".TimeHisto"), x_edgeType);
-                m_daqToCsv.DataHistoOnly = true;
-                m_daqToCsv.startDaqToTimeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_edgeType, x_channels, x_nbWordToRead);
+                m_daqProcess.DataHistoOnly = true;
+                m_daqProcess.startDaqToTimeHisto(x_file, l_fileOut, handleEndMenuDaqToPlotHisto, x_edgeType, x_channels, x_nbWordToRead);
             });
         }
 
@@ -138,15 +138,15 @@ namespace BabyMindFrontEnd.App
             // text and the severity picks the dialog type.
             if (x_message == "")
             {
-                AmplHistoPlot l_plot = new AmplHistoPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.Histogram);
+                AmplHistoPlot l_plot = new AmplHistoPlot(m_daqProcess.SelectedChannels, m_daqProcess.Histogram);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
-                l_plot.FileName = m_daqToCsv.FilenameIn;
+                l_plot.FileName = m_daqProcess.FilenameIn;
                 // Time histograms have no amplitude id, the edge type names them.
-                l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None ? m_daqToCsv.AmplitudeIdSelected.ToString() : m_daqToCsv.EdgeTypeSelected.ToString();
+                l_plot.PlotType = m_daqProcess.AmplitudeIdSelected != DaqProcess.AmplitudeId.None ? m_daqProcess.AmplitudeIdSelected.ToString() : m_daqProcess.EdgeTypeSelected.ToString();
                 // A null return means the error files were written; l_errorDetected then reports
                 // whether the data itself had errors.
-                string l_error = m_daqToCsv.writeErrors(out bool l_errorDetected);
+                string l_error = m_daqProcess.writeErrors(out bool l_errorDetected);
                 if (l_error == null)
                 {
                     l_plot.Errors = l_errorDetected;
@@ -193,7 +193,7 @@ namespace BabyMindFrontEnd.App
             }
             // It is cleared before the event fires, so a listener can start a new conversion right
             // away.
-            m_daqToCsv = null;
+            m_daqProcess = null;
             ConversionFinished?.Invoke(x_message);
         }
 
@@ -201,16 +201,16 @@ namespace BabyMindFrontEnd.App
         {
             if (x_message == "")
             {
-                AmplPlot l_plot = new AmplPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.PlotData);
+                AmplPlot l_plot = new AmplPlot(m_daqProcess.SelectedChannels, m_daqProcess.PlotData);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
-                l_plot.FileName = m_daqToCsv.FilenameIn;
+                l_plot.FileName = m_daqProcess.FilenameIn;
                 // None here means no amplitude was chosen, so the edge type names the plot.
-                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
-                    l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                if (m_daqProcess.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
+                    l_plot.PlotType = m_daqProcess.AmplitudeIdSelected.ToString();
                 else
-                    l_plot.PlotType = m_daqToCsv.EdgeTypeSelected.ToString();
-                string l_error = m_daqToCsv.writeErrors(out bool l_errorDetected);
+                    l_plot.PlotType = m_daqProcess.EdgeTypeSelected.ToString();
+                string l_error = m_daqProcess.writeErrors(out bool l_errorDetected);
                 if (l_error == null)
                 {
                     MainThread.RunOnMainThread(() => { PlotWindow = new PlotWindow(l_plot, UserInput, null, x_message, Colors); }
@@ -250,7 +250,7 @@ namespace BabyMindFrontEnd.App
                         break;
                 }
             }
-            m_daqToCsv = null;
+            m_daqProcess = null;
             ConversionFinished?.Invoke(x_message);
         }
 

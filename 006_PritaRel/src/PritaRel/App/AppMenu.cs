@@ -105,13 +105,13 @@ namespace PritaRel.App
 
         private void OnVersion()
         {
-            string x_badVersion;
-            string l_message = m_guiApp.Link.GetFirmwareVersion(out x_badVersion, true);
+            string l_versionMismatch;
+            string l_message = m_guiApp.Link.GetFirmwareVersion(out l_versionMismatch, true);
             if (l_message != null)
             {
                 // The warning is added only when the version check reports a mismatch; a null
                 // message shows nothing.
-                if(!string.IsNullOrEmpty(x_badVersion))
+                if(!string.IsNullOrEmpty(l_versionMismatch))
                     l_message += "\r\n  (Warning: XML config File is not directly compatible with FPGA firmware)";
                 m_guiApp.Link.UserInput.Show(l_message, "Application versions", MessageSeverity.Information);
 
@@ -124,10 +124,10 @@ namespace PritaRel.App
         {
             
             string l_initDirectory = m_guiApp.LibSettings.GetLastDirectory(DirectoryCategory.ExportFiles);
-            string x_fileName = GuiHelpers.PickDirectory("Select where to save citiroc file(s)", null, l_initDirectory);
-            if (x_fileName != null)
+            string l_saveFolder = GuiHelpers.PickDirectory("Select where to save citiroc file(s)", null, l_initDirectory);
+            if (l_saveFolder != null)
             {
-                m_guiApp.LibSettings.SetLastDirectory(DirectoryCategory.ExportFiles, x_fileName);
+                m_guiApp.LibSettings.SetLastDirectory(DirectoryCategory.ExportFiles, l_saveFolder);
                 // Every output file is padded to the widest device, so all files have the same
                 // number of 32-bit words.
                 ushort regBinSize = m_guiApp.Link.DataTree.Devices.Max(d => d.BitSize);
@@ -139,8 +139,8 @@ namespace PritaRel.App
                     // take the config file name, and each gets a ".ci_" suffix with the device
                     // name.
                     string l_fileName = String.IsNullOrEmpty(m_guiApp.ConfigFilename) ?
-                        Path.Combine(x_fileName, "citiroc"):
-                        Path.Combine(x_fileName, Path.GetFileNameWithoutExtension(m_guiApp.ConfigFilename));
+                        Path.Combine(l_saveFolder, "citiroc"):
+                        Path.Combine(l_saveFolder, Path.GetFileNameWithoutExtension(m_guiApp.ConfigFilename));
                     StreamWriter sw = new StreamWriter(l_fileName + ".ci_" + ci.Name);
                     // Lines end with a carriage return only, not CR LF.
                     sw.NewLine = "\r";

@@ -15,7 +15,7 @@ namespace PritaRel.App
         /// <summary>
         /// Current DAQ processing, null when none is running
         /// </summary>
-        private static DaqProcess m_daqToCsv;
+        private static DaqProcess m_daqProcess;
 
         public static UserInput UserInput { get; set; }
         public static MainThread MainThread { get; set; }
@@ -52,9 +52,9 @@ namespace PritaRel.App
         /// </summary>
         public static void Abort()
         {
-            // m_daqToCsv is null whenever none is running, so calling this with nothing in
+            // m_daqProcess is null whenever none is running, so calling this with nothing in
             // flight does nothing.
-            m_daqToCsv?.Abort();
+            m_daqProcess?.Abort();
         }
 
         /// <summary>
@@ -65,7 +65,7 @@ namespace PritaRel.App
         /// <summary>
         /// Getter for the progress value of current amplitude conversion
         /// </summary>
-        public static double ProgressValue { get { return m_daqToCsv?.ProgressValue ?? 0; } }
+        public static double ProgressValue { get { return m_daqProcess?.ProgressValue ?? 0; } }
 
         /// <summary>
         /// Getter/Setter for the string used to separate values in CSV files
@@ -109,7 +109,7 @@ namespace PritaRel.App
                                     ulong x_nbWordToRead = 0,
                                     ulong x_startingWordToRead = 0)
         {
-            // CheckAndRun refuses to start while another process is held in m_daqToCsv, and turns
+            // CheckAndRun refuses to start while another process is held in m_daqProcess, and turns
             // any exception raised here into a message box plus a ConversionFinished call.
             CheckAndRun(() =>
             {
@@ -156,11 +156,11 @@ namespace PritaRel.App
 
 
                 // Assigned last, after both prompts pass. A cancelled or failed run therefore
-                // leaves m_daqToCsv null and does not block the next conversion.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                // leaves m_daqProcess null and does not block the next conversion.
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
                 // The CSV is written next to the input with its extension swapped, e.g. "run.daq"
-                // gives "run.csv". handleEndMenuDaqTo later clears m_daqToCsv.
-                m_daqToCsv.startDaqToCsv(x_filename, System.IO.Path.ChangeExtension(x_filename, ".csv"), handleEndMenuDaqTo, x_nbWordToRead, x_startingWordToRead, x_asynchronous);
+                // gives "run.csv". handleEndMenuDaqTo later clears m_daqProcess.
+                m_daqProcess.startDaqToCsv(x_filename, System.IO.Path.ChangeExtension(x_filename, ".csv"), handleEndMenuDaqTo, x_nbWordToRead, x_startingWordToRead, x_asynchronous);
             });
         }
 
@@ -218,10 +218,10 @@ namespace PritaRel.App
 
                 // Passes 4000 as the third argument, not TimeOverflowPeriod, which only the time
                 // histogram paths use.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
                 // The second argument expects an output name, but this operation takes its output
                 // names from the DAQ filename, so the input path is passed twice.
-                m_daqToCsv.startTDMtoIndividualDaq(x_filename,  //DAQ fullpath
+                m_daqProcess.startTDMtoIndividualDaq(x_filename,  //DAQ fullpath
                                                    x_filename,  //no such thing as csv parsing for individual daq: use daqfilename for both files
                                                     handleEndMenuDaqTo,      //do callback when done
                                                     x_nbWordToRead,     //number of bytes to read
@@ -293,10 +293,10 @@ namespace PritaRel.App
 
 
 
-                // The finishing callback is handleEndMenuDaqTo, so the report and m_daqToCsv reset
+                // The finishing callback is handleEndMenuDaqTo, so the report and m_daqProcess reset
                 // match the CSV conversion.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
-                m_daqToCsv.startGtrigAndSpillCheck(x_filename,  //DAQ fullpath
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess.startGtrigAndSpillCheck(x_filename,  //DAQ fullpath
                                                    x_filename,  //no such thing as csv parsing for individual daq: use daqfilename for both files
                                                     handleEndMenuDaqTo,      //do callback when done
                                                     x_nbWordToRead,     //number of bytes to read
@@ -344,8 +344,8 @@ namespace PritaRel.App
 
 
                 // Created before the output name is built, so an exception while building the name
-                // is caught by CheckAndRun, which resets m_daqToCsv.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                // is caught by CheckAndRun, which resets m_daqProcess.
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
                 string l_filename;
                 // Single-channel output names the first selected channel, e.g.
                 // "run.AmplHisto.<id>.CH5.csv". A multi-channel run uses ".ALL.csv" instead.
@@ -353,7 +353,7 @@ namespace PritaRel.App
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.CH{x_channels.Channels[0]}.csv";
                 else
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.ALL.csv";
-                m_daqToCsv.startDaqToAmplitudeHisto(x_file, l_filename, handleEndMenuDaqTo, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.startDaqToAmplitudeHisto(x_file, l_filename, handleEndMenuDaqTo, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -393,7 +393,7 @@ namespace PritaRel.App
 
 
                 // A name is still built and passed even though DataHistoOnly is set below.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
                 string l_filename;
                 if (!x_channels.MultiChannel)
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.CH{x_channels.Channels[0]}.csv";
@@ -401,8 +401,8 @@ namespace PritaRel.App
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.ALL.csv";
                 // Must be set before the start call so the run only fills the histogram that the
                 // plot callback reads.
-                m_daqToCsv.DataHistoOnly = true;
-                m_daqToCsv.startDaqToAmplitudeHisto(x_file, l_filename, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.DataHistoOnly = true;
+                m_daqProcess.startDaqToAmplitudeHisto(x_file, l_filename, handleEndMenuDaqToPlot, x_amplitudeId, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -454,13 +454,13 @@ namespace PritaRel.App
 
                 // Time histograms use the user-set TimeOverflowPeriod instead of the fixed 4000
                 // used by the other paths.
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, TimeOverflowPeriod);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, TimeOverflowPeriod);
                 string l_filename;
                 if (!x_channels.MultiChannel)
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".TimeHisto")}.{x_edgeType}.CH{x_channels.Channels[0]}.csv";
                 else
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".TimeHisto")}.{x_edgeType}.ALL.csv";
-                m_daqToCsv.startDaqToTimeHisto(x_file, l_filename, handleEndMenuDaqTo, x_edgeType, x_channels, x_nbWordToRead, x_asynchronous);
+                m_daqProcess.startDaqToTimeHisto(x_file, l_filename, handleEndMenuDaqTo, x_edgeType, x_channels, x_nbWordToRead, x_asynchronous);
             });
         }
 
@@ -505,15 +505,15 @@ namespace PritaRel.App
                 }
 
 
-                m_daqToCsv = new DaqProcess(NB_CHANNELS, CsvSeparator, TimeOverflowPeriod);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, TimeOverflowPeriod);
                 string l_filename;
                 if (!x_channels.MultiChannel)
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".TimeHisto")}.{x_edgeType}.CH{x_channels.Channels[0]}.csv";
                 else
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".TimeHisto")}.{x_edgeType}.ALL.csv";
-                m_daqToCsv.DataHistoOnly = true;
+                m_daqProcess.DataHistoOnly = true;
                 // Always asynchronous; this method has no flag to override it.
-                m_daqToCsv.startDaqToTimeHisto(x_file, l_filename, handleEndMenuDaqToPlot, x_edgeType, x_channels, x_nbWordToRead, true);
+                m_daqProcess.startDaqToTimeHisto(x_file, l_filename, handleEndMenuDaqToPlot, x_edgeType, x_channels, x_nbWordToRead, true);
             });
         }
 
@@ -532,7 +532,7 @@ namespace PritaRel.App
                 bool l_errorReport;
                 // A non-null return is a message describing a failure to write the error files. It
                 // replaces the message sent to ConversionFinished.
-                var l_writeErrorResult = m_daqToCsv.writeErrors(out l_errorReport);
+                var l_writeErrorResult = m_daqProcess.writeErrors(out l_errorReport);
                 if (l_writeErrorResult != null)
                 {
                     x_message = l_writeErrorResult;
@@ -575,7 +575,7 @@ namespace PritaRel.App
 
             // Must be cleared before the event fires, so a listener can start a new conversion
             // from within ConversionFinished.
-            m_daqToCsv = null;
+            m_daqProcess = null;
 
             if (ConversionFinished != null)
                 ConversionFinished(x_message);
@@ -589,21 +589,21 @@ namespace PritaRel.App
         {
             if (x_message == "")
             {
-                // The plot reads state from m_daqToCsv, so all of this must happen before
-                // m_daqToCsv is set to null further down.
-                var l_plot = new AmplHistoPlot(m_daqToCsv.SelectedChannels, m_daqToCsv.Histogram, false);
+                // The plot reads state from m_daqProcess, so all of this must happen before
+                // m_daqProcess is set to null further down.
+                var l_plot = new AmplHistoPlot(m_daqProcess.SelectedChannels, m_daqProcess.Histogram, false);
                 l_plot.autoscaleX();
                 l_plot.autoscaleY();
-                l_plot.FileName = m_daqToCsv.FilenameIn;
+                l_plot.FileName = m_daqProcess.FilenameIn;
                 // Amplitude runs name the plot after their amplitude id. Time runs leave it as
                 // None and use the edge type instead.
-                if (m_daqToCsv.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
-                    l_plot.PlotType = m_daqToCsv.AmplitudeIdSelected.ToString();
+                if (m_daqProcess.AmplitudeIdSelected != DaqProcess.AmplitudeId.None)
+                    l_plot.PlotType = m_daqProcess.AmplitudeIdSelected.ToString();
                 else
-                    l_plot.PlotType = m_daqToCsv.EdgeTypeSelected.ToString();
+                    l_plot.PlotType = m_daqProcess.EdgeTypeSelected.ToString();
 
                 bool l_errorReport;
-                var l_writeErrorResult = m_daqToCsv.writeErrors(out l_errorReport);
+                var l_writeErrorResult = m_daqProcess.writeErrors(out l_errorReport);
                 if (l_writeErrorResult != null)
                 {
                     x_message = l_writeErrorResult;
@@ -619,7 +619,7 @@ namespace PritaRel.App
                     // on the worker thread.
                     MainThread.RunOnMainThread(() =>
                     {
-                        // l_plot is captured by the lambda, so it stays valid after m_daqToCsv is
+                        // l_plot is captured by the lambda, so it stays valid after m_daqProcess is
                         // cleared.
                         var l_containg = new HistogramPlotWindow(l_plot, UserInput, null, x_message, Colors, null, false);
                         PlotWindow = l_containg;
@@ -649,7 +649,7 @@ namespace PritaRel.App
             }
 
             // Cleared even on error, so a failed plot run never blocks later conversions.
-            m_daqToCsv = null;
+            m_daqProcess = null;
 
             if (ConversionFinished != null)
                 ConversionFinished(x_message);
@@ -724,9 +724,9 @@ namespace PritaRel.App
         /// </summary>
         public static void CheckAndRun(Action x_action)
         {
-            // m_daqToCsv doubles as the busy flag. It is non-null from the moment a process is
+            // m_daqProcess doubles as the busy flag. It is non-null from the moment a process is
             // created until a finishing callback runs.
-            if (m_daqToCsv != null)
+            if (m_daqProcess != null)
             {
                 UserInput.Show("There can be only one CSV conversion at a time", "DAQ processing error", MessageSeverity.Error);
                 return;
@@ -739,7 +739,7 @@ namespace PritaRel.App
             catch (Exception l_e)
             {
                 // A partly created process is dropped so the next call is not refused.
-                m_daqToCsv = null;
+                m_daqProcess = null;
                 UserInput.Show(l_e.Message, "DAQ processing error", MessageSeverity.Error);
                 if (ConversionFinished != null)
                     ConversionFinished(l_e.Message);
