@@ -428,7 +428,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
         // with NullReferenceException.
         foreach (var num in notebook.Children)
         {
-            ((notebook.GetTabLabel(num) as Label) as Misc).SetPadding(3, 0);
+            (notebook.GetTabLabel(num) as Label).SetPadding(3, 0);
         }
         notebook.ShowAll();
     }

@@ -574,7 +574,7 @@ public class HistogramPlotWindow : Gtk.Window
                     ymaxScale = Math.Ceiling(Math.Log10(ymaxScale));
                 }
                 double xscale = plotWidth / (double)(Plot.Xmax - Plot.Xmin);
-                double yscale = plotHeight / (double)(ymaxScale - yminScale);
+                double yscale = plotHeight / (ymaxScale - yminScale);
 
                 ctx.SetFontSize(m_textSize);
 

@@ -523,7 +523,7 @@ public class PlotWindow : Gtk.Window
 
 				//Scaling factors
 				double scalingX = screenWidth/(double)(Plot.Xmax-Plot.Xmin);
-				double scalingY = screenHeight/(double)(localYmax-localYmin);
+				double scalingY = screenHeight/(localYmax-localYmin);
 
 				//Configure font size	
 				g.SetFontSize(m_textSize);

@@ -146,7 +146,7 @@ namespace BoardStandIn {
                 uint l_chTag = (l_ch << 21) | l_tag;
                 // Rising then falling edge; a falling edge past the period end counts in the next hit ID.
                 int l_period = m_random.Next(3), l_rise = m_random.Next(c_timePeriod);
-                int l_fall = l_rise + 40 + (int)l_ch * 10 + (int)Math.Abs(gauss(8));
+                int l_fall = l_rise + 40 + (int)l_ch * 10 + Math.Abs(gauss(8));
                 add((c_hitTime << 28) | l_chTag | ((uint)l_period << 16) | (uint)l_rise);
                 add((c_hitTime << 28) | l_chTag | ((uint)((l_period + l_fall / c_timePeriod) & 3) << 16) | (1u << 15) | (uint)(l_fall % c_timePeriod));
                 // Amplitudes: a pedestal, or a few photo-electron peaks above it.

@@ -262,7 +262,7 @@ namespace BabyMindFrontEnd.App
                // read only after the dialog closes.
                m_guiApp.Link.MainThread.RunOnMainThread(() =>
                {
-                   using (var sel = new ChannelSelectDialog((uint)PritaRel.App.DaqTools.NB_CHANNELS, null))
+                   using (var sel = new ChannelSelectDialog(PritaRel.App.DaqTools.NB_CHANNELS, null))
                    {
                        try
                        {
@@ -311,7 +311,7 @@ namespace BabyMindFrontEnd.App
             ChannelsSelection l_selection = null;
             m_guiApp.Link.MainThread.RunOnMainThread(() =>
             {
-                using (var sel = new ChannelSelectDialog((uint)PritaRel.App.DaqTools.NB_CHANNELS, null))
+                using (var sel = new ChannelSelectDialog(PritaRel.App.DaqTools.NB_CHANNELS, null))
                 {
                     try
                     {

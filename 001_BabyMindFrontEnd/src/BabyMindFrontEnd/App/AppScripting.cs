@@ -46,7 +46,7 @@ namespace BabyMindFrontEnd.App
             PritaRel.Tools.AmplHistoPlot.ChannelsSelection l_selCh = new PritaRel.Tools.AmplHistoPlot.ChannelsSelection(l_channels,
                                                                                                                                  l_isChSelected, 
                                                                                                                                  x_channels.Length > 1,
-                                                                                                                                 (uint)PritaRel.App.DaqTools.NB_CHANNELS);
+                                                                                                                                 PritaRel.App.DaqTools.NB_CHANNELS);
             // The plot window is created on the GUI thread; the code below then uses
             // DaqTools.HistoPlotWindow directly.
             this.Sync.GuiCall(() => DaqTools.DaqToPlotAmplitudeHistogram(x_daqFilename, l_selCh, l_id,false,false, x_nbWordToRead));

@@ -692,7 +692,7 @@ namespace PritaRel.Graphics
 			// EventDisplay is on, otherwise KBytes.
 			uint l_bytesPerEvent = 0;
 			if (m_libSettings.BoardLibSettings.Readout.EventDisplay)
-				l_bytesPerEvent = (uint)m_libSettings.BoardLibSettings.Readout.BytesPerEvent;
+				l_bytesPerEvent = m_libSettings.BoardLibSettings.Readout.BytesPerEvent;
 
 			this.m_boardLink.OnDaqEnded += delegate ()
 			{

@@ -40,7 +40,7 @@ namespace PritaRel.Graphics {
 				for(int i = count; i < channels.Length; i++) {
 					// Missing slots continue from the first channel by slot index. For example,
 					// "5" gives 5, 6, 7, 8.
-					channels[i] = (uint)i + (uint)channels[0];
+					channels[i] = (uint)i + channels[0];
 					selectedFlags[i] = multiChannel;
 				}
 

@@ -374,7 +374,7 @@ namespace PritaRel.Graphics
 
                     // A limit of 0 is passed when event display is off. Otherwise the limit is the
                     // configured bytes per event.
-                    uint l_bytesPerEvent = (uint)(m_guiApp.LibSettings.BoardLibSettings.Readout.EventDisplay ? m_guiApp.LibSettings.BoardLibSettings.Readout.BytesPerEvent : 0);
+                    uint l_bytesPerEvent = m_guiApp.LibSettings.BoardLibSettings.Readout.EventDisplay ? m_guiApp.LibSettings.BoardLibSettings.Readout.BytesPerEvent : 0;
 
                     TextBufferRangeAutoDelete l_autoDelete = null;
                     // The first value enables auto-delete only when it is positive. The second

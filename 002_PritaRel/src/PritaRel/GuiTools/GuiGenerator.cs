@@ -292,12 +292,12 @@ namespace PritaRel.GuiTools
             uint l_rowConfHeight = (uint)x_dataArray.Children.Count;
             // Each table row block has one header line plus one line per child. Table cells are
             // attached at the same offsets, so hidden children still take up a line.
-            Table l_table = new Table(x_numRows * (uint)(1 + l_rowConfHeight), x_numColumns, false);
+            Table l_table = new Table(x_numRows * (1 + l_rowConfHeight), x_numColumns, false);
 
             // Left vars colum
             for (uint row = 0; row < x_numRows; row++)
             {
-                uint l_indInRow = row * (uint)(1 + l_rowConfHeight);
+                uint l_indInRow = row * (1 + l_rowConfHeight);
 
                 Alignment l_unitaryPart = new Alignment(1.0f, 0.0f, 0f, 0f);
                 l_unitaryPart.Add(CreateLabel(x_dataArray.Desc.Name));
@@ -396,7 +396,7 @@ namespace PritaRel.GuiTools
             {
                 uint l_curCol = i % x_numColumns;
                 uint l_curRow = i / x_numColumns;
-                uint l_indInRow = l_curRow * (uint)(1 + l_rowConfHeight);
+                uint l_indInRow = l_curRow * (1 + l_rowConfHeight);
 
                 // first row is the column header with the instance index
                 Label l_label = CreateLabel("");

@@ -441,7 +441,7 @@ namespace PritaRel.App
                 byte l_boardId = (byte)(l_i - 1);
                 Sync.GuiCall(() =>
                 {
-                    BoardLib.SetBoardId((byte)l_boardId);
+                    BoardLib.SetBoardId(l_boardId);
                     BoardLib.SetVariable("Board.DataReadoutParam.MCBGreset", false);
                     BoardLib.SetVariable("Board.DataReadoutParam.MCBReadoutEn", false);
                     // Boards other than the start board are only armed with StartRequestOnly and a

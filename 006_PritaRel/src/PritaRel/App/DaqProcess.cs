@@ -697,49 +697,49 @@ namespace PritaRel.App
                                     case (int)WordId.SpillHeader:
                                         words[(int)Columns.WordId] = WordId.SpillHeader.ToString();
                                         maskValue = 0x7f;
-                                        words[(int)Columns.BoardId] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                        words[(int)Columns.BoardId] = (  (value >> 21) & maskValue ).ToString();
                                         maskValue = 0x3;
-                                        words[(int)Columns.SId] = (  (uint)(value >> 18) & maskValue ).ToString();
+                                        words[(int)Columns.SId] = (  (value >> 18) & maskValue ).ToString();
                                         maskValue = 0xffff;
-                                        words[(int)Columns.SpillTag] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.SpillTag] = ( value & maskValue ).ToString();
                                         break;
                     
                                     // Gtrig header
                                     case (int)WordId.GtrigHeader:
                                         words[(int)Columns.WordId] = WordId.GtrigHeader.ToString();
                                         maskValue = 0xfffffff;
-                                        words[(int)Columns.GtrigTag] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.GtrigTag] = ( value & maskValue ).ToString();
                                         break;
 
                                     //Hit time
                                     case (int)WordId.HitTime:
                                         words[(int)Columns.WordId] = WordId.HitTime.ToString();
                                         maskValue = 0x7f;
-                                        words[(int)Columns.Channel] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                        words[(int)Columns.Channel] = (  (value >> 21) & maskValue ).ToString();
                                         maskValue = 1;
-                                        if ( (  (uint)(value >> 15) & maskValue ) == 0 )
+                                        if ( (  (value >> 15) & maskValue ) == 0 )
                                             words[(int)Columns.HitEdge] = EdgeType.RisingEdge.ToString();
                                         else
                                             words[(int)Columns.HitEdge] = EdgeType.FallingEdge.ToString();
                                         maskValue = 3;
-                                        words[(int)Columns.HitId] = (  (uint)(value >> 16) & maskValue ).ToString();
+                                        words[(int)Columns.HitId] = (  (value >> 16) & maskValue ).ToString();
                                         maskValue = 7;
-                                        words[(int)Columns.HitTag] = ( (uint)(value >> 18) & maskValue).ToString();
+                                        words[(int)Columns.HitTag] = ( (value >> 18) & maskValue).ToString();
                                         maskValue = 0xfff;
-                                        words[(int)Columns.HitTime] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.HitTime] = ( value & maskValue ).ToString();
                                         break;
 
                                     // Hit amplitude
                                     case (int)WordId.HitAmplitude:
                                         words[(int)Columns.WordId] = WordId.HitAmplitude.ToString();
                                         maskValue = 0x7f;
-                                        words[(int)Columns.Channel] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                        words[(int)Columns.Channel] = (  (value >> 21) & maskValue ).ToString();
                                         maskValue = 3;
-                                        words[(int)Columns.HitId] = (  (uint)(value >> 16) & maskValue ).ToString();
+                                        words[(int)Columns.HitId] = (  (value >> 16) & maskValue ).ToString();
                                         maskValue = 7;
-                                        words[(int)Columns.HitTag] = (  (uint)(value >> 18) & maskValue ).ToString();
+                                        words[(int)Columns.HitTag] = (  (value >> 18) & maskValue ).ToString();
                                         maskValue = 0xf;
-                                        switch ( (  (uint)(value >> 12) & maskValue ) )
+                                        switch ( (  (value >> 12) & maskValue ) )
                                         {
                                             case 0x4: words[(int)Columns.AmplitudeId] = AmplitudeId.BaselineHG.ToString(); break;
                                             case 0x5: words[(int)Columns.AmplitudeId] = AmplitudeId.BaselineLG.ToString(); break;
@@ -751,21 +751,21 @@ namespace PritaRel.App
                                             default: words[(int)Columns.AmplitudeId] = "Error";break;
                                         }
                                         maskValue = 0xfff;
-                                        words[(int)Columns.Amplitude] = (  (uint)( value & maskValue )  ).ToString();
+                                        words[(int)Columns.Amplitude] = ( value & maskValue ).ToString();
                                         break;
 
                                     // Gtrig trailer 1
                                     case (int)WordId.GtrigTrailer1:
                                         words[(int)Columns.WordId] = WordId.GtrigTrailer1.ToString();
                                         maskValue = 0xfffffff;
-                                        words[(int)Columns.GtrigTag] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.GtrigTag] = ( value & maskValue ).ToString();
                                         break;
 
                                     // Gtrig trailer 2
                                     case (int)WordId.GtrigTrailer2:
                                         words[(int)Columns.WordId] = WordId.GtrigTrailer2.ToString();
                                         maskValue = 0xfffff;
-                                        words[(int)Columns.GtrigTime] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.GtrigTime] = ( value & maskValue ).ToString();
                                         break;
 
                                     // Spill trailer
@@ -773,27 +773,27 @@ namespace PritaRel.App
                                         // Bit 20 distinguishes trailer A (board, SId, 16-bit spill
                                         // tag) from trailer B (board, SId, 10-bit temperature,
                                         // 8-bit HR).
-                                        if ( ( (uint)( value >> (int)20 ) & 0x1) == 0)
+                                        if ( ( ( value >> 20 ) & 0x1) == 0)
                                         {
                                             words[(int)Columns.WordId] = WordId.SpillTrailer.ToString() + "A";
                                             maskValue = 0x7f;
-                                            words[(int)Columns.BoardId] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                            words[(int)Columns.BoardId] = (  (value >> 21) & maskValue ).ToString();
                                             maskValue = 0x3;
-                                            words[(int)Columns.SId] = (  (uint)(value >> 18) & maskValue ).ToString();
+                                            words[(int)Columns.SId] = (  (value >> 18) & maskValue ).ToString();
                                             maskValue = 0xffff;
-                                            words[(int)Columns.SpillTag] = ( (uint)( value & maskValue ) ).ToString();
+                                            words[(int)Columns.SpillTag] = ( value & maskValue ).ToString();
                                         }
                                         else
                                         {
                                             words[(int)Columns.WordId] = WordId.SpillTrailer.ToString() + "B";
                                             maskValue = 0x7f;
-                                            words[(int)Columns.BoardId] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                            words[(int)Columns.BoardId] = (  (value >> 21) & maskValue ).ToString();
                                             maskValue = 0x3;
-                                            words[(int)Columns.SId] = (  (uint)(value >> 18) & maskValue ).ToString();
+                                            words[(int)Columns.SId] = (  (value >> 18) & maskValue ).ToString();
                                             maskValue = 0x3ff;
-                                            words[(int)Columns.Temp] = (  (uint)(value >> 8) & maskValue ).ToString();
+                                            words[(int)Columns.Temp] = (  (value >> 8) & maskValue ).ToString();
                                             maskValue = 0xff;
-                                            words[(int)Columns.HR] = ( (uint)( value & maskValue ) ).ToString();
+                                            words[(int)Columns.HR] = ( value & maskValue ).ToString();
                                         }
                                         break;
 
@@ -801,7 +801,7 @@ namespace PritaRel.App
                                     case (int)WordId.SpillTime:
                                         words[(int)Columns.WordId] = WordId.SpillTime.ToString();
                                         maskValue = 0xfffffff;
-                                        words[(int)Columns.SpillTime] = ( (uint)( value & maskValue ) ).ToString();
+                                        words[(int)Columns.SpillTime] = ( value & maskValue ).ToString();
                                         break;
 
                                     // TDM Start or End
@@ -811,12 +811,12 @@ namespace PritaRel.App
                                         // Bits 26..27 give the beacon type: 0 is Start with an
                                         // 8-bit tag, 1 is End. The 5-bit field at bit 21 is
                                         // written as BoardId and holds the TDM slot.
-                                        switch ( (  (uint)(value >> 26) & maskValue ) )
+                                        switch ( (  (value >> 26) & maskValue ) )
                                         {
                                             case 0x0:
                                                 words[(int)Columns.WordId] += " / Start";
                                                 maskValue = 0xff;
-                                                words[(int)Columns.SpillTag] = ( (uint)(value & maskValue)).ToString();
+                                                words[(int)Columns.SpillTag] = ( value & maskValue ).ToString();
                                                 break;
                                             case 0x1:
                                                 words[(int)Columns.WordId] += " / End";
@@ -826,19 +826,19 @@ namespace PritaRel.App
                                                 break;
                                         }
                                         maskValue = 0x1f;
-                                        words[(int)Columns.BoardId] = (  (uint)(value >> 21)  & maskValue ).ToString();
+                                        words[(int)Columns.BoardId] = (  (value >> 21)  & maskValue ).ToString();
                                         break;
 
                                     // Special word
                                     case (int)WordId.Special:
                                         words[(int)Columns.WordId] = WordId.Special.ToString();
                                         maskValue = 0x7f;
-                                        words[(int)Columns.BoardId] = (  (uint)(value >> 21) & maskValue ).ToString();
+                                        words[(int)Columns.BoardId] = (  (value >> 21) & maskValue ).ToString();
                                         maskValue = 0x1;
                                         // Only Special words with bit 20 clear are decoded into
                                         // named markers. The others keep the plain "Special"
                                         // label.
-                                        if ( ( (uint)(value >> 20) & maskValue ) == 0 )
+                                        if ( ( (value >> 20) & maskValue ) == 0 )
                                         {
                                             switch ( value & 0xfffff )
                                             {
@@ -945,12 +945,12 @@ namespace PritaRel.App
                 // The 4-bit amplitude-type field at bits 12..15 is cast directly to AmplitudeId,
                 // so codes 0..6 map to the enum members in declaration order, as in the CSV
                 // switch. Codes 7..15 never match a requested type other than Error or None.
-                if ( (AmplitudeId)( (uint)(x_word >> 12) & maskValue ) == wordCode(x_amplitudeId) )
+                if ( (AmplitudeId)( (x_word >> 12) & maskValue ) == wordCode(x_amplitudeId) )
                 {
                     maskValue = 0x7F;
-                    byte channel = (byte)( (uint)(x_word >> 21) & maskValue );
+                    byte channel = (byte)( (x_word >> 21) & maskValue );
                     maskValue = 0xfff;
-                    ushort amplitude = (ushort)( (uint)( x_word & maskValue ) );
+                    ushort amplitude = (ushort)( x_word & maskValue );
                     // A channel outside the histogram is reported to the caller instead of
                     // indexing Data.
                     if ( channel < x_histo.NbChannels )
@@ -1040,11 +1040,11 @@ namespace PritaRel.App
                                 {
                                     case (int)WordId.TDM:
                                         UInt32 maskValue = 0x3;
-                                        UInt32 type = (uint)(value >> 26) & maskValue;
+                                        UInt32 type = (value >> 26) & maskValue;
                                         maskValue = 0x1f;
-                                        UInt32 slot = (uint)(value >> 21) & maskValue;
+                                        UInt32 slot = (value >> 21) & maskValue;
                                         maskValue = 0xff;
-                                        UInt32 tag = (uint)(value) & maskValue;
+                                        UInt32 tag = value & maskValue;
                                         switch ( type )
                                         {
                                             case 0: // Start
@@ -1940,7 +1940,7 @@ namespace PritaRel.App
 
                         try
                         {
-                            value = (uint)reader.ReadUInt32();
+                            value = reader.ReadUInt32();
                             nbWord++;
                             if ( UFE_Protocol.Mask.getWordId(value) == (int)WordId.HitTime )
                             {
@@ -1950,12 +1950,12 @@ namespace PritaRel.App
                                     // The edge bit (bit 15) is 0 for rising and 1 for falling,
                                     // matching the numeric values of EdgeType.RisingEdge and
                                     // FallingEdge.
-                                    if ( (int)( (uint)(value >> 15) & maskValue ) == (int)EdgeTypeSelected || EdgeTypeSelected == EdgeType.Both ) // Rising or falling
+                                    if ( (int)( (value >> 15) & maskValue ) == (int)EdgeTypeSelected || EdgeTypeSelected == EdgeType.Both ) // Rising or falling
                                     {
                                         maskValue = 0x7f;
-                                        byte channel = (byte)( (uint)(value >> 21) & maskValue );
+                                        byte channel = (byte)( (value >> 21) & maskValue );
                                         maskValue = 0xfff;
-                                        ushort time = (ushort)( (uint)( value & maskValue ) );
+                                        ushort time = (ushort)( value & maskValue );
                                         // The 12-bit time (0..4095) matches BIN_NB. The 7-bit
                                         // channel can reach 127, so it is not bounded by
                                         // NbChannels here. An IndexOutOfRangeException lands in
@@ -1966,16 +1966,16 @@ namespace PritaRel.App
                                 }
                                 else
                                 {
-                                    if ( ( (uint)(value >> 15) & maskValue ) == 0 )
+                                    if ( ( (value >> 15) & maskValue ) == 0 )
                                     {
                                         maskValue = 0x7f;
-                                        byte channel = (byte)( (uint)(value >> 21) & maskValue );
+                                        byte channel = (byte)( (value >> 21) & maskValue );
                                         maskValue = 0xfff;
-                                        timeCoarse = (ushort)( (uint)( value & maskValue ) );
+                                        timeCoarse = (ushort)( value & maskValue );
                                         maskValue = 3;
-                                        hitId = (byte)( (uint)(value >> 16) & maskValue );
+                                        hitId = (byte)( (value >> 16) & maskValue );
                                         maskValue = 7;
-                                        tagId = (byte)( (uint)(value >> 18) & maskValue );
+                                        tagId = (byte)( (value >> 18) & maskValue );
 
                                         // TimeDiff pairing keeps a single pending rising edge
                                         // shared by all channels, not one per channel. Two rising
@@ -2002,15 +2002,15 @@ namespace PritaRel.App
                                     {
 
                                         maskValue = 0x7f;
-                                        byte channel = (byte)( (uint)(value >> 21) & maskValue );
+                                        byte channel = (byte)( (value >> 21) & maskValue );
                                         if ( checkRisingEdge )
                                         {
                                             maskValue = 0xfff;
-                                            timePrevCoarse = (ushort)( (uint)( value & maskValue )  );
+                                            timePrevCoarse = (ushort)( value & maskValue );
                                             maskValue = 3;
-                                            hitIdPrev = (byte)( (uint)(value >> 16) & maskValue );
+                                            hitIdPrev = (byte)( (value >> 16) & maskValue );
                                             maskValue = 7;
-                                            tagIdPrev = (byte)( (uint)(value >> 18) & maskValue );
+                                            tagIdPrev = (byte)( (value >> 18) & maskValue );
 
                                             // Hit ids are 2 bits and wrap, so a rising edge with
                                             // id 3 pairs with a falling edge with id 0 as the next
