@@ -352,10 +352,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
                 if (x_dataTreeArray == null)
                     Link.BoardConfigure(ConfigureMode.Fast);
                 else
-                {
-                    var arrayToSend = new[] { x_dataTreeArray };
-                    Link.BoardConfigure(ConfigureMode.Fast, arrayToSend);
-                }
+                    Link.BoardConfigure(ConfigureMode.Fast, new[] { x_dataTreeArray });
             }, (x_usr) => Link.UpdateUserParameters(x_usr), genOptions);
 
             // GenerateForConfig may return null; such roots get no tab.

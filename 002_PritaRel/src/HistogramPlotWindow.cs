@@ -628,11 +628,10 @@ public class HistogramPlotWindow : Gtk.Window
                     yStepsLog = Plot.Ylog ? 1 : yStepsLog;
                     for (ulong i = (ulong)Math.Ceiling(yminScale); i <= Math.Floor(ymaxScale); i += yStepsLog)
                     {
-                        // The added 30 equals m_yMargin, so the grid lines match the bin
-                        // coordinates.
-                        double lineHeight = plotHeight - (i - yminScale) * yscale + 30;
-                        ctx.MoveTo(m_xMargin - 5, lineHeight);
-                        ctx.LineTo(m_xMargin + plotWidth + 5, lineHeight);
+                        // m_yMargin is added, so the grid lines match the bin coordinates.
+                        double lineHeight = plotHeight - (i - yminScale) * yscale + m_yMargin;
+                        ctx.MoveTo(m_xMargin - m_lineExtra, lineHeight);
+                        ctx.LineTo(m_xMargin + plotWidth + m_lineExtra, lineHeight);
                         ctx.MoveTo(5, lineHeight + 6);
 
                         double val = i;
@@ -648,7 +647,7 @@ public class HistogramPlotWindow : Gtk.Window
                     {
                         double lineWidth = (i - Plot.Xmin) * xscale + m_xMargin;
                         ctx.MoveTo(lineWidth, m_yMargin - m_lineExtra);
-                        ctx.LineTo(lineWidth, m_yMargin + plotHeight + 5);
+                        ctx.LineTo(lineWidth, m_yMargin + plotHeight + m_lineExtra);
                         // Each label starts one text size to the left of its tick, so it sits
                         // roughly centred below it.
                         ctx.MoveTo(lineWidth - m_textSize, m_yMargin + plotHeight + m_textSize + 6);
@@ -762,9 +761,9 @@ public class HistogramPlotWindow : Gtk.Window
                     yStep = yStep > 0 ? yStep : 1;
                     for (uint i = yminScale; i <= ymaxScale; i += yStep)
                     {
-                        double lineHeight = plotHeight - (i - yminScale) * yscale + 30;
-                        ctx.MoveTo(m_xMargin - 5, lineHeight);
-                        ctx.LineTo(m_xMargin + plotWidth + 5, lineHeight);
+                        double lineHeight = plotHeight - (i - yminScale) * yscale + m_yMargin;
+                        ctx.MoveTo(m_xMargin - m_lineExtra, lineHeight);
+                        ctx.LineTo(m_xMargin + plotWidth + m_lineExtra, lineHeight);
                         ctx.MoveTo(5, lineHeight + 6);
 
                         double val = i;
@@ -778,7 +777,7 @@ public class HistogramPlotWindow : Gtk.Window
                     {
                         double lineWidth = (i - Plot.Xmin) * xscale + m_xMargin;
                         ctx.MoveTo(lineWidth, m_yMargin - m_lineExtra);
-                        ctx.LineTo(lineWidth, m_yMargin + plotHeight + 5);
+                        ctx.LineTo(lineWidth, m_yMargin + plotHeight + m_lineExtra);
                         ctx.MoveTo(lineWidth - m_textSize, m_yMargin + plotHeight + m_textSize + 6);
                         ctx.ShowText(i.ToString());
                     }

@@ -75,9 +75,9 @@ public class PlotWindow : Gtk.Window
         {
             // Drawing and the channel widgets index colors 0 to 3, so any length other than four
             // is rejected.
-            if(value.Length != 4)
+            if(value.Length != AmplPlot.NB_PLOTS)
             {
-                throw new ArgumentException("The color array must be equal to "+ 4);
+                throw new ArgumentException("The color array must be equal to "+ AmplPlot.NB_PLOTS);
             }
 			m_plotColors = value;
         }
@@ -326,20 +326,20 @@ public class PlotWindow : Gtk.Window
 			{
 				// The typed values are copied into Plot and validated before paging. On failure no
 				// channel shifts, the scale entries are reset from Plot, and the error is shown.
-				string[] textEntries = new string[4];
-				for(byte i = 0; i < 4 ; i++)
+				string[] textEntries = new string[AmplPlot.NB_PLOTS];
+				for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 				{
 					Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
 					textEntries[i] = channelsEntries[i].Text;
 				}
 				Plot.checkTextEntries(entryXmin.Text, entryXmax.Text, entryYmin.Text, entryYmax.Text, textEntries);
-				for(byte i = 0; i < 4 ; i++)
+				for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 				{
 					// Each slot moves independently and only if the result stays below NbChannels.
 					// With 10 channels, 5 becomes 9 but 6 stays 6.
 					if(Plot.ChannelsSelected.Channels[i] < Plot.Data.NbChannels - 4)
 					{
-						Plot.ChannelsSelected.Channels[i] += 4;
+						Plot.ChannelsSelected.Channels[i] += AmplPlot.NB_PLOTS;
 						channelsEntries[i].Text = Plot.ChannelsSelected.Channels[i].ToString();
 					}
 				}
@@ -355,20 +355,20 @@ public class PlotWindow : Gtk.Window
 		{
 			try
 			{
-				string[] textEntries = new string[4];
-				for(byte i = 0; i < 4 ; i++)
+				string[] textEntries = new string[AmplPlot.NB_PLOTS];
+				for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 				{
 					Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
 					textEntries[i] = channelsEntries[i].Text;
 				}
 				Plot.checkTextEntries(entryXmin.Text, entryXmax.Text, entryYmin.Text, entryYmax.Text, textEntries);
-				for(byte i = 0; i < 4 ; i++)
+				for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 				{
 					// A slot is decremented only if it is at least 4, so it never goes below 0. A
 					// slot showing 2 stays at 2.
-					if(Plot.ChannelsSelected.Channels[i] >= 4)
+					if(Plot.ChannelsSelected.Channels[i] >= AmplPlot.NB_PLOTS)
 					{
-						Plot.ChannelsSelected.Channels[i] -= 4;
+						Plot.ChannelsSelected.Channels[i] -= AmplPlot.NB_PLOTS;
 						channelsEntries[i].Text = Plot.ChannelsSelected.Channels[i].ToString();
 					}
 				}
@@ -390,7 +390,7 @@ public class PlotWindow : Gtk.Window
 		{
 			// The checkbox state is copied first so Plot holds the current enabled flags when
 			// autoscaleY runs.
-			for(byte i = 0; i < 4 ; i++)
+			for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 			{
 				Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
 			}
@@ -414,7 +414,7 @@ public class PlotWindow : Gtk.Window
 			// ".tiff". A name without a dot is kept whole.
 			int extensionIndex = Plot.FileName.LastIndexOf(".");
 			string fileName = (extensionIndex >= 0 ? Plot.FileName.Substring(0, extensionIndex) : Plot.FileName)+"_";
-			for(byte i = 0; i < 4 ; i++)
+			for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 			{
 				if(Plot.ChannelsSelected.ChannelsEn[i])
 				{
@@ -454,8 +454,8 @@ public class PlotWindow : Gtk.Window
 		// when x_checkEntries is true.
 		try
 		{
-			string[] textEntries = new string[4];
-			for(byte i = 0; i < 4 ; i++)
+			string[] textEntries = new string[AmplPlot.NB_PLOTS];
+			for(byte i = 0; i < AmplPlot.NB_PLOTS ; i++)
 			{
 				Plot.ChannelsSelected.ChannelsEn[i] = channelsChk[i].Active;
 				textEntries[i] = channelsEntries[i].Text;
@@ -539,7 +539,7 @@ public class PlotWindow : Gtk.Window
 					return;
 				}
 				//Plot channels selected
-				for(byte i = 0; i < 4; i++)
+				for(byte i = 0; i < AmplPlot.NB_PLOTS; i++)
 				{
 					string tabLabel = "Plot #" + i;
 					// The label text is refreshed on every draw, with the channel name on a second
@@ -575,7 +575,7 @@ public class PlotWindow : Gtk.Window
 
 							// Screen Y grows downward, so localYmin maps to the bottom edge at
 							// m_yMargin+screenHeight.
-							g.LineTo(60 + (j-Plot.Xmin)*scalingX, m_yMargin + screenHeight-(yValue-localYmin)*scalingY);
+							g.LineTo(m_xMargin + (j-Plot.Xmin)*scalingX, m_yMargin + screenHeight-(yValue-localYmin)*scalingY);
 						}
 						g.Stroke();
 					}
@@ -592,7 +592,7 @@ public class PlotWindow : Gtk.Window
 				scaleY = (Plot.Ylog)?1:scaleY;
 				for(double i = (ulong)Math.Ceiling(localYmin); i <= Math.Floor(localYmax); i += scaleY)
 				{
-					double yPosition = screenHeight-(i-localYmin)*scalingY + 30;
+					double yPosition = screenHeight-(i-localYmin)*scalingY + m_yMargin;
 					g.MoveTo(55, yPosition);
 					g.LineTo(m_xMargin+screenWidth+m_lineExtra, yPosition);
 
@@ -608,7 +608,7 @@ public class PlotWindow : Gtk.Window
 				//Draw X-scale
 				for(int i = Plot.Xmin; i <= Plot.Xmax; i += scaleX)
 				{
-					double xPosition = (i-Plot.Xmin)*scalingX+60;
+					double xPosition = (i-Plot.Xmin)*scalingX+m_xMargin;
 					g.MoveTo(xPosition, 25);
 					g.LineTo(xPosition, m_yMargin+screenHeight+m_lineExtra);
 

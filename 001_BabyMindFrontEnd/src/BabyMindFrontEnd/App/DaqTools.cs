@@ -262,8 +262,8 @@ namespace BabyMindFrontEnd.App
             {
                 m_monitoringOn = true;
                 HistogramData l_data = new HistogramData((ushort)LibDaqTools.NB_CHANNELS,
-                                                         4096,
-                                                         6);
+                                                         DaqProcess.BIN_NB,
+                                                         (byte)DaqProcess.BinErrorType.NB);
                 AmplHistoPlot l_plot = new AmplHistoPlot(x_channels, l_data, true);
                 l_plot.setDefaultXscale();
                 l_plot.Ylog = true;

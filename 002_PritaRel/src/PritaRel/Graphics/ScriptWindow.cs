@@ -129,13 +129,11 @@ namespace PritaRel.Graphics
             MessageSeverity x_logMessageSeverityLevel = MessageSeverity.None,
             TextBufferRangeAutoDelete x_textBufferRangeAutoDelete = null) : base(WindowType.Toplevel)
         {
-            var configLoader = x_configLoader;
-
             // Read by the runner on each use, so toggling the checkbox affects messages produced
             // after the change without restarting the script.
             var showRunTimeMessages = new Func<bool>(() => { return chkExFullMessage.Active; });
 
-            m_runner = new ScriptRunner(x_link, configLoader, showRunTimeMessages, x_appScriptingObject
+            m_runner = new ScriptRunner(x_link, x_configLoader, showRunTimeMessages, x_appScriptingObject
                                         , x_logMessageSeverityLevel: x_logMessageSeverityLevel
                                         , x_clearScreen: ()=>m_clearScreenReq=true);              
             // Restores the button set for a finished script: Close and Re-Run appear, Abort is

@@ -686,8 +686,7 @@ namespace UFE_PritaRel.Scripting
 
         public void AppendText(char x_char)
         {
-            string l_str = x_char.ToString();
-            m_stringsToClient.Enqueue(l_str);
+            m_stringsToClient.Enqueue(x_char.ToString());
         }
         /// <summary>
         /// Display a new string on console window

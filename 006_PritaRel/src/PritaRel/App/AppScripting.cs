@@ -74,9 +74,8 @@ namespace PritaRel.App
             l_enArray[0] = true;
             l_chArray[0] = (UInt32)(l_allChannels ? 0 : x_channels);
             AmplHistoPlot.ChannelsSelection l_selCh = new AmplHistoPlot.ChannelsSelection(l_chArray, l_enArray, l_allChannels, DaqTools.NB_CHANNELS);
-            // HG selects amplitude id 2 and LG selects id 3. The same mapping is used in
-            // DaqToPlotFile.
-            DaqProcess.AmplitudeId l_id = (DaqProcess.AmplitudeId)(x_hg ? 2 : 3);
+            // The same mapping is used in DaqToPlotFile.
+            DaqProcess.AmplitudeId l_id = x_hg ? DaqProcess.AmplitudeId.CompareHG : DaqProcess.AmplitudeId.CompareLG;
             Sync.GuiCall(() =>
             {
                 DaqTools.DaqToAmplitudeHistogram(x_filename, l_selCh, l_id, false, false, x_nbWordToRead);
@@ -136,7 +135,7 @@ namespace PritaRel.App
             // selection slots disabled.
             if(x_channels == null)
                 throw new ArgumentException("The channels array must be equal to 1 or 4");
-            DaqProcess.AmplitudeId l_id = (DaqProcess.AmplitudeId)(x_hg ? 2 : 3);
+            DaqProcess.AmplitudeId l_id = x_hg ? DaqProcess.AmplitudeId.CompareHG : DaqProcess.AmplitudeId.CompareLG;
             bool[] l_enArray = new bool[4];
             UInt32[] l_chArray = new UInt32[4];
             // The selection always has four slots. Channels beyond the fourth are ignored, and

@@ -157,7 +157,7 @@ namespace PritaRel.App
 
                 // Assigned last, after both prompts pass. A cancelled or failed run therefore
                 // leaves m_daqProcess null and does not block the next conversion.
-                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, DaqProcess.TIME_GTRIG_OVERFLOW_PERIOD);
                 // The CSV is written next to the input with its extension swapped, e.g. "run.daq"
                 // gives "run.csv". handleEndMenuDaqTo later clears m_daqProcess.
                 m_daqProcess.startDaqToCsv(x_filename, System.IO.Path.ChangeExtension(x_filename, ".csv"), handleEndMenuDaqTo, x_nbWordToRead, x_startingWordToRead, x_asynchronous);
@@ -216,9 +216,9 @@ namespace PritaRel.App
 
 
 
-                // Passes 4000 as the third argument, not TimeOverflowPeriod, which only the time
-                // histogram paths use.
-                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                // Passes the fixed period as the third argument, not TimeOverflowPeriod, which only
+                // the time histogram paths use.
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, DaqProcess.TIME_GTRIG_OVERFLOW_PERIOD);
                 // The second argument expects an output name, but this operation takes its output
                 // names from the DAQ filename, so the input path is passed twice.
                 m_daqProcess.startTDMtoIndividualDaq(x_filename,  //DAQ fullpath
@@ -295,7 +295,7 @@ namespace PritaRel.App
 
                 // The finishing callback is handleEndMenuDaqTo, so the report and m_daqProcess reset
                 // match the CSV conversion.
-                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, DaqProcess.TIME_GTRIG_OVERFLOW_PERIOD);
                 m_daqProcess.startGtrigAndSpillCheck(x_filename,  //DAQ fullpath
                                                    x_filename,  //no such thing as csv parsing for individual daq: use daqfilename for both files
                                                     handleEndMenuDaqTo,      //do callback when done
@@ -345,7 +345,7 @@ namespace PritaRel.App
 
                 // Created before the output name is built, so an exception while building the name
                 // is caught by CheckAndRun, which resets m_daqProcess.
-                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, DaqProcess.TIME_GTRIG_OVERFLOW_PERIOD);
                 string l_filename;
                 // Single-channel output names the first selected channel, e.g.
                 // "run.AmplHisto.<id>.CH5.csv". A multi-channel run uses ".ALL.csv" instead.
@@ -393,7 +393,7 @@ namespace PritaRel.App
 
 
                 // A name is still built and passed even though DataHistoOnly is set below.
-                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, 4000);
+                m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, DaqProcess.TIME_GTRIG_OVERFLOW_PERIOD);
                 string l_filename;
                 if (!x_channels.MultiChannel)
                     l_filename = $"{System.IO.Path.ChangeExtension(x_file, ".AmplHisto")}.{x_amplitudeId}.CH{x_channels.Channels[0]}.csv";
@@ -452,8 +452,8 @@ namespace PritaRel.App
                 }
 
 
-                // Time histograms use the user-set TimeOverflowPeriod instead of the fixed 4000
-                // used by the other paths.
+                // Time histograms use the user-set TimeOverflowPeriod instead of the fixed
+                // TIME_GTRIG_OVERFLOW_PERIOD used by the other paths.
                 m_daqProcess = new DaqProcess(NB_CHANNELS, CsvSeparator, TimeOverflowPeriod);
                 string l_filename;
                 if (!x_channels.MultiChannel)
@@ -621,8 +621,7 @@ namespace PritaRel.App
                     {
                         // l_plot is captured by the lambda, so it stays valid after m_daqProcess is
                         // cleared.
-                        var l_containg = new HistogramPlotWindow(l_plot, UserInput, null, x_message, Colors, null, false);
-                        PlotWindow = l_containg;
+                        PlotWindow = new HistogramPlotWindow(l_plot, UserInput, null, x_message, Colors, null, false);
                     });
                 }
             }
@@ -672,7 +671,7 @@ namespace PritaRel.App
                 m_monitoringOn = true;
 
                 //create plot
-                var l_plot = new AmplHistoPlot(x_channels, new HistogramData((ushort)NB_CHANNELS, 1 << 12, 6), true);
+                var l_plot = new AmplHistoPlot(x_channels, new HistogramData((ushort)NB_CHANNELS, DaqProcess.BIN_NB, (byte)DaqProcess.BinErrorType.NB), true);
 
                 l_plot.setDefaultXscale();
                 l_plot.Ylog = true;
