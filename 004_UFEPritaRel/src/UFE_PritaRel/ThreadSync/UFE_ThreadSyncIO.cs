@@ -1,215 +1,326 @@
 using System;
-using System.IO;
-using System.Net.Sockets;
-
-using UFE_PritaRel.USB;
+using System.Threading;
 
 namespace UFE_PritaRel.ThreadSync
 {
-    /// <summary>
-    /// Writes raw transfer buffers to a file and reports full once the byte count reaches
-    /// LimitBytes.
-    /// </summary>
-    public class UFE_ThreadSyncWriteFile : IUFE_ThreadSyncWriter
+    public class ThreadException : Exception
     {
-        private Func<ulong> m_xferBytes;
-
-        protected FileStream m_file;
-
-        public ulong LimitBytes
+        public ThreadException(string x_message) : base(x_message)
         {
-            set;
+        }
+    }
+
+    [Obsolete]
+    class UFE_ThreadSyncIO : IDisposable
+    {
+        /// <summary>
+        /// This flag is static, so stop() or kill() on any instance ends the loop of every running
+        /// instance.
+        /// </summary>
+        static bool m_bRunning;
+
+        private Action m_startReadoutRqCb;
+        private Action m_stopReadoutRqCb;
+        private Action<uint, bool> m_updateUIendReadoutCb;
+        private Action<uint> m_checkStopReadoutCb;
+
+        // DMA variables
+        private int m_EPinBufSz;
+        private Thread m_tListen;
+
+        private UFE_PritaRel.USB.UFE_USB m_usb;
+        private bool m_disposed;
+
+        public ulong XferBytes
+        {
             get;
+            private set;
         }
 
-        public virtual bool IsFull
+        public UInt32 XferRate
+        {
+            get;
+            private set;
+        }
+
+        public UInt32 Errors
+        {
+            get;
+            private set;
+        }
+
+        public bool CheckTimeoutErrors
+        {
+            get;
+            set;
+        }
+
+        public int EPinQueueSize
+        {
+            get;
+            set;
+        }
+
+        public int EPinPacketsPerXfer
+        {
+            get;
+            set;
+        }
+
+        public int EPinPacketSize
+        {
+            get;
+            set;
+        }
+
+        public UInt32 EPinTimeout
+        {
+            get;
+            set;
+        }
+
+        public int EPinBufSz
         {
             get
             {
-                // Limits below 1024 disable the check, so 0 means no size limit; the default
-                // 81,920,000 bytes stops at that total.
-                return (LimitBytes >= 1024) &&
-                    (m_xferBytes() >= LimitBytes);
+                return m_EPinBufSz;
             }
         }
 
-        public virtual bool MonitoringDeQueue(out UInt32 x_val)
+        public byte RefreshRate
         {
-            x_val = 0;
-            return false;
+            get;
+            set;
         }
 
-        //..............................................................................................
-
-        public UFE_ThreadSyncWriteFile(FileStream x_file, ulong x_limitBytes = 81920000)
+        public DateTime StartTime
         {
-            if (x_file == null)
-                throw new NullReferenceException("The FileStream 'x_file' in UFE_ThreadSyncWriteFile is null");
-
-            // LimitBytes is unsigned, so this test never throws.
-            if (x_limitBytes < 0)
-                throw new ArgumentException("The number of limit bytes in UFE_ThreadSyncWriteFile is lower than 0");
-
-            m_file = x_file;
-            LimitBytes = x_limitBytes;
+            get;
+            private set;
         }
 
-        public virtual void onXferStarting(Func<ulong> x_xferBytes, DateTime x_startTime, int x_EPinBufSz, int x_EPinPacketsPerXfer)
+        // ----------------------------------------------
+        [Obsolete]
+        public UFE_ThreadSyncIO(UFE_PritaRel.USB.UFE_USB x_usb, Action x_startReadoutRqCb, 
+                                Action x_stopReadoutRqCb, Action<uint, bool> x_endReadoutCb, Action<uint> x_checkStopReadoutCb)
         {
-            if(x_xferBytes == null)
-                throw new NullReferenceException("Error while trying to start the file synchronous writer : no delegates function for xferBytes");
-            m_xferBytes = x_xferBytes;
+            m_usb = x_usb;
+
+            m_startReadoutRqCb = x_startReadoutRqCb;
+            m_stopReadoutRqCb = x_stopReadoutRqCb;
+            m_updateUIendReadoutCb = x_endReadoutCb;
+            m_checkStopReadoutCb = x_checkStopReadoutCb;
+            m_bRunning = false;
+
+            EPinPacketsPerXfer = 8;
+            EPinPacketSize = 1024;
+
+            RefreshRate = 100;
         }
 
-        public virtual void onXferFinished()
+        // ----------------------------------------------
+        [Obsolete]
+        ~UFE_ThreadSyncIO()
         {
+            // The finalizer calls Dispose, which aborts and joins the reader thread from the
+            // finalizer thread.
+            Dispose();
         }
-
-        public virtual void onTimeoutError()
+        public virtual void Dispose()
         {
-        }
-
-        public virtual UInt32 processBufferAndWrite(byte[] x_buf, int x_len, bool x_remainingBytes)
-        {
-            m_file.Write(x_buf, 0, x_len);
-            return 0;
-        }
-    }
-
-    //..............................................................................................
-
-    public class UFE_ThreadSyncWriteFileWithUdp : UFE_ThreadSyncWriteFile
-    {
-        protected UdpClient m_UdpClient;
-
-        public UFE_ThreadSyncWriteFileWithUdp(FileStream x_file, 
-                                              ulong x_limitBytes = 81920000,
-                                              UdpClient x_UdpClient = null) : base(x_file, x_limitBytes)
-        {
-            m_UdpClient = x_UdpClient;
-        }
-
-        public override UInt32 processBufferAndWrite(byte[] x_buf, int x_len, bool x_remainingBytes)
-        {
-            // With a limit below 1024 nothing goes to the file and the data only goes to UDP, if a
-            // client was given.
-            if (LimitBytes >= 1024)
-                m_file.Write(x_buf, 0, x_len);
-
-            // The UDP client is optional; null skips sending.
-            m_UdpClient?.Send( x_buf, x_len);
-            return 0;
-        }
-    }
-
-    //..............................................................................................
-
-    public class UFE_ThreadSyncCheckRAM : IUFE_ThreadSyncWriter
-    {
-        private FileStream m_file;
-        private UInt32 m_prevVal;
-        private bool m_1st;
-
-        private Func<ulong> m_xferBytes;
-
-        public UFE_ThreadSyncCheckRAM(FileStream x_file)
-        {
-            if(x_file == null)
-                throw new ArgumentException("x_file");
-
-            m_file = x_file;
-        }
-
-        public virtual bool IsFull
-        {
-            get
+            if (!m_disposed)
             {
-                return false;
-            }
-        }
-
-        public bool MonitoringDeQueue(out UInt32 x_val)
-        {
-            x_val = 0;
-            return false;
-        }
-
-        public virtual void onXferStarting(Func<ulong> x_xferBytes, DateTime x_startTime, int x_EPinBufSz, int x_EPinPacketsPerXfer)
-        {
-            if (x_xferBytes == null)
-                throw new NullReferenceException("Error while trying to start the RAM synchronous writer : no delegates function for xferBytes");
-            m_xferBytes = x_xferBytes;
-
-            m_prevVal = 0;
-            m_1st = true;
-
-            string header = "Start=;" + x_startTime.ToString() +
-                            "\n;m_EPinBufSz=;m_EPinPacketsPerXfer=\n;" + x_EPinBufSz.ToString() + ";" + x_EPinPacketsPerXfer.ToString() + "\n" +
-                            "xferBytes;index(<m_EPinBufSz);byteIndex;val;prevVal;val-prevVal\n";
-
-            // sizeof(char) is 2, so the text is written as raw UTF-16 code units, not ASCII.
-            Byte[] buf = new Byte[header.Length * sizeof(char)];
-            System.Buffer.BlockCopy(header.ToCharArray(), 0, buf, 0, buf.Length);
-            m_file.Write(buf, 0, buf.Length);
-        }
-
-        public virtual void onXferFinished()
-        {
-            DateTime end = DateTime.Now;
-            string footer = "End=;" + end.ToString() + "\nXferBytes=;" + m_xferBytes().ToString() + "\n";
-
-            Byte[] buf = new Byte[footer.Length * sizeof(char)];
-            System.Buffer.BlockCopy(footer.ToCharArray(), 0, buf, 0, buf.Length);
-
-            m_file.Write(buf, 0, buf.Length);
-        }
-
-        public virtual void onTimeoutError()
-        {
-            string timeoutdescr = m_xferBytes().ToString() + ";;;XFER not finished\n";
-            Byte[] buf = new Byte[timeoutdescr.Length * sizeof(char)];
-            System.Buffer.BlockCopy(timeoutdescr.ToCharArray(), 0, buf, 0, buf.Length);
-            m_file.Write(buf, 0, buf.Length);
-        }
-
-        public virtual UInt32 processBufferAndWrite(byte[] x_buf, int x_len, bool x_remainingBytes)
-        {
-            UInt32 nberr = 0;
-
-            // For each 32-bit word in the buffer
-            for (int i = 0; i < x_len; i += sizeof(UInt32))
-            {
-                // The first word of the whole transfer only seeds m_prevVal; m_1st stays false
-                // across later buffers, so sequence checks span buffer boundaries.
-                if (m_1st)
+                try
                 {
-                    m_prevVal = BitConverter.ToUInt32(x_buf, 0);
-                    m_1st = false;
+                    kill();
+
+                    m_startReadoutRqCb = null;
+                    m_stopReadoutRqCb = null;
+                    m_updateUIendReadoutCb = null;
+                    m_usb = null;
+                }
+                finally
+                {
+                    m_disposed = true;
+                    GC.SuppressFinalize(this);
+                }
+            }
+        }
+
+        // ---------------------------------------------
+        public void stop()
+        {
+            // Stops the thread (the thread stops itself when this value is false) 
+            m_bRunning = false;
+        }
+
+        public void kill()
+        {
+            m_bRunning = false;
+
+            if ( m_tListen != null && m_tListen.IsAlive)
+            {
+                // Abort is used because the thread may be blocked inside XferData; Join waits
+                // until it has really ended.
+                m_tListen.Abort();
+                m_tListen.Join();
+                m_tListen = null;
+            }
+        }
+
+        public bool start(IUFE_ThreadSyncWriter x_writer)
+        {
+            // Returns false rather than throwing when a callback or the writer is missing, and no
+            // thread is started.
+            if ((m_stopReadoutRqCb == null) || m_startReadoutRqCb == null || m_updateUIendReadoutCb == null || x_writer==null)
+                return false;
+
+            m_bRunning = true;
+            if (EPinPacketSize > m_usb.ReadoutEPIn.MaxPacketSize)
+                EPinPacketSize = m_usb.ReadoutEPIn.MaxPacketSize;
+            m_EPinBufSz = EPinPacketSize * EPinPacketsPerXfer;
+            // Unlike the newer reader, the timeout is EPinTimeout as set, with no fallback value.
+            m_usb.ReadoutEPIn.TimeOut = EPinTimeout;
+
+            // Starts the data listening thread
+            m_tListen = new Thread(new ParameterizedThreadStart(xferThread))
+            {
+                Name = "ThreadSyncDAQ",
+                IsBackground = true,
+                Priority = ThreadPriority.Highest
+            };
+
+            m_tListen.Start(x_writer);
+            return true;
+        }
+
+        public bool isAlive()
+        {
+            return m_tListen?.IsAlive ?? false;
+        }
+
+        // ---------------------------------------------
+        private unsafe void xferThread(object x_param)
+        {
+            IUFE_ThreadSyncWriter l_writer = x_param as IUFE_ThreadSyncWriter;
+            if (l_writer == null)
+                throw new NullReferenceException("The IUFE_ThreadSyncWriter 'x_param' in xferThread is null or invalid");
+
+            int len = EPinBufSz;
+            int lastChunkReceived = 0;
+            bool timeoutErrorDetected = false;
+
+            Errors = 0;
+            XferBytes = 0;
+            StartTime = DateTime.Now;
+
+            // The last MaxPacketSize bytes of the buffer are expected to be the FPGA stop packet and it's is checked
+            byte[] EPinData = new byte[EPinPacketsPerXfer * m_usb.ReadoutEPIn.MaxPacketSize];
+
+            // wait for upper level to clear the USB buffers
+            m_startReadoutRqCb();
+
+            l_writer.onXferStarting(() => XferBytes, StartTime, EPinBufSz, EPinPacketsPerXfer);
+
+
+            while (m_bRunning)
+            {
+                // Try to perform read from USB
+                len = m_EPinBufSz;
+                if ((m_usb.ReadoutEPIn.XferData(EPinData, ref len)))
+                {
+                    XferBytes += (ulong)len;
+                    lastChunkReceived++;
+                }
+                else if (CheckTimeoutErrors)
+                {
+                    // (Memory test) ignore the Timeout but log it
+                    Errors++;
+                    l_writer.onTimeoutError();
                 }
                 else
                 {
-                    UInt32 val = BitConverter.ToUInt32(x_buf, i);
-                    // m_prevVal + 1 wraps at 0xFFFFFFFF, so 0 after 0xFFFFFFFF is accepted.
-                    if (val != (m_prevVal + 1))
+                    // The transfer timed out, so we stop it
+                    timeoutErrorDetected = true;
+                    m_bRunning = false;
+                }
+
+                // A full writer ends the loop, but the current buffer is still written below.
+                if (l_writer.IsFull)
+                {
+                    m_bRunning = false;
+                }
+
+                // Save content to the storage file, and update the file pointer
+                Errors += l_writer.processBufferAndWrite(EPinData, len, false);
+
+                TimeSpan RxTime = DateTime.Now - StartTime;
+                XferRate = (UInt32)(XferBytes / RxTime.TotalMilliseconds);
+            }
+
+            // we have to wait that we send the to FPGA the start readout stop command
+
+            Thread.Sleep(10);
+
+            m_stopReadoutRqCb();
+
+            Thread.Sleep(10);
+
+            // -----------------------------
+            // BUFFER FLUSHING
+            // -----------------------------
+
+            // Reads all the packets up to a short packet or a packet where the header 
+            // is a valid FPGA_stop header. If the header of every read packet isn't 
+            // a valid FPGA_end packet, the function continues to read packets.
+
+            len = m_usb.ReadoutEPIn.MaxPacketSize;
+            bool readMoreData = true;
+
+            while (readMoreData)
+            {
+                // Try to perform read from USB
+                if ((m_usb.ReadoutEPIn.XferData(EPinData, ref len)))
+                {
+                    XferBytes += (ulong)len;
+                    readMoreData = (len == m_usb.ReadoutEPIn.MaxPacketSize);
+
+                    if (readMoreData)
                     {
-                        nberr++;
-
-                        int diff = (int)val - (int)(m_prevVal + 1);
-                        
-                        // XferBytes already includes this buffer, so subtracting x_len and adding
-                        // i gives the word's absolute byte offset.
-                        ulong byteIndex = m_xferBytes() - (ulong)x_len + (ulong)i;
-                        string data = m_xferBytes().ToString() + ";" + i.ToString() +  ";" + byteIndex.ToString() +";" +
-                                      val.ToString() + ";" + m_prevVal.ToString() + ";" + diff.ToString() + "\n";
-
-                        Byte[] buf = new Byte[data.Length * sizeof(char)];
-                        System.Buffer.BlockCopy(data.ToCharArray(), 0, buf, 0, buf.Length);
-                        m_file.Write(buf, 0, buf.Length);
+                        // Detect the FPGA_stop packet.
+                        uint val = BitConverter.ToUInt32(EPinData, len - 4);
+                        try
+                        {
+                            // check if we got the stop readound command, if it is, we stop the reader to read more data, if not we continue in the while
+                            m_checkStopReadoutCb(val);
+                            readMoreData = false;
+                        }
+                        catch
+                        {
+                        }
                     }
-                    m_prevVal = val;
+
+                    // The stop word is trimmed from the data handed to the writer.
+                    if (!readMoreData) len -= 4;
+
+                    if (len > 0)
+                        Errors += l_writer.processBufferAndWrite(EPinData, len, true);
+                }
+                else
+                {
+                    // len = -1 marks a failed read so the stop word is not read below.
+                    len = -1;
+                    readMoreData = false;
                 }
             }
-            return nberr;
+
+            l_writer.onXferFinished();
+
+            uint unusedData = 0;
+            if (len >= 0)
+                unusedData = BitConverter.ToUInt32(EPinData, len);
+
+            m_updateUIendReadoutCb(unusedData, timeoutErrorDetected);
         }
     }
 }
