@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
-using JsonPath = Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace PritaRel.Config
 {
@@ -118,7 +118,7 @@ namespace PritaRel.Config
         /// The JSON counterpart of GetXmlPath; nodes are objects carrying a "Name" property, and
         /// Children arrays between them are skipped.
         /// </summary>
-        public static string GetJsonPath(DescTreeBitArrayNode x_desc, JsonPath.JToken x_parentNode)
+        public static string GetJsonPath(DescTreeBitArrayNode x_desc, JToken x_parentNode)
         {
             // we stop at the root
             if (string.IsNullOrEmpty((string)x_parentNode.SelectToken("Name")))
@@ -141,7 +141,7 @@ namespace PritaRel.Config
                 do
                 {
                     parentNode = parentNode.Parent;
-                } while (parentNode.Type == JsonPath.JTokenType.Array);
+                } while (parentNode.Type == JTokenType.Array);
             }
 
             if (x_desc.Parent.TreeName + "/" == "/FEB_CONFIG/" + jsonPath)
@@ -156,9 +156,9 @@ namespace PritaRel.Config
          * @param x_parentNode The JSON parent node to find the JSON attribute
          * @param x_xmlVersion The version in the XML file
          */
-        public JsonPath.JToken FindJsonAttribute(JsonPath.JToken x_parentNode, VersionNumber x_xmlVersion)
+        public JToken FindJsonAttribute(JToken x_parentNode, VersionNumber x_xmlVersion)
         {
-            JsonPath.JToken foundAttribute = null;
+            JToken foundAttribute = null;
 
             // find its "old name" in a previous version
             var parentNode = x_parentNode;
@@ -276,7 +276,7 @@ namespace PritaRel.Config
         /// <summary>
         /// The JSON counterpart of FindXMLNode, with the same rules for x_legacyNode.
         /// </summary>
-        public JsonPath.JToken FindJsonNode(JsonPath.JToken x_parentNode, VersionNumber x_xmlVersion, out bool x_legacyNode)
+        public JToken FindJsonNode(JToken x_parentNode, VersionNumber x_xmlVersion, out bool x_legacyNode)
         {
             // by default, we return the same attribute
             var foundNode = x_parentNode;
