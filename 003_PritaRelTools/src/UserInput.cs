@@ -252,9 +252,9 @@ namespace PritaRel.Tools
 
         public Exception FlushPendingException()
         {
-            Exception pendingExpcetion = PendingException;
+            Exception pendingException = PendingException;
             PendingException = null;
-            return pendingExpcetion;
+            return pendingException;
         }
         public void EnableUserAbort(Action x_userAbortCallback)
         {

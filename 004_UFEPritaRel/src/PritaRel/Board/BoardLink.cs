@@ -119,8 +119,8 @@ namespace PritaRel.Board {
 
     /// <summary>   The firmware version that have been got. </summary>
     public event Action<string, string> OnFirmwareVersionGot;
-    protected void OnFirmwareVersionGotHandler( string x_s1, string x_s2 ) {
-      OnFirmwareVersionGot?.Invoke(x_s1, x_s2);
+    protected void OnFirmwareVersionGotHandler( string x_version, string x_warning ) {
+      OnFirmwareVersionGot?.Invoke(x_version, x_warning);
     }
 
     /// <summary>   Event that is raised when the DAQ is about to start. </summary>
@@ -1248,10 +1248,10 @@ namespace PritaRel.Board {
           }
           // Only the text between the first '[' and the next ']' is used; anything after ']' is
           // ignored.
-          var l_indexBegin = x_originalName.Substring(l_openingIndex + 1, l_closingIndex - l_openingIndex - 1);
+          var l_indexText = x_originalName.Substring(l_openingIndex + 1, l_closingIndex - l_openingIndex - 1);
           byte l_tmpIndex;
           // The index must parse as a byte, from 0 to 255.
-          if(!byte.TryParse(l_indexBegin, out l_tmpIndex)) {
+          if(!byte.TryParse(l_indexText, out l_tmpIndex)) {
             throw new ArgumentException(formatErrorFunc(x_originalName, "has an invalid index value"));
           }
           l_index = l_tmpIndex;
@@ -1509,12 +1509,12 @@ namespace PritaRel.Board {
       }
 
       //Now compare the values of the variables
-      IEnumerator<DataTreeArray> l_enumrator1 = x_devices.GetEnumerator();
-      IEnumerator<DataTreeArray> l_enumrator2 = x_otherDevices.GetEnumerator();
-      while(l_enumrator1.MoveNext() && l_enumrator2.MoveNext()) {
+      IEnumerator<DataTreeArray> l_devicesEnum = x_devices.GetEnumerator();
+      IEnumerator<DataTreeArray> l_otherDevicesEnum = x_otherDevices.GetEnumerator();
+      while(l_devicesEnum.MoveNext() && l_otherDevicesEnum.MoveNext()) {
         // CompareTo signals differences by throwing; BoardConfigure shows a
         // ConfigComparisonException's message without a title.
-        l_enumrator1.Current.CompareTo(l_enumrator2.Current);
+        l_devicesEnum.Current.CompareTo(l_otherDevicesEnum.Current);
       }
     }
   }

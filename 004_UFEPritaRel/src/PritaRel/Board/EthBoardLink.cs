@@ -353,7 +353,7 @@ namespace PritaRel.Board
             // inside StartAsyncAcquisitionBase.
             DaqOptions l_options = x_daqOptions;//Save local options
             //Define task to evaluate after 'on start DAQ'
-            Func<bool> l_waitTask = () =>
+            Func<bool> l_checkAndStartThread = () =>
             {
                 //Check if XDAQ is present and option is not already set by the user
                 if (null != ETH.DaqPC_IP && false == Convert.ToBoolean(this.Board.UsbEthSettings.StartRequestOnly.Value))
@@ -441,7 +441,7 @@ namespace PritaRel.Board
             };
 
             //Internal BoardLink start async acquisition call
-            return StartAsyncAcquisitionBase(x_daqFilename, !ETH?.IsConnected ?? true, l_waitTask);
+            return StartAsyncAcquisitionBase(x_daqFilename, !ETH?.IsConnected ?? true, l_checkAndStartThread);
         }
 
         /// <summary>

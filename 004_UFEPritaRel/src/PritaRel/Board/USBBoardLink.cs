@@ -463,7 +463,7 @@ namespace PritaRel.Board
         {
             DaqOptions l_options = x_daqOptions;//Save local options
             //Define task to evaluate after 'on start DAQ'
-            Func<bool> l_waitTask = () =>
+            Func<bool> l_checkAndStartThread = () =>
             {
                 // With StartRequestOnly, only the start request is sent and no file is written.
                 if (false == Convert.ToBoolean(this.Board.UsbEthSettings.StartRequestOnly.Value))
@@ -529,7 +529,7 @@ namespace PritaRel.Board
             };
 
             //Internal BoardLink start async acquisition call
-            return StartAsyncAcquisitionBase(x_daqFilename, !HasDevice, l_waitTask);
+            return StartAsyncAcquisitionBase(x_daqFilename, !HasDevice, l_checkAndStartThread);
         }
 
         /// <summary>

@@ -441,29 +441,29 @@ namespace UFE_PritaRel.Bootloader
             // STEP 2 COMPUTE THE CHECKSUM
             if (isOK)
             {
-                int l_sizeChecksum;
-                uint dataCount=0;
+                int l_recordBytes;
+                uint checksum=0;
                 // Same record layout as the RAM image. The count is in words, so it is multiplied
                 // by 4 to get bytes, and the load address is read and discarded.
-                l_sizeChecksum = 4*BitConverter.ToInt32(buf, addr);
+                l_recordBytes = 4*BitConverter.ToInt32(buf, addr);
                 addr += 4;
                 BitConverter.ToInt32(buf, addr);
                 addr += 4;
-                while (l_sizeChecksum != 0)
+                while (l_recordBytes != 0)
                 {
                     // On a *4 car il y a 4 bytes dans un bloc
-                    for (int i = 0; i < l_sizeChecksum; i += 4)
+                    for (int i = 0; i < l_recordBytes; i += 4)
                     {
                         var val = BitConverter.ToUInt32(buf, addr);
                         addr += 4;
-                        dataCount += val;
-                        if (i / l_sizeChecksum * 100 % 10 == 0)
+                        checksum += val;
+                        if (i / l_recordBytes * 100 % 10 == 0)
                         {
                             // Within each record this progress runs from 1 up to 10.
-                            m_statusCb?.Invoke((byte)(i*10/l_sizeChecksum + 1), ".img file check");
+                            m_statusCb?.Invoke((byte)(i*10/l_recordBytes + 1), ".img file check");
                         }
                     }
-                    l_sizeChecksum = 4*BitConverter.ToInt32(buf, addr);
+                    l_recordBytes = 4*BitConverter.ToInt32(buf, addr);
                     addr += 4;
                     BitConverter.ToInt32(buf, addr);
                     addr += 4;
@@ -471,7 +471,7 @@ namespace UFE_PritaRel.Bootloader
 
                 // The checksum word follows the terminating record and must equal the wrapped uint
                 // sum of all data words.
-                if (BitConverter.ToUInt32(buf, addr) != dataCount)
+                if (BitConverter.ToUInt32(buf, addr) != checksum)
                 {
                     m_endCbFw?.Invoke(false, "I2C EEPROM firmware programming failed : Checksum computed is different than checksum in image file");
                     isOK = false;
@@ -482,30 +482,30 @@ namespace UFE_PritaRel.Bootloader
             if (isOK)
             {
                 int count=0;
-                int len2;
-                var buf2 = new byte[128];
+                int chunkLen;
+                var chunk = new byte[128];
                 int i2cAddr = 0x00;
-                // Separate write and read-back addresses. Both advance by len2 per chunk, so they
+                // Separate write and read-back addresses. Both advance by chunkLen per chunk, so they
                 // stay equal.
-                int j2cAddr = 0x00;
+                int readBackAddr = 0x00;
 
                 // The whole .img file is written byte for byte from EEPROM address 0, including
                 // header, record headers and checksum. Each chunk is verified before the next one
                 // is sent.
                 while (count < len)
                 {
-                    len2 = MAX_I2C_CHUNK_SIZE;
-                    if (len2 > len - count)
+                    chunkLen = MAX_I2C_CHUNK_SIZE;
+                    if (chunkLen > len - count)
                     {
-                        len2 = len - count;
+                        chunkLen = len - count;
                     }
-                    Buffer.BlockCopy(buf, count, buf2, 0, len2);
-                    count += len2;
+                    Buffer.BlockCopy(buf, count, chunk, 0, chunkLen);
+                    count += chunkLen;
 
-                    isOK = writeI2C(ref i2cAddr, ref buf2, ref len2);
+                    isOK = writeI2C(ref i2cAddr, ref chunk, ref chunkLen);
                     if (isOK)
                     {
-                        isOK = compareI2C(ref j2cAddr, buf2, len2);
+                        isOK = compareI2C(ref readBackAddr, chunk, chunkLen);
                     }
 
                     if (!isOK)

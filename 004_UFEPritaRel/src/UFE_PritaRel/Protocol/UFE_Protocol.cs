@@ -610,17 +610,17 @@ namespace UFE_PritaRel.Protocol {
 
             // Range mode reads consecutive addresses with 16 data bits each; otherwise every word
             // carries its own address in the upper bits.
-            UInt16 l_nbWordFixed71 = x_param.AssociatedGetConfigRange ? x_param.NbDataWordConfigRange : x_param.NbDataWord;
-            UInt16[] l_wordBufToBeSent = new UInt16[l_nbWordFixed71];
+            UInt16 l_nbDataWords = x_param.AssociatedGetConfigRange ? x_param.NbDataWordConfigRange : x_param.NbDataWord;
+            UInt16[] l_wordsRead = new UInt16[l_nbDataWords];
 
 
             if (x_param.UserSetBlockTransfer) {
-                this.userGetConfigBlock(ref l_wordBufToBeSent, l_getCmd.Index, x_param.AssociatedGetConfigRange);
+                this.userGetConfigBlock(ref l_wordsRead, l_getCmd.Index, x_param.AssociatedGetConfigRange);
             } else {
 
                 UInt16 l_index = l_getCmd.Index;
-                for (int i = 0; i < (l_wordBufToBeSent.Length); i++) {
-                    l_wordBufToBeSent[i] = this.userGet(l_index, l_getCmd.DelayMs);
+                for (int i = 0; i < (l_wordsRead.Length); i++) {
+                    l_wordsRead[i] = this.userGet(l_index, l_getCmd.DelayMs);
                     if (x_param.AssociatedGetConfigRange) {
                         l_index++;
                     }
@@ -628,13 +628,13 @@ namespace UFE_PritaRel.Protocol {
                 // In non-range mode the address never moves, so this one extra read repeats the
                 // first address and its result replaces word 0.
                 if (!x_param.AssociatedGetConfigRange) {
-                    l_wordBufToBeSent[0] = this.userGet(l_index, l_getCmd.DelayMs);
+                    l_wordsRead[0] = this.userGet(l_index, l_getCmd.DelayMs);
                 }
             }
             if (x_param.AssociatedGetConfigRange) {
-                return m_answer.userGetConfigRange(l_wordBufToBeSent, l_nbWordFixed71, l_getCmd.Name + "/index #" + l_getCmd.Index);
+                return m_answer.userGetConfigRange(l_wordsRead, l_nbDataWords, l_getCmd.Name + "/index #" + l_getCmd.Index);
             } else {
-                return m_answer.userGetConfig(l_wordBufToBeSent, x_param.NbAddrBits, l_nbWordFixed71, l_getCmd.Name + "/index #" + l_getCmd.Index);
+                return m_answer.userGetConfig(l_wordsRead, x_param.NbAddrBits, l_nbDataWords, l_getCmd.Name + "/index #" + l_getCmd.Index);
             }
         }
 
@@ -1399,12 +1399,12 @@ namespace UFE_PritaRel.Protocol {
 
                     int l_configLen = x_nbArgLength * 2;
 
-                    byte[] l_lnewwbuffer = new byte[l_configLen];
+                    byte[] l_crcBuffer = new byte[l_configLen];
 
                     // Copies ArgLen*2 bytes, which is exactly the size of l_rxArg (ArgLen/2 ints
                     // of 4 bytes), in the same layout sendConfig hashes, so the CRCs match.
-                    Buffer.BlockCopy(l_rxArg, 0, l_lnewwbuffer, 0, l_configLen);
-                    UInt16 l_crcCompute = (UInt16)m_crc.crc(l_lnewwbuffer);
+                    Buffer.BlockCopy(l_rxArg, 0, l_crcBuffer, 0, l_configLen);
+                    UInt16 l_crcCompute = (UInt16)m_crc.crc(l_crcBuffer);
 
                     // The trailer's low 16 bits carry the board's CRC; it is compared with a CRC
                     // recomputed over the decoded arguments, so a change to either side of the

@@ -78,8 +78,8 @@ namespace UFE_PritaRel.Protocol
                 int length = 4;
                 // An answer is one 32-bit word, so exactly 4 bytes are requested. A short or empty
                 // read throws rather than returning a partial value.
-                byte[] m_buffer = readSerialBuffer(ref length,x_str);
-                value = getWordFromUsbBuf(m_buffer, 0);
+                byte[] l_buffer = readSerialBuffer(ref length,x_str);
+                value = getWordFromUsbBuf(l_buffer, 0);
             }
 
             return value;
@@ -92,13 +92,13 @@ namespace UFE_PritaRel.Protocol
         protected override byte[] readSerialBuffer(ref int l_len,string x_str)
         {
             int l_lenExpected = l_len;
-            byte[] m_buffer = new byte[l_len];
+            byte[] l_buffer = new byte[l_len];
 
             unsafe
             {
-                fixed (byte* ptr = m_buffer)
+                fixed (byte* ptr = l_buffer)
                 {
-                    l_len = m_usb.m_serial.Read(m_buffer, 0, l_lenExpected);
+                    l_len = m_usb.m_serial.Read(l_buffer, 0, l_lenExpected);
                 }
             }
             if (l_len <= 0)
@@ -111,9 +111,9 @@ namespace UFE_PritaRel.Protocol
                     AllowReconnect = false;
                 }
                 m_usb.m_serial.flushRead();
-                UFE_ICyUsbEndPoint m_usbEp = m_usb.SerialComEPIn;
+                UFE_ICyUsbEndPoint l_serialEpIn = m_usb.SerialComEPIn;
                 throw new ProtocolException(string.Format("Endpoint error during '{0}' protocol answer on data transfer from USB to host : timeout or wrong board ID, {1} bytes received ({2} expected), USB status = {3}, {4}, {5:X}",
-                                                           x_str, l_len, l_lenExpected, m_usbEp.LastError, m_usbEp.NtStatus, m_usbEp.UsbdStatus));
+                                                           x_str, l_len, l_lenExpected, l_serialEpIn.LastError, l_serialEpIn.NtStatus, l_serialEpIn.UsbdStatus));
                
             }
             else if (l_len != l_lenExpected)
@@ -123,7 +123,7 @@ namespace UFE_PritaRel.Protocol
             }
 
             AllowReconnect = true;
-            return m_buffer;
+            return l_buffer;
         }
     }
 }

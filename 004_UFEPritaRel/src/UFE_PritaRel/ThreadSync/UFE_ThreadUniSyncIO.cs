@@ -106,7 +106,7 @@ namespace UFE_PritaRel.ThreadSync
 
             Errors = 0;
             m_StartTime = DateTime.Now;
-            DateTime actualTime = m_StartTime;
+            DateTime windowStart = m_StartTime;
 
             ElapsedTime = TimeSpan.Zero;
 
@@ -119,9 +119,9 @@ namespace UFE_PritaRel.ThreadSync
             m_writer.onXferStarting(() => XferBytes, m_StartTime, EPinBufSz, EPinPacketsPerXfer);
 
             bool autoRstOnTout = false;
-            // closed means the loop ended without a stop on timeout, so close() skips the drain;
+            // bufferFlushed means the loop ended without a stop on timeout, so close() skips the drain;
             // it is cleared only in the StopOnTimeout branch.
-            bool closed = true;
+            bool bufferFlushed = true;
             byte[] buf = new byte[EPinBufSz];
             unsafe
             {
@@ -156,7 +156,7 @@ namespace UFE_PritaRel.ThreadSync
                                 stopType = ThreadStopType.XferTimeout;
                                 m_onStopAcquisition?.Invoke();
                                 m_running = false;
-                                closed = false;
+                                bufferFlushed = false;
                             }
 
                             // When AutoResetOnTimeout is set the DMA is reset at once, so the
@@ -207,11 +207,11 @@ namespace UFE_PritaRel.ThreadSync
                         XferRate = (uint)(XferBytes / ElapsedTime.TotalMilliseconds);
                         // The real-time rate is refreshed every fifth pass, measured over those
                         // five transfers.
-                        if (refreshMeter == 4)
+                        if (refreshMeter == m_averaging)
                         {
-                            TimeSpan dt = DateTime.Now - actualTime;
+                            TimeSpan dt = DateTime.Now - windowStart;
                             RealTimeXferRate = (uint)((XferBytes - prevXferBytes) / dt.TotalMilliseconds);
-                            actualTime = DateTime.Now;
+                            windowStart = DateTime.Now;
                             refreshMeter = 0;
                             prevXferBytes = XferBytes;
                         }
@@ -228,7 +228,7 @@ namespace UFE_PritaRel.ThreadSync
             }
             // close() runs on this reader thread, so m_onEndReadout is called from the background
             // thread.
-            close(autoRstOnTout, closed, stopType);
+            close(autoRstOnTout, bufferFlushed, stopType);
         }
 
         /// <summary>

@@ -137,8 +137,8 @@ namespace PritaRel.Config
 					{
 						throw new InvalidOperationException($"JSON configuration Error / MemoryLayout: UserSet UserIndex #{updateIndex.UserIndex} is not declared in UserSet/UserGet/UserSetCmd list");
 					}
-					ushort nbDataWord = (ushort)(updateIndex.NbDataWord * (16 - updateIndex.NbAddrBits));
-					DeviceIndexList.UserSetConfigParams item = new DeviceIndexList.UserSetConfigParams(updateIndex.Index, deviceIndex, updateIndex.NbAddrBits, nbDataWord, updateIndex.UserSetBlockTransfer, updateIndex.UserConfigRange, updateIndex.NbDataWordConfigRange);
+					ushort nbBitsBuffer = (ushort)(updateIndex.NbDataWord * (16 - updateIndex.NbAddrBits));
+					DeviceIndexList.UserSetConfigParams item = new DeviceIndexList.UserSetConfigParams(updateIndex.Index, deviceIndex, updateIndex.NbAddrBits, nbBitsBuffer, updateIndex.UserSetBlockTransfer, updateIndex.UserConfigRange, updateIndex.NbDataWordConfigRange);
 					if (item.NbDataWord != updateIndex.NbDataWord)
 					{
 						throw new InvalidOperationException($"JSON configuration error / MemoryLayout: computing nbBitsBuffer for UserSetConfigParams in Device {item.Name} index #{item.Index}, associated set command #{item.UserSetCmd.Index}");

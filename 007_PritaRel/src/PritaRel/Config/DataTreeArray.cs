@@ -82,23 +82,23 @@ namespace PritaRel.Config
         {
             get
             {
-                List<DataTreeBitArrayNode> x = new List<DataTreeBitArrayNode>();
-                foreach (var m in Children)
+                List<DataTreeBitArrayNode> savedChildren = new List<DataTreeBitArrayNode>();
+                foreach (var child in Children)
                 {
-                    if (m is DataTreeVar)
+                    if (child is DataTreeVar)
                     {
-                        if (((DescTreeVar)m.Desc).Behavior == DescTreeVar.BehaviorFlags.Saved)
+                        if (((DescTreeVar)child.Desc).Behavior == DescTreeVar.BehaviorFlags.Saved)
                         {
-                            x.Add(m);
+                            savedChildren.Add(child);
                         }
                     }
                     else
                     {
-                        x.Add(m);
+                        savedChildren.Add(child);
                     }
                 }
 
-                return x;
+                return savedChildren;
             }
         }
 

@@ -123,9 +123,9 @@ namespace PritaRel.Config
                 device.ComputeBitArrayIndex();
             }
 
-            foreach (DataTreeArray descVar in UpdateUserSetGet)
+            foreach (DataTreeArray updateArray in UpdateUserSetGet)
             {
-                descVar.ComputeBitArrayIndex();
+                updateArray.ComputeBitArrayIndex();
             }
         }
 
@@ -150,9 +150,9 @@ namespace PritaRel.Config
                 device.ComputeBitArrayIndex();
             }
 
-            foreach (DataTreeArray descVar in UpdateUserSetGet)
+            foreach (DataTreeArray updateArray in UpdateUserSetGet)
             {
-                descVar.ComputeBitArrayIndex();
+                updateArray.ComputeBitArrayIndex();
             }
         }
 

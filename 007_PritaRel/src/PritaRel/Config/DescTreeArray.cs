@@ -44,13 +44,13 @@ namespace PritaRel.Config
 				if (Gui?.IsRoot ?? false) {
 					return GuiLayout.Tab;
 				}
-				var rows = Gui?.SelfNumColumns ?? 0;
-				var columns = Gui?.SelfNumRows ?? 0;
+				var columns = Gui?.SelfNumColumns ?? 0;
+				var rows = Gui?.SelfNumRows ?? 0;
 
-				// An array is paged when its instances exceed the rows, which are taken from
-				// SelfNumColumns. For example 8 instances with 4 rows gives Pages | Table.
-				return (NumInstances > 1 && NumInstances > rows ? GuiLayout.Pages : GuiLayout.Default)
-					| (columns > 0 || rows > 0 ? GuiLayout.Table : GuiLayout.Default);
+				// An array is paged when its instances exceed the columns. For example 8
+				// instances with 4 columns gives Pages | Table.
+				return (NumInstances > 1 && NumInstances > columns ? GuiLayout.Pages : GuiLayout.Default)
+					| (rows > 0 || columns > 0 ? GuiLayout.Table : GuiLayout.Default);
 			}
 		}
 

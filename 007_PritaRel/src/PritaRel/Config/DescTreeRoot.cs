@@ -298,13 +298,13 @@ namespace PritaRel.Config
 					var userErrors = (Dictionary<byte, string>)null;
 					if (userSetCmdData.UserErrors != null) {
 						userErrors = new Dictionary<byte, string>();
-						foreach (var userErrors2 in userSetCmdData.UserErrors) {
+						foreach (var userError in userSetCmdData.UserErrors) {
 							// A repeated error code would give two messages for one code, so it is
 							// rejected instead of being overwritten.
-							if (!userErrors.ContainsKey(userErrors2.ErrorCode)) {
-								userErrors.Add(userErrors2.ErrorCode, userErrors2.ErrorMessage);
+							if (!userErrors.ContainsKey(userError.ErrorCode)) {
+								userErrors.Add(userError.ErrorCode, userError.ErrorMessage);
 							} else {
-								throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserSet.UserErrors.ErrorCode #{0} of UserSet '{1}' is already present in the user errors list and must be unique", userErrors2.ErrorCode, userSetCmdData.Name));
+								throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserSet.UserErrors.ErrorCode #{0} of UserSet '{1}' is already present in the user errors list and must be unique", userError.ErrorCode, userSetCmdData.Name));
 							}
 						}
 					}
@@ -334,11 +334,11 @@ namespace PritaRel.Config
 					var userErrors = (Dictionary<byte, string>)null;
 					if (userGetCmdData.UserErrors != null) {
 						userErrors = new Dictionary<byte, string>();
-						foreach (var userErrors2 in userGetCmdData.UserErrors) {
-							if (!userErrors.ContainsKey(userErrors2.ErrorCode)) {
-								userErrors.Add(userErrors2.ErrorCode, userErrors2.ErrorMessage);
+						foreach (var userError in userGetCmdData.UserErrors) {
+							if (!userErrors.ContainsKey(userError.ErrorCode)) {
+								userErrors.Add(userError.ErrorCode, userError.ErrorMessage);
 							} else {
-								throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserGet.UserErrors.ErrorCode #{0} of UserGet '{1}' is already present in the user errors list and must be unique", userErrors2.ErrorCode, userGetCmdData.Name));
+								throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserGet.UserErrors.ErrorCode #{0} of UserGet '{1}' is already present in the user errors list and must be unique", userError.ErrorCode, userGetCmdData.Name));
 							}
 						}
 					}

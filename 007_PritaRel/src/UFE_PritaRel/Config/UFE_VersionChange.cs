@@ -159,14 +159,14 @@ namespace UFE_PritaRel.Config
                 {
                     // The previous parent is a backslash-separated path walked from x_parentNode;
                     // ".." goes up one level and any other part is matched with SelectSingleNode.
-                    string[] newXmlPathAttrib = updateChange.PreviousParent.Split('\\');
-                    for (int i = 0; i < newXmlPathAttrib.Length; ++i)
+                    string[] previousParents = updateChange.PreviousParent.Split('\\');
+                    for (int i = 0; i < previousParents.Length; ++i)
                     {
-                        if (newXmlPathAttrib[i] == "..")
+                        if (previousParents[i] == "..")
                             currentNode = currentNode.ParentNode;
                         else
                         {
-                            currentNode = currentNode.SelectSingleNode(newXmlPathAttrib[i]);
+                            currentNode = currentNode.SelectSingleNode(previousParents[i]);
                             if (currentNode == null)
                             {
                                 break;
@@ -195,14 +195,14 @@ namespace UFE_PritaRel.Config
                 if (updateChange.HasPreviousParent)
                 {
                     updateNode = x_parentNode;
-                    string[] newXmlPathAttrib = updateChange.PreviousParent.Split('\\');
-                    for (int i = 0; i < newXmlPathAttrib.Length; ++i)
+                    string[] previousParents = updateChange.PreviousParent.Split('\\');
+                    for (int i = 0; i < previousParents.Length; ++i)
                     {
-                        if (newXmlPathAttrib[i] == "..")
+                        if (previousParents[i] == "..")
                             updateNode = updateNode.ParentNode;
                         else
                         {
-                            updateNode = updateNode.SelectSingleNode(newXmlPathAttrib[i]);
+                            updateNode = updateNode.SelectSingleNode(previousParents[i]);
                             if (updateNode == null)
                             {
                                 break;

@@ -155,7 +155,7 @@ namespace UFE_PritaRel.USB.Linux
         private bool UpdateDeviceList()
         {
             // True when any device was added or lost during this scan.
-            var l_isNewDev = false;
+            var l_changed = false;
             var l_newDeviceMap = new Dictionary<MonoUsbDevice, UFE_CyUSBDevice>();
 
             // Find devices will matching Vendor IDs
@@ -188,7 +188,7 @@ namespace UFE_PritaRel.USB.Linux
                             l_cyUsbDev.Open();
                             m_devices.Add(l_cyUsbDev);
 
-                            l_isNewDev = true;
+                            l_changed = true;
                         }
                         l_newDeviceMap.Add(l_monoUsbDev, l_cyUsbDev);
                     }
@@ -200,11 +200,11 @@ namespace UFE_PritaRel.USB.Linux
                 // Lost devices leave both the list and the map and are disposed.
                 m_devices.Remove(l_lostDev);
                 l_lostDev.Dispose();
-                l_isNewDev = true;
+                l_changed = true;
             }
 
             m_deviceMap = l_newDeviceMap;
-            return l_isNewDev;
+            return l_changed;
         }
         #endregion Private methods
     }
