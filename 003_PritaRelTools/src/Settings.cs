@@ -63,7 +63,7 @@ namespace PritaRel.Tools
 
                 for (int item = 0; item < array.Length; item++)
                 {
-                    writer.WriteValue((byte)(array[item]));
+                    writer.WriteValue(array[item]);
                 }
 
                 writer.WriteEndArray();

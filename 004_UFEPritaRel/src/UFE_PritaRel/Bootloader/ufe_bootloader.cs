@@ -186,7 +186,7 @@ namespace UFE_PritaRel.Bootloader
         private bool writeI2C(ref int x_i2cAddr, ref byte[] x_buf, ref int x_len)
         {
 
-            if (x_i2cAddr >= 512 * 1024)
+            if (x_i2cAddr >= _I2C_EEPROM_MAX_DATA)
             {
                 m_endCbFw?.Invoke(false, "I2C EEPROM firmware programming failed : I2C address is incompatible with max number of I2C EEPROM");
                 return false;
@@ -212,7 +212,7 @@ namespace UFE_PritaRel.Bootloader
                 return false;
             }
             x_i2cAddr += x_len;
-            Thread.Sleep(10);
+            Thread.Sleep(_WR_SLEEP_TIME);
             return true;
         }
 
@@ -224,7 +224,7 @@ namespace UFE_PritaRel.Bootloader
         {
             var buf = new byte[x_len];
             int len = x_len;
-            if (x_i2cAddr >= 512 * 1024)
+            if (x_i2cAddr >= _I2C_EEPROM_MAX_DATA)
             {
                 m_endCbFw?.Invoke(false, "I2C EEPROM firmware programming failed : I2C address is incompatible with max number of I2C EEPROM");
                 return false;
@@ -323,7 +323,7 @@ namespace UFE_PritaRel.Bootloader
                 len *= 4;
                 while (len > 0)
                 {
-                    int tfrSize = 4096;
+                    int tfrSize = _RAM_CTRL_EP_DATA_LEN;
                     if (tfrSize > len) tfrSize = len;
 
                     // RAM addresses split plainly, unlike the I2C encoding: 0x40003000 gives Index
@@ -483,7 +483,7 @@ namespace UFE_PritaRel.Bootloader
             {
                 int count=0;
                 int chunkLen;
-                var chunk = new byte[128];
+                var chunk = new byte[MAX_I2C_CHUNK_SIZE];
                 int i2cAddr = 0x00;
                 // Separate write and read-back addresses. Both advance by chunkLen per chunk, so they
                 // stay equal.

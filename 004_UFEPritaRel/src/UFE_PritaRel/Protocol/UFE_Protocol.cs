@@ -73,7 +73,7 @@ namespace UFE_PritaRel.Protocol {
         public byte Board {
             get { return m_board; }
             set {
-                byte l_maxBoard = Convert.ToByte(m_nbMaxBoard);
+                byte l_maxBoard = m_nbMaxBoard;
                 // Board IDs are 7 bits (0-127), as the mask in the command word allows.
                 if (value >= l_maxBoard) {
                     throw new ProtocolException(string.Format("Current board address '{0}' greater than maximum allowed board (Max={1})", value, l_maxBoard));

@@ -343,8 +343,8 @@ namespace UFE_PritaRel.USB
         /// </summary>
         public void wrappupEP2InDMA()
         {
-            this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-            this.Device.ControlEndPt.Target = 0x02; //TGT
+            this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+            this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
             this.Device.ControlEndPt.ReqCode = 0x23; //CMD
             this.Device.ControlEndPt.Value = 0x02;
             this.Device.ControlEndPt.Index = 0x0;
@@ -355,8 +355,8 @@ namespace UFE_PritaRel.USB
 
         public void Reconnect()
         {
-            this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-            this.Device.ControlEndPt.Target = 0x02; //TGT
+            this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+            this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
             this.Device.ControlEndPt.ReqCode = 0x30; //CMD
             this.Device.ControlEndPt.Value = 0x01;
             this.Device.ControlEndPt.Index = 0x0;
@@ -372,8 +372,8 @@ namespace UFE_PritaRel.USB
                 throw new IndexOutOfRangeException("Reset EPIN DMA : EP must be set between 1 and 2");
             }
 
-            this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-            this.Device.ControlEndPt.Target = 0x02; //TGT
+            this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+            this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
             this.Device.ControlEndPt.ReqCode = 0x24; //CMD
             this.Device.ControlEndPt.Value = x_ep;
             this.Device.ControlEndPt.Index = 0x0;
@@ -384,8 +384,8 @@ namespace UFE_PritaRel.USB
         private VersionNumber getVersion()
         {
             VersionNumber hwVersion = null;
-            this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-            this.Device.ControlEndPt.Target = 0x02; //TGT
+            this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+            this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
             this.Device.ControlEndPt.ReqCode = 0x20; //CMD
             this.Device.ControlEndPt.Value = 0x0;
             this.Device.ControlEndPt.Index = 0x0;
@@ -406,8 +406,8 @@ namespace UFE_PritaRel.USB
             // and the method returns false.
             if (this.FX3FwVersion != null && this.FX3FwVersion > new VersionNumber(0,1))
             {
-                this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-                this.Device.ControlEndPt.Target = 0x02; //TGT
+                this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+                this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
                 this.Device.ControlEndPt.ReqCode = 0x22; //CMD
                 // The value is inverted: 0 switches the LED on and 1 switches it off.
                 this.Device.ControlEndPt.Value = (UInt16)(x_enable ? 0x0 : 0x1);
@@ -424,8 +424,8 @@ namespace UFE_PritaRel.USB
         private Boolean getDmaInfo(out Boolean x_uart)
         {
             Boolean res = false;
-            this.Device.ControlEndPt.ReqType = 0x20; //REQ_CLASS   
-            this.Device.ControlEndPt.Target = 0x02; //TGT
+            this.Device.ControlEndPt.ReqType = Const.REQ_CLASS;
+            this.Device.ControlEndPt.Target = Const.TGT_ENDPT;
             this.Device.ControlEndPt.ReqCode = 0x21; //CMD
             this.Device.ControlEndPt.Value = 0x0;
             this.Device.ControlEndPt.Index = 0x0;

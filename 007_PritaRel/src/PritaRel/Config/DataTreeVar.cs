@@ -125,7 +125,7 @@ namespace PritaRel.Config
             switch(Desc.Type)
             {
                // Any non-zero integer becomes true; only 0 becomes false.
-               case DescTreeVar.VarType.Bool: Value = (bool)(value != 0); break;
+               case DescTreeVar.VarType.Bool: Value = value != 0; break;
                // The casts to byte and ushort are unchecked, so upper bits are dropped (for
                // example 0x1FF becomes 0xFF for a Byte variable).
                case DescTreeVar.VarType.Byte: Value = (byte)value; break;

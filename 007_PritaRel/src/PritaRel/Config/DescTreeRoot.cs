@@ -322,10 +322,10 @@ namespace PritaRel.Config
 						}
 					} else {
 						// The byte cast is lossless only because of this bound.
-						if (userSetCmdData.Index < 8) {
+						if (userSetCmdData.Index < DeviceIndexList.UserSetCommand.CmdMax) {
 							new DeviceIndexList.UserSetCommand((byte)userSetCmdData.Index, userSetCmdData.Name, userSetCmdData.AckDelayMs, userErrors);
 						} else {
-							throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserSet.Index of UserSet '{0}' must be lower than {1}", userSetCmdData.Name, 8));
+							throw new InvalidOperationException(String.Format("JSON configuration Error / UserSetGetCommands.UserSet.Index of UserSet '{0}' must be lower than {1}", userSetCmdData.Name, DeviceIndexList.UserSetCommand.CmdMax));
 						}
 					}
 				}

@@ -513,10 +513,10 @@ namespace PritaRel.Config
         /// Capacities and highest allowed indexes for each shared table; they match the CmdMax and
         /// AllowedIndexMax constants of the command classes.
         /// </summary>
-        public static readonly DeviceIndexList UserGetList = new DeviceIndexList(32, 1024);
-        public static readonly DeviceIndexList UserSetList = new DeviceIndexList(8, 8);
-        public static readonly DeviceIndexList UserSetCmdList = new DeviceIndexList(32, 1024);
-        public static readonly DeviceIndexList DPRAMDeviceList = new DeviceIndexList(8, 8);
+        public static readonly DeviceIndexList UserGetList = new DeviceIndexList(UserGetCommand.CmdMax, UserGetCommand.AllowedIndexMax);
+        public static readonly DeviceIndexList UserSetList = new DeviceIndexList(UserSetCommand.CmdMax, UserSetCommand.CmdMax);
+        public static readonly DeviceIndexList UserSetCmdList = new DeviceIndexList(UserSetCmdCommand.CmdMax, UserSetCmdCommand.AllowedIndexMax);
+        public static readonly DeviceIndexList DPRAMDeviceList = new DeviceIndexList(DPRAMDeviceIndex.m_deviceMax, DPRAMDeviceIndex.m_deviceMax);
         public static readonly DeviceIndexList UserSetConfigDeviceList = new DeviceIndexList(32, 32);
         public static readonly DeviceIndexList UserSetConfigUpdateList = new DeviceIndexList(32, 32);
 

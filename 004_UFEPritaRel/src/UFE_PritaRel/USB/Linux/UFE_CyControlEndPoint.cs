@@ -18,7 +18,7 @@ namespace UFE_PritaRel.USB.Linux
             m_monoDevice = x_monoDevice;
             // IsReader is always false for this base constructor, so the start direction is 0x00,
             // host to device.
-            Direction = IsReader ? (byte)0x80 : (byte)0x00;
+            Direction = IsReader ? Const.DIR_FROM_DEVICE : Const.DIR_TO_DEVICE;
         }
         #endregion Constructors / destructor / dispose
 

@@ -18,7 +18,7 @@ namespace UFE_PritaRel.USB.Win
         {
             // Direction follows the endpoint at first, but Read and Write always set it again
             // before each transfer.
-            Direction = x_cyCtrlEndPt.bIn ? (Byte)0x80 : (Byte)0;
+            Direction = x_cyCtrlEndPt.bIn ? Const.DIR_FROM_DEVICE : Const.DIR_TO_DEVICE;
         }
 
         /// <summary>
@@ -26,12 +26,12 @@ namespace UFE_PritaRel.USB.Win
         /// </summary>
         public bool Read(byte[] x_buff, ref int x_len)
         {
-            Direction = 0x80;
+            Direction = Const.DIR_FROM_DEVICE;
             return XferData(x_buff, ref x_len);
         }
         public bool Write(byte[] x_buff, ref int x_len)
         {
-            Direction = 0;
+            Direction = Const.DIR_TO_DEVICE;
             return XferData(x_buff, ref x_len);
         }
 
