@@ -16,7 +16,7 @@ using static PritaRel.Tools.AmplHistoPlot;
 namespace PritaRel.Tests
 {
     /// <summary>
-    /// Jobs that BabyMindFrontEnd (001) adds, joined as its MainWindow joins them: house keeping tab
+    /// Jobs that BabyMindFrontEnd adds, joined as its MainWindow joins them: house keeping tab
     /// over a LibBoardLink to the stand-in, reset options before a DAQ start, amplitude plot data
     /// (Plot HKB), continuous Gtrig/spill check (App menu).
     /// </summary>

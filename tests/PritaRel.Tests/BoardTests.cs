@@ -19,7 +19,7 @@ using Xunit;
 
 namespace PritaRel.Tests
 {
-    /// <summary>The USB board link joined as 006 MainWindow does, on the board stand-in; a user who answers every message.</summary>
+    /// <summary>The USB board link joined as PritaRel MainWindow does, on the board stand-in; a user who answers every message.</summary>
     public sealed class BoardFixture : IDisposable
     {
         public readonly StandInBoard Board = StandInBoard.Boards[0];

@@ -10,7 +10,7 @@ using Xunit;
 namespace PritaRel.Tests
 {
     /// <summary>
-    /// Jobs on the shipped data files (006_PritaRel/*.json, copied beside the tests). One class, so
+    /// Jobs on the shipped data files (PritaRel/*.json, copied beside the tests). One class, so
     /// the tests never run in parallel: the description loader keeps static state.
     /// </summary>
     public class ConfigTests

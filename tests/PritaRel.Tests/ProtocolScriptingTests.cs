@@ -15,8 +15,8 @@ using Ans = UFE_PritaRel.Protocol.UFE_Protocol.UFE_Answer;
 namespace PritaRel.Tests
 {
     /// <summary>
-    /// Slow-control request/answer words and CRC (004), the socket line interpreter and the C#
-    /// script runner (005) joined as UFE_SocketServer joins them, over a USB link to the stand-in.
+    /// Slow-control request/answer words and CRC, the socket line interpreter and the C#
+    /// script runner joined as UFE_SocketServer joins them, over a USB link to the stand-in.
     /// </summary>
     public class ProtocolScriptingTests : IDisposable
     {
@@ -48,7 +48,7 @@ namespace PritaRel.Tests
             if (Directory.Exists(m_dir)) Directory.Delete(m_dir, true);
         }
 
-        /// <summary>Builds the link like 006 MainWindow and the interpreter like UFE_SocketServer.Start.</summary>
+        /// <summary>Builds the link like PritaRel MainWindow and the interpreter like UFE_SocketServer.Start.</summary>
         static Interpreter Interp()
         {
             if (s_interpreter != null) return s_interpreter;

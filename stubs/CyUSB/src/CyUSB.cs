@@ -1,5 +1,5 @@
 // Replacement for the outside Windows USB library (not to be had here), written from what
-// 004_UFEPritaRel calls. It only lets the Windows path compile: the device list can't be
+// UFEPritaRel calls. It only lets the Windows path compile: the device list can't be
 // created (NotSupportedException), so no device, endpoint or transfer here is ever reached.
 // CyConst holds the request-type bits that the bootloader also uses on Linux.
 using System;

@@ -1,5 +1,5 @@
 // Replacement for the outside USB library (not to be had here), written from what
-// 004_UFEPritaRel calls: plug-in and plug-out notices for devices attached to or detached from
+// UFEPritaRel calls: plug-in and plug-out notices for devices attached to or detached from
 // LibUsbDotNet.StandIn.StandInUsb (a reconnect gives a removal, then an arrival).
 using System;
 using LibUsbDotNet.DeviceNotify.Linux;

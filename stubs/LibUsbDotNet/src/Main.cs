@@ -1,5 +1,5 @@
 // Replacement for the outside USB library (not to be had here), written from what
-// 004_UFEPritaRel calls: helpers, enums, setup packet and the device registry entry.
+// UFEPritaRel calls: helpers, enums, setup packet and the device registry entry.
 using System;
 using System.Collections.Generic;
 using LibUsbDotNet.LudnMonoLibUsb;

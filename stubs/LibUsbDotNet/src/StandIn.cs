@@ -1,5 +1,5 @@
 // Replacement for the outside USB library (not to be had here), written from what
-// 004_UFEPritaRel calls. This file is the plug-in point: a board stand-in implements
+// UFEPritaRel calls. This file is the plug-in point: a board stand-in implements
 // IStandInUsbDevice and is attached to StandInUsb; UsbDevice.AllDevices, MonoUsbDevice, its
 // endpoints and DeviceNotifier all work on the devices attached here. The list starts with the
 // boards of the board stand-in (stubs/BoardStandIn).

@@ -1,5 +1,5 @@
 // Replacement for the outside USB library (not to be had here), written from what
-// 004_UFEPritaRel calls: the device, its descriptors and its bulk endpoint reader/writer, all
+// UFEPritaRel calls: the device, its descriptors and its bulk endpoint reader/writer, all
 // working on a device attached to LibUsbDotNet.StandIn.StandInUsb.
 using System.Collections.Generic;
 using System.Linq;

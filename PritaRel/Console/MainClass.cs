@@ -7,7 +7,7 @@ namespace PritaRel.ConsoleApp
 {
     /// <summary>
     /// The command-line program: one interpreter command on the board of a USB device index,
-    /// joined as 006's MainWindow joins the board link, with no GUI loop.
+    /// joined as PritaRel's MainWindow joins the board link, with no GUI loop.
     /// </summary>
     public static class MainClass
     {
