@@ -29,7 +29,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
     private MainThread MainThread { get; }
     private Settings<AppSettings.Application> m_appSettings;
     private AppMenu m_appMenu;
-    private uint m_csvTimer;
+    private uint m_progressTimer;
     private AppBoardTab m_appBoardTab;
 
     private UIManager UIManager;
@@ -476,8 +476,8 @@ public class MainWindow : Gtk.Window, IGuiApplication
             {
                 // Stops the one-second polling timer started at conversion start; the id is reset
                 // to 0 to mark no timer running.
-                GLib.Source.Remove(m_csvTimer);
-                m_csvTimer = 0;
+                GLib.Source.Remove(m_progressTimer);
+                m_progressTimer = 0;
                 progressBar.Fraction = 0;
                 lblProgress.Text = x_message;
             }
@@ -485,7 +485,7 @@ public class MainWindow : Gtk.Window, IGuiApplication
             {
                 // Polls conversion progress once per second; returning true keeps the timer
                 // repeating until it is removed above.
-                m_csvTimer = GLib.Timeout.Add(1000, () =>
+                m_progressTimer = GLib.Timeout.Add(1000, () =>
                 {
                     progressBar.Fraction = LibDaqTools.ProgressValue;
                     return true;

@@ -30,7 +30,7 @@ public class MainWindow: Gtk.Window, IGuiApplication
     LibMenu m_libMenu;
     Settings<App.AppSettings.Application> m_appSettings;  // App specific settings
     App.AppMenu m_appMenu;
-    uint m_csvTimer = 0;
+    uint m_progressTimer = 0;
     App.AppScripting m_appScripting;
     App.AppBoardTab m_appBoardTab;
 
@@ -514,15 +514,15 @@ public class MainWindow: Gtk.Window, IGuiApplication
             {
                 // The polling timer is removed and its id reset to 0, so the next conversion start
                 // registers a new timer.
-                Source.Remove(m_csvTimer);
-                m_csvTimer = 0;
+                Source.Remove(m_progressTimer);
+                m_progressTimer = 0;
                 progressBar.Fraction = 0.0;
                 lblProgress.Text = x_message;
             }
             else
             {
                 // Add polling to read progress
-                m_csvTimer = GLib.Timeout.Add(1000, () =>
+                m_progressTimer = GLib.Timeout.Add(1000, () =>
                 {
                     progressBar.Fraction = App.DaqTools.ProgressValue;
                     return true;

@@ -28,7 +28,7 @@ namespace PritaRel.Tests
         public BoardLink Link => Window.Link;
         public LibMenu Menu;
         public AppScripting App => (AppScripting)Window.AppScriptingObject;
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "t6-" + Guid.NewGuid().ToString("N"));
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "app-" + Guid.NewGuid().ToString("N"));
         string m_daq;
 
         public AppFixture()
