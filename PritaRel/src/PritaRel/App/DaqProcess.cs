@@ -324,7 +324,7 @@ namespace PritaRel.App
 
             // The default file writer is created only when no external writer was injected. The
             // internal writer gets a new file on each run.
-            if ( m_write == null || m_write == (Action<string>)write )
+            if ( m_write == null )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -481,7 +481,7 @@ namespace PritaRel.App
 
             // With DataHistoOnly no CSV file is created or closed, and the histogram is filled in
             // memory only.
-            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
+            if ( m_write == null && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -530,7 +530,7 @@ namespace PritaRel.App
             { throw new Exception(string.Format("Selected channels number is greater than max allowed channels ({0})", NbChannels));}
             SelectedChannels = x_selectedChannels;
 
-            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
+            if ( m_write == null && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -583,7 +583,7 @@ namespace PritaRel.App
             { throw new Exception(string.Format("Selected channels number is greater than max allowed channels ({0})", NbChannels));}
             SelectedChannels = x_selectedChannels;
 
-            if ( ( m_write == null || m_write == (Action<string>)write ) && !DataHistoOnly )
+            if ( m_write == null && !DataHistoOnly )
             {
                 m_write = write;
                 m_writer = File.CreateText(x_csvFileOut);
@@ -617,8 +617,11 @@ namespace PritaRel.App
         /// </summary>
         private void close()
         {
-            // Closing is skipped when no internal writer was created.
+            // Closing is skipped when no internal writer was created. The internal writer is
+            // cleared with its file, so each later run creates its own file.
             m_writer?.Close();
+            if ( m_write == (Action<string>)write )
+                m_write = null;
         }
 
         /// <summary>
