@@ -126,6 +126,19 @@ namespace PritaRel.Tests
             byte[] l_data = File.ReadAllBytes(l_file);
             Assert.Equal(0xF0010000u, BitConverter.ToUInt32(l_data, l_data.Length - 4)); // DAQ END of board 0
 
+            // The board misses the stop request: the error is shown and the transfer still ends.
+            Assert.True(Link.StartAsyncAcquisition(l_file), Messages);
+            WaitFor(() => Link.XferBytes > 0);
+            m_f.Board.Engine.BoardId = 5;
+            try
+            {
+                Link.StopAcquisition();
+                WaitFor(() => !Link.IsTransferingData, 10000);
+            }
+            finally { m_f.Board.Engine.BoardId = 0; }
+            Assert.Contains("timeout or wrong board ID", Messages);
+            Link.StopAcquisition();   // the board, still reading out, is stopped
+
             // A file that can't be created: the start fails and gives the GUI back.
             var l_gui = new List<GuiEnable>();
             Action<GuiEnable> l_onGui = l_gui.Add;
@@ -168,7 +181,8 @@ namespace PritaRel.Tests
         public void Fx3UpgradeOfImageFile()
         {
             // The boot programmer image the host loads into RAM, from 'util' beside the program.
-            File.WriteAllBytes(Path.Combine(Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "util")).FullName, "CyBootProgrammer.img"), Image(1, 2, 3, 4));
+            string l_programmer = Path.Combine(Directory.CreateDirectory(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "util")).FullName, "CyBootProgrammer.img");
+            File.WriteAllBytes(l_programmer, Image(1, 2, 3, 4).Take(18).ToArray());   // cut inside its first record
             byte[] l_image = Image(Enumerable.Range(0, 70).Select(i => (uint)i * 0x01010101).ToArray());
             string l_file = TempFile("fx3.img");
             File.WriteAllBytes(l_file, l_image);
@@ -183,6 +197,12 @@ namespace PritaRel.Tests
                 m_f.Board.PowerCycle();
                 Link.SelectUsbDevice(0, false);
                 Assert.Equal(StandInBoard.BootMode.Bootloader, m_f.Board.Mode);
+
+                Link.Fx3Upgrade(l_file);
+                WaitFor(() => l_done != null, 10000);
+                Assert.Contains("image file is truncated or corrupt", l_done);
+                File.WriteAllBytes(l_programmer, Image(1, 2, 3, 4));
+                l_done = null;
 
                 Link.Fx3Upgrade(l_file);
                 WaitFor(() => l_done != null, 10000);

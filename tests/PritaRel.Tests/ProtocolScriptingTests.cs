@@ -162,6 +162,21 @@ namespace PritaRel.Tests
             Assert.Equal("a, (b) \"c\".json", s_loader.Opened);
             // Enum parsed; device 99 is not in the tree, so nothing reaches the board.
             Assert.Equal(false, Interp().Interpret("BoardLib.DeviceConfigure(99, Verify, false)"));
+            // Devices numbered 3, 1, 2, the sanity check skipped (a BabyMindFrontEnd setting): index 0 is below their count but names none.
+            string l_desc = Path.Combine(Directory.CreateDirectory(m_dir).FullName, "desc.json");
+            File.WriteAllText(l_desc, File.ReadAllText("config-desc.json").Replace("{\"Index\": 0, \"ArgLength\": 2}", "{\"Index\": 3, \"ArgLength\": 2}"));
+            var l_settings = new BoardLibSettings();
+            var l_link = new USBBoardLink(new DataTreeRoot(JsonConverter.LoadConfigDescTree(l_desc, true)), l_settings,
+                x_usb => new App.Protocol(x_usb, l_settings, x_msg => { }), new MainThread(x_action => x_action()), new UserInput());
+            Assert.False(new USBBoardScripting(l_link, s_loader, s_server.Sync).DeviceConfigure(0));
+        }
+
+        [Fact]
+        public void UserSetWordsPastTheBitArrayArePadded()
+        {
+            // 4 address bits leave 12 data bits: bits 1,0,1 fill word 0, word 1 keeps only its address.
+            Assert.Equal(new ushort[] { 0x0005, 0x1000 }, new Cmd().userSetConfig(new System.Collections.BitArray(new[] { true, false, true }), 4, 2));
+            Assert.Equal(new ushort[] { 0x0001, 0x0000 }, new Cmd().userSetConfigRange(new System.Collections.BitArray(new[] { true }), 2));
         }
 
         [Theory]

@@ -130,7 +130,8 @@ namespace UFE_PritaRel.Bootloader
                 return false;
             }
             m_file = x_file;
-            m_thread = new Thread(downloadFwThread);
+            // As in downloadRAM, a record count running past the image is reported as a failure.
+            m_thread = new Thread(() => { try { downloadFwThread(); } catch (ArgumentException) { m_endCbFw?.Invoke(false, "I2C EEPROM firmware programming failed : image file is truncated or corrupt"); } });
             m_thread.Name = "ThreadDownload";
             m_thread.IsBackground = true;
             m_thread.Priority = ThreadPriority.Normal;
@@ -266,7 +267,9 @@ namespace UFE_PritaRel.Bootloader
                 return false;
             }
             m_file = x_file;
-            m_thread = new Thread(downloadRAMThread);
+            // A record running past the end of the image throws while it is read; that is reported
+            // as a failure like the others.
+            m_thread = new Thread(() => { try { downloadRAMThread(); } catch (ArgumentException) { m_endCbRam?.Invoke(false, "RAM programming failed : image file is truncated or corrupt"); } });
             m_thread.Name = "ThreadDownloadRAM";
             m_thread.IsBackground = true;
             m_thread.Priority = ThreadPriority.Normal;

@@ -127,12 +127,15 @@ namespace UFE_PritaRel.Protocol {
                                 m_answer.startReadout(serialAnswer("Start readout"), m_threadCmdParam.m_arg);
                             }
                             break;
-                        case ThreadCmdId.Stop: {
+                        case ThreadCmdId.Stop:
+                            try {
                                 serialCommand(m_command.stopReadout(), "Stop readout");
                                 Thread.Sleep(2);
                                 m_answer.stopReadout(serialAnswer("Stop readout"), m_threadCmdParam.m_arg);
 
                                 Trace.WriteLine(string.Format("Pro:OnStopReadout {0}/{1}", Board, m_threadCmdParam.m_startRequestOnly));
+                            } finally {
+                                // stopReadout waits for this event, also when the Stop step throws.
                                 m_serialThreadFbkEvent.Set();
                             }
                             break;
@@ -155,8 +158,7 @@ namespace UFE_PritaRel.Protocol {
             m_threadCmdParam.m_startRequestOnly = x_startRequestOnly;
 
             m_serialThreadEvent.Set();
-            // Blocks until the serial thread finishes Stop; if that step throws, the feedback
-            // event is never set and this call waits forever.
+            // Blocks until the serial thread has finished Stop, also when that step throws.
             m_serialThreadFbkEvent.WaitOne();
         }
 
@@ -205,8 +207,8 @@ namespace UFE_PritaRel.Protocol {
             if (x_sleep_us < 710) {
                 x_sleep_us = 710;
             }
-            // TimeSpan ticks are 100 ns, so 710 us is 7100 ticks.
-            TimeSpan ts = new TimeSpan(x_sleep_us * 10);  // 1 unit is 100ns
+            // Sleep counts whole milliseconds, so the gap is rounded up: 710 us sleeps 1 ms.
+            int l_sleep_ms = (x_sleep_us + 999) / 1000;
 
             Byte[] l_bufferToSend = new Byte[64];
             fixed (Byte* p_serialBuffer = &l_bufferToSend[0]) {
@@ -219,7 +221,7 @@ namespace UFE_PritaRel.Protocol {
                         if (!serialWrite(l_bufferToSend, 0, 64)) {
                             throw new ProtocolException("Error during '" + l_name + "' answer: Block write error");
                         }
-                        Thread.Sleep(ts);          // Typ=355 Max=355 us (sleep 2x355 us)
+                        Thread.Sleep(l_sleep_ms);          // Typ=355 Max=355 us (sleep 2x355 us, rounded up to whole ms)
                     }
                 }
                 if (l_nBytesToSend > 0) {
@@ -227,7 +229,7 @@ namespace UFE_PritaRel.Protocol {
                         throw new ProtocolException("Error during '" + l_name + "' answer: Block write error");
                     }
                 }
-                Thread.Sleep(ts);
+                Thread.Sleep(l_sleep_ms);
             }
         }
 
@@ -980,7 +982,7 @@ namespace UFE_PritaRel.Protocol {
                     // can place it; example: 4 address bits leaves 12 data bits, word 3 starts as
                     // 0x3000.
                     int l_val = ((i << l_nbDataBits) & 0xFFFF);
-                    for (int j = 0; j < l_nbDataBits; j++) {
+                    for (int j = 0; j < l_nbDataBits && l_configArrayWriteIndex < x_configArray.Length; j++) {
                         l_val |= ((x_configArray.Get(l_configArrayWriteIndex) == true ? 1 : 0) << j);
                         l_configArrayWriteIndex++;
                         // Stops filling once the bit array is used up; later words are sent with
@@ -1008,7 +1010,7 @@ namespace UFE_PritaRel.Protocol {
 
                 for (UInt16 i = 0; i < x_nbDataWord; i++) {
                     int l_val = 0;
-                    for (int j = 0; j < 16; j++) {
+                    for (int j = 0; j < 16 && l_configArrayWriteIndex < x_configArray.Length; j++) {
                         l_val |= ((x_configArray.Get(l_configArrayWriteIndex) == true ? 1 : 0) << j);
                         l_configArrayWriteIndex++;
                         if (l_configArrayWriteIndex >= x_configArray.Length) {

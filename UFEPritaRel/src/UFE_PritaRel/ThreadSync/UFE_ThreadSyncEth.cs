@@ -72,15 +72,14 @@ namespace UFE_PritaRel.ThreadSync
 
             m_writer = x_writer;
             
-            // The thread is started before State becomes Open, so the worker can close before Open
-            // is written.
+            // State becomes Open before the thread starts, so a worker that closes at once is not
+            // overwritten.
             m_tListen = new Thread(xferThread);
             m_tListen.Name = "ThreadSyncWriter";
             m_tListen.IsBackground = true;
             m_tListen.Priority = ThreadPriority.Highest;
-            m_tListen.Start();
-
             State = ThreadState.Open;
+            m_tListen.Start();
         }
         #endregion Operations
 

@@ -90,10 +90,10 @@ namespace UFE_PritaRel.ThreadSync
                 Priority = ThreadPriority.Highest
             };
 
-            // State becomes Open only after Start(); a very short transfer may already have run
-            // close() and set Closed, which this line then overwrites.
-            m_tListen.Start();
+            // State becomes Open before Start(), so a very short transfer that has already run
+            // close() leaves it Closed.
             State = ThreadState.Open;
+            m_tListen.Start();
         }
 
         private void xferThread()

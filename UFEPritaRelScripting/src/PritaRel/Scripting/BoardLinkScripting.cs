@@ -257,6 +257,11 @@ namespace PritaRel.Scripting
                     break;
                 }
             }
+            if (l_selDevice[0] == null)
+            {
+                Console.WriteLine(string.Format("Device Index [{0}] is not found in devices array", x_deviceIndex));
+                return false;
+            }
             Console.WriteLine(string.Format("Device Index [{0}] selected is {1}", x_deviceIndex, l_selDevice[0].TreeName));
 
             bool l_return = Sync.GuiCall(() => m_link.BoardConfigure(x_mode, l_selDevice));

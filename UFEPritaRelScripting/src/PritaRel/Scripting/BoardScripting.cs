@@ -186,6 +186,11 @@ namespace PritaRel.Scripting
                     break;
                 }
             }
+            if (l_selDevice[0] == null)
+            {
+                if (x_verbose) Console.WriteLine(string.Format("Device Index [{0}] is not found in devices array", x_deviceIndex));
+                return false;
+            }
 
             if (x_verbose) Console.WriteLine(string.Format("Device Index [{0}] selected is {1}", x_deviceIndex, l_selDevice[0].TreeName));
 
