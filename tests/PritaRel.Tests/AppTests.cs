@@ -311,7 +311,7 @@ namespace PritaRel.Tests
                 connect();
                 Func<string, string, string> ask = (x_cmd, x_end) =>
                 {
-                    var l_bytes = Encoding.UTF8.GetBytes(x_cmd + "\r");
+                    var l_bytes = Encoding.UTF8.GetBytes(x_cmd + "\r\n");   // as a terminal sends a line
                     l_stream.Write(l_bytes, 0, l_bytes.Length);
                     var l_answer = new StringBuilder();
                     var l_buf = new byte[4096];

@@ -4,7 +4,7 @@ namespace UFE_PritaRel.Scripting
     /// Contract a scripting window fulfils so scripts can reach its file, synchronization and board
     /// link.
     /// </summary>
-    public interface UFE_IScriptWindow
+    public interface UFE_IScriptWindow : UFE_IConsoleWindow
     {
         string ScriptFileName { get; }
         UFE_ScriptSynchronization ScriptSync { get; }

@@ -524,7 +524,7 @@ namespace UFE_PritaRel.Scripting
                         {
                             // All the data has been read, Process command.
                             string l_str = l_state.m_sb.ToString();
-                            l_str = l_str.Remove(l_str.Length - 1); // remove \r
+                            l_str = l_str.Remove(l_str.IndexOf("\r")); // remove \r and what follows it (\n)
                             m_stringsToGui?.Enqueue(l_str + "\r\n");
 
                             if (Sync.ScriptRunner.IsBusy)
