@@ -477,10 +477,11 @@ public class HistogramPlotWindow : Gtk.Window
 
         plotToFileBtn.Pressed += (object sender, EventArgs e) =>
         {
-            // The extension is taken off at the last dot, so FileName is expected to contain one.
+            // The extension is taken off at the last dot; a name without a dot is kept whole.
             // For example, "run.dat" with channels 0 and 2 enabled gives "run_CH0-CH2-" followed
             // by PlotType, and PlotToFile adds ".tiff".
-            string fileName = Plot.FileName.Substring(0, Plot.FileName.LastIndexOf(".")) + "_";
+            int extensionIndex = Plot.FileName.LastIndexOf(".");
+            string fileName = (extensionIndex >= 0 ? Plot.FileName.Substring(0, extensionIndex) : Plot.FileName) + "_";
             for (byte i = 0; i < AmplHistoPlot.NB_PLOTS; i++)
                 if (Plot.ChannelsSelected.ChannelsEn[i])
                     fileName += "CH" + Plot.ChannelsSelected.Channels[i] + "-";

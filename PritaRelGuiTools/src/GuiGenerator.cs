@@ -519,7 +519,9 @@ namespace PritaRel.GuiTools
 				l_entry.SetSizeRequest(x_forceWidth, -1);
 			}
 
-			l_entry.Changed += (sender, e) =>
+			// The value is taken when the entry loses focus, so a number is clamped only once it
+			// has been typed in full.
+			l_entry.FocusOutEvent += (sender, e) =>
 			{
 				var dataVar = (DataTreeVar)l_entry.Data[m_dataKeyConfData];
 				if (dataVar != null)
@@ -530,8 +532,6 @@ namespace PritaRel.GuiTools
 					uint.TryParse(l_entry.Text, out l_value);
 					l_value = Math.Max(dataVar.Desc.Min, l_value);
 					l_value = Math.Min(dataVar.Desc.Max, l_value);
-					// Setting Text raises Changed again; the second pass parses the clamped number
-					// and writes the same value.
 					l_entry.Text = l_value.ToString();
 					dataVar.ValueAsUInt32 = l_value;
 				}

@@ -94,6 +94,7 @@ namespace PritaRel.Tests
         [InlineData("0", "6", true, "greater than MCR capability (6 max.)")]
         // Only board 0 is on the bus: board 1 does not answer.
         [InlineData("0", "1", true, "timeout or wrong board ID")]
+        [InlineData("6", "9", true, "timeout or wrong board ID")]   // across a multiple of 8: board 6 is asked first
         public void HouseKeepingRefreshReportsBadEntriesAndKeepsTheBoard(string x_start, string x_stop, bool x_multi, string x_message)
         {
             Refresh(new HouseKeepingTab(s_link), x_start, x_stop, x_multi);

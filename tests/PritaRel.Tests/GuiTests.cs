@@ -102,7 +102,7 @@ namespace PritaRel.Tests
             {
                 RunEvents();
                 x_plotToFile(Path.Combine(l_dir, "plot"));
-                string l_file = Path.Combine(l_dir, "plot.tiff");
+                string l_file = Directory.GetFiles(l_dir, "*.tiff").Single();
                 byte[] l_head = File.ReadAllBytes(l_file).Take(4).ToArray();
                 Assert.True(l_head.SequenceEqual(new byte[] { 0x49, 0x49, 0x2A, 0 }) || l_head.SequenceEqual(new byte[] { 0x4D, 0x4D, 0, 0x2A }), "TIFF header");
                 Assert.True(new FileInfo(l_file).Length > 10000);
@@ -147,7 +147,8 @@ namespace PritaRel.Tests
             l_plot.autoscaleX();
             l_plot.autoscaleY();
             var l_window = new HistogramPlotWindow(l_plot, new UserInput((t, s) => m_messages.Add(t), true));
-            AssertPlotSaved(l_window, l_window.PlotToFile);
+            // Through the ToFile button, for a data file named without an extension.
+            AssertPlotSaved(l_window, x => { l_plot.FileName = x; All(l_window).OfType<Button>().Single(b => b.Label == "ToFile").Press(); });
         }
 
         [Fact]

@@ -110,14 +110,11 @@ namespace BabyMindFrontEnd.App
             for (byte l_brdIndex = 0; l_brdIndex < HouseKeepingTab.NB_MAX_BOARDS; l_brdIndex++)
             {
                 bool l_inRange = false;
-                // Columns are picked by start % 8 and stop % 8, so start 10 and stop 12 fill
-                // columns 2 to 4; columns outside that range show "?" and are greyed.
-                if ((l_brdIndex >= x_startStop[0] % 8) &&
-                    (!(l_brdIndex > l_stop % 8)))
+                // Column N shows board start + N, so start 10 and stop 12 fill columns 0 to 2;
+                // columns outside that range show "?" and are greyed.
+                if (!(l_brdIndex > l_stop - x_startStop[0]))
                 {
-                    // Column N queries the board N of the block of 8 IDs holding the start ID, as
-                    // the columns are picked; with start 9 column 1 queries board 9.
-                    m_link.Protocol.Board = (byte)(x_startStop[0] - x_startStop[0] % 8 + l_brdIndex);
+                    m_link.Protocol.Board = (byte)(x_startStop[0] + l_brdIndex);
                     l_inRange = true;
                 }
                 // returns channels
