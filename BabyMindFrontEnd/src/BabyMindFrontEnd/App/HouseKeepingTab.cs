@@ -112,7 +112,7 @@ namespace BabyMindFrontEnd.App
                 bool l_inRange = false;
                 // Column N shows board start + N, so start 10 and stop 12 fill columns 0 to 2;
                 // columns outside that range show "?" and are greyed.
-                if (!(l_brdIndex > l_stop - x_startStop[0]))
+                if (l_brdIndex <= l_stop - x_startStop[0])
                 {
                     m_link.Protocol.Board = (byte)(x_startStop[0] + l_brdIndex);
                     l_inRange = true;

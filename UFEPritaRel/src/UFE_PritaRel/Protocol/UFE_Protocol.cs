@@ -982,14 +982,11 @@ namespace UFE_PritaRel.Protocol {
                     // can place it; example: 4 address bits leaves 12 data bits, word 3 starts as
                     // 0x3000.
                     int l_val = ((i << l_nbDataBits) & 0xFFFF);
+                    // Stops filling once the bit array is used up; later words are sent with
+                    // only their address bits set.
                     for (int j = 0; j < l_nbDataBits && l_configArrayWriteIndex < x_configArray.Length; j++) {
                         l_val |= ((x_configArray.Get(l_configArrayWriteIndex) == true ? 1 : 0) << j);
                         l_configArrayWriteIndex++;
-                        // Stops filling once the bit array is used up; later words are sent with
-                        // only their address bits set.
-                        if (l_configArrayWriteIndex >= x_configArray.Length) {
-                            break;
-                        }
                     }
                     l_outputBuffer[i] = (UInt16)l_val;
                 }
@@ -1013,9 +1010,6 @@ namespace UFE_PritaRel.Protocol {
                     for (int j = 0; j < 16 && l_configArrayWriteIndex < x_configArray.Length; j++) {
                         l_val |= ((x_configArray.Get(l_configArrayWriteIndex) == true ? 1 : 0) << j);
                         l_configArrayWriteIndex++;
-                        if (l_configArrayWriteIndex >= x_configArray.Length) {
-                            break;
-                        }
                     }
                     l_outputBuffer[i] = (UInt16)l_val;
                 }
